@@ -130,8 +130,37 @@ public static class LanguageServiceRunner
             // Code actions get an empty range at the cursor. DeepClone is needed because a
             // JsonNode can have only one parent.
             value["range"] = new JsonObject { ["start"] = position.DeepClone(), ["end"] = position.DeepClone() };
+            // Like an editor, the request carries the diagnostics shown at the cursor, so that
+            // the quick fixes can answer them.
+            value["context"] = new JsonObject { ["diagnostics"] = Diagnostics(request, uri) };
         }
         return value;
+    }
+
+    /// <summary>
+    /// The active document's diagnostics whose span contains the offset, compiled with every
+    /// document of the request as the server does, in the shape the server publishes them.
+    /// </summary>
+    private static JsonArray Diagnostics(LanguageServiceRequestDto request, string uri)
+    {
+        SemanticResult result = new ProjectCompilation(request.Documents.Select(document => new SourceDocument(UriFor(document.Path), document.Text)), uri).Analyze();
+        JsonArray diagnostics = new();
+        foreach (Diagnostic diagnostic in result.Diagnostics.Where(item => item.SourceName == uri && item.Span.Contains(request.Offset)))
+        {
+            diagnostics.Add(new JsonObject
+            {
+                ["range"] = new JsonObject
+                {
+                    ["start"] = new JsonObject { ["line"] = diagnostic.Span.Start.Line - 1, ["character"] = diagnostic.Span.Start.Column - 1 },
+                    ["end"] = new JsonObject { ["line"] = diagnostic.Span.End.Line - 1, ["character"] = diagnostic.Span.End.Column - 1 },
+                },
+                ["severity"] = diagnostic.Severity == DiagnosticSeverity.Error ? 1 : 4,
+                ["code"] = diagnostic.Code,
+                ["source"] = "ss",
+                ["message"] = diagnostic.Message,
+            });
+        }
+        return diagnostics;
     }
 
     private static JsonObject Position(string text, int offset)

@@ -146,15 +146,15 @@ internal sealed class MathematicalDocumentBuilder
             {
                 var target = Create(assignment.Target);
                 var index = Create(assignment.Index);
-                var value = Create(assignment.Value);
-                if (target is not null && index is not null && value is not null)
+                var assigned = Create(assignment.Value);
+                if (target is not null && index is not null && assigned is not null)
                 {
                     // The span runs from the start of the target to the closing index bracket, so
                     // the left side covers "a[i]" but not the assigned value.
                     var span = new SourceSpan(assignment.Target.Span.Start, assignment.IndexSpan.End);
                     // The display is built from the children's displays rather than sliced from
                     // the source.
-                    expressions.Add(Equation(Composite("call", assignment.Target.ResolvedType, span, [target, index], "index", $"{target.Display}[{index.Display}]"), value, assignment.Span));
+                    expressions.Add(Equation(Composite("call", assignment.Target.ResolvedType, span, [target, index], "index", $"{target.Display}[{index.Display}]"), assigned, assignment.Span));
                 }
 
                 break;
@@ -162,9 +162,9 @@ internal sealed class MathematicalDocumentBuilder
             case BoundFieldAssignment assignment:
             {
                 var target = Create(assignment.Target);
-                var value = Create(assignment.Value);
-                if (target is not null && value is not null)
-                    expressions.Add(Equation(Composite("call", assignment.Target.ResolvedType, assignment.Target.Span, [target], "." + assignment.Field.Name, $"{target.Display}.{assignment.Field.Name}"), value, assignment.Span));
+                var assigned = Create(assignment.Value);
+                if (target is not null && assigned is not null)
+                    expressions.Add(Equation(Composite("call", assignment.Target.ResolvedType, assignment.Target.Span, [target], "." + assignment.Field.Name, $"{target.Display}.{assignment.Field.Name}"), assigned, assignment.Span));
                 break;
             }
             case BoundIf condition:

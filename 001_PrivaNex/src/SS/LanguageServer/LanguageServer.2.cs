@@ -133,7 +133,7 @@ internal sealed partial class LanguageServer
                 // case-insensitively) where the interface entry's span covers the diagnostic
                 // start, so the fix targets the type the diagnostic points at. Compilations from
                 // all open documents are passed so interfaces declared elsewhere resolve.
-                var type = declaration.Statements.OfType<TypeDeclarationSyntax>().FirstOrDefault(item => item.GetAllInterfaces(documents.Values.Select(static item => item.Compilation), null).Any(entry => entry.TypeInfo.QualifiedName.Equals(string.Join('.', identity), StringComparison.OrdinalIgnoreCase) && entry.Syntax.Span.Contains(diagnosticOffset)));
+                var type = declaration.Statements.OfType<TypeDeclarationSyntax>().FirstOrDefault(item => item.GetAllInterfaces(documents.Values.Select(static item => item.Compilation), null).Any(entry => entry.TypeInfo.QualifiedName.Equals(identity[0], StringComparison.OrdinalIgnoreCase) && entry.Syntax.Span.Contains(diagnosticOffset)));
                 // The cast to a nullable tuple lets FirstOrDefault give null when no open document
                 // declares the method; a one-part identity also gives null, and either null skips
                 // the fix.
@@ -318,5 +318,13 @@ internal sealed partial class LanguageServer
         }
 
         return actions;
+
+        // The document text under a span, and an edit of the unchanged text from start to end.
+        string SpanText(SourceSpan span) => document!.Text[span.Start.Offset..span.End.Offset];
+        JsonObject CreateEdit(int start, int end, string newText)
+        {
+            SourcePosition from = Position(document!.Text, start), to = Position(document.Text, end);
+            return new JsonObject { ["range"] = new JsonObject { ["start"] = Point(from.Line - 1, from.Column - 1), ["end"] = Point(to.Line - 1, to.Column - 1) }, ["newText"] = newText };
+        }
     }
 }

@@ -10,7 +10,7 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using SS.Compiler;
-using SS.Interpreter;
+using SS.Execution;
 
 namespace SS.LanguageServer;
 
@@ -266,9 +266,9 @@ internal sealed partial class LanguageServer
         string functionSource = FunctionSourceName(function);
         // The text is lexed again so each call can map to the token at its start, the callee name,
         // rather than the whole call span.
-        var tokens = new Lexer(document.Text).Lex().Tokens.Where(token => token.Span.Start.SourceName == functionSource).ToArray();
+        var tokens = new Lexer(document.Text).Lex().Tokens.Where(token => Equal(document, token.Text, functionSource)).ToArray();
         foreach (var call in BoundExpressions(result.Program.Statements).OfType<BoundFunctionCall>().Where(item =>
-            item.Span.Start.SourceName == functionSource && item.Function.DeclarationSpan.Start.Offset == function.DeclarationSpan.Start.Offset))
+            item.Span.Start.SourceName == document.Uri && item.Function.DeclarationSpan.Start.Offset == function.DeclarationSpan.Start.Offset))
         {
             // The chosen token sits on the call's line, and its column range contains the call's
             // start column.

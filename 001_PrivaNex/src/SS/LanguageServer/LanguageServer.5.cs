@@ -73,9 +73,9 @@ internal sealed partial class LanguageServer
     }
     /// <summary>
     /// Nested statements are flattened by Statements. Each statement kind contributes its root
-    /// expressions: initializers, the expression, the assigned value or every returned value. Span
-    /// then expands each root into its subexpressions, and unlisted statement kinds contribute
-    /// nothing.
+    /// expressions: initializers, the expression, the assigned value or every returned value.
+    /// DescendantExpressions then expands each root into its subexpressions, and unlisted
+    /// statement kinds contribute nothing.
     /// </summary>
     private static IEnumerable<BoundExpression> BoundExpressions(IEnumerable<BoundStatement> statements)
     {
@@ -92,7 +92,7 @@ internal sealed partial class LanguageServer
             };
             foreach (BoundExpression? root in roots)
             {
-                foreach (BoundExpression expression in Span(root))
+                foreach (BoundExpression expression in root is null ? [] : DescendantExpressions(root))
                 {
                     yield return expression;
                 }
@@ -244,9 +244,9 @@ internal sealed partial class LanguageServer
     /// </summary>
     private static IReadOnlyList<SymbolInfo> Symbols(DocumentState document)
     {
-        OrderedSymbolCollector collector;
+        SymbolCollectionContext collector;
         // The collector is a local value that is never constructed, so its fields must be assigned
-        // before it can be passed by ref to AddSymbols.
+        // before it can be passed by ref to CollectSymbols.
         collector.symbols = new List<SymbolInfo>();
         var parse = new Parser(new Lexer(document.Text).Lex()).Parse();
         CompilationUnitSyntax unit = parse.Root;
@@ -255,7 +255,7 @@ internal sealed partial class LanguageServer
         // An import is listed under its binding name, and its span is the alias when one is given,
         // otherwise the module name.
         foreach (ImportDirectiveSyntax import in unit.Imports) { collector.symbols.Add(new SymbolInfo(import.BindingName, "Module", import.Alias is null ? "import " + import.Name.Text : "import " + import.Name.Text + " as " + import.Alias.Text, (import.Alias ?? import.Name).Span)); }
-        foreach (StatementSyntax statement in unit.Statements) { AddSymbols(statement, true, unit.Span.End.Offset, ref collector); }
+        foreach (StatementSyntax statement in unit.Statements) { CollectSymbols(statement, true, unit.Span.End.Offset, ref collector); }
         return collector.symbols;
     }
 

@@ -20,7 +20,7 @@ namespace SS.LanguageServer;
 
 internal sealed partial class LanguageServer
 {
-    private sealed record DocumentState(string Uri, string Text, int Version);
+    internal sealed partial record DocumentState(string Uri, string Text, int Version);
     private sealed record SemanticCacheEntry(string Key, SemanticResult Result);
     private sealed record FunctionLocation(string Uri, SourceSpan Span, bool IsDeclaration);
 

@@ -60,7 +60,7 @@ namespace SS.LanguageServer
                 : declarations.Select(item => item.Type).FirstOrDefault(candidate => candidate.Name == qualifier);
             if (directTypeSymbol is not null)
                 return (true, StaticMembers(directTypeSymbol));
-            var directExtensions = functions.Where(function => function.ExtensionMemberKind is ExtensionMemberKind.StaticMethod or ExtensionMemberKind.StaticProperty).Select(item => item.Function).ToArray();
+            var directExtensions = functions.Where(function => function.ExtensionMemberKind != ExtensionMemberKind.None).Select(item => item.Function).ToArray();
             if (!staticReceiver)
             {
                 var directStandardExtensions = new List<CompletionCandidate>();
@@ -95,7 +95,7 @@ namespace SS.LanguageServer
                 var patternSource = document.Text.Remove(offset - 1, 1);
                 var patternResult = AnalyzeDocument(document, patternSource);
                 receiver = Statements(patternResult.Program.Statements)
-                    .SelectMany(statement => DeclarationVariables(statement).Concat(BoundExpressions(statement).SelectMany(BoundExpressions).SelectMany(DeclarationVariables)))
+                    .SelectMany(statement => VisiblePatternVariables(statement, offset - 1).Concat(BoundExpressions([statement]).SelectMany(DescendantExpressions).SelectMany(expression => VisiblePatternVariables(expression, offset - 1))))
                     .Where(variable => variable.Name == qualifier)
                     .OrderByDescending(variable => variable.DeclarationSpan.Start.Offset)
                     .FirstOrDefault();
@@ -167,11 +167,11 @@ namespace SS.LanguageServer
                     ExtensionMemberKind.ExtensionMethod
                     or ExtensionMemberKind.ExtensionIndexer
                     or ExtensionMemberKind.ExtensionProperty);
-            // An extension is kept only when InferExtensionTypes finds type arguments for this
+            // An extension is kept only when InferTypeArguments finds type arguments for this
             // receiver. Those inferred types are then used to print its signature.
             foreach (var (extension, inferredTypes) in extensionCandidates.Select(function =>
                 (Function: function, TypeArguments:
-                    InferExtensionTypes(function, receiverTypeSymbol)))
+                    InferTypeArguments(function, receiverTypeSymbol)))
                     .Where(item => item.TypeArguments is not null))
             {
                 if (extension.ExtensionMemberKind == ExtensionMemberKind.ExtensionIndexer)
@@ -194,7 +194,7 @@ namespace SS.LanguageServer
                         // Skip(1) drops the receiver parameter, so only the index parameters
                         // appear between the brackets.
                         candidates.Add(new CompletionCandidate("this[]", 10,
-                            $"this[{string.Join(", ", extension.Parameters.Skip(1).Select(item => $"{TypeForUser(item.ResolvedType, inferredTypes!)} {item.Name}"))}] -> {TypeForUser(extension.ReturnType, inferredTypes!)} ({access} extension indexer)",
+                            $"this[{string.Join(", ", extension.Parameters.Skip(1).Select(item => $"{SubstitutedTypeName(item.ResolvedType, inferredTypes!)} {item.Name}"))}] -> {SubstitutedTypeName(extension.ReturnType, inferredTypes!)} ({access} extension indexer)",
                             $"Compiler-resolved {access} extension indexer on `{receiverTypeSymbol}` with safe propagation.",
                             0, extension.DeclarationSpan, SemanticId(extension)));
                     }
@@ -214,7 +214,7 @@ namespace SS.LanguageServer
                         ? "read/write" : "read-only";
                     candidates.Add(new CompletionCandidate(
                         extension.ExtensionMemberName!, 10,
-                        $"{TypeForUser(extension.ReturnType, inferredTypes!)} {extension.ExtensionMemberName} ({access} extension property)",
+                        $"{SubstitutedTypeName(extension.ReturnType, inferredTypes!)} {extension.ExtensionMemberName} ({access} extension property)",
                         $"Compiler-resolved {access} extension property `{receiverTypeSymbol}.{extension.ExtensionMemberName}` with safe propagation.",
                         0, extension.DeclarationSpan, SemanticId(extension)));
                     continue;
@@ -238,24 +238,24 @@ namespace SS.LanguageServer
             // Only public instance fields are offered, with "mutable " prefixed when the field is
             // mutable.
             foreach (var field in userType.AllFields.Where(item => !item.IsStatic && item.Access == AccessModifier.Public))
-                candidates.Add(Member(
+                candidates.Add(ResolvedMemberCandidate(
                     userType.Name, field.Name,
-                    $"{(field.IsMutable ? "mutable " : "")}{TypeForUser(field.Type, substitutions)} {field.Name}",
+                    $"{(field.IsMutable ? "mutable " : "")}{SubstitutedTypeName(field.Type, substitutions)} {field.Name}",
                     "field", field.DeclarationSpan, SemanticId(field)));
             // A property appears when its getter is public. It is labelled read/write only if its
             // setter is public too.
             foreach (var property in userType.AllProperties.Where(item => item.GetterAccess == AccessModifier.Public))
-                candidates.Add(Member(
+                candidates.Add(ResolvedMemberCandidate(
                     userType.Name, property.Name,
-                    $"{TypeForUser(property.Type, substitutions)} {property.Name}",
+                    $"{SubstitutedTypeName(property.Type, substitutions)} {property.Name}",
                     property.SetterAccess == AccessModifier.Public ? "read/write property" : "read-only property",
                     property.DeclarationSpan, SemanticId(property)));
             // The semantic id of an event points at its declaring type rather than at the event
             // itself.
             foreach (var userEvent in userType.AllEvents.Where(item => item.Access == AccessModifier.Public))
-                candidates.Add(Member(
+                candidates.Add(ResolvedMemberCandidate(
                     userType.Name, userEvent.Name,
-                    $"event {TypeForUser(userEvent.Type, substitutions)} {userEvent.Name}", "event",
+                    $"event {SubstitutedTypeName(userEvent.Type, substitutions)} {userEvent.Name}", "event",
                     userEvent.DeclarationSpan,
                     SemanticId(userEvent.DeclaringType)));
             // An indexer without a setter is read-only. Its id is taken from the getter.
@@ -263,7 +263,7 @@ namespace SS.LanguageServer
             {
                 var access = indexer.Setter is null ? "read-only" : "read/write";
                 candidates.Add(new CompletionCandidate("this[]", 10,
-                    $"this[{TypeForUser(indexer.IndexType, substitutions)} index] -> {TypeForUser(indexer.ValueType, substitutions)} ({access} indexer)",
+                    $"this[{SubstitutedTypeName(indexer.IndexType, substitutions)} index] -> {SubstitutedTypeName(indexer.ValueType, substitutions)} ({access} indexer)",
                     $"Compiler-resolved {access} indexer on `{userType.Name}`.",
                     0, indexer.DeclarationSpan, SemanticId(indexer.Getter)));
             }
@@ -282,7 +282,7 @@ namespace SS.LanguageServer
                 // Interface members use kind 2, and their parameters are printed as type names
                 // only.
                 candidates.Add(new CompletionCandidate(member.Name, 2,
-                    $"{member.Name}({string.Join(", ", member.ParameterTypes.Select(TypeName))}) -> {TypeForUser(member.ReturnType, substitutions)}",
+                    $"{member.Name}({string.Join(", ", member.ParameterTypes.Select(TypeName))}) -> {SubstitutedTypeName(member.ReturnType, substitutions)}",
                     $"Compiler-resolved interface member `{member.Name}`.",
                     0, member.DeclarationSpan, SemanticId(member)));
             }
