@@ -125,6 +125,12 @@ public static class LanguageServiceRunner
         {
             value["options"] = new JsonObject { ["tabSize"] = 4, ["insertSpaces"] = true };
         }
+        if (request.Method == "textDocument/rangeFormatting")
+        {
+            // Range formatting gets an empty range at the cursor, which the server widens to the
+            // cursor's whole line.
+            value["range"] = new JsonObject { ["start"] = position.DeepClone(), ["end"] = position.DeepClone() };
+        }
         if (request.Method == "textDocument/codeAction")
         {
             // Code actions get an empty range at the cursor. DeepClone is needed because a

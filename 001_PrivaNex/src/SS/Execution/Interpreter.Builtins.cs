@@ -137,7 +137,15 @@ public sealed partial class Interpreter
                 if (found >= 0) list.RemoveAt(found);
                 return found >= 0;
             case CollectionOperation.Sort:
-                var sorted = list.OrderBy(element => element, Comparer<object?>.Create(Values.Compare)).ToList();
+                List<object?> sorted;
+                try
+                {
+                    sorted = list.OrderBy(element => element, Comparer<object?>.Create(Values.Compare)).ToList();
+                }
+                catch (InvalidOperationException error) when (error.InnerException is SsException fault)
+                {
+                    throw fault;
+                }
                 list.Clear();
                 list.AddRange(sorted);
                 return null;

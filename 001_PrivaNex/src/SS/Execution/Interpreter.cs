@@ -62,7 +62,7 @@ public sealed partial class Interpreter
         {
             try { result = Run(); }
             catch (Exception exception) { failure = ExceptionDispatchInfo.Capture(exception); }
-        }, 256 * 1024 * 1024);
+        }, 64 * 1024 * 1024);
         thread.Start();
         thread.Join();
         failure?.Throw();
@@ -304,16 +304,13 @@ public sealed partial class Interpreter
     private Flow ExecuteBlock(BoundBlock block)
     {
         var flow = Flow.Normal;
-        foreach (var statement in block.Statements)
-        {
-            flow = Execute(statement);
-            if (flow != Flow.Normal) break;
-        }
+        var statements = block.Statements;
+        for (var index = 0; index < statements.Count && flow == Flow.Normal; index++) flow = Execute(statements[index]);
         var variables = Current.Variables;
-        foreach (var statement in block.Statements)
+        for (var index = 0; index < statements.Count; index++)
         {
-            if (statement is BoundVariableDeclaration declaration) variables.Remove(declaration.Variable);
-            else if (statement is BoundDestructuringDeclaration destructuring)
+            if (statements[index] is BoundVariableDeclaration declaration) variables.Remove(declaration.Variable);
+            else if (statements[index] is BoundDestructuringDeclaration destructuring)
                 foreach (var part in destructuring.Declarations) variables.Remove(part.Variable);
         }
         return flow;
@@ -441,13 +438,15 @@ public sealed partial class Interpreter
         var options = program.GpuOptions ?? GpuExecutionOptions.Default;
         var reason = openCl.UnavailableReason;
         if (string.Equals(options.Fallback, "error", StringComparison.OrdinalIgnoreCase))
-            throw Fault("SS4007", "The GPU region cannot run: " + reason + " and the project's GPU fallback is \"error\".");
+            throw Fault("SS4007", "The GPU region cannot run on an accelerator: " + Clause(reason) + ", and the project's GPU fallback is \"error\".");
         LastGpuExecution = new GpuExecutionRecord("cpu", false,
-            "The GPU region ran sequentially on the CPU because " + char.ToLowerInvariant(reason[0]) + reason[1..].TrimEnd('.') + ".",
+            "The GPU region ran sequentially on the CPU because " + Clause(reason) + ".",
             string.Equals(options.Backend, "auto", StringComparison.OrdinalIgnoreCase) ? "opencl" : options.Backend,
             options.Device, reason, 1);
         return ExecuteBlock(block.Body);
     }
+
+    private static string Clause(string sentence) => char.ToLowerInvariant(sentence[0]) + sentence[1..].TrimEnd('.');
 
     // ---- Expressions ----
 
@@ -615,15 +614,15 @@ public sealed partial class Interpreter
             case TypeSymbol type when name is "Name" or "FullName":
                 return name == "Name" && type.UserType is not null ? type.UserType.Name : type.ToString();
             case SeqValue sequence:
-                var rows = sequence.Items.Count;
-                var columns = sequence.Items.FirstOrDefault() is SeqValue row ? row.Items.Count : 0;
-                var matrix = sequence.Kind == SeqKind.Matrix || sequence.Items.Count > 0 && sequence.Items.All(item => item is SeqValue);
+                var shape = new List<object?>();
+                for (object? level = sequence; level is SeqValue items; level = items.Items.Count > 0 ? items.Items[0] : null) shape.Add(items.Items.Count);
+                if (sequence.Kind == SeqKind.Matrix && shape.Count < 2) shape.Add(0);
                 return name switch
                 {
-                    "Rank" => matrix ? 2 : 1,
-                    "Shape" => new SeqValue(SeqKind.Array, matrix ? [rows, columns] : [rows], TypeSymbol.Array(TypeSymbol.Int)),
-                    "Rows" or "Length" or "Count" => rows,
-                    "Columns" => columns,
+                    "Rank" => shape.Count,
+                    "Shape" => new SeqValue(SeqKind.Array, shape, TypeSymbol.Array(TypeSymbol.Int)),
+                    "Rows" or "Length" or "Count" => shape[0],
+                    "Columns" => shape.Count > 1 ? shape[1] : 0,
                     _ => throw Fault("SS4010", "Containers have no property '" + name + "'."),
                 };
             case string text when name is "Length" or "Count": return text.Length;
@@ -831,8 +830,8 @@ public sealed partial class Interpreter
 
     private object? CallFunction(FunctionSymbol function, IReadOnlyList<object?> arguments, SourceSpan callSite)
     {
-        var isMethod = function.DeclaringType is not null && !function.IsStatic && !function.IsConstructor;
-        if (isMethod && arguments.Count > 0)
+        var hasReceiver = function.DeclaringType is not null && !function.IsStatic;
+        if (hasReceiver && !function.IsConstructor && arguments.Count > 0)
         {
             if (arguments[0] is ObjectValue receiver)
                 function = ReferenceEquals(receiver.Type, function.DeclaringType) ? function : FindMethod(receiver.Type, SimpleName(function)) ?? function;
@@ -849,7 +848,7 @@ public sealed partial class Interpreter
         for (var index = 0; index < parameters.Count; index++)
         {
             var argument = index < arguments.Count ? arguments[index] : Default(parameters[index].ResolvedType);
-            frame.Variables[parameters[index]] = isMethod && index == 0 ? argument : Prepare(argument, parameters[index].ResolvedType);
+            frame.Variables[parameters[index]] = hasReceiver && index == 0 ? argument : Prepare(argument, parameters[index].ResolvedType);
         }
         frames.Add(frame);
         try

@@ -315,10 +315,11 @@ internal sealed partial class Binder
         {
             if (user.Kind == UserTypeKind.Interface && FindInterfaceMember(user, name) is { } member)
             {
+                var map = TypeArguments(type);
                 if (arguments.Count != member.ParameterTypes.Count)
                     Error("SS3003", $"'{member.DeclaringType.Name}.{member.Name}' expects {member.ParameterTypes.Count} argument(s) but got {arguments.Count}.", span);
-                var bound = arguments.Select((a, i) => i < member.ParameterTypes.Count ? BindConverted(a, member.ParameterTypes[i]) : BindValue(a)).ToArray();
-                return new BoundInterfaceCall(receiver, member, bound, span, member.ReturnType);
+                var bound = arguments.Select((a, i) => i < member.ParameterTypes.Count ? BindConverted(a, Substitute(member.ParameterTypes[i], map)) : BindValue(a)).ToArray();
+                return new BoundInterfaceCall(receiver, member, bound, span, Substitute(member.ReturnType, map));
             }
             if (FindMethod(user, name) is { } method)
             {

@@ -8,6 +8,7 @@ internal sealed partial class Binder
 {
     private BoundStatement BindStatement(StatementSyntax syntax)
     {
+        System.Runtime.CompilerServices.RuntimeHelpers.EnsureSufficientExecutionStack();
         switch (syntax)
         {
             case BlockStatementSyntax block: return BindBlock(block);
@@ -90,7 +91,15 @@ internal sealed partial class Binder
         if (newScope) scope = new Scope(scope, comparer);
         // Local functions are visible in their whole block (so they may call each other).
         foreach (var declaration in block.Statements.OfType<FunctionDeclarationSyntax>())
-            if (!syntaxInfos.ContainsKey(declaration)) DeclareFunction(declaration, scope, module);
+        {
+            if (!syntaxInfos.TryGetValue(declaration, out var known)) DeclareFunction(declaration, scope, module);
+            else if (known.Symbol.ExtensionMemberKind is ExtensionMemberKind.None or ExtensionMemberKind.ExtensionMethod)
+            {
+                // Bound again (a recursive function whose return type became known): declare it in the new scope.
+                if (!scope.Functions.TryGetValue(declaration.Identifier.Text, out var list)) scope.Functions[declaration.Identifier.Text] = list = [];
+                if (!list.Contains(known.Symbol)) list.Add(known.Symbol);
+            }
+        }
         var statements = new List<BoundStatement>(block.Statements.Count);
         foreach (var statement in block.Statements) statements.Add(BindStatement(statement));
         scope = saved;

@@ -101,8 +101,15 @@ internal sealed partial class Binder
         try { module = item; scope = item.Globals; action(); }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
-            Error("SS3000", "Internal compiler error: " + exception.Message, item.Root.Span);
+            Internal(exception, item.Root.Span);
         }
+    }
+
+    /// <summary>Reports a failure of the binder itself (or code nested too deeply to bind) instead of throwing.</summary>
+    private void Internal(Exception exception, SourceSpan span)
+    {
+        if (exception is InsufficientExecutionStackException) Error("SS3024", "This code is nested too deeply to compile; split it into smaller parts.", span);
+        else Error("SS3000", "Internal compiler error: " + exception.Message, span);
     }
 
     // ---- Diagnostics ----
@@ -114,7 +121,7 @@ internal sealed partial class Binder
     /// <summary>" Did you mean 'x'?" for the closest candidate within a small edit distance, else "".</summary>
     private static string Hint(string name, IEnumerable<string> candidates)
     {
-        int limit = name.Length <= 3 ? 1 : name.Length <= 6 ? 2 : 3, best = int.MaxValue;
+        int limit = name.Length <= 2 ? 0 : name.Length <= 4 ? 1 : name.Length <= 7 ? 2 : 3, best = int.MaxValue;
         string? found = null;
         foreach (var candidate in candidates)
         {
@@ -668,14 +675,14 @@ internal sealed partial class Binder
             try { BindTopLevel(syntax, statements); }
             catch (Exception exception) when (exception is not OutOfMemoryException)
             {
-                Error("SS3000", "Internal compiler error: " + exception.Message, syntax.Span);
+                Internal(exception, syntax.Span);
                 (module, scope, function, currentType, thisVariable, loopDepth, breakDepth) = (item, item.Globals, null, null, null, 0, 0);
             }
         }
         foreach (var info in item.Pending)
         {
             try { EnsureBound(info); }
-            catch (Exception exception) when (exception is not OutOfMemoryException) { Error("SS3000", "Internal compiler error: " + exception.Message, info.Span); }
+            catch (Exception exception) when (exception is not OutOfMemoryException) { Internal(exception, info.Span); }
         }
         return statements.Select(statement => statement is PendingFunction pending
             ? new BoundFunctionDeclaration(pending.Info.Symbol, pending.Info.Bound ?? new BoundBlock([], pending.Info.Span), pending.Info.Span)

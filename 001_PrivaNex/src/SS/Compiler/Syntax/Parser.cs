@@ -4,7 +4,14 @@
  * an operator, does not end one). The parser never throws: it reports SS2xxx diagnostics, makes up
  * missing tokens (empty text, zero-length span) and always consumes at least one token when
  * nothing matches, so half-typed editor text still yields every declaration it can recover.
+ * Choices the tree leaves open: a dotted name (`Geo.Point` as a type, `module a.b`) is one
+ * identifier token; `throw e` alone sets Message (Code null); `typeof(Name)` with a plain name sets
+ * Expression (a built-in, generic, array, nullable or tuple type sets Type); `-> (A, B)` sets both
+ * ReturnType (the tuple) and TupleReturnTypes; a missing expression is a NameExpressionSyntax with
+ * an empty identifier.
  */
+using static SS.Compiler.TokenKind;
+
 namespace SS.Compiler;
 
 public sealed record ParseResult(CompilationUnitSyntax Root, IReadOnlyList<Diagnostic> Diagnostics);
@@ -12,7 +19,7 @@ public sealed record ParseResult(CompilationUnitSyntax Root, IReadOnlyList<Diagn
 public sealed class Parser(LexResult lexResult)
 {
     private const int MaxNesting = 150;
-    private readonly IReadOnlyList<SyntaxToken> tokens = WithEndOfFile(lexResult.Tokens);
+    private readonly IReadOnlyList<SyntaxToken> tokens = WithEndOfFile(lexResult);
     private readonly List<Diagnostic> diagnostics = [];
     private HashSet<string> declaredUnits = [];
     private ModuleDeclarationSyntax? module;
@@ -28,7 +35,7 @@ public sealed class Parser(LexResult lexResult)
         diagnostics.Clear();
         diagnostics.AddRange(lexResult.Diagnostics);
         declaredUnits = Enumerable.Range(0, Math.Max(0, tokens.Count - 2))
-            .Where(i => tokens[i].Kind == TokenKind.UnitKeyword && tokens[i + 1].Kind == TokenKind.Identifier && tokens[i + 2].Kind == TokenKind.Equal)
+            .Where(i => tokens[i].Kind == UnitKeyword && tokens[i + 1].Kind == Identifier && tokens[i + 2].Kind == Equal)
             .Select(i => tokens[i + 1].Text).ToHashSet(StringComparer.Ordinal);
         module = null;
         imports.Clear();
@@ -47,11 +54,12 @@ public sealed class Parser(LexResult lexResult)
         return new ParseResult(root, diagnostics.ToArray());
     }
 
-    private static IReadOnlyList<SyntaxToken> WithEndOfFile(IReadOnlyList<SyntaxToken> tokens)
+    private static IReadOnlyList<SyntaxToken> WithEndOfFile(LexResult lexed)
     {
-        if (tokens.Count > 0 && tokens[^1].Kind == TokenKind.EndOfFile) return tokens;
-        var end = tokens.Count > 0 ? tokens[^1].Span.End : new SourcePosition(0, 1, 1);
-        return [.. tokens, new SyntaxToken(TokenKind.EndOfFile, "", new SourceSpan(end, end))];
+        IReadOnlyList<SyntaxToken> tokens = lexed.Tokens;
+        if (tokens.Count > 0 && tokens[^1].Kind == EndOfFile) return tokens;
+        var end = tokens.Count > 0 ? tokens[^1].Span.End : new SourcePosition(0, 1, 1, lexed.SourceName);
+        return [.. tokens, new SyntaxToken(EndOfFile, "", new SourceSpan(end, end))];
     }
 
     // ---- Token helpers ----
@@ -59,13 +67,13 @@ public sealed class Parser(LexResult lexResult)
     private SyntaxToken Current => Peek(0);
     private SyntaxToken Peek(int offset) => tokens[Math.Min(position + offset, tokens.Count - 1)];
     private bool At(TokenKind kind) => Current.Kind == kind;
-    private bool AtEnd => Current.Kind == TokenKind.EndOfFile;
+    private bool AtEnd => Current.Kind == EndOfFile;
     private SourcePosition PreviousEnd => position == 0 ? tokens[0].Span.Start : tokens[position - 1].Span.End;
 
     private SyntaxToken Next()
     {
         SyntaxToken token = Current;
-        if (token.Kind != TokenKind.EndOfFile) position++;
+        if (token.Kind != EndOfFile) position++;
         return token;
     }
 
@@ -82,12 +90,12 @@ public sealed class Parser(LexResult lexResult)
     /// <summary>The current token starts a new line and we are not inside ( ) or [ ].</summary>
     private bool AtLineBreak => depth == 0 && NewLineBefore(position);
 
-    private bool AtStatementEnd => Current.Kind is TokenKind.EndOfFile or TokenKind.Semicolon or TokenKind.CloseBrace || AtLineBreak;
+    private bool AtStatementEnd => Current.Kind is EndOfFile or Semicolon or CloseBrace || AtLineBreak;
 
     private SourceSpan SpanFrom(SourcePosition start)
     {
         SourcePosition end = PreviousEnd;
-        return end.Offset < start.Offset ? new SourceSpan(start, start) : new SourceSpan(start, end);
+        return end.Offset < start.Offset ? new SourceSpan(end, end) : new SourceSpan(start, end);
     }
 
     private static SourceSpan Empty(SourcePosition at) => new(at, at);
@@ -104,33 +112,38 @@ public sealed class Parser(LexResult lexResult)
         diagnostics.Add(new Diagnostic(code, DiagnosticSeverity.Error, message, span));
     }
 
-    private string Describe(SyntaxToken token) => token.Kind == TokenKind.EndOfFile ? "end of file" : $"'{token.Text}'";
+    /// <summary>Reports "Expected {what} but found ..." at the current token.</summary>
+    private void ReportExpected(string what, string code = "SS2001") =>
+        Report(code, $"Expected {what} but found {(AtEnd ? "end of file" : $"'{Current.Text}'")}.", ErrorSpan);
 
     private SyntaxToken Expect(TokenKind kind, string text)
     {
         if (At(kind)) return Next();
-        Report("SS2001", $"Expected '{text}' but found {Describe(Current)}.", ErrorSpan);
+        ReportExpected($"'{text}'");
         return Missing(kind);
     }
 
     private SyntaxToken ExpectIdentifier()
     {
-        if (At(TokenKind.Identifier)) return Next();
-        Report("SS2001", $"Expected a name but found {Describe(Current)}.", ErrorSpan);
-        return Missing(TokenKind.Identifier);
+        if (At(Identifier)) return Next();
+        ReportExpected("a name");
+        return Missing(Identifier);
     }
 
-    private static bool IsKeyword(TokenKind kind) => kind is >= TokenKind.IntKeyword and <= TokenKind.SetKeyword;
-    private static bool IsTypeKeyword(TokenKind kind) => kind is >= TokenKind.IntKeyword and <= TokenKind.UnitKeyword;
-    private bool IsUnitName(SyntaxToken token) => token.Kind == TokenKind.Identifier && (declaredUnits.Contains(token.Text) || Units.TryGet(token.Text, out _));
+    private bool AtVariableModifier => Current.Kind is LetKeyword or VarKeyword or ConstKeyword or ReadonlyKeyword;
+    private bool AtTypeStart => At(Identifier) || IsTypeKeyword(Current.Kind) || At(OpenParen);
+    private bool AtExternalFunction => At(Identifier) && Current.Text == "external" && Peek(1).Kind == FunctionKeyword;
+    private static bool IsKeyword(TokenKind kind) => kind is >= IntKeyword and <= SetKeyword;
+    private static bool IsTypeKeyword(TokenKind kind) => kind is >= IntKeyword and <= UnitKeyword;
+    private bool IsUnitName(SyntaxToken token) => token.Kind == Identifier && (declaredUnits.Contains(token.Text) || Units.TryGet(token.Text, out _));
 
     /// <summary>Skips the rest of a broken statement: to the line end, `;` or `}`, jumping over whole { } groups.</summary>
     private void SkipRestOfLine()
     {
-        while (!AtEnd && !At(TokenKind.CloseBrace) && !NewLineBefore(position))
+        while (!AtEnd && !At(CloseBrace) && !NewLineBefore(position))
         {
-            if (Accept(TokenKind.Semicolon)) return;
-            if (At(TokenKind.OpenBrace)) SkipBraces();
+            if (Accept(Semicolon)) return;
+            if (At(OpenBrace)) SkipBraces();
             else Next();
         }
     }
@@ -140,8 +153,8 @@ public sealed class Parser(LexResult lexResult)
         int level = 0;
         do
         {
-            if (At(TokenKind.OpenBrace)) level++;
-            else if (At(TokenKind.CloseBrace)) level--;
+            if (At(OpenBrace)) level++;
+            else if (At(CloseBrace)) level--;
             Next();
         } while (level > 0 && !AtEnd);
     }
@@ -153,22 +166,22 @@ public sealed class Parser(LexResult lexResult)
         List<StatementSyntax> statements = [];
         while (!AtEnd)
         {
-            if (At(TokenKind.CloseBrace))
+            if (At(CloseBrace))
             {
                 if (!topLevel) break;
                 Report("SS2003", "Unexpected '}'.", Current.Span);
                 Next();
                 continue;
             }
-            if (inSwitch && Current.Kind is TokenKind.CaseKeyword or TokenKind.DefaultKeyword) break;
-            if (Current.Kind is TokenKind.ModuleKeyword or TokenKind.ImportKeyword)
+            if (inSwitch && Current.Kind is CaseKeyword or DefaultKeyword) break;
+            if (Current.Kind is ModuleKeyword or ImportKeyword)
             {
                 // Only a file's top level opens with these; inside a block they mean a `}` is missing.
                 if (!topLevel) break;
                 ParseModuleOrImport();
                 continue;
             }
-            if (!topLevel && (At(TokenKind.ExportKeyword) || StartsTopLevelDeclaration())) break;
+            if (!topLevel && (At(ExportKeyword) || StartsTopLevelDeclaration())) break;
             int before = position;
             StatementSyntax? statement = ParseStatement();
             if (statement is not null)
@@ -178,7 +191,7 @@ public sealed class Parser(LexResult lexResult)
             }
             if (position == before)
             {
-                Report("SS2003", $"Unexpected {Describe(Current)}; expected a statement or declaration.", Current.Span);
+                Report("SS2003", $"Unexpected '{Current.Text}'; expected a statement or declaration.", Current.Span);
                 Next();
             }
         }
@@ -186,22 +199,22 @@ public sealed class Parser(LexResult lexResult)
     }
 
     /// <summary>A function or type declaration at column 1 inside a block means the block's `}` is missing.</summary>
-    private bool StartsTopLevelDeclaration() => Current.Span.Start.Column == 1 && (Current.Kind is TokenKind.FunctionKeyword or TokenKind.ClassKeyword
-        or TokenKind.StructKeyword or TokenKind.RecordKeyword or TokenKind.InterfaceKeyword or TokenKind.EnumKeyword
-        || (At(TokenKind.Identifier) && Current.Text == "external" && Peek(1).Kind == TokenKind.FunctionKeyword));
+    private bool StartsTopLevelDeclaration() => Current.Span.Start.Column == 1 && (Current.Kind is FunctionKeyword or ClassKeyword
+        or StructKeyword or RecordKeyword or InterfaceKeyword or EnumKeyword
+        || AtExternalFunction);
 
     private void ParseModuleOrImport()
     {
         SyntaxToken keyword = Next();
         SyntaxToken name = ParseDottedName();
-        if (keyword.Kind == TokenKind.ModuleKeyword)
+        if (keyword.Kind == ModuleKeyword)
         {
             if (module is null) module = new ModuleDeclarationSyntax(name, SpanFrom(keyword.Span.Start));
             else Report("SS2008", "A file has only one 'module' line.", keyword.Span);
         }
         else
         {
-            SyntaxToken? alias = Accept(TokenKind.AsKeyword) ? ExpectIdentifier() : null;
+            SyntaxToken? alias = Accept(AsKeyword) ? ExpectIdentifier() : null;
             imports.Add(new ImportDirectiveSyntax(name, alias, SpanFrom(keyword.Span.Start)));
         }
         ExpectStatementEnd();
@@ -211,20 +224,20 @@ public sealed class Parser(LexResult lexResult)
     private SyntaxToken ParseDottedName()
     {
         SyntaxToken name = ExpectIdentifier();
-        while (name.Text.Length > 0 && At(TokenKind.Dot) && Peek(1).Kind == TokenKind.Identifier && !NewLineBefore(position))
+        while (name.Text.Length > 0 && At(Dot) && Peek(1).Kind == Identifier && !NewLineBefore(position))
         {
             Next();
             SyntaxToken part = Next();
-            name = new SyntaxToken(TokenKind.Identifier, name.Text + "." + part.Text, new SourceSpan(name.Span.Start, part.Span.End));
+            name = new SyntaxToken(Identifier, name.Text + "." + part.Text, new SourceSpan(name.Span.Start, part.Span.End));
         }
         return name;
     }
 
     private void ExpectStatementEnd()
     {
-        if (Accept(TokenKind.Semicolon) || AtEnd || At(TokenKind.CloseBrace) || NewLineBefore(position)) return;
-        if (position > 0 && tokens[position - 1].Kind == TokenKind.CloseBrace) return;
-        Report("SS2005", $"Expected the end of the statement (a line break or ';') but found {Describe(Current)}.", Current.Span);
+        if (Accept(Semicolon) || AtEnd || At(CloseBrace) || NewLineBefore(position)) return;
+        if (position > 0 && tokens[position - 1].Kind == CloseBrace) return;
+        ReportExpected("the end of the statement (a line break or ';')", "SS2005");
         SkipRestOfLine();
     }
 
@@ -250,61 +263,61 @@ public sealed class Parser(LexResult lexResult)
     {
         switch (Current.Kind)
         {
-            case TokenKind.OpenBrace: return ParseBlock();
-            case TokenKind.ExportKeyword: return ParseExported();
-            case TokenKind.FunctionKeyword: return ParseFunction(null);
-            case TokenKind.ClassKeyword or TokenKind.StructKeyword or TokenKind.RecordKeyword or TokenKind.InterfaceKeyword or TokenKind.EnumKeyword:
+            case OpenBrace: return ParseBlock();
+            case ExportKeyword: return ParseExported();
+            case FunctionKeyword: return ParseFunction(null);
+            case ClassKeyword or StructKeyword or RecordKeyword or InterfaceKeyword or EnumKeyword:
                 return ParseTypeDeclaration(null);
-            case TokenKind.UnitKeyword when Peek(1).Kind == TokenKind.Identifier && Peek(2).Kind == TokenKind.Equal:
+            case UnitKeyword when Peek(1).Kind == Identifier && Peek(2).Kind == Equal:
                 return ParseUnitDeclaration();
-            case TokenKind.LetKeyword or TokenKind.VarKeyword or TokenKind.ConstKeyword or TokenKind.ReadonlyKeyword:
+            case LetKeyword or VarKeyword or ConstKeyword or ReadonlyKeyword:
                 return ParseVariableDeclaration(null);
-            case TokenKind.UsingKeyword: return ParseUsing();
-            case TokenKind.IfKeyword: return ParseIf();
-            case TokenKind.WhileKeyword:
+            case UsingKeyword: return ParseUsing();
+            case IfKeyword: return ParseIf();
+            case WhileKeyword:
             {
                 SyntaxToken keyword = Next();
                 ExpressionSyntax condition = ParseExpression();
                 StatementSyntax body = ParseBlockOrMissing();
                 return new WhileStatementSyntax(condition, body, SpanFrom(keyword.Span.Start));
             }
-            case TokenKind.ForKeyword: return ParseFor();
-            case TokenKind.SwitchKeyword: return ParseSwitchStatement();
-            case TokenKind.TryKeyword: return ParseTry();
-            case TokenKind.ThrowKeyword:
+            case ForKeyword: return ParseFor();
+            case SwitchKeyword: return ParseSwitchStatement();
+            case TryKeyword: return ParseTry();
+            case ThrowKeyword:
             {
                 SyntaxToken keyword = Next();
                 ExpressionSyntax? code = null, message = null;
                 if (!AtStatementEnd)
                 {
                     message = ParseExpression();
-                    if (Accept(TokenKind.Comma)) (code, message) = (message, ParseExpression());
+                    if (Accept(Comma)) (code, message) = (message, ParseExpression());
                 }
                 return new ThrowStatementSyntax(code, message, SpanFrom(keyword.Span.Start));
             }
-            case TokenKind.ReturnKeyword:
+            case ReturnKeyword:
             {
                 SyntaxToken keyword = Next();
                 List<ExpressionSyntax> values = [];
                 if (!AtStatementEnd)
                 {
                     do values.Add(ParseExpression());
-                    while (Accept(TokenKind.Comma));
+                    while (Accept(Comma));
                 }
                 return new ReturnStatementSyntax(values, SpanFrom(keyword.Span.Start));
             }
-            case TokenKind.BreakKeyword or TokenKind.ContinueKeyword:
+            case BreakKeyword or ContinueKeyword:
             {
                 SyntaxToken keyword = Next();
                 return new LoopControlStatementSyntax(keyword, keyword.Span);
             }
-            case TokenKind.GpuKeyword:
+            case GpuKeyword:
             {
                 SyntaxToken keyword = Next();
                 BlockStatementSyntax body = ParseBlockOrMissing();
                 return new GpuStatementSyntax(body, SpanFrom(keyword.Span.Start));
             }
-            case TokenKind.Identifier when Current.Text == "external" && Peek(1).Kind == TokenKind.FunctionKeyword:
+            case Identifier when AtExternalFunction:
                 return ParseFunction(null);
         }
         if (TryParseTypedDeclaration(null) is { } declaration) return declaration;
@@ -316,50 +329,50 @@ public sealed class Parser(LexResult lexResult)
         SyntaxToken export = Next();
         switch (Current.Kind)
         {
-            case TokenKind.FunctionKeyword:
-            case TokenKind.Identifier when Current.Text == "external" && Peek(1).Kind == TokenKind.FunctionKeyword:
+            case FunctionKeyword:
+            case Identifier when AtExternalFunction:
                 return ParseFunction(export);
-            case TokenKind.ClassKeyword or TokenKind.StructKeyword or TokenKind.RecordKeyword or TokenKind.InterfaceKeyword or TokenKind.EnumKeyword:
+            case ClassKeyword or StructKeyword or RecordKeyword or InterfaceKeyword or EnumKeyword:
                 return ParseTypeDeclaration(export);
-            case TokenKind.LetKeyword or TokenKind.VarKeyword or TokenKind.ConstKeyword or TokenKind.ReadonlyKeyword:
+            case LetKeyword or VarKeyword or ConstKeyword or ReadonlyKeyword:
                 return ParseVariableDeclaration(export);
         }
         if (TryParseTypedDeclaration(export) is { } declaration) return declaration;
-        Report("SS2003", $"Expected a function, variable or type declaration after 'export' but found {Describe(Current)}.", ErrorSpan);
+        ReportExpected("a function, variable or type declaration after 'export'", "SS2003");
         return ParseStatement() ?? new ExpressionStatementSyntax(MissingExpression(), export.Span);
     }
 
     private BlockStatementSyntax ParseBlock()
     {
-        SyntaxToken open = Expect(TokenKind.OpenBrace, "{");
+        SyntaxToken open = Expect(OpenBrace, "{");
         int savedDepth = depth;
         depth = 0;
         List<StatementSyntax> statements = ParseStatements(topLevel: false, inSwitch: false);
         depth = savedDepth;
-        SyntaxToken close = Expect(TokenKind.CloseBrace, "}");
+        SyntaxToken close = Expect(CloseBrace, "}");
         return new BlockStatementSyntax(open, statements, close, SpanFrom(open.Span.Start));
     }
 
     private BlockStatementSyntax ParseBlockOrMissing()
     {
-        if (At(TokenKind.OpenBrace)) return ParseBlock();
-        Report("SS2001", $"Expected '{{' but found {Describe(Current)}.", ErrorSpan);
+        if (At(OpenBrace)) return ParseBlock();
+        ReportExpected("'{'");
         return EmptyBlock(PreviousEnd);
     }
 
     private static BlockStatementSyntax EmptyBlock(SourcePosition at) =>
-        new(Synthetic(TokenKind.OpenBrace, at), [], Synthetic(TokenKind.CloseBrace, at), Empty(at));
+        new(Synthetic(OpenBrace, at), [], Synthetic(CloseBrace, at), Empty(at));
 
     /// <summary>`=> e` as a body: a synthetic block holding `return e`.</summary>
     private static BlockStatementSyntax ReturnBlock(ExpressionSyntax expression) =>
-        new(Synthetic(TokenKind.OpenBrace, expression.Span.Start), [new ReturnStatementSyntax([expression], expression.Span)],
-            Synthetic(TokenKind.CloseBrace, expression.Span.End), expression.Span);
+        new(Synthetic(OpenBrace, expression.Span.Start), [new ReturnStatementSyntax([expression], expression.Span)],
+            Synthetic(CloseBrace, expression.Span.End), expression.Span);
 
     private StatementSyntax ParseUnitDeclaration()
     {
         SyntaxToken keyword = Next();
         SyntaxToken name = ExpectIdentifier();
-        Expect(TokenKind.Equal, "=");
+        Expect(Equal, "=");
         ExpressionSyntax definition = ParseExpression();
         return new UnitDeclarationSyntax(name, definition, SpanFrom(keyword.Span.Start));
     }
@@ -370,37 +383,37 @@ public sealed class Parser(LexResult lexResult)
         ExpressionSyntax condition = ParseExpression();
         StatementSyntax then = ParseBlockOrMissing();
         StatementSyntax? otherwise = null;
-        if (Accept(TokenKind.ElseKeyword)) otherwise = At(TokenKind.IfKeyword) ? ParseStatement() : ParseBlockOrMissing();
+        if (Accept(ElseKeyword)) otherwise = At(IfKeyword) ? ParseStatement() : ParseBlockOrMissing();
         return new IfStatementSyntax(condition, then, otherwise, SpanFrom(keyword.Span.Start));
     }
 
     private StatementSyntax ParseFor()
     {
         SyntaxToken keyword = Next();
-        if (At(TokenKind.OpenParen) && IsCStyleFor())
+        if (At(OpenParen) && IsCStyleFor())
         {
             Next();
             depth++;
-            StatementSyntax? initializer = At(TokenKind.Semicolon) ? null : ParseSimpleStatement(allowDeclaration: true);
-            Expect(TokenKind.Semicolon, ";");
-            ExpressionSyntax? condition = At(TokenKind.Semicolon) ? null : ParseExpression();
-            Expect(TokenKind.Semicolon, ";");
-            StatementSyntax? increment = At(TokenKind.CloseParen) ? null : ParseSimpleStatement(allowDeclaration: false);
+            StatementSyntax? initializer = At(Semicolon) ? null : ParseSimpleStatement(allowDeclaration: true);
+            Expect(Semicolon, ";");
+            ExpressionSyntax? condition = At(Semicolon) ? null : ParseExpression();
+            Expect(Semicolon, ";");
+            StatementSyntax? increment = At(CloseParen) ? null : ParseSimpleStatement(allowDeclaration: false);
             depth--;
-            Expect(TokenKind.CloseParen, ")");
+            Expect(CloseParen, ")");
             StatementSyntax body = ParseBlockOrMissing();
             return new CStyleForStatementSyntax(initializer, condition, increment, body, SpanFrom(keyword.Span.Start));
         }
-        bool parenthesized = Accept(TokenKind.OpenParen);
+        bool parenthesized = Accept(OpenParen);
         if (parenthesized) depth++;
-        if (Current.Kind is TokenKind.LetKeyword or TokenKind.VarKeyword) Next();
+        if (Current.Kind is LetKeyword or VarKeyword) Next();
         SyntaxToken name = ExpectIdentifier();
-        Expect(TokenKind.InKeyword, "in");
+        Expect(InKeyword, "in");
         ExpressionSyntax collection = ParseExpression();
         if (parenthesized)
         {
             depth--;
-            Expect(TokenKind.CloseParen, ")");
+            Expect(CloseParen, ")");
         }
         BlockStatementSyntax loopBody = ParseBlockOrMissing();
         return new ForStatementSyntax(name, collection, loopBody, SpanFrom(keyword.Span.Start));
@@ -414,10 +427,10 @@ public sealed class Parser(LexResult lexResult)
         {
             switch (tokens[i].Kind)
             {
-                case TokenKind.OpenParen or TokenKind.OpenBracket: level++; break;
-                case TokenKind.CloseParen or TokenKind.CloseBracket: if (--level == 0) return false; break;
-                case TokenKind.Semicolon when level == 1: return true;
-                case TokenKind.OpenBrace or TokenKind.CloseBrace or TokenKind.EndOfFile: return false;
+                case OpenParen or OpenBracket: level++; break;
+                case CloseParen or CloseBracket: if (--level == 0) return false; break;
+                case Semicolon when level == 1: return true;
+                case OpenBrace or CloseBrace or EndOfFile: return false;
             }
         }
         return false;
@@ -428,7 +441,7 @@ public sealed class Parser(LexResult lexResult)
     {
         if (allowDeclaration)
         {
-            if (Current.Kind is TokenKind.LetKeyword or TokenKind.VarKeyword or TokenKind.ConstKeyword or TokenKind.ReadonlyKeyword)
+            if (AtVariableModifier)
                 return ParseVariableDeclaration(null);
             if (TryParseTypedDeclaration(null) is { } declaration) return declaration;
         }
@@ -440,31 +453,31 @@ public sealed class Parser(LexResult lexResult)
         SyntaxToken keyword = Next();
         ExpressionSyntax expression = ParseExpression();
         List<SwitchSectionSyntax> sections = [];
-        if (At(TokenKind.OpenBrace))
+        if (At(OpenBrace))
         {
             Next();
             int savedDepth = depth;
             depth = 0;
-            while (!AtEnd && !At(TokenKind.CloseBrace))
+            while (!AtEnd && !At(CloseBrace))
             {
-                if (Current.Kind is not (TokenKind.CaseKeyword or TokenKind.DefaultKeyword))
+                if (Current.Kind is not (CaseKeyword or DefaultKeyword))
                 {
-                    Report("SS2001", $"Expected 'case' or 'default' but found {Describe(Current)}.", Current.Span);
+                    ReportExpected("'case' or 'default'");
                     Next();
                     continue;
                 }
                 SyntaxToken label = Next();
-                ExpressionSyntax? value = label.Kind == TokenKind.CaseKeyword ? ParseExpression() : null;
-                SyntaxToken colon = Expect(TokenKind.Colon, ":");
+                ExpressionSyntax? value = label.Kind == CaseKeyword ? ParseExpression() : null;
+                SyntaxToken colon = Expect(Colon, ":");
                 List<StatementSyntax> statements = ParseStatements(topLevel: false, inSwitch: true);
                 SourceSpan bodySpan = SpanFrom(colon.Span.End);
-                var body = new BlockStatementSyntax(Synthetic(TokenKind.OpenBrace, bodySpan.Start), statements, Synthetic(TokenKind.CloseBrace, bodySpan.End), bodySpan);
+                var body = new BlockStatementSyntax(Synthetic(OpenBrace, bodySpan.Start), statements, Synthetic(CloseBrace, bodySpan.End), bodySpan);
                 sections.Add(new SwitchSectionSyntax(value, body, SpanFrom(label.Span.Start)));
             }
             depth = savedDepth;
-            Expect(TokenKind.CloseBrace, "}");
+            Expect(CloseBrace, "}");
         }
-        else Report("SS2001", $"Expected '{{' but found {Describe(Current)}.", ErrorSpan);
+        else ReportExpected("'{'");
         return new SwitchStatementSyntax(expression, sections, SpanFrom(keyword.Span.Start));
     }
 
@@ -474,23 +487,23 @@ public sealed class Parser(LexResult lexResult)
         BlockStatementSyntax body = ParseBlockOrMissing();
         SyntaxToken? code = null, message = null;
         BlockStatementSyntax? catchBody = null, finallyBody = null;
-        if (Accept(TokenKind.CatchKeyword))
+        if (Accept(CatchKeyword))
         {
-            bool parenthesized = Accept(TokenKind.OpenParen);
-            if (parenthesized || At(TokenKind.Identifier))
+            bool parenthesized = Accept(OpenParen);
+            if (parenthesized || At(Identifier))
             {
                 if (parenthesized) depth++;
                 code = ExpectIdentifier();
-                if (Accept(TokenKind.Comma)) message = ExpectIdentifier();
+                if (Accept(Comma)) message = ExpectIdentifier();
                 if (parenthesized)
                 {
                     depth--;
-                    Expect(TokenKind.CloseParen, ")");
+                    Expect(CloseParen, ")");
                 }
             }
             catchBody = ParseBlockOrMissing();
         }
-        if (Accept(TokenKind.FinallyKeyword)) finallyBody = ParseBlockOrMissing();
+        if (Accept(FinallyKeyword)) finallyBody = ParseBlockOrMissing();
         if (catchBody is null && finallyBody is null) Report("SS2001", "Expected 'catch' or 'finally' after a 'try' block.", ErrorSpan);
         return new TryStatementSyntax(body, code, message, catchBody, finallyBody, SpanFrom(keyword.Span.Start));
     }
@@ -499,7 +512,7 @@ public sealed class Parser(LexResult lexResult)
     {
         SyntaxToken keyword = Next();
         VariableDeclarationSyntax declaration;
-        if (Current.Kind is TokenKind.LetKeyword or TokenKind.VarKeyword or TokenKind.ConstKeyword or TokenKind.ReadonlyKeyword)
+        if (AtVariableModifier)
             declaration = ParseVariableCore(null, Next());
         else if (TryParseTypedDeclaration(null) is { } typed) declaration = typed;
         else declaration = ParseVariableCore(null, null);
@@ -509,11 +522,10 @@ public sealed class Parser(LexResult lexResult)
 
     private StatementSyntax ParseExpressionOrAssignment()
     {
-        SourcePosition start = Current.Span.Start;
         ExpressionSyntax expression = ParseExpression();
-        if (!Accept(TokenKind.Equal)) return new ExpressionStatementSyntax(expression, expression.Span);
+        if (!Accept(Equal)) return new ExpressionStatementSyntax(expression, expression.Span);
         ExpressionSyntax value = ParseExpression();
-        return new AssignmentStatementSyntax(expression, value, SpanFrom(start));
+        return new AssignmentStatementSyntax(expression, value, SpanFrom(expression.Span.Start));
     }
 
     // ---- Variables ----
@@ -521,12 +533,12 @@ public sealed class Parser(LexResult lexResult)
     private StatementSyntax ParseVariableDeclaration(SyntaxToken? export)
     {
         SyntaxToken modifier = Next();
-        if (At(TokenKind.OpenParen) && IsDestructuring())
+        if (At(OpenParen) && IsDestructuring())
         {
             Next();
             List<SyntaxToken> names = [];
             do names.Add(Next());
-            while (Accept(TokenKind.Comma));
+            while (Accept(Comma));
             Next(); // ')'
             Next(); // '='
             ExpressionSyntax initializer = ParseExpression();
@@ -539,8 +551,8 @@ public sealed class Parser(LexResult lexResult)
     private bool IsDestructuring()
     {
         int i = position + 1;
-        while (tokens[i].Kind == TokenKind.Identifier && tokens[i + 1].Kind == TokenKind.Comma) i += 2;
-        return tokens[i].Kind == TokenKind.Identifier && tokens[i + 1].Kind == TokenKind.CloseParen && tokens[Math.Min(i + 2, tokens.Count - 1)].Kind == TokenKind.Equal;
+        while (tokens[i].Kind == Identifier && tokens[i + 1].Kind == Comma) i += 2;
+        return tokens[i].Kind == Identifier && tokens[i + 1].Kind == CloseParen && tokens[Math.Min(i + 2, tokens.Count - 1)].Kind == Equal;
     }
 
     /// <summary>After the modifier: `[Type] name [: Type] [= expr]`.</summary>
@@ -548,27 +560,28 @@ public sealed class Parser(LexResult lexResult)
     {
         SourcePosition start = (export ?? modifier ?? Current).Span.Start;
         TypeSyntax? type = null;
-        bool nameFirst = At(TokenKind.Identifier) && (Peek(1).Kind is TokenKind.Equal or TokenKind.Colon or TokenKind.Semicolon or TokenKind.CloseBrace or TokenKind.EndOfFile || NewLineBefore(position + 1));
-        if (!nameFirst && (At(TokenKind.Identifier) || IsTypeKeyword(Current.Kind) || At(TokenKind.OpenParen))) type = ParseType();
+        bool nameFirst = At(Identifier) && (Peek(1).Kind is Equal or Colon or Semicolon or CloseBrace or EndOfFile || NewLineBefore(position + 1));
+        if (!nameFirst && AtTypeStart) type = ParseType();
         SyntaxToken name = ExpectIdentifier();
-        if (type is null && name.Text.Length > 0 && Accept(TokenKind.Colon)) type = ParseType();
-        ExpressionSyntax? initializer = Accept(TokenKind.Equal) ? ParseExpression() : null;
+        if (type is null && name.Text.Length > 0 && Accept(Colon)) type = ParseType();
+        ExpressionSyntax? initializer = Accept(Equal) ? ParseExpression() : null;
+        if (type is null && name.Span.Start.Offset < start.Offset) start = name.Span.Start; // nothing before a missing name
         return new VariableDeclarationSyntax(export, modifier, type, name, initializer, SpanFrom(start));
     }
 
     /// <summary>The bare typed form `Type name = expr` or `Type name`, found by lookahead; null (nothing consumed) when it is not one.</summary>
     private VariableDeclarationSyntax? TryParseTypedDeclaration(SyntaxToken? export)
     {
-        if (!(At(TokenKind.Identifier) || IsTypeKeyword(Current.Kind) || At(TokenKind.OpenParen))) return null;
+        if (!AtTypeStart) return null;
         int saved = position;
         TypeSyntax? type = TryParseType();
-        if (type is not null && At(TokenKind.Identifier) && !NewLineBefore(position))
+        if (type is not null && At(Identifier) && !NewLineBefore(position))
         {
             int after = position + 1;
-            if (tokens[after].Kind is TokenKind.Equal or TokenKind.Semicolon or TokenKind.CloseBrace or TokenKind.EndOfFile || NewLineBefore(after))
+            if (tokens[after].Kind is Equal or Semicolon or CloseBrace or EndOfFile || NewLineBefore(after))
             {
                 SyntaxToken name = Next();
-                ExpressionSyntax? initializer = Accept(TokenKind.Equal) ? ParseExpression() : null;
+                ExpressionSyntax? initializer = Accept(Equal) ? ParseExpression() : null;
                 return new VariableDeclarationSyntax(export, null, type, name, initializer, SpanFrom((export ?? tokens[saved]).Span.Start));
             }
         }
@@ -581,30 +594,30 @@ public sealed class Parser(LexResult lexResult)
     private FunctionDeclarationSyntax ParseFunction(SyntaxToken? export)
     {
         SourcePosition start = (export ?? Current).Span.Start;
-        SyntaxToken? external = At(TokenKind.Identifier) && Current.Text == "external" ? Next() : null;
-        Expect(TokenKind.FunctionKeyword, "function");
+        SyntaxToken? external = AtExternalFunction ? Next() : null;
+        Expect(FunctionKeyword, "function");
         SyntaxToken? accessor = null, receiverType = null;
-        if (Current.Kind is TokenKind.GetKeyword or TokenKind.SetKeyword && Peek(1).Kind is TokenKind.Identifier or TokenKind.ThisKeyword) accessor = Next();
+        if (Current.Kind is GetKeyword or SetKeyword && Peek(1).Kind is Identifier or ThisKeyword) accessor = Next();
         SyntaxToken name;
-        if (At(TokenKind.Identifier) && Peek(1).Kind == TokenKind.Dot && Peek(2).Kind == TokenKind.Identifier)
+        if (At(Identifier) && Peek(1).Kind == Dot && Peek(2).Kind == Identifier)
         {
             receiverType = Next();
             Next();
             name = Next();
         }
-        else if (At(TokenKind.Identifier) || (accessor is not null && At(TokenKind.ThisKeyword)) || (Current.Kind is TokenKind.GetKeyword or TokenKind.SetKeyword)) name = Next();
+        else if (At(Identifier) || (accessor is not null && At(ThisKeyword)) || (Current.Kind is GetKeyword or SetKeyword)) name = Next();
         else name = ExpectIdentifier();
         List<TypeParameterSyntax> typeParameters = ParseTypeParameters();
         List<ParameterSyntax> parameters = ParseParameterList();
         TypeSyntax? returnType = null;
         ExpressionSyntax? expressionBody = null;
         BlockStatementSyntax? body = null;
-        if (At(TokenKind.Arrow))
+        if (At(Arrow))
         {
             SyntaxToken arrow = Next();
             int saved = position;
             returnType = TryParseType();
-            bool lineEnds = Current.Kind is TokenKind.OpenBrace or TokenKind.FatArrow or TokenKind.Semicolon or TokenKind.CloseBrace or TokenKind.EndOfFile || NewLineBefore(position);
+            bool lineEnds = Current.Kind is OpenBrace or FatArrow or Semicolon or CloseBrace or EndOfFile || NewLineBefore(position);
             if (returnType is null && (lineEnds || !CanStartExpression(Current.Kind))) returnType = ParseType();
             else if (returnType is null || !lineEnds)
             {
@@ -624,8 +637,8 @@ public sealed class Parser(LexResult lexResult)
     /// <summary>`{ ... }`, `=> expr`, or nothing (an empty block at the current position).</summary>
     private (ExpressionSyntax?, BlockStatementSyntax) ParseFunctionBody()
     {
-        if (At(TokenKind.OpenBrace)) return (null, ParseBlock());
-        if (Accept(TokenKind.FatArrow))
+        if (At(OpenBrace)) return (null, ParseBlock());
+        if (Accept(FatArrow))
         {
             ExpressionSyntax expression = ParseExpression();
             return (expression, ReturnBlock(expression));
@@ -636,40 +649,40 @@ public sealed class Parser(LexResult lexResult)
     private List<TypeParameterSyntax> ParseTypeParameters()
     {
         List<TypeParameterSyntax> parameters = [];
-        if (!At(TokenKind.Less)) return parameters;
+        if (!At(Less)) return parameters;
         Next();
         depth++;
         do
         {
-            if (!At(TokenKind.Identifier)) break;
+            if (!At(Identifier)) break;
             SyntaxToken name = Next();
-            SyntaxToken? constraint = Accept(TokenKind.Colon) ? ExpectIdentifier() : null;
+            SyntaxToken? constraint = Accept(Colon) ? ExpectIdentifier() : null;
             parameters.Add(new TypeParameterSyntax(name, constraint, SpanFrom(name.Span.Start)));
-        } while (Accept(TokenKind.Comma));
+        } while (Accept(Comma));
         depth--;
-        Expect(TokenKind.Greater, ">");
+        Expect(Greater, ">");
         return parameters;
     }
 
     private List<ParameterSyntax> ParseParameterList()
     {
         List<ParameterSyntax> parameters = [];
-        if (!At(TokenKind.OpenParen))
+        if (!At(OpenParen))
         {
-            Report("SS2001", $"Expected '(' but found {Describe(Current)}.", ErrorSpan);
+            ReportExpected("'('");
             return parameters;
         }
         Next();
         depth++;
-        while (!At(TokenKind.CloseParen) && !AtEnd)
+        while (!At(CloseParen) && !AtEnd)
         {
             int before = position;
-            if (!(At(TokenKind.Identifier) || At(TokenKind.ThisKeyword) || IsTypeKeyword(Current.Kind) || At(TokenKind.OpenParen))) break;
+            if (!(At(Identifier) || At(ThisKeyword) || IsTypeKeyword(Current.Kind) || At(OpenParen))) break;
             parameters.Add(ParseParameter());
-            if (!Accept(TokenKind.Comma) || position == before) break;
+            if (!Accept(Comma) || position == before) break;
         }
         depth--;
-        Expect(TokenKind.CloseParen, ")");
+        Expect(CloseParen, ")");
         return parameters;
     }
 
@@ -677,10 +690,10 @@ public sealed class Parser(LexResult lexResult)
     private ParameterSyntax ParseParameter()
     {
         SourcePosition start = Current.Span.Start;
-        SyntaxToken? receiver = At(TokenKind.ThisKeyword) ? Next() : null;
+        SyntaxToken? receiver = At(ThisKeyword) ? Next() : null;
         TypeSyntax type;
         SyntaxToken name;
-        if (At(TokenKind.Identifier) && Peek(1).Kind == TokenKind.Colon)
+        if (At(Identifier) && Peek(1).Kind == Colon)
         {
             name = Next();
             Next();
@@ -703,49 +716,49 @@ public sealed class Parser(LexResult lexResult)
         SyntaxToken name = ExpectIdentifier();
         List<TypeParameterSyntax> typeParameters = ParseTypeParameters();
         List<TypeSyntax> baseTypes = [];
-        if (Accept(TokenKind.Colon))
+        if (Accept(Colon))
         {
             do baseTypes.Add(ParseType());
-            while (Accept(TokenKind.Comma));
+            while (Accept(Comma));
         }
         List<MemberDeclarationSyntax> fields = [];
         List<MethodDeclarationSyntax> methods = [];
         List<InterfaceMemberSyntax> interfaceMembers = [];
         List<SyntaxToken> enumMembers = [];
-        if (At(TokenKind.OpenBrace))
+        if (At(OpenBrace))
         {
             Next();
             int savedDepth = depth;
             depth = 0;
-            while (!AtEnd && !At(TokenKind.CloseBrace) && !EndsTypeBody())
+            while (!AtEnd && !At(CloseBrace) && !EndsTypeBody())
             {
                 int before = position;
-                if (kind.Kind == TokenKind.EnumKeyword)
+                if (kind.Kind == EnumKeyword)
                 {
-                    if (At(TokenKind.Identifier)) enumMembers.Add(Next());
-                    else Report("SS2001", $"Expected an enum member name but found {Describe(Current)}.", Current.Span);
-                    Accept(TokenKind.Comma);
+                    if (At(Identifier)) enumMembers.Add(Next());
+                    else ReportExpected("an enum member name");
+                    Accept(Comma);
                 }
-                else if (kind.Kind == TokenKind.InterfaceKeyword) ParseInterfaceMember(interfaceMembers);
+                else if (kind.Kind == InterfaceKeyword) ParseInterfaceMember(interfaceMembers);
                 else ParseMember(name, typeParameters, fields, methods);
                 if (position == before)
                 {
-                    Report("SS2003", $"Unexpected {Describe(Current)} in the body of '{name.Text}'.", Current.Span);
+                    Report("SS2003", $"Unexpected '{Current.Text}' in the body of '{name.Text}'.", Current.Span);
                     Next();
                 }
             }
             depth = savedDepth;
-            Expect(TokenKind.CloseBrace, "}");
+            Expect(CloseBrace, "}");
         }
-        else Report("SS2001", $"Expected '{{' but found {Describe(Current)}.", ErrorSpan);
+        else ReportExpected("'{'");
         return new TypeDeclarationSyntax(export, kind, name, typeParameters, baseTypes, fields, methods, interfaceMembers, enumMembers, SpanFrom(start));
     }
 
     /// <summary>Inside a type body, a token that only starts a top-level statement means its `}` is missing.</summary>
-    private bool EndsTypeBody() => Current.Kind is TokenKind.ExportKeyword or TokenKind.ModuleKeyword or TokenKind.ImportKeyword
-        or TokenKind.FunctionKeyword or TokenKind.ClassKeyword or TokenKind.StructKeyword or TokenKind.RecordKeyword
-        or TokenKind.InterfaceKeyword or TokenKind.EnumKeyword or TokenKind.LetKeyword or TokenKind.VarKeyword
-        or TokenKind.IfKeyword or TokenKind.WhileKeyword or TokenKind.ForKeyword or TokenKind.ReturnKeyword or TokenKind.SwitchKeyword or TokenKind.TryKeyword;
+    private bool EndsTypeBody() => Current.Kind is ExportKeyword or ModuleKeyword or ImportKeyword
+        or FunctionKeyword or ClassKeyword or StructKeyword or RecordKeyword
+        or InterfaceKeyword or EnumKeyword or LetKeyword or VarKeyword
+        or IfKeyword or WhileKeyword or ForKeyword or ReturnKeyword or SwitchKeyword or TryKeyword;
 
     private List<ModifierSyntax> ParseModifiers()
     {
@@ -754,12 +767,12 @@ public sealed class Parser(LexResult lexResult)
         {
             SyntaxKind? kind = Current.Kind switch
             {
-                TokenKind.PublicKeyword => SyntaxKind.PublicKeyword,
-                TokenKind.PrivateKeyword => SyntaxKind.PrivateKeyword,
-                TokenKind.StaticKeyword => SyntaxKind.StaticKeyword,
-                TokenKind.OverrideKeyword => SyntaxKind.OverrideKeyword,
-                TokenKind.ReadonlyKeyword => SyntaxKind.ReadonlyKeyword,
-                TokenKind.MutableKeyword => SyntaxKind.MutableKeyword,
+                PublicKeyword => SyntaxKind.PublicKeyword,
+                PrivateKeyword => SyntaxKind.PrivateKeyword,
+                StaticKeyword => SyntaxKind.StaticKeyword,
+                OverrideKeyword => SyntaxKind.OverrideKeyword,
+                ReadonlyKeyword => SyntaxKind.ReadonlyKeyword,
+                MutableKeyword => SyntaxKind.MutableKeyword,
                 _ => null,
             };
             if (kind is null) return modifiers;
@@ -771,7 +784,7 @@ public sealed class Parser(LexResult lexResult)
     {
         SourcePosition start = Current.Span.Start;
         ParseModifiers();
-        if (!(At(TokenKind.Identifier) || IsTypeKeyword(Current.Kind) || At(TokenKind.OpenParen))) return;
+        if (!AtTypeStart) return;
         TypeSyntax returnType = ParseType();
         SyntaxToken name = ExpectIdentifier();
         List<ParameterSyntax> parameters = ParseParameterList();
@@ -783,7 +796,7 @@ public sealed class Parser(LexResult lexResult)
     {
         SourcePosition start = Current.Span.Start;
         List<ModifierSyntax> modifiers = ParseModifiers();
-        if (Accept(TokenKind.EventKeyword))
+        if (Accept(EventKeyword))
         {
             TypeSyntax eventType = ParseType();
             SyntaxToken eventName = ExpectIdentifier();
@@ -791,43 +804,43 @@ public sealed class Parser(LexResult lexResult)
             ExpectStatementEnd();
             return;
         }
-        if ((At(TokenKind.Identifier) && Current.Text == typeName.Text && Peek(1).Kind == TokenKind.OpenParen)
-            || (At(TokenKind.ConstructorKeyword) && Peek(1).Kind == TokenKind.OpenParen))
+        if ((At(Identifier) && Current.Text == typeName.Text && Peek(1).Kind == OpenParen)
+            || (At(ConstructorKeyword) && Peek(1).Kind == OpenParen))
         {
             SyntaxToken constructorName = Next();
             methods.Add(ParseMethod(start, modifiers, typeName, typeParameters, null, constructorName, isConstructor: true));
             ExpectStatementEnd();
             return;
         }
-        if (modifiers.Count == 0 && !(At(TokenKind.Identifier) || IsTypeKeyword(Current.Kind) || At(TokenKind.OpenParen))) return;
+        if (modifiers.Count == 0 && !AtTypeStart) return;
         TypeSyntax type = ParseType();
-        if (At(TokenKind.ThisKeyword) && Peek(1).Kind == TokenKind.OpenBracket)
+        if (At(ThisKeyword) && Peek(1).Kind == OpenBracket)
         {
             SyntaxToken thisToken = Next();
             Next();
             depth++;
             ParameterSyntax index = ParseParameter();
             depth--;
-            Expect(TokenKind.CloseBracket, "]");
+            Expect(CloseBracket, "]");
             var (getter, setter) = ParseAccessors();
             fields.Add(new MemberDeclarationSyntax(SyntaxKind.IndexerDeclaration, modifiers, type, thisToken, index, getter, setter, null, SpanFrom(start)));
             ExpectStatementEnd();
             return;
         }
         SyntaxToken name = ExpectIdentifier();
-        if (At(TokenKind.OpenParen) || (At(TokenKind.Less) && name.Text.Length > 0))
+        if (At(OpenParen) || (At(Less) && name.Text.Length > 0))
         {
             methods.Add(ParseMethod(start, modifiers, typeName, typeParameters, type, name, isConstructor: false));
         }
-        else if (At(TokenKind.OpenBrace))
+        else if (At(OpenBrace))
         {
             var (getter, setter) = ParseAccessors();
-            ExpressionSyntax? initializer = Accept(TokenKind.Equal) ? ParseExpression() : null;
+            ExpressionSyntax? initializer = Accept(Equal) ? ParseExpression() : null;
             fields.Add(new MemberDeclarationSyntax(SyntaxKind.PropertyDeclaration, modifiers, type, name, null, getter, setter, initializer, SpanFrom(start)));
         }
         else
         {
-            ExpressionSyntax? initializer = Accept(TokenKind.Equal) ? ParseExpression() : null;
+            ExpressionSyntax? initializer = Accept(Equal) ? ParseExpression() : null;
             fields.Add(new MemberDeclarationSyntax(SyntaxKind.FieldDeclaration, modifiers, type, name, null, null, null, initializer, SpanFrom(start)));
         }
         ExpectStatementEnd();
@@ -842,10 +855,10 @@ public sealed class Parser(LexResult lexResult)
         if (!modifiers.Any(modifier => modifier.Kind == SyntaxKind.StaticKeyword))
         {
             SourceSpan at = Empty(name.Span.Start);
-            var receiverType = new TypeSyntax(new SyntaxToken(TokenKind.Identifier, typeName.Text, typeName.Span),
-                typeTypeParameters.Select(parameter => new TypeSyntax(new SyntaxToken(TokenKind.Identifier, parameter.Identifier.Text, parameter.Identifier.Span), [], 0, false, [], parameter.Identifier.Span)).ToArray(),
+            var receiverType = new TypeSyntax(new SyntaxToken(Identifier, typeName.Text, typeName.Span),
+                typeTypeParameters.Select(parameter => new TypeSyntax(new SyntaxToken(Identifier, parameter.Identifier.Text, parameter.Identifier.Span), [], 0, false, [], parameter.Identifier.Span)).ToArray(),
                 0, false, [], typeName.Span);
-            parameters.Insert(0, new ParameterSyntax(new SyntaxToken(TokenKind.ThisKeyword, "this", at), receiverType, new SyntaxToken(TokenKind.Identifier, "this", at), at));
+            parameters.Insert(0, new ParameterSyntax(new SyntaxToken(ThisKeyword, "this", at), receiverType, new SyntaxToken(Identifier, "this", at), at));
         }
         var (expressionBody, body) = ParseFunctionBody();
         SourceSpan span = SpanFrom(start);
@@ -858,39 +871,39 @@ public sealed class Parser(LexResult lexResult)
     private (AccessorSyntax?, AccessorSyntax?) ParseAccessors()
     {
         AccessorSyntax? getter = null, setter = null;
-        Expect(TokenKind.OpenBrace, "{");
+        Expect(OpenBrace, "{");
         int savedDepth = depth;
         depth = 0;
-        while (!AtEnd && !At(TokenKind.CloseBrace))
+        while (!AtEnd && !At(CloseBrace))
         {
             SourcePosition start = Current.Span.Start;
             List<ModifierSyntax> modifiers = ParseModifiers();
-            if (Current.Kind is not (TokenKind.GetKeyword or TokenKind.SetKeyword))
+            if (Current.Kind is not (GetKeyword or SetKeyword))
             {
-                Report("SS2001", $"Expected 'get' or 'set' but found {Describe(Current)}.", Current.Span);
-                if (At(TokenKind.CloseBrace) || EndsTypeBody()) break;
+                ReportExpected("'get' or 'set'");
+                if (At(CloseBrace) || EndsTypeBody()) break;
                 Next();
                 continue;
             }
             SyntaxToken keyword = Next();
             BlockStatementSyntax? body = null;
-            if (At(TokenKind.OpenBrace)) body = ParseBlock();
-            else if (Accept(TokenKind.FatArrow))
+            if (At(OpenBrace)) body = ParseBlock();
+            else if (Accept(FatArrow))
             {
-                if (keyword.Kind == TokenKind.GetKeyword) body = ReturnBlock(ParseExpression());
+                if (keyword.Kind == GetKeyword) body = ReturnBlock(ParseExpression());
                 else
                 {
                     StatementSyntax statement = ParseSimpleStatement(allowDeclaration: false);
-                    body = new BlockStatementSyntax(Synthetic(TokenKind.OpenBrace, statement.Span.Start), [statement], Synthetic(TokenKind.CloseBrace, statement.Span.End), statement.Span);
+                    body = new BlockStatementSyntax(Synthetic(OpenBrace, statement.Span.Start), [statement], Synthetic(CloseBrace, statement.Span.End), statement.Span);
                 }
             }
-            Accept(TokenKind.Semicolon);
+            Accept(Semicolon);
             var accessor = new AccessorSyntax(keyword, modifiers, body, SpanFrom(start));
-            if (keyword.Kind == TokenKind.GetKeyword) getter = accessor;
+            if (keyword.Kind == GetKeyword) getter = accessor;
             else setter = accessor;
         }
         depth = savedDepth;
-        Expect(TokenKind.CloseBrace, "}");
+        Expect(CloseBrace, "}");
         return (getter, setter);
     }
 
@@ -919,17 +932,17 @@ public sealed class Parser(LexResult lexResult)
         {
             if (!strict) return null;
             Report("SS2009", "The program is nested too deeply.", ErrorSpan);
-            return new TypeSyntax(Missing(TokenKind.Identifier), [], 0, false, [], Empty(PreviousEnd));
+            return new TypeSyntax(Missing(Identifier), [], 0, false, [], Empty(PreviousEnd));
         }
         nesting++;
         try
         {
             SyntaxToken name;
             List<TypeSyntax> arguments = [], elements = [];
-            if (At(TokenKind.Identifier) || IsTypeKeyword(Current.Kind))
+            if (At(Identifier) || IsTypeKeyword(Current.Kind))
             {
-                name = At(TokenKind.Identifier) ? ParseDottedName() : Next();
-                if (name.Kind == TokenKind.Identifier && At(TokenKind.Less))
+                name = At(Identifier) ? ParseDottedName() : Next();
+                if (name.Kind == Identifier && At(Less))
                 {
                     Next();
                     depth++;
@@ -938,13 +951,13 @@ public sealed class Parser(LexResult lexResult)
                         TypeSyntax? argument = ParseTypeCore(strict);
                         if (argument is null) return null;
                         arguments.Add(argument);
-                    } while (Accept(TokenKind.Comma));
+                    } while (Accept(Comma));
                     depth--;
-                    if (!At(TokenKind.Greater) && !strict) return null;
-                    Expect(TokenKind.Greater, ">");
+                    if (!At(Greater) && !strict) return null;
+                    Expect(Greater, ">");
                 }
             }
-            else if (At(TokenKind.OpenParen))
+            else if (At(OpenParen))
             {
                 SyntaxToken open = Next();
                 depth++;
@@ -953,30 +966,30 @@ public sealed class Parser(LexResult lexResult)
                     TypeSyntax? element = ParseTypeCore(strict);
                     if (element is null) return null;
                     elements.Add(element);
-                } while (Accept(TokenKind.Comma));
+                } while (Accept(Comma));
                 depth--;
-                if (!strict && (!At(TokenKind.CloseParen) || elements.Count < 2)) return null;
-                Expect(TokenKind.CloseParen, ")");
+                if (!strict && (!At(CloseParen) || elements.Count < 2)) return null;
+                Expect(CloseParen, ")");
                 if (elements.Count == 1) return elements[0];
                 string written = lexResult.Text.Length >= PreviousEnd.Offset && PreviousEnd.Offset >= open.Span.Start.Offset ? lexResult.Text[open.Span.Start.Offset..PreviousEnd.Offset] : "";
-                name = new SyntaxToken(TokenKind.Identifier, written, SpanFrom(open.Span.Start));
+                name = new SyntaxToken(Identifier, written, SpanFrom(open.Span.Start));
             }
             else
             {
                 if (!strict) return null;
-                Report("SS2004", $"Expected a type but found {Describe(Current)}.", ErrorSpan);
-                return new TypeSyntax(Missing(TokenKind.Identifier), [], 0, false, [], Empty(PreviousEnd));
+                ReportExpected("a type", "SS2004");
+                return new TypeSyntax(Missing(Identifier), [], 0, false, [], Empty(PreviousEnd));
             }
             int rank = 0;
             bool nullable = false;
             while (true)
             {
-                if (At(TokenKind.OpenBracket) && Peek(1).Kind == TokenKind.CloseBracket && !AtLineBreak)
+                if (At(OpenBracket) && Peek(1).Kind == CloseBracket && !AtLineBreak)
                 {
                     Next(); Next();
                     rank++;
                 }
-                else if (At(TokenKind.Question) && !AtLineBreak)
+                else if (At(Question) && !AtLineBreak)
                 {
                     Next();
                     nullable = true;
@@ -993,15 +1006,15 @@ public sealed class Parser(LexResult lexResult)
 
     // ---- Expressions ----
 
-    private static bool CanStartExpression(TokenKind kind) => kind is TokenKind.Number or TokenKind.String or TokenKind.Identifier
-        or TokenKind.TrueKeyword or TokenKind.FalseKeyword or TokenKind.NullKeyword or TokenKind.ThisKeyword or TokenKind.OpenParen
-        or TokenKind.OpenBracket or TokenKind.NewKeyword or TokenKind.TypeofKeyword or TokenKind.Minus or TokenKind.Bang
-        or TokenKind.NotKeyword || (kind is >= TokenKind.IntKeyword and <= TokenKind.StringKeyword);
+    private static bool CanStartExpression(TokenKind kind) => kind is Number or TokenKind.String or Identifier
+        or TrueKeyword or FalseKeyword or NullKeyword or ThisKeyword or OpenParen
+        or OpenBracket or NewKeyword or TypeofKeyword or Minus or Bang
+        or NotKeyword || (kind is >= IntKeyword and <= StringKeyword);
 
     private ExpressionSyntax MissingExpression()
     {
-        Report("SS2002", $"Expected an expression but found {Describe(Current)}.", ErrorSpan);
-        return new NameExpressionSyntax(Missing(TokenKind.Identifier), Empty(PreviousEnd));
+        ReportExpected("an expression", "SS2002");
+        return new NameExpressionSyntax(Missing(Identifier), Empty(PreviousEnd));
     }
 
     private ExpressionSyntax ParseExpression() => ParseBinary(0);
@@ -1009,13 +1022,13 @@ public sealed class Parser(LexResult lexResult)
     /// <summary>Binary levels, loosest first; level 4 is the (non-associative) range.</summary>
     private static int Level(TokenKind kind) => kind switch
     {
-        TokenKind.PipePipe => 0,
-        TokenKind.AmpersandAmpersand => 1,
-        TokenKind.EqualEqual or TokenKind.NotEqual => 2,
-        TokenKind.Less or TokenKind.LessEqual or TokenKind.Greater or TokenKind.GreaterEqual => 3,
-        TokenKind.DotDot or TokenKind.DotDotEqual => 4,
-        TokenKind.Plus or TokenKind.Minus => 5,
-        TokenKind.Star or TokenKind.Slash or TokenKind.Percent => 6,
+        PipePipe => 0,
+        AmpersandAmpersand => 1,
+        EqualEqual or NotEqual => 2,
+        Less or LessEqual or Greater or GreaterEqual => 3,
+        DotDot or DotDotEqual => 4,
+        Plus or Minus => 5,
+        Star or Slash or Percent => 6,
         _ => -1,
     };
 
@@ -1028,7 +1041,7 @@ public sealed class Parser(LexResult lexResult)
             SyntaxToken op = Next();
             ExpressionSyntax right = ParseBinary(level + 1);
             var span = new SourceSpan(left.Span.Start, right.Span.End.Offset < left.Span.Start.Offset ? left.Span.Start : right.Span.End);
-            if (level == 4) return new RangeExpressionSyntax(left, right, op.Kind == TokenKind.DotDotEqual, span);
+            if (level == 4) return new RangeExpressionSyntax(left, right, op.Kind == DotDotEqual, span);
             left = new BinaryExpressionSyntax(left, op, right, span);
         }
         return left;
@@ -1040,19 +1053,19 @@ public sealed class Parser(LexResult lexResult)
         if (nesting >= MaxNesting)
         {
             Report("SS2009", "The expression is nested too deeply.", ErrorSpan);
-            return new NameExpressionSyntax(Missing(TokenKind.Identifier), Empty(PreviousEnd));
+            return new NameExpressionSyntax(Missing(Identifier), Empty(PreviousEnd));
         }
         nesting++;
         try
         {
-            if (Current.Kind is TokenKind.Minus or TokenKind.NotKeyword or TokenKind.Bang)
+            if (Current.Kind is Minus or NotKeyword or Bang)
             {
                 SyntaxToken op = Next();
                 ExpressionSyntax operand = ParseUnary();
                 return new UnaryExpressionSyntax(op, operand, SpanFrom(op.Span.Start));
             }
             ExpressionSyntax power = ParsePostfix();
-            if (At(TokenKind.Caret) && !AtLineBreak)
+            if (At(Caret) && !AtLineBreak)
             {
                 SyntaxToken op = Next();
                 ExpressionSyntax exponent = ParseUnary();
@@ -1072,43 +1085,43 @@ public sealed class Parser(LexResult lexResult)
         SourcePosition start = expression.Span.Start;
         while (true)
         {
-            if (Current.Kind is TokenKind.Dot or TokenKind.QuestionDot)
+            if (Current.Kind is Dot or QuestionDot)
             {
-                bool conditional = Next().Kind == TokenKind.QuestionDot;
+                bool conditional = Next().Kind == QuestionDot;
                 SyntaxToken name;
-                if ((At(TokenKind.Identifier) || IsKeyword(Current.Kind)) && !NewLineBefore(position)) name = Next();
+                if ((At(Identifier) || IsKeyword(Current.Kind)) && !NewLineBefore(position)) name = Next();
                 else
                 {
-                    Report("SS2001", $"Expected a member name but found {Describe(Current)}.", ErrorSpan);
-                    name = Missing(TokenKind.Identifier);
+                    ReportExpected("a member name");
+                    name = Missing(Identifier);
                 }
                 expression = new MemberAccessExpressionSyntax(expression, name, conditional, SpanFrom(start));
                 continue;
             }
             if (AtLineBreak) break;
-            if (At(TokenKind.OpenParen))
+            if (At(OpenParen))
             {
                 expression = new CallExpressionSyntax(expression, [], ParseArguments(), SpanFrom(start));
             }
-            else if (At(TokenKind.Less) && expression is NameExpressionSyntax or MemberAccessExpressionSyntax && TryParseGenericArguments() is { } typeArguments)
+            else if (At(Less) && expression is NameExpressionSyntax or MemberAccessExpressionSyntax && TryParseGenericArguments() is { } typeArguments)
             {
                 expression = new CallExpressionSyntax(expression, typeArguments, ParseArguments(), SpanFrom(start));
             }
-            else if (At(TokenKind.OpenBracket))
+            else if (At(OpenBracket))
             {
                 Next();
                 depth++;
                 ExpressionSyntax index = ParseExpression();
                 depth--;
-                Expect(TokenKind.CloseBracket, "]");
+                Expect(CloseBracket, "]");
                 expression = new IndexExpressionSyntax(expression, index, SpanFrom(start));
             }
-            else if (Current.Kind is TokenKind.PlusPlus or TokenKind.MinusMinus)
+            else if (Current.Kind is PlusPlus or MinusMinus)
             {
                 SyntaxToken op = Next();
                 expression = new PostfixExpressionSyntax(expression, op, SpanFrom(start));
             }
-            else if (At(TokenKind.SwitchKeyword)) expression = ParseSwitchExpression(expression);
+            else if (At(SwitchKeyword)) expression = ParseSwitchExpression(expression);
             else break;
         }
         return expression;
@@ -1125,8 +1138,8 @@ public sealed class Parser(LexResult lexResult)
             TypeSyntax? argument = TryParseType();
             if (argument is null) break;
             arguments.Add(argument);
-        } while (Accept(TokenKind.Comma));
-        if (arguments.Count > 0 && At(TokenKind.Greater) && Peek(1).Kind == TokenKind.OpenParen)
+        } while (Accept(Comma));
+        if (arguments.Count > 0 && At(Greater) && Peek(1).Kind == OpenParen)
         {
             Next();
             return arguments;
@@ -1140,16 +1153,16 @@ public sealed class Parser(LexResult lexResult)
         Next(); // '('
         depth++;
         List<ExpressionSyntax> arguments = [];
-        if (!At(TokenKind.CloseParen))
+        if (!At(CloseParen))
         {
             do
             {
-                if (At(TokenKind.CloseParen)) break;
+                if (At(CloseParen)) break;
                 arguments.Add(ParseExpression());
-            } while (Accept(TokenKind.Comma));
+            } while (Accept(Comma));
         }
         depth--;
-        Expect(TokenKind.CloseParen, ")");
+        Expect(CloseParen, ")");
         return arguments;
     }
 
@@ -1158,53 +1171,53 @@ public sealed class Parser(LexResult lexResult)
         SyntaxToken token = Current;
         switch (token.Kind)
         {
-            case TokenKind.Number:
+            case Number:
                 Next();
                 if (IsUnitName(Current) && !NewLineBefore(position)) return ParseQuantity(token);
                 return new LiteralExpressionSyntax(token, token.Value, token.Span);
             case TokenKind.String:
                 Next();
                 return new LiteralExpressionSyntax(token, token.Value, token.Span);
-            case TokenKind.TrueKeyword or TokenKind.FalseKeyword:
+            case TrueKeyword or FalseKeyword:
                 Next();
-                return new LiteralExpressionSyntax(token, token.Kind == TokenKind.TrueKeyword, token.Span);
-            case TokenKind.NullKeyword:
+                return new LiteralExpressionSyntax(token, token.Kind == TrueKeyword, token.Span);
+            case NullKeyword:
                 Next();
                 return new LiteralExpressionSyntax(token, null, token.Span);
-            case TokenKind.Identifier:
+            case Identifier:
                 Next();
                 return new NameExpressionSyntax(token, token.Span);
-            case TokenKind.ThisKeyword:
+            case ThisKeyword:
                 Next();
                 return new ThisExpressionSyntax(token, token.Span);
-            case TokenKind.OpenParen: return ParseParenthesized();
-            case TokenKind.OpenBracket:
+            case OpenParen: return ParseParenthesized();
+            case OpenBracket:
             {
                 Next();
                 depth++;
                 List<ExpressionSyntax> elements = [];
-                while (!At(TokenKind.CloseBracket) && !AtEnd)
+                while (!At(CloseBracket) && !AtEnd)
                 {
                     int before = position;
                     elements.Add(ParseExpression());
-                    if (!Accept(TokenKind.Comma) || position == before) break;
+                    if (!Accept(Comma) || position == before) break;
                 }
                 depth--;
-                Expect(TokenKind.CloseBracket, "]");
+                Expect(CloseBracket, "]");
                 return new ArrayLiteralExpressionSyntax(elements, SpanFrom(token.Span.Start));
             }
-            case TokenKind.NewKeyword:
+            case NewKeyword:
             {
                 Next();
                 TypeSyntax type = ParseType();
                 List<ExpressionSyntax> arguments = [];
-                if (At(TokenKind.OpenParen)) arguments = ParseArguments();
-                else Report("SS2001", $"Expected '(' but found {Describe(Current)}.", ErrorSpan);
+                if (At(OpenParen)) arguments = ParseArguments();
+                else ReportExpected("'('");
                 return new ObjectCreationExpressionSyntax(type, arguments, SpanFrom(token.Span.Start));
             }
-            case TokenKind.TypeofKeyword: return ParseTypeof();
+            case TypeofKeyword: return ParseTypeof();
         }
-        if (token.Kind is >= TokenKind.IntKeyword and <= TokenKind.StringKeyword)
+        if (token.Kind is >= IntKeyword and <= StringKeyword)
         {
             Next();
             return new NameExpressionSyntax(token, token.Span);
@@ -1217,16 +1230,16 @@ public sealed class Parser(LexResult lexResult)
         SyntaxToken open = Next();
         depth++;
         List<ExpressionSyntax> elements = [];
-        bool tuple = At(TokenKind.CloseParen);
-        while (!At(TokenKind.CloseParen) && !AtEnd)
+        bool tuple = At(CloseParen);
+        while (!At(CloseParen) && !AtEnd)
         {
             int before = position;
             elements.Add(ParseExpression());
-            if (!Accept(TokenKind.Comma) || position == before) break;
+            if (!Accept(Comma) || position == before) break;
             tuple = true;
         }
         depth--;
-        Expect(TokenKind.CloseParen, ")");
+        Expect(CloseParen, ")");
         SourceSpan span = SpanFrom(open.Span.Start);
         return tuple || elements.Count != 1 ? new TupleExpressionSyntax(elements, span) : new ParenthesizedExpressionSyntax(elements[0], span);
     }
@@ -1235,18 +1248,18 @@ public sealed class Parser(LexResult lexResult)
     private ExpressionSyntax ParseTypeof()
     {
         SyntaxToken keyword = Next();
-        Expect(TokenKind.OpenParen, "(");
+        Expect(OpenParen, "(");
         depth++;
         int saved = position;
         TypeSyntax? type = TryParseType();
-        if (type is null || !At(TokenKind.CloseParen) || !(IsTypeKeyword(type.NameToken.Kind) || type.TypeArguments.Count > 0 || type.ArrayRank > 0 || type.IsNullable || type.TupleElements.Count > 0))
+        if (type is null || !At(CloseParen) || !(IsTypeKeyword(type.NameToken.Kind) || type.TypeArguments.Count > 0 || type.ArrayRank > 0 || type.IsNullable || type.TupleElements.Count > 0))
         {
             position = saved;
             type = null;
         }
         ExpressionSyntax? expression = type is null ? ParseExpression() : null;
         depth--;
-        Expect(TokenKind.CloseParen, ")");
+        Expect(CloseParen, ")");
         return new TypeofExpressionSyntax(expression, type, SpanFrom(keyword.Span.Start));
     }
 
@@ -1259,17 +1272,17 @@ public sealed class Parser(LexResult lexResult)
         {
             SyntaxToken name = Next();
             int power = 1;
-            if (At(TokenKind.Caret) && (Peek(1).Kind == TokenKind.Number || (Peek(1).Kind == TokenKind.Minus && Peek(2).Kind == TokenKind.Number)))
+            if (At(Caret) && (Peek(1).Kind == Number || (Peek(1).Kind == Minus && Peek(2).Kind == Number)))
             {
                 Next();
-                bool negative = Accept(TokenKind.Minus);
+                bool negative = Accept(Minus);
                 SyntaxToken exponent = Next();
                 if (exponent.Value is int whole) power = negative ? -whole : whole;
                 else Report("SS2007", "A unit power must be a whole number.", exponent.Span);
             }
             terms.Add(new UnitTermSyntax(name, sign * power));
-            if (Current.Kind is TokenKind.Star or TokenKind.Slash && IsUnitName(Peek(1)) && !NewLineBefore(position) && !NewLineBefore(position + 1))
-                sign = Next().Kind == TokenKind.Slash ? -1 : 1;
+            if (Current.Kind is Star or Slash && IsUnitName(Peek(1)) && !NewLineBefore(position) && !NewLineBefore(position + 1))
+                sign = Next().Kind == Slash ? -1 : 1;
             else break;
         }
         double value = number.Value switch { int i => i, long l => l, double d => d, _ => 0 };
@@ -1281,27 +1294,27 @@ public sealed class Parser(LexResult lexResult)
     {
         Next(); // 'switch'
         List<SwitchArmSyntax> arms = [];
-        if (!At(TokenKind.OpenBrace))
+        if (!At(OpenBrace))
         {
-            Report("SS2001", $"Expected '{{' but found {Describe(Current)}.", ErrorSpan);
+            ReportExpected("'{'");
             return new SwitchExpressionSyntax(governing, arms, SpanFrom(governing.Span.Start));
         }
         Next();
         int savedDepth = depth;
         depth = 0;
-        while (!AtEnd && !At(TokenKind.CloseBrace))
+        while (!AtEnd && !At(CloseBrace))
         {
             int before = position;
-            SourcePosition start = Current.Span.Start;
+            SourcePosition? start = At(Identifier) ? Current.Span.Start : null;
             TypeSyntax? patternType = null;
             SyntaxToken? designation = null;
             ExpressionSyntax? pattern = null;
-            if (At(TokenKind.Identifier) && Current.Text == "_" && Peek(1).Kind == TokenKind.FatArrow) Next();
+            if (At(Identifier) && Current.Text == "_" && Peek(1).Kind == FatArrow) Next();
             else
             {
                 int saved = position;
                 TypeSyntax? type = TryParseType();
-                if (type is not null && At(TokenKind.Identifier) && Peek(1).Kind == TokenKind.FatArrow)
+                if (type is not null && At(Identifier) && Peek(1).Kind == FatArrow)
                 {
                     patternType = type;
                     designation = Next();
@@ -1312,18 +1325,18 @@ public sealed class Parser(LexResult lexResult)
                     pattern = ParseExpression();
                 }
             }
-            Expect(TokenKind.FatArrow, "=>");
+            Expect(FatArrow, "=>");
             ExpressionSyntax value = ParseExpression();
-            arms.Add(new SwitchArmSyntax(patternType, designation, pattern, value, SpanFrom(start)));
-            if (!Accept(TokenKind.Comma) && !AtEnd && !At(TokenKind.CloseBrace) && !NewLineBefore(position))
+            arms.Add(new SwitchArmSyntax(patternType, designation, pattern, value, SpanFrom(start ?? (patternType?.Span ?? pattern?.Span ?? value.Span).Start)));
+            if (!Accept(Comma) && !AtEnd && !At(CloseBrace) && !NewLineBefore(position))
             {
-                Report("SS2001", $"Expected ',' or a line break between switch arms but found {Describe(Current)}.", Current.Span);
+                ReportExpected("',' or a line break between switch arms");
                 SkipRestOfLine();
             }
             if (position == before) Next();
         }
         depth = savedDepth;
-        Expect(TokenKind.CloseBrace, "}");
+        Expect(CloseBrace, "}");
         return new SwitchExpressionSyntax(governing, arms, SpanFrom(governing.Span.Start));
     }
 }
