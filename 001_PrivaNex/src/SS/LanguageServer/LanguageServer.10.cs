@@ -123,13 +123,14 @@ internal static class TypeDeclarationInterfaces
     /// <summary>
     /// Every interface the base list names, then, through the same entry, the interfaces those
     /// declare in turn (declarations are looked up in the given documents). A base entry declared as
-    /// a class or struct is not itself an interface but passes on its own.
+    /// a class or struct is not itself an interface but passes on its own. Names are compared
+    /// without their module, so "Shapes.IShape" is the interface IShape.
     /// </summary>
     internal static IEnumerable<InterfaceReference> GetAllInterfaces(this TypeDeclarationSyntax type, IEnumerable<LanguageServer.DocumentIndex> compilations, HashSet<string>? visited)
     {
         visited ??= new HashSet<string>(StringComparer.Ordinal) { type.Name.Text };
         var declarations = compilations.SelectMany(item => item.Types).ToArray();
-        return type.BaseTypes.SelectMany(entry => Through(entry.NameToken.Text, entry));
+        return type.BaseTypes.SelectMany(entry => Through(Simple(entry.NameToken.Text), entry));
 
         IEnumerable<InterfaceReference> Through(string name, TypeSyntax entry)
         {
@@ -138,8 +139,10 @@ internal static class TypeDeclarationInterfaces
             if (declaration is null || declaration.KindKeyword.Kind == TokenKind.InterfaceKeyword)
                 yield return new InterfaceReference(new InterfaceTypeInfo(name), entry);
             foreach (var parent in declaration?.BaseTypes ?? [])
-                foreach (var inherited in Through(parent.NameToken.Text, entry))
+                foreach (var inherited in Through(Simple(parent.NameToken.Text), entry))
                     yield return inherited;
         }
+
+        static string Simple(string name) => name[(name.LastIndexOf('.') + 1)..];
     }
 }

@@ -65,8 +65,8 @@ internal sealed partial class LanguageServer
 
     /// <summary>
     /// Pre-order walk: a statement is yielded before its nested statements, so declarations inside
-    /// function, resource, try/catch/finally and gpu bodies are reached; other statement kinds are
-    /// not entered.
+    /// function, resource, try/catch/finally, gpu, if, loop and switch bodies are reached; other
+    /// statement kinds are not entered.
     /// </summary>
     private static IEnumerable<BoundStatement> Statements(IEnumerable<BoundStatement> statements)
     {
@@ -80,6 +80,11 @@ internal sealed partial class LanguageServer
                 BoundResourceScope resource => resource.Body.Statements,
                 BoundTry tryStatement => tryStatement.Body.Statements.Concat(tryStatement.CatchBody?.Statements ?? []).Concat(tryStatement.FinallyBody?.Statements ?? []),
                 BoundGpuBlock gpu => gpu.Body.Statements,
+                BoundIf branch => new[] { branch.ThenBlock, branch.ElseStatement }.OfType<BoundStatement>(),
+                BoundWhile loop => [loop.Body],
+                BoundFor loop => [loop.Body],
+                BoundCStyleFor loop => new[] { loop.Initializer, loop.Increment, loop.Body }.OfType<BoundStatement>(),
+                BoundSwitch selection => selection.Arms.Select(arm => arm.Body),
                 _ => [],
             };
             foreach (var child in Statements(children)) yield return child;

@@ -73,7 +73,8 @@ internal sealed partial class LanguageServer
     }
     /// <summary>
     /// Nested statements are flattened by Statements. Each statement kind contributes its root
-    /// expressions: initializers, the expression, the assigned value or every returned value.
+    /// expressions: initializers, the expression, the assigned value, every returned value, or a
+    /// condition, loop collection or switch value.
     /// DescendantExpressions then expands each root into its subexpressions, and unlisted
     /// statement kinds contribute nothing.
     /// </summary>
@@ -88,6 +89,13 @@ internal sealed partial class LanguageServer
                 BoundExpressionStatement expression => [expression.Expression],
                 BoundAssignment assignment => [assignment.Expression],
                 BoundReturn returned => returned.Values,
+                BoundIf branch => [branch.Condition],
+                BoundWhile loop => [loop.Condition],
+                BoundFor loop => [loop.Collection],
+                BoundCStyleFor loop => [loop.Condition],
+                BoundSwitch selection => [selection.Expression, .. selection.Arms.Select(arm => arm.Label)],
+                BoundIndexAssignment assignment => [assignment.Target, assignment.Index, assignment.Value],
+                BoundFieldAssignment assignment => [assignment.Target, assignment.Value],
                 _ => [],
             };
             foreach (BoundExpression? root in roots)

@@ -443,6 +443,11 @@ internal sealed partial class LanguageServer
             BoundIndex index => new[] { index.Target, index.Index },
             BoundPropertyAccess property => new[] { property.Target },
             BoundFieldAccess field => new[] { field.Target },
+            BoundPrintCall call => call.Arguments,
+            BoundArray array => array.Elements,
+            BoundRange range => new[] { range.Start, range.End },
+            BoundConditionalAccess access => new[] { access.Target, access.Access },
+            BoundSwitchExpression selection => new[] { selection.Expression }.Concat(selection.Arms.Select(arm => arm.Value)),
             _ => Array.Empty<BoundExpression>()
         };
         foreach (var child in children)

@@ -78,12 +78,12 @@ namespace SS.LanguageServer
             }
 
             // For an expression receiver, the synthetic variable is used. Otherwise the variables
-            // visible from statements ending at or before offset are filtered by name, and the
+            // visible from statements starting at or before offset are filtered by name, and the
             // latest declaration wins, so an inner shadowing declaration is preferred: with `x`
             // declared at offsets 10 and 40, completion at 60 picks 40.
             VariableSymbol? receiver = staticReceiver
                 ? Statements(semanticResult.Program.Statements).OfType<BoundVariableDeclaration>().Select(item => item.Variable).FirstOrDefault(variable => variable.Name == "__ssCompletionReceiver")
-                : VisibleVariables(semanticResult.Program.Statements.Where(statement => statement.Span.End.Offset <= offset), offset)
+                : VisibleVariables(semanticResult.Program.Statements.Where(statement => statement.Span.Start.Offset <= offset), offset)
                     .Where(variable => variable.Name == qualifier)
                     .OrderByDescending(variable => variable.DeclarationSpan.Start.Offset)
                     .FirstOrDefault();

@@ -15,6 +15,8 @@ internal sealed partial class Binder
     /// <summary>A name before a dot that means a type, an imported module or a standard namespace (not a value).</summary>
     private StaticName? StaticTarget(ExpressionSyntax target)
     {
+        if (target is MemberAccessExpressionSyntax { IsConditional: false, Target: var inner, Name.Text: var typeName } && StaticTarget(inner)?.Module is { } owner)
+            return owner.Types.TryGetValue(typeName, out var exported) && owner.Exports.Contains(exported) ? new(exported, null, null) : null;
         if (target is not NameExpressionSyntax { Identifier.Text: { Length: > 0 } name } || FindVariable(name).Variable is not null || ImplicitReceiver(name, target.Span) is not null)
             return null;
         if (FindUserType(name) is { } type) return new(type, null, null);

@@ -80,9 +80,9 @@ internal sealed partial class Binder
         var name = identifier.Text;
         if (name.Length == 0) return new BoundError(span, TypeSymbol.Error);
         var (variable, global) = FindVariable(name);
-        if (variable is not null && !global) return new BoundVariable(variable, span, variable.ResolvedType);
+        if (variable is not null && !global) return ReadVariable(variable, span);
         if (ImplicitReceiver(name, span) is { } receiver) return BindMemberOn(receiver, identifier, span);
-        if (variable is not null) return new BoundVariable(variable, span, variable.ResolvedType);
+        if (variable is not null) return ReadVariable(variable, span);
         if (FindFunction(name, -1) is { } function) return FunctionValue(function, span);
         if (currentType is not null && FindMethod(currentType, name) is { IsStatic: true } method) return FunctionValue(method, span);
         if (FindConstant(name) is { } constant) return new BoundLiteral(constant.Value, span, TypeSymbol.Double);
@@ -94,6 +94,9 @@ internal sealed partial class Binder
         Error("SS3002", $"Undefined name '{name}'.{Hint(name, VisibleNames())}", identifier.Span);
         return new BoundError(span, TypeSymbol.Error);
     }
+
+    private BoundVariable ReadVariable(VariableSymbol variable, SourceSpan span) =>
+        new(variable, span, narrowed.TryGetValue(variable, out var payload) ? payload : variable.ResolvedType);
 
     /// <summary>`this` when the name is an instance field, property or event of the type whose method is being bound.</summary>
     private BoundExpression? ImplicitReceiver(string name, SourceSpan span)
@@ -419,25 +422,16 @@ internal sealed partial class Binder
             if (inferArguments) type = TypeSymbol.User(user, user.TypeParameters.Keys.Select(k => map.TryGetValue(k, out var t) ? t : TypeSymbol.TypeParameter(k)).ToArray());
             return new BoundObjectCreation(user, constructor, arguments, span, type);
         }
-        var chain = new List<UserTypeSymbol>();
-        for (var item = user; item is not null && chain.Count < 50; item = item.BaseType) chain.Insert(0, item);
-        var fields = chain.SelectMany(t => t.Fields).Where(f => !f.IsStatic).ToList();
-        if (syntax.Arguments.Count == 0) return new BoundObjectCreation(user, null, [], span, type);
-        if (syntax.Arguments.Count != fields.Count)
+        var fields = FieldChain(user);
+        if (syntax.Arguments.Count == 0 || !positional.TryGetValue(user, out var made)) 
         {
-            Error("SS3003", $"Type '{user.Name}' has no constructor; 'new {user.Name}(...)' takes either no arguments or one per field ({fields.Count}).", span);
+            if (syntax.Arguments.Count > 0) Error("SS3003", $"Type '{user.Name}' has no constructor taking {syntax.Arguments.Count} argument(s).", span);
             return new BoundObjectCreation(user, null, syntax.Arguments.Select(a => BindValue(a)).ToArray(), span, type);
         }
-        // No constructor: the arguments initialize the instance fields in declaration order (base fields first).
-        var values = syntax.Arguments.Select((a, i) =>
-        {
-            var target = Substitute(fields[i].Type, map);
-            var value = BindValue(a, ContainsTypeParameter(target) ? null : target);
-            Unify(fields[i].Type, value.ResolvedType, map);
-            return value;
-        }).ToArray();
+        // No constructor declared: the made-up one sets the instance fields in order (base fields first).
+        var values = BindArguments(made.Symbol, 1, [], syntax.Arguments, map, span, $"'new {user.Name}(...)' (one argument per field: {string.Join(", ", fields.Select(f => f.Name))})");
         if (inferArguments) type = TypeSymbol.User(user, user.TypeParameters.Keys.Select(k => map.TryGetValue(k, out var t) ? t : TypeSymbol.TypeParameter(k)).ToArray());
-        return new BoundObjectCreation(user, null, values.Select((v, i) => Convert(v, Substitute(fields[i].Type, map))).ToArray(), span, type);
+        return new BoundObjectCreation(user, made.Symbol, values, span, type);
     }
 
     private BoundExpression BindSwitchExpression(SwitchExpressionSyntax syntax, TypeSymbol? expected)

@@ -17,8 +17,13 @@ internal sealed partial class Binder
             case AssignmentStatementSyntax assignment: return BindAssignment(assignment);
             case ExpressionStatementSyntax statement: return BindExpressionStatement(statement);
             case IfStatementSyntax branch:
-                return new BoundIf(BindCondition(branch.Condition), BindStatement(branch.ThenBlock),
-                    branch.ElseStatement is null ? null : BindStatement(branch.ElseStatement), syntax.Span);
+            {
+                var condition = BindCondition(branch.Condition);
+                var (variable, whenNotNull) = NullTest(condition);
+                var thenBlock = Narrowed(variable, whenNotNull, () => BindStatement(branch.ThenBlock));
+                var elseStatement = branch.ElseStatement is null ? null : Narrowed(variable, !whenNotNull, () => BindStatement(branch.ElseStatement));
+                return new BoundIf(condition, thenBlock, elseStatement, syntax.Span);
+            }
             case WhileStatementSyntax loop:
             {
                 var condition = BindCondition(loop.Condition);
@@ -83,6 +88,26 @@ internal sealed partial class Binder
             default:
                 return new BoundBlock([], syntax.Span);
         }
+    }
+
+    /// <summary>`x != null` (or `x == null`, whenNotNull false) on an Optional variable.</summary>
+    private static (VariableSymbol? Variable, bool WhenNotNull) NullTest(BoundExpression condition) => condition switch
+    {
+        BoundBinary { OperatorKind: TokenKind.NotEqual or TokenKind.EqualEqual } test when (Tested(test.Left, test.Right) ?? Tested(test.Right, test.Left)) is { } variable
+            => (variable, test.OperatorKind == TokenKind.NotEqual),
+        _ => (null, false),
+    };
+
+    private static VariableSymbol? Tested(BoundExpression value, BoundExpression other) =>
+        value is BoundVariable { Variable.ResolvedType.Kind: SemanticType.Optional } variable && other is BoundLiteral { Value: null } or BoundConversion { Expression: BoundLiteral { Value: null } } ? variable.Variable : null;
+
+    /// <summary>Binds a branch in which an Optional variable known to hold a value reads as its payload type.</summary>
+    private T Narrowed<T>(VariableSymbol? variable, bool active, Func<T> bind)
+    {
+        if (variable is null || !active || narrowed.ContainsKey(variable)) return bind();
+        narrowed[variable] = variable.ResolvedType.ElementType!;
+        try { return bind(); }
+        finally { narrowed.Remove(variable); }
     }
 
     private BoundBlock BindBlock(BlockStatementSyntax block, bool newScope = true)

@@ -63,7 +63,11 @@ internal sealed partial class Binder
     private readonly Dictionary<UserTypeSymbol, (TypeDeclarationSyntax Syntax, ModuleInfo Module)> typeDeclarations = new(ReferenceEqualityComparer.Instance);
     private readonly Dictionary<object, FunctionInfo> syntaxInfos = new(ReferenceEqualityComparer.Instance);
     private readonly Dictionary<string, UnitSymbol> units = new(StringComparer.Ordinal);
+    /// <summary>Constructors made for types that declare none: `new Point(1, 2)` sets the instance fields in order.</summary>
+    private readonly Dictionary<UserTypeSymbol, FunctionInfo> positional = new(ReferenceEqualityComparer.Instance);
     private int temporaries;
+    /// <summary>Optional variables known to hold a value in the branch being bound (`if x != null`), with their payload type.</summary>
+    private readonly Dictionary<VariableSymbol, TypeSymbol> narrowed = new(ReferenceEqualityComparer.Instance);
 
     // The context of the code being bound; saved and restored around lazily bound function bodies.
     private ModuleInfo module = null!;
@@ -115,8 +119,6 @@ internal sealed partial class Binder
     // ---- Diagnostics ----
 
     private void Error(string code, string message, SourceSpan span) => diagnostics.Add(new Diagnostic(code, DiagnosticSeverity.Error, message, span));
-
-    private static string Quote(object? name) => "'" + name + "'";
 
     /// <summary>" Did you mean 'x'?" for the closest candidate within a small edit distance, else "".</summary>
     private static string Hint(string name, IEnumerable<string> candidates)
@@ -372,8 +374,9 @@ internal sealed partial class Binder
         {
             var baseType = BindType(baseSyntax);
             if (baseType.UserType is not { } user) { if (baseType.Kind != SemanticType.Error) Error("SS3005", $"'{baseType}' cannot be a base type.", baseSyntax.Span); continue; }
-            if (user.Kind == UserTypeKind.Interface) interfaces.Add(baseType);
-            else if (type.Kind == UserTypeKind.Class && user.Kind == UserTypeKind.Class && type.BaseType is null && !user.IsAssignableTo(type)) type.BaseType = user;
+            if (user.IsAssignableTo(type)) Error("SS3005", $"Type '{type.Name}' cannot derive from '{user.Name}': that would make a cycle.", baseSyntax.Span);
+            else if (user.Kind == UserTypeKind.Interface) interfaces.Add(baseType);
+            else if (type.Kind == UserTypeKind.Class && user.Kind == UserTypeKind.Class && type.BaseType is null) type.BaseType = user;
             else Error("SS3005", $"Type '{type.Name}' cannot derive from '{user.Name}': only a class may have one base class, and other base types must be interfaces.", baseSyntax.Span);
         }
         type.Interfaces = interfaces;
@@ -394,6 +397,7 @@ internal sealed partial class Binder
                 break;
             case SyntaxKind.EventDeclaration:
                 type.Events.Add(new EventSymbol(name, memberType, type, member.Name.Span) { IsStatic = isStatic, Access = Has(member.Modifiers, SyntaxKind.PrivateKeyword) ? AccessModifier.Private : AccessModifier.Public });
+                if (isStatic) staticFields[type][name] = new VariableSymbol(type.Name + "." + name, memberType, member.Name.Span);
                 break;
             case SyntaxKind.PropertyDeclaration:
             {
@@ -401,7 +405,8 @@ internal sealed partial class Binder
                 AccessModifier? setterAccess = member.Setter is null ? null : Has(member.Setter.Modifiers, SyntaxKind.PrivateKeyword) ? AccessModifier.Private : getterAccess;
                 var property = new PropertySymbol(name, memberType, type, member.Name.Span) { IsStatic = isStatic, GetterAccess = getterAccess, SetterAccess = setterAccess };
                 type.Properties.Add(property);
-                if (member.Getter?.Body is not null || member.Setter?.Body is not null)
+                if (isStatic) staticFields[type][name] = new VariableSymbol(type.Name + "." + name, memberType, member.Name.Span, setterAccess is null);
+                else if (member.Getter?.Body is not null || member.Setter?.Body is not null)
                 {
                     var receiver = new VariableSymbol("this", self, member.Name.Span, true);
                     FunctionSymbol? getter = null, setter = null;
@@ -484,7 +489,7 @@ internal sealed partial class Binder
             if (type.Kind is UserTypeKind.Class or UserTypeKind.Struct or UserTypeKind.Record)
             {
                 var methods = type.AllMethods.Where(m => !m.IsConstructor && !m.IsStatic).ToList();
-                foreach (var (face, index) in type.Interfaces.Select((face, index) => (face, index)))
+                foreach (var face in type.Interfaces)
                 {
                     var entry = syntax.BaseTypes.Where(b => b.NameToken.Text.Length > 0 && comparer.Equals(b.NameToken.Text.Split('.')[^1], face.UserType!.Name)).Select(b => b.Span).FirstOrDefault(syntax.Name.Span);
                     foreach (var member in InterfaceMembersOf(face.UserType!))
@@ -492,6 +497,8 @@ internal sealed partial class Binder
                             Error("SS3049", $"Type '{type.Name}' does not implement interface member '{member.DeclaringType.Name}.{member.Name}'.", entry);
                 }
             }
+            if (type.Kind is UserTypeKind.Class or UserTypeKind.Struct or UserTypeKind.Record && !type.Methods.Any(m => m.IsConstructor))
+                DeclarePositionalConstructor(type, syntax, item);
             foreach (var method in syntax.Methods)
             {
                 if (!syntaxInfos.TryGetValue(method, out var info) || info.Symbol.IsConstructor || info.Symbol.IsStatic) continue;
@@ -504,6 +511,29 @@ internal sealed partial class Binder
                     Error("SS3018", $"Method '{simple}' is marked 'override' but there is no inherited member to override.", method.Name.Span);
             }
         }
+    }
+
+    /// <summary>The instance fields of a type and its base types, base fields first, each type's in declared order.</summary>
+    private static List<FieldSymbol> FieldChain(UserTypeSymbol type)
+    {
+        var chain = new List<UserTypeSymbol>();
+        for (var item = type; item is not null && chain.Count < 50; item = item.BaseType) chain.Insert(0, item);
+        return chain.SelectMany(t => t.Fields).Where(f => !f.IsStatic).ToList();
+    }
+
+    private void DeclarePositionalConstructor(UserTypeSymbol type, TypeDeclarationSyntax syntax, ModuleInfo item)
+    {
+        var fields = FieldChain(type);
+        if (fields.Count == 0) return;
+        var self = SelfType(type);
+        var span = type.DeclarationSpan;
+        var receiver = new VariableSymbol("this", self, span, true);
+        var parameters = fields.Select(f => new VariableSymbol(f.Name, f.Type, f.DeclarationSpan)).ToArray();
+        var symbol = new FunctionSymbol(type.Name + "." + type.Name, [receiver, .. parameters], TypeSymbol.Unit, span) { DeclaringType = type, IsConstructor = true };
+        var body = new BoundBlock(fields.Select((f, i) => (BoundStatement)new BoundFieldAssignment(new BoundVariable(receiver, span, self), f, new BoundVariable(parameters[i], span, f.Type), span)).ToArray(), span);
+        var info = new FunctionInfo(symbol, item, item.Globals, null, syntax.Span) { Type = type, State = 2, Bound = body };
+        infos[symbol] = info;
+        positional[type] = info;
     }
 
     private static IEnumerable<InterfaceMemberSymbol> InterfaceMembersOf(UserTypeSymbol face, int depth = 0) =>
@@ -720,6 +750,7 @@ internal sealed partial class Binder
         typeParameters = TypeParameterTypes(type.TypeParameters, new(comparer), comparer);
         foreach (var method in syntax.Methods)
             if (syntaxInfos.TryGetValue(method, out var info)) { module.Pending.Add(info); statements.Add(new PendingFunction(info)); }
+        if (positional.TryGetValue(type, out var made)) statements.Add(new PendingFunction(made));
         foreach (var member in syntax.Fields)
             foreach (var accessor in infos.Values.Where(i => i.Type == type && i.Span == member.Span).ToList())
             {

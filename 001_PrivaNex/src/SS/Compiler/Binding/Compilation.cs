@@ -33,7 +33,7 @@ public sealed class ProjectCompilation(IEnumerable<SourceDocument> documents, st
                 var lexed = new Lexer(text, path).Lex();
                 var result = new Parser(lexed).Parse();
                 var name = result.Root.ModuleDeclaration?.Name.Text is { Length: > 0 } declared ? declared : ModuleName(path);
-                parsed.Add((new ModuleInfo(name, result.Root, binder.Comparer), lexed.Diagnostics.Concat(result.Diagnostics).ToArray(), path));
+                parsed.Add((new ModuleInfo(name, result.Root, binder.Comparer), lexed.Diagnostics.Except(result.Diagnostics).Concat(result.Diagnostics).ToArray(), path));
             }
             int start = entry is null ? 0 : parsed.FindIndex(p => p.Path == entry);
             if (start < 0) start = parsed.FindIndex(p => string.Equals(p.Path, entry, StringComparison.OrdinalIgnoreCase));

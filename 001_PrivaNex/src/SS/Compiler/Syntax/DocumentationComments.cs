@@ -27,8 +27,7 @@ public static class DocumentationCommentProcessor
         List<string>? run = null;
         foreach (SyntaxToken comment in lexer.DocumentationComments)
         {
-            int lineStart = text.LastIndexOf('\n', Math.Max(0, comment.Span.Start.Offset - 1)) + 1;
-            if (comment.Span.Start.Offset > 0 && !string.IsNullOrWhiteSpace(text[lineStart..comment.Span.Start.Offset])) continue;
+            if (!StartsLine(text, comment.Span.Start.Offset)) continue;
             string line = comment.Text[3..];
             if (line.StartsWith(' ')) line = line[1..];
             if (run is null || comment.Span.Start.Line != previousLine + 1) run = [];
@@ -44,10 +43,17 @@ public static class DocumentationCommentProcessor
         HashSet<int> documentedLines = [];
         foreach (var (name, span) in declarations)
         {
-            if (runs.TryGetValue(span.Start.Line, out List<string>? lines) && documentedLines.Add(span.Start.Line))
+            if (runs.TryGetValue(span.Start.Line, out List<string>? lines) && StartsLine(text, span.Start.Offset) && documentedLines.Add(span.Start.Line))
                 entries.Add(new DocumentationEntry(name, span, string.Join("\n", lines)));
         }
         return new DocumentationResult(entries);
+    }
+
+    /// <summary>True when only whitespace precedes the offset on its line.</summary>
+    private static bool StartsLine(string text, int offset)
+    {
+        int lineStart = offset == 0 ? 0 : text.LastIndexOf('\n', offset - 1) + 1;
+        return string.IsNullOrWhiteSpace(text[lineStart..offset]);
     }
 
     /// <summary>Every declaration in and under a statement, outer ones first.</summary>

@@ -68,7 +68,7 @@ public sealed class Lexer(string text, string? sourceName = null)
         while (position < text.Length)
         {
             char c = text[position];
-            if (char.IsWhiteSpace(c)) Advance();
+            if (char.IsWhiteSpace(c) || c == '\uFEFF') Advance();
             else if (c == '/' && Peek(1) == '/')
             {
                 SourcePosition start = Here();

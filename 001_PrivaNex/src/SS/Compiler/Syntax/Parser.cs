@@ -174,6 +174,7 @@ public sealed class Parser(LexResult lexResult)
                 continue;
             }
             if (inSwitch && Current.Kind is CaseKeyword or DefaultKeyword) break;
+            if (Accept(Semicolon)) continue; // an empty statement
             if (Current.Kind is ModuleKeyword or ImportKeyword)
             {
                 // Only a file's top level opens with these; inside a block they mean a `}` is missing.
@@ -1040,7 +1041,7 @@ public sealed class Parser(LexResult lexResult)
         {
             SyntaxToken op = Next();
             ExpressionSyntax right = ParseBinary(level + 1);
-            var span = new SourceSpan(left.Span.Start, right.Span.End.Offset < left.Span.Start.Offset ? left.Span.Start : right.Span.End);
+            SourceSpan span = SpanFrom(left.Span.Start);
             if (level == 4) return new RangeExpressionSyntax(left, right, op.Kind == DotDotEqual, span);
             left = new BinaryExpressionSyntax(left, op, right, span);
         }
