@@ -33,8 +33,6 @@ internal sealed partial class LanguageServer
     /// </summary>
     internal sealed class DocumentIndex(DocumentState document)
     {
-        internal DocumentState Document => document;
-
         internal IEnumerable<TypeDeclarationSyntax> Types =>
             new Parser(new Lexer(document.Text).Lex()).Parse().Root.Statements.OfType<TypeDeclarationSyntax>();
 
