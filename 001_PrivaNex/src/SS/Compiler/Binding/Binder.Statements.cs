@@ -411,12 +411,11 @@ internal sealed partial class Binder
         if (IsError(type)) return new BoundExpressionStatement(BindValue(valueSyntax), span);
         if (type.UserType is { } user && FindStoredMember(user, name) is { } member)
         {
-            var memberType = Substitute(member.Type, TypeArguments(type));
-            var value = BindConverted(valueSyntax, memberType);
-            bool inside = currentType is not null && currentType.IsAssignableTo(member.DeclaringType);
-            bool constructing = inside && function?.Symbol.IsConstructor == true;
             if (member.IsStatic && staticFields[member.DeclaringType].TryGetValue(member.Name, out var global))
                 return AssignVariable(global, valueSyntax, nameToken, span);
+            var value = BindConverted(valueSyntax, Substitute(member.Type, TypeArguments(type)));
+            bool inside = InsideType(member.DeclaringType);
+            bool constructing = inside && function?.Symbol.IsConstructor == true;
             switch (member)
             {
                 case FieldSymbol field:

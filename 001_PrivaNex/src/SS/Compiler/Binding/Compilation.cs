@@ -37,7 +37,7 @@ public sealed class ProjectCompilation(IEnumerable<SourceDocument> documents, st
             }
             int start = entry is null ? 0 : parsed.FindIndex(p => p.Path == entry);
             if (start < 0) start = parsed.FindIndex(p => string.Equals(p.Path, entry, StringComparison.OrdinalIgnoreCase));
-            if (start < 0)
+            if (start < 0 || start >= parsed.Count)
             {
                 var position = new SourcePosition(0, 1, 1, entry);
                 diagnostics.Add(new Diagnostic("SS3015", DiagnosticSeverity.Error, $"The entry document '{entry}' is not among the project's documents.", new SourceSpan(position, position)));
