@@ -389,19 +389,9 @@ internal sealed partial class Binder
 
     // ---- Conversions ----
 
-    private static TypeSymbol? ConversionTarget(SyntaxToken token) => token.Kind switch
-    {
-        TokenKind.IntKeyword => TypeSymbol.Int,
-        TokenKind.LongKeyword => TypeSymbol.Long,
-        TokenKind.FloatKeyword => TypeSymbol.Float,
-        TokenKind.DoubleKeyword => TypeSymbol.Double,
-        TokenKind.F32Keyword => TypeSymbol.Float32,
-        TokenKind.F64Keyword => TypeSymbol.Float64,
-        TokenKind.DecimalKeyword => TypeSymbol.Decimal,
-        TokenKind.BoolKeyword => TypeSymbol.Bool,
-        TokenKind.StringKeyword => TypeSymbol.String,
-        _ => null,
-    };
+    /// <summary>The built-in type a type keyword used as a callee converts to: `int(x)`, `string(x)`.</summary>
+    private static TypeSymbol? ConversionTarget(SyntaxToken token) =>
+        token.Kind is TokenKind.VoidKeyword or TokenKind.UnitKeyword ? null : KeywordType(token);
 
     /// <summary>`int(x)`, `double(x)`, `string(x)`, ...: an explicit conversion (strings are parsed at run time).</summary>
     private BoundExpression BindConversionCall(TypeSymbol target, CallExpressionSyntax syntax)

@@ -17,23 +17,26 @@ internal sealed partial class Binder
         return syntax.IsNullable && type.Kind != SemanticType.Optional ? TypeSymbol.Optional(type) : type;
     }
 
+    /// <summary>The type a built-in type keyword names; null for any other token.</summary>
+    private static TypeSymbol? KeywordType(SyntaxToken token) => token.Kind switch
+    {
+        TokenKind.IntKeyword => TypeSymbol.Int,
+        TokenKind.LongKeyword => TypeSymbol.Long,
+        TokenKind.FloatKeyword => TypeSymbol.Float,
+        TokenKind.DoubleKeyword => TypeSymbol.Double,
+        TokenKind.F32Keyword => TypeSymbol.Float32,
+        TokenKind.F64Keyword => TypeSymbol.Float64,
+        TokenKind.DecimalKeyword => TypeSymbol.Decimal,
+        TokenKind.BoolKeyword => TypeSymbol.Bool,
+        TokenKind.StringKeyword => TypeSymbol.String,
+        TokenKind.VoidKeyword or TokenKind.UnitKeyword => TypeSymbol.Unit,
+        _ => null,
+    };
+
     private TypeSymbol NamedType(TypeSyntax syntax)
     {
         var token = syntax.NameToken;
-        var simple = token.Kind switch
-        {
-            TokenKind.IntKeyword => TypeSymbol.Int,
-            TokenKind.LongKeyword => TypeSymbol.Long,
-            TokenKind.FloatKeyword => TypeSymbol.Float,
-            TokenKind.DoubleKeyword => TypeSymbol.Double,
-            TokenKind.F32Keyword => TypeSymbol.Float32,
-            TokenKind.F64Keyword => TypeSymbol.Float64,
-            TokenKind.DecimalKeyword => TypeSymbol.Decimal,
-            TokenKind.BoolKeyword => TypeSymbol.Bool,
-            TokenKind.StringKeyword => TypeSymbol.String,
-            TokenKind.VoidKeyword or TokenKind.UnitKeyword => TypeSymbol.Unit,
-            _ => null,
-        };
+        var simple = KeywordType(token);
         if (simple is not null) return simple;
         var name = token.Text;
         if (name.Length == 0) return TypeSymbol.Error;
