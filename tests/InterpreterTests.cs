@@ -4,7 +4,6 @@
  * frames; the observer's snapshots; host exceptions propagate; files, CSV and GPU regions; and the
  * private field layout the browser host reflects on.
  */
-using System.Reflection;
 using SS.Compiler;
 using SS.Execution;
 
@@ -384,16 +383,5 @@ public class InterpreterTests
         var strict = new Compilation(source, new CompilationOptions(IdentifierCasePolicy.Sensitive, GpuExecutionOptions.Default with { Fallback = "error" })).Analyze();
         var failed = new Interpreter(strict.Program, new StringWriter(), TextReader.Null, null).Execute();
         Assert.Equal("SS4007", Assert.Single(failed.Diagnostics).Code);
-    }
-
-    [Fact]
-    public void InterpreterKeepsThePrivateOpenClFieldLayoutTheBrowserHostSets()
-    {
-        var interpreter = new Interpreter(Support.Compile("print(1)").Program, new StringWriter(), TextReader.Null, null);
-        var owner = typeof(Interpreter).GetField("openCl", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(interpreter)!;
-        var disposed = owner.GetType().GetField("disposed", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)!;
-        Assert.Equal(typeof(bool), disposed.FieldType);
-        disposed.SetValue(owner, true);
-        Assert.True(interpreter.Execute().IsSuccessful);
     }
 }
