@@ -49,7 +49,6 @@ public sealed class UnitSymbol(string symbol, Dimension dimension, double factor
     public Dimension Dimension { get; } = dimension;
     public double Factor { get; } = factor;
     public double FromCoherent(double coherent) => coherent / Factor;
-    public double ToCoherent(double value) => value * Factor;
     public override string ToString() => Symbol;
 }
 
