@@ -76,36 +76,20 @@ public sealed partial class Interpreter
                     SeqValue item => item.Items.Count,
                     string item => item.Length,
                     RangeValue item => (int)item.Count,
-                    TupleValue item => item.Items.Length,
                     _ => throw NotACollection(operation, target),
                 };
             case CollectionOperation.Contains:
                 return target switch
                 {
                     string item => item.Contains(Values.Display(argument), StringComparison.Ordinal),
-                    RangeValue item => Matches(argument, item),
                     SeqValue item => item.Items.Any(element => Values.AreEqual(element, argument)),
                     _ => throw NotACollection(operation, target),
                 };
             case CollectionOperation.Sum or CollectionOperation.Min or CollectionOperation.Max:
             {
-                var items = target switch
-                {
-                    SeqValue item => item.Items,
-                    RangeValue item => Enumerable.Range(0, (int)item.Count).Select(offset => (object?)item.Box(item.Start + offset)).ToList(),
-                    _ => throw NotACollection(operation, target),
-                };
+                var items = target is SeqValue numbers ? numbers.Items : throw NotACollection(operation, target);
                 if (items.Count == 0)
-                {
-                    if (operation != CollectionOperation.Sum) throw Fault("SS4008", Name(operation) + " of an empty collection.");
-                    return resultType.Kind switch
-                    {
-                        SemanticType.Real => new Quantity(0, resultType.Dimension, resultType.PreferredUnit),
-                        SemanticType.Long => 0L,
-                        _ when IsFloating(resultType) => 0.0,
-                        _ => 0,
-                    };
-                }
+                    return operation == CollectionOperation.Sum ? Default(resultType) ?? 0 : throw Fault("SS4008", Name(operation) + " of an empty collection.");
                 var result = items[0];
                 for (var index = 1; index < items.Count; index++)
                 {
@@ -124,8 +108,7 @@ public sealed partial class Interpreter
         switch (operation)
         {
             case CollectionOperation.Push:
-                var pushed = Prepare(argument, sequence.Type?.ElementType);
-                if (sequence.Kind != SeqKind.Set || !list.Any(element => Values.AreEqual(element, pushed))) list.Add(pushed);
+                sequence.Add(Prepare(argument, sequence.Type?.ElementType));
                 return null;
             case CollectionOperation.Pop:
                 if (list.Count == 0) throw Fault("SS4008", "pop from an empty collection.");

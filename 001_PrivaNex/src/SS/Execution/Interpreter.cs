@@ -141,25 +141,19 @@ public sealed partial class Interpreter
 
     private Frame Current => frames[^1];
 
-    /// <summary>The frame that holds a variable: the current one, the global one, then callers (nested functions).</summary>
-    private Dictionary<VariableSymbol, object?> Owner(VariableSymbol variable)
+    /// <summary>The variables of the frame that holds a variable, and its value: the current frame, the global one, then callers (nested functions); null when none does.</summary>
+    private Dictionary<VariableSymbol, object?>? Owner(VariableSymbol variable, out object? value)
     {
-        if (Current.Variables.ContainsKey(variable)) return Current.Variables;
-        if (frames[0].Variables.ContainsKey(variable)) return frames[0].Variables;
+        if (Current.Variables.TryGetValue(variable, out value)) return Current.Variables;
+        if (frames[0].Variables.TryGetValue(variable, out value)) return frames[0].Variables;
         for (var index = frames.Count - 2; index > 0; index--)
-            if (frames[index].Variables.ContainsKey(variable)) return frames[index].Variables;
-        return Current.Variables;
+            if (frames[index].Variables.TryGetValue(variable, out value)) return frames[index].Variables;
+        return null;
     }
 
-    private object? Get(VariableSymbol variable)
-    {
-        if (Current.Variables.TryGetValue(variable, out var value) || frames[0].Variables.TryGetValue(variable, out value)) return value;
-        for (var index = frames.Count - 2; index > 0; index--)
-            if (frames[index].Variables.TryGetValue(variable, out value)) return value;
-        return Default(variable.ResolvedType);
-    }
+    private object? Get(VariableSymbol variable) => Owner(variable, out var value) is null ? Default(variable.ResolvedType) : value;
 
-    private void Set(VariableSymbol variable, object? value) => Owner(variable)[variable] = Prepare(value, variable.ResolvedType);
+    private void Set(VariableSymbol variable, object? value) => (Owner(variable, out _) ?? Current.Variables)[variable] = Prepare(value, variable.ResolvedType);
 
     /// <summary>What a store does to a value: copies structs, widens numbers to the target type, gives reals the target's unit.</summary>
     private static object? Prepare(object? value, TypeSymbol? type)
@@ -176,8 +170,7 @@ public sealed partial class Interpreter
         }
     }
 
-    private static bool IsFloating(TypeSymbol type) => type.Kind is SemanticType.Double or SemanticType.Float or SemanticType.Decimal
-        or SemanticType.Float32 or SemanticType.Float64 or SemanticType.Half or SemanticType.Float16 or SemanticType.BFloat16;
+    private static bool IsFloating(TypeSymbol type) => type.IsNumeric && !type.IsInteger;
 
     /// <summary>The value a variable or field of this type holds before it is assigned.</summary>
     private object? Default(TypeSymbol type) => type.Kind switch
@@ -318,51 +311,23 @@ public sealed partial class Interpreter
 
     private Flow ExecuteFor(BoundFor loop)
     {
-        var collection = Evaluate(loop.Collection);
-        var variables = Current.Variables;
-        Flow Body(object? value)
+        var items = Evaluate(loop.Collection) switch
         {
-            variables[loop.Variable] = Values.CopyIfStruct(value);
-            return Execute(loop.Body);
-        }
+            RangeValue range => Elements(range),
+            SeqValue sequence => Elements(sequence.Items),
+            string text => text.Select(character => (object?)character.ToString()),
+            null => throw Fault("SS4003", "Cannot iterate over a null value."),
+            var other => throw Fault("SS4010", "Cannot iterate over a value of type " + Values.TypeText(other) + "."),
+        };
+        var variables = Current.Variables;
         try
         {
-            switch (collection)
+            foreach (var item in items)
             {
-                case RangeValue range:
-                    for (var value = range.Start; range.IsInclusive ? value <= range.End : value < range.End; value++)
-                    {
-                        var flow = Body(range.Box(value));
-                        if (flow == Flow.Break) break;
-                        if (flow == Flow.Return) return flow;
-                    }
-                    break;
-                case SeqValue sequence:
-                    for (var index = 0; index < sequence.Items.Count; index++)
-                    {
-                        var flow = Body(sequence.Items[index]);
-                        if (flow == Flow.Break) break;
-                        if (flow == Flow.Return) return flow;
-                    }
-                    break;
-                case string text:
-                    foreach (var character in text)
-                    {
-                        var flow = Body(character.ToString());
-                        if (flow == Flow.Break) break;
-                        if (flow == Flow.Return) return flow;
-                    }
-                    break;
-                case TupleValue tuple:
-                    foreach (var item in tuple.Items)
-                    {
-                        var flow = Body(item);
-                        if (flow == Flow.Break) break;
-                        if (flow == Flow.Return) return flow;
-                    }
-                    break;
-                case null: throw Fault("SS4003", "Cannot iterate over a null value.");
-                default: throw Fault("SS4010", "Cannot iterate over a value of type " + Values.TypeText(collection) + ".");
+                variables[loop.Variable] = Values.CopyIfStruct(item);
+                var flow = Execute(loop.Body);
+                if (flow == Flow.Break) break;
+                if (flow == Flow.Return) return flow;
             }
             return Flow.Normal;
         }
@@ -370,6 +335,17 @@ public sealed partial class Interpreter
         {
             variables.Remove(loop.Variable);
         }
+    }
+
+    private static IEnumerable<object?> Elements(RangeValue range)
+    {
+        for (var value = range.Start; range.IsInclusive ? value <= range.End : value < range.End; value++) yield return range.Box(value);
+    }
+
+    /// <summary>A list's elements by index, so that elements the loop body appends are visited too.</summary>
+    private static IEnumerable<object?> Elements(List<object?> items)
+    {
+        for (var index = 0; index < items.Count; index++) yield return items[index];
     }
 
     private Flow ExecuteSwitch(BoundSwitch statement)
@@ -395,7 +371,6 @@ public sealed partial class Interpreter
     {
         Flow flow;
         SsException? pending = null;
-        var depth = frames.Count;
         try
         {
             flow = ExecuteBlock(statement.Body);
@@ -580,10 +555,9 @@ public sealed partial class Interpreter
         var type = array.ResolvedType;
         if (type.Kind is SemanticType.Tuple or SemanticType.ValueTuple)
             return new TupleValue(array.Elements.Select((element, index) => Prepare(Evaluate(element), index < type.ElementTypes.Count ? type.ElementTypes[index] : null)).ToArray());
-        var items = new List<object?>(array.Elements.Count);
-        foreach (var element in array.Elements) items.Add(Prepare(Evaluate(element), type.ElementType));
-        var made = new SeqValue(KindOf(type), items, type);
-        return made.Kind == SeqKind.Set ? Convert(new SeqValue(SeqKind.Array, items, null), type) : made;
+        var made = new SeqValue(KindOf(type), new List<object?>(array.Elements.Count), type);
+        foreach (var element in array.Elements) made.Add(Prepare(Evaluate(element), type.ElementType));
+        return made;
     }
 
     private static SeqKind KindOf(TypeSymbol type) => type.Kind switch
@@ -621,12 +595,10 @@ public sealed partial class Interpreter
                 {
                     "Rank" => shape.Count,
                     "Shape" => new SeqValue(SeqKind.Array, shape, TypeSymbol.Array(TypeSymbol.Int)),
-                    "Rows" or "Length" or "Count" => shape[0],
+                    "Rows" => shape[0],
                     "Columns" => shape.Count > 1 ? shape[1] : 0,
                     _ => throw Fault("SS4010", "Containers have no property '" + name + "'."),
                 };
-            case string text when name is "Length" or "Count": return text.Length;
-            case ObjectValue item when item.Fields.TryGetValue(name, out var field): return field;
             case null: throw Fault("SS4003", "Cannot read '" + name + "' of a null value.");
             default: throw Fault("SS4010", "A value of type " + Values.TypeText(target) + " has no property '" + name + "'.");
         }
@@ -885,10 +857,10 @@ public sealed partial class Interpreter
         switch (type.Kind)
         {
             case SemanticType.Optional:
-                return value is null || type.ElementType is null ? value : Convert(value, type.ElementType);
+                return value is null || type.ElementType is null ? value : Payload(value, type.ElementType);
             case SemanticType.Result:
                 if (value is ResultValue || type.ElementTypes.Count < 2) return value;
-                if (IsInstance(value, type.ElementTypes[0])) return new ResultValue(true, Convert(value, type.ElementTypes[0]));
+                if (IsInstance(value, type.ElementTypes[0])) return new ResultValue(true, Payload(value, type.ElementTypes[0]));
                 return new ResultValue(!IsInstance(value, type.ElementTypes[1]), value);
             case SemanticType.TypeParameter or SemanticType.Error or SemanticType.Unit or SemanticType.Null:
                 return value;
@@ -954,23 +926,11 @@ public sealed partial class Interpreter
                 };
             case SemanticType.Array or SemanticType.List or SemanticType.Set or SemanticType.Vector or SemanticType.Matrix or SemanticType.Tensor:
             {
-                IEnumerable<object?>? source = value switch
-                {
-                    SeqValue item => item.Items,
-                    TupleValue item => item.Items,
-                    RangeValue item => Enumerable.Range(0, (int)item.Count).Select(offset => (object?)item.Box(item.Start + offset)),
-                    _ => null,
-                };
-                if (source is null) return value;
-                var kind = KindOf(type);
-                var element = kind == SeqKind.Matrix && type.ElementType is not null ? TypeSymbol.Array(type.ElementType) : type.ElementType;
-                var items = new List<object?>();
-                foreach (var item in source)
-                {
-                    var converted = element is null ? item : Convert(item, element);
-                    if (kind != SeqKind.Set || !items.Any(existing => Values.AreEqual(existing, converted))) items.Add(converted);
-                }
-                return new SeqValue(kind, items, type);
+                if (value is not SeqValue source) return value;
+                var element = type.Kind == SemanticType.Matrix && type.ElementType is not null ? TypeSymbol.Array(type.ElementType) : type.ElementType;
+                var converted = new SeqValue(KindOf(type), new List<object?>(source.Items.Count), type);
+                foreach (var item in source.Items) converted.Add(element is null ? item : Convert(item, element));
+                return converted;
             }
             case SemanticType.Tuple or SemanticType.ValueTuple when value is TupleValue tuple && tuple.Items.Length == type.ElementTypes.Count:
                 return new TupleValue(tuple.Items.Select((item, index) => Convert(item, type.ElementTypes[index])).ToArray());
@@ -978,6 +938,9 @@ public sealed partial class Interpreter
                 return value;
         }
     }
+
+    /// <summary>The payload of an Optional or a Result: a container already of the payload's type stays shared, as in a plain store.</summary>
+    private object? Payload(object? value, TypeSymbol type) => value is SeqValue same && type.Equals(same.Type) ? value : Convert(value, type);
 
     private static string Quote(object? value) => value is string text ? "\"" + text + "\"" : Values.Display(value, 20);
 

@@ -1,8 +1,10 @@
 /*
  * What the observer sees before each statement: every frame's variables as ExecutionValueSnapshots.
- * Snapshots are built only when an observer is given, and lazily: a frame's variables and a value's
- * children are converted on first access, which the observer does synchronously inside
- * BeforeStatement. Display texts are capped at 20 elements per level, children at 1000.
+ * Snapshots are built only when an observer is given. Each frame's variables (symbol and value) are
+ * copied when the statement is reached, which is cheap, so a snapshot read later still lists that
+ * moment's variables; their ExecutionValueSnapshots and a value's children are converted lazily on
+ * first access, so an array or object changed after its statement shows its contents at that access.
+ * Display texts are capped at 20 elements per level, children at 1000.
  */
 using System.Collections;
 using System.Diagnostics.CodeAnalysis;
@@ -18,7 +20,7 @@ public sealed partial class Interpreter
         var snapshots = new ExecutionFrameSnapshot[frames.Count];
         for (var index = 0; index < frames.Count; index++)
         {
-            var variables = frames[index].Variables;
+            var variables = frames[index].Variables.ToArray();
             snapshots[index] = new ExecutionFrameSnapshot(frames[index].Name, new LazySnapshots(() =>
             {
                 var result = new Dictionary<string, ExecutionValueSnapshot>(StringComparer.Ordinal);
@@ -45,7 +47,7 @@ internal static class Snapshots
 
     private static IReadOnlyDictionary<string, ExecutionValueSnapshot>? Children(object? value) => value switch
     {
-        TupleValue tuple => new LazySnapshots(() => tuple.Items.Select((item, index) => ("Item" + (index + 1), item)).ToDictionary(pair => pair.Item1, pair => Of(pair.item))),
+        TupleValue tuple => new LazySnapshots(() => Enumerable.Range(0, tuple.Items.Length).ToDictionary(index => "Item" + (index + 1), index => Of(tuple.Items[index]), StringComparer.Ordinal)),
         SeqValue sequence => new LazySnapshots(() =>
         {
             var count = Math.Min(sequence.Items.Count, ChildLimit);

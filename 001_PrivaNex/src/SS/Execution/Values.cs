@@ -30,6 +30,12 @@ internal sealed class SeqValue(SeqKind kind, List<object?> items, TypeSymbol? ty
     public List<object?> Items { get; } = items;
     /// <summary>The static type the value was made with; it may still name type parameters.</summary>
     public TypeSymbol? Type { get; } = type;
+
+    /// <summary>Appends an element; a set skips one equal to an element it holds.</summary>
+    public void Add(object? item)
+    {
+        if (Kind != SeqKind.Set || !Items.Any(element => Values.AreEqual(element, item))) Items.Add(item);
+    }
 }
 
 internal sealed class TupleValue(object?[] items)
@@ -209,7 +215,7 @@ internal static class Values
     }
 
     /// <summary>False when the type still names a type parameter or an error.</summary>
-    public static bool IsConcrete(TypeSymbol type) =>
+    private static bool IsConcrete(TypeSymbol type) =>
         type.Kind is not (SemanticType.TypeParameter or SemanticType.Error) &&
         (type.ElementType is null || IsConcrete(type.ElementType)) && type.ElementTypes.All(IsConcrete) && type.TypeArguments.All(IsConcrete);
 
