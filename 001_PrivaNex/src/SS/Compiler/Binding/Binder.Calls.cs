@@ -16,12 +16,12 @@ internal sealed partial class Binder
     private StaticName? StaticTarget(ExpressionSyntax target)
     {
         if (target is MemberAccessExpressionSyntax { IsConditional: false, Target: var inner, Name.Text: var typeName } && StaticTarget(inner)?.Module is { } owner)
-            return owner.Types.TryGetValue(typeName, out var exported) && owner.Exports.Contains(exported) ? new(exported, null, null) : null;
+            return ExportsOf<UserTypeSymbol>(owner, typeName).FirstOrDefault() is { } exported ? new(exported, null, null) : null;
         if (target is not NameExpressionSyntax { Identifier.Text: { Length: > 0 } name } || FindVariable(name).Variable is not null || ImplicitReceiver(name, target.Span) is not null)
             return null;
         if (FindUserType(name) is { } type) return new(type, null, null);
         if (FindModule(name) is { } imported) return new(null, imported, null);
-        if (IsNamespace(name)) return new(null, null, StandardLibrary.Namespaces.First(ns => comparer.Equals(ns, name)));
+        if (FindNamespace(name) is { } standard) return new(null, null, standard);
         return null;
     }
 
@@ -92,7 +92,7 @@ internal sealed partial class Binder
         {
             yield return "Length";
             yield return "Count";
-            foreach (var api in SafeBuiltins().Where(a => a.Operation is CollectionOperation)) yield return api.Name;
+            foreach (var api in Builtins.Where(a => a.Operation is CollectionOperation)) yield return api.Name;
         }
         if (type.Kind == SemanticType.Type) { yield return "Name"; yield return "FullName"; }
         if (type.IsScientificContainer) foreach (var name in new[] { "Rank", "Shape", "Rows", "Columns" }) yield return name;
@@ -108,13 +108,13 @@ internal sealed partial class Binder
             if (target.Type is { } type) return BindStaticMember(type, syntax.Name, syntax.Span);
             if (target.Module is { } imported)
             {
-                var symbol = imported.Exports.FirstOrDefault(s => s is VariableSymbol or FunctionSymbol && comparer.Equals(SymbolName(s), name));
+                var symbol = ExportsOf<object>(imported, name).FirstOrDefault(s => s is VariableSymbol or FunctionSymbol);
                 if (symbol is VariableSymbol variable) return new BoundVariable(variable, syntax.Span, variable.ResolvedType);
                 if (symbol is FunctionSymbol function) return FunctionValue(function, syntax.Span);
                 if (name.Length > 0) Error("SS3009", $"Module '{imported.Name}' has no exported member '{name}'.{Hint(name, imported.Exports.Select(SymbolName))}", syntax.Name.Span);
                 return new BoundError(syntax.Span, TypeSymbol.Error);
             }
-            var constants = SafeConstants().Where(c => comparer.Equals(c.Namespace, target.Namespace)).ToList();
+            var constants = StandardConstants.All.Where(c => comparer.Equals(c.Namespace, target.Namespace)).ToList();
             if (constants.FirstOrDefault(c => comparer.Equals(c.Name, name)) is { } constant) return new BoundLiteral(constant.Value, syntax.Span, TypeSymbol.Double);
             var members = StandardLibrary.Members(target.Namespace!).ToList();
             if (members.Any(m => comparer.Equals(m.Name, name))) Error("SS3008", $"'{target.Namespace}.{name}' is a function; call it with arguments.", syntax.Name.Span);
@@ -224,10 +224,14 @@ internal sealed partial class Binder
             Error("SS3008", $"A value of type '{type}' cannot be called.", target.Span);
             return BindError(arguments, span);
         }
-        if (arguments.Count != type.ElementTypes.Count)
-            Error("SS3003", $"This function value expects {type.ElementTypes.Count} argument(s) but got {arguments.Count}.", span);
-        var bound = arguments.Select((a, i) => i < type.ElementTypes.Count ? BindConverted(a, type.ElementTypes[i]) : BindValue(a)).ToArray();
-        return new BoundDelegateCall(target, bound, span, type.ElementType!);
+        return new BoundDelegateCall(target, BindConvertedArguments(arguments, type.ElementTypes, "This function value", span), span, type.ElementType!);
+    }
+
+    /// <summary>Binds arguments for parameters of the given types (extra ones as plain values), reporting a wrong count.</summary>
+    private BoundExpression[] BindConvertedArguments(IReadOnlyList<ExpressionSyntax> arguments, IReadOnlyList<TypeSymbol> parameters, string what, SourceSpan span)
+    {
+        if (arguments.Count != parameters.Count) Error("SS3003", $"{what} expects {parameters.Count} argument(s) but got {arguments.Count}.", span);
+        return arguments.Select((a, i) => i < parameters.Count ? BindConverted(a, parameters[i]) : BindValue(a)).ToArray();
     }
 
     private BoundExpression BindNameCall(SyntaxToken nameToken, CallExpressionSyntax syntax)
@@ -274,10 +278,10 @@ internal sealed partial class Binder
         {
             if (target.Module is { } imported)
             {
-                var symbol = imported.Exports.FirstOrDefault(s => s is FunctionSymbol { ExtensionMemberKind: ExtensionMemberKind.None or ExtensionMemberKind.ExtensionMethod } && comparer.Equals(SymbolName(s), name))
-                    ?? imported.Exports.FirstOrDefault(s => s is VariableSymbol && comparer.Equals(SymbolName(s), name));
-                if (symbol is FunctionSymbol function) return BindCallWith(function, [], syntax.Arguments, syntax.TypeArguments, span, null);
-                if (symbol is VariableSymbol variable) return BindDelegateCall(new BoundVariable(variable, access.Span, variable.ResolvedType), syntax.Arguments, span);
+                if (ExportsOf<FunctionSymbol>(imported, name).FirstOrDefault(f => f.ExtensionMemberKind is ExtensionMemberKind.None or ExtensionMemberKind.ExtensionMethod) is { } function)
+                    return BindCallWith(function, [], syntax.Arguments, syntax.TypeArguments, span, null);
+                if (ExportsOf<VariableSymbol>(imported, name).FirstOrDefault() is { } variable)
+                    return BindDelegateCall(new BoundVariable(variable, access.Span, variable.ResolvedType), syntax.Arguments, span);
                 if (name.Length > 0) Error("SS3009", $"Module '{imported.Name}' has no exported function '{name}'.{Hint(name, imported.Exports.Select(SymbolName))}", nameToken.Span);
                 return BindError(syntax.Arguments, span);
             }
@@ -318,9 +322,7 @@ internal sealed partial class Binder
             if (user.Kind == UserTypeKind.Interface && FindInterfaceMember(user, name) is { } member)
             {
                 var map = TypeArguments(type);
-                if (arguments.Count != member.ParameterTypes.Count)
-                    Error("SS3003", $"'{member.DeclaringType.Name}.{member.Name}' expects {member.ParameterTypes.Count} argument(s) but got {arguments.Count}.", span);
-                var bound = arguments.Select((a, i) => i < member.ParameterTypes.Count ? BindConverted(a, Substitute(member.ParameterTypes[i], map)) : BindValue(a)).ToArray();
+                var bound = BindConvertedArguments(arguments, member.ParameterTypes.Select(p => Substitute(p, map)).ToArray(), $"'{member.DeclaringType.Name}.{member.Name}'", span);
                 return new BoundInterfaceCall(receiver, member, bound, span, Substitute(member.ReturnType, map));
             }
             if (FindMethod(user, name) is { } method)
@@ -555,7 +557,7 @@ internal sealed partial class Binder
         if (!arity(needed, needed)) return new BoundCollectionCall(operation, arguments, span, result);
         var collection = arguments[0].ResolvedType;
         if (IsError(collection)) return new BoundCollectionCall(operation, arguments, span, result);
-        var element = collection.Kind == SemanticType.String ? TypeSymbol.String : collection.Kind == SemanticType.Matrix ? TypeSymbol.Array(collection.ElementType!) : collection.ElementType;
+        var element = ElementOf(collection);
         bool valid = operation switch
         {
             CollectionOperation.Len => IsCollection(collection),

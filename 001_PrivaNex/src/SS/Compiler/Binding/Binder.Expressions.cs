@@ -86,7 +86,7 @@ internal sealed partial class Binder
         if (FindFunction(name, -1) is { } function) return FunctionValue(function, span);
         if (currentType is not null && FindMethod(currentType, name) is { IsStatic: true } method) return FunctionValue(method, span);
         if (FindConstant(name) is { } constant) return new BoundLiteral(constant.Value, span, TypeSymbol.Double);
-        if (FindUserType(name) is not null || FindModule(name) is not null || IsNamespace(name))
+        if (FindUserType(name) is not null || FindModule(name) is not null || FindNamespace(name) is not null)
         {
             Error("SS3002", $"'{name}' is a type, module or namespace, not a value; use one of its members.", identifier.Span);
             return new BoundError(span, TypeSymbol.Error);
@@ -139,8 +139,7 @@ internal sealed partial class Binder
     {
         var kind = syntax.OperatorToken.Kind;
         var left = BindValue(syntax.Left);
-        var right = BindExpression(syntax.Right, kind is TokenKind.EqualEqual or TokenKind.NotEqual ? left.ResolvedType : null);
-        if (right.ResolvedType.Kind == SemanticType.Unit) { Error("SS3001", "This expression has no value (its type is 'unit').", syntax.Right.Span); right = new BoundError(right.Span, TypeSymbol.Error); }
+        var right = BindValue(syntax.Right, kind is TokenKind.EqualEqual or TokenKind.NotEqual ? left.ResolvedType : null);
         TypeSymbol l = left.ResolvedType, r = right.ResolvedType;
         bool comparison = kind is TokenKind.EqualEqual or TokenKind.NotEqual or TokenKind.Less or TokenKind.LessEqual or TokenKind.Greater or TokenKind.GreaterEqual;
         bool logical = kind is TokenKind.AmpersandAmpersand or TokenKind.PipePipe;
@@ -276,14 +275,7 @@ internal sealed partial class Binder
             Error("SS3001", $"A tuple index must be an integer constant from 0 to {type.ElementTypes.Count - 1}.", syntax.Index.Span);
             return new BoundIndex(target, index, syntax.Span, TypeSymbol.Error);
         }
-        var element = type.Kind switch
-        {
-            SemanticType.Array or SemanticType.List or SemanticType.Vector or SemanticType.Range => type.ElementType,
-            SemanticType.String => TypeSymbol.String,
-            SemanticType.Matrix => TypeSymbol.Array(type.ElementType!),
-            SemanticType.Tensor => type.Shape.Count > 1 ? TypeSymbol.Tensor(type.ElementType!, type.Shape.Skip(1).ToArray()) : type.ElementType,
-            _ => null,
-        };
+        var element = type.Kind is SemanticType.Set or SemanticType.Stream ? null : ElementOf(type);
         var boundIndex = BindConverted(syntax.Index, TypeSymbol.Int);
         if (element is null)
         {
@@ -312,8 +304,7 @@ internal sealed partial class Binder
         var elements = syntax.Elements;
         switch (expected?.Kind)
         {
-            case SemanticType.Optional: return BindArray(syntax, expected.ElementType);
-            case SemanticType.Result: return BindArray(syntax, expected.ElementTypes[0]);
+            case SemanticType.Optional or SemanticType.Result: return BindArray(syntax, Payload(expected));
             case SemanticType.Array or SemanticType.List or SemanticType.Set:
                 return new BoundArray(elements.Select(e => BindConverted(e, expected.ElementType!)).ToArray(), span, expected);
             case SemanticType.Vector:
@@ -390,8 +381,7 @@ internal sealed partial class Binder
 
     private BoundExpression BindTuple(TupleExpressionSyntax syntax, TypeSymbol? expected)
     {
-        if (expected?.Kind == SemanticType.Optional) expected = expected.ElementType;
-        if (expected?.Kind == SemanticType.Result) expected = expected.ElementTypes[0];
+        if (expected?.Kind is SemanticType.Optional or SemanticType.Result) return BindTuple(syntax, Payload(expected));
         if (expected?.Kind == SemanticType.Tuple && expected.ElementTypes.Count == syntax.Elements.Count)
             return new BoundArray(syntax.Elements.Select((e, i) => BindConverted(e, expected.ElementTypes[i])).ToArray(), syntax.Span, expected);
         var items = syntax.Elements.Select(e => BindValue(e)).ToArray();
@@ -413,25 +403,27 @@ internal sealed partial class Binder
             return new BoundError(span, TypeSymbol.Error);
         }
         var constructor = user.Methods.FirstOrDefault(m => m.IsConstructor);
-        bool inferArguments = syntax.Type.TypeArguments.Count == 0 && user.TypeParameters.Count > 0;
-        var map = inferArguments ? new Dictionary<string, TypeSymbol>(comparer) : TypeArguments(type);
+        string what;
         if (constructor is not null)
         {
             if (constructor.Access == AccessModifier.Private && currentType != user) Error("SS3017", $"The constructor of '{user.Name}' is private.", syntax.Type.Span);
-            var arguments = BindArguments(constructor, 1, [], syntax.Arguments, map, span, $"The constructor of '{user.Name}'");
-            if (inferArguments) type = TypeSymbol.User(user, user.TypeParameters.Keys.Select(k => map.TryGetValue(k, out var t) ? t : TypeSymbol.TypeParameter(k)).ToArray());
-            return new BoundObjectCreation(user, constructor, arguments, span, type);
+            what = $"The constructor of '{user.Name}'";
         }
-        var fields = FieldChain(user);
-        if (syntax.Arguments.Count == 0 || !positional.TryGetValue(user, out var made)) 
+        else if (syntax.Arguments.Count > 0 && positional.TryGetValue(user, out var made))
+        {
+            // No constructor declared: the made-up one sets the instance fields in order (base fields first).
+            constructor = made.Symbol;
+            what = $"'new {user.Name}(...)' (one argument per field: {string.Join(", ", constructor.Parameters.Skip(1).Select(p => p.Name))})";
+        }
+        else
         {
             if (syntax.Arguments.Count > 0) Error("SS3003", $"Type '{user.Name}' has no constructor taking {syntax.Arguments.Count} argument(s).", span);
             return new BoundObjectCreation(user, null, syntax.Arguments.Select(a => BindValue(a)).ToArray(), span, type);
         }
-        // No constructor declared: the made-up one sets the instance fields in order (base fields first).
-        var values = BindArguments(made.Symbol, 1, [], syntax.Arguments, map, span, $"'new {user.Name}(...)' (one argument per field: {string.Join(", ", fields.Select(f => f.Name))})");
-        if (inferArguments) type = TypeSymbol.User(user, user.TypeParameters.Keys.Select(k => map.TryGetValue(k, out var t) ? t : TypeSymbol.TypeParameter(k)).ToArray());
-        return new BoundObjectCreation(user, made.Symbol, values, span, type);
+        bool inferArguments = syntax.Type.TypeArguments.Count == 0 && user.TypeParameters.Count > 0;
+        var map = inferArguments ? new Dictionary<string, TypeSymbol>(comparer) : TypeArguments(type);
+        var arguments = BindArguments(constructor, 1, [], syntax.Arguments, map, span, what);
+        return new BoundObjectCreation(user, constructor, arguments, span, inferArguments ? Substitute(type, map) : type);
     }
 
     private BoundExpression BindSwitchExpression(SwitchExpressionSyntax syntax, TypeSymbol? expected)
@@ -473,13 +465,7 @@ internal sealed partial class Binder
     /// <summary>`a?.b`: binds `access` on a compiler variable holding the payload of an Optional or Result.</summary>
     private BoundExpression BindConditional(BoundExpression target, Func<BoundExpression, BoundExpression> access, SourceSpan span)
     {
-        var type = target.ResolvedType;
-        var payload = type.Kind switch
-        {
-            SemanticType.Optional => type.ElementType!,
-            SemanticType.Result => type.ElementTypes[0],
-            _ => type,
-        };
+        var payload = Payload(target.ResolvedType);
         var variable = new VariableSymbol($"<payload{++temporaries}>", payload, target.Span, true);
         var inner = access(new BoundVariable(variable, target.Span, payload));
         var result = inner.ResolvedType;

@@ -114,17 +114,9 @@ internal sealed partial class Binder
     {
         var saved = scope;
         if (newScope) scope = new Scope(scope, comparer);
-        // Local functions are visible in their whole block (so they may call each other).
-        foreach (var declaration in block.Statements.OfType<FunctionDeclarationSyntax>())
-        {
-            if (!syntaxInfos.TryGetValue(declaration, out var known)) DeclareFunction(declaration, scope, module);
-            else if (known.Symbol.ExtensionMemberKind is ExtensionMemberKind.None or ExtensionMemberKind.ExtensionMethod)
-            {
-                // Bound again (a recursive function whose return type became known): declare it in the new scope.
-                if (!scope.Functions.TryGetValue(declaration.Identifier.Text, out var list)) scope.Functions[declaration.Identifier.Text] = list = [];
-                if (!list.Contains(known.Symbol)) list.Add(known.Symbol);
-            }
-        }
+        // Local functions are visible in their whole block (so they may call each other). A block bound
+        // again (its function's return type became known) declares them afresh, in the new scope.
+        foreach (var declaration in block.Statements.OfType<FunctionDeclarationSyntax>()) DeclareFunction(declaration, scope, module);
         var statements = new List<BoundStatement>(block.Statements.Count);
         foreach (var statement in block.Statements) statements.Add(BindStatement(statement));
         scope = saved;
@@ -140,10 +132,12 @@ internal sealed partial class Binder
 
     private BoundExpression BindCondition(ExpressionSyntax syntax) => BindConverted(syntax, TypeSymbol.Bool);
 
+    /// <summary>`let`, `const` and `readonly` declare variables that are bound once.</summary>
+    private static bool BindsOnce(TokenKind? modifier) => modifier is TokenKind.LetKeyword or TokenKind.ConstKeyword or TokenKind.ReadonlyKeyword;
+
     private BoundVariableDeclaration BindVariableDeclaration(VariableDeclarationSyntax syntax)
     {
         var modifier = syntax.ModifierKeyword?.Kind;
-        bool readOnly = modifier is TokenKind.LetKeyword or TokenKind.ConstKeyword or TokenKind.ReadonlyKeyword;
         var declared = syntax.DeclaredType is null ? null : BindType(syntax.DeclaredType);
         BoundExpression initializer;
         if (syntax.Initializer is not null)
@@ -162,7 +156,7 @@ internal sealed partial class Binder
             Error("SS3014", $"Cannot infer the type of '{syntax.Identifier.Text}' from 'null'; give it a type such as 'int?'.", syntax.Identifier.Span);
             type = TypeSymbol.Error;
         }
-        var variable = new VariableSymbol(syntax.Identifier.Text, type, syntax.Identifier.Span, readOnly, modifier == TokenKind.ConstKeyword);
+        var variable = new VariableSymbol(syntax.Identifier.Text, type, syntax.Identifier.Span, BindsOnce(modifier), modifier == TokenKind.ConstKeyword);
         Declare(variable);
         return new BoundVariableDeclaration(variable, initializer, syntax.Span);
     }
@@ -172,7 +166,7 @@ internal sealed partial class Binder
     {
         var value = BindValue(syntax.Initializer);
         var type = value.ResolvedType;
-        bool readOnly = syntax.ModifierKeyword?.Kind is TokenKind.LetKeyword or TokenKind.ConstKeyword or TokenKind.ReadonlyKeyword;
+        var modifier = syntax.ModifierKeyword?.Kind;
         var temporary = new VariableSymbol($"<destructure{++temporaries}>", type, syntax.Initializer.Span, true);
         var declarations = new List<BoundVariableDeclaration> { new(temporary, value, syntax.Span) };
         if (type.Kind == SemanticType.Tuple && type.ElementTypes.Count != syntax.Names.Count)
@@ -186,7 +180,7 @@ internal sealed partial class Binder
             var elementType = type.Kind == SemanticType.Tuple ? (i < type.ElementTypes.Count ? type.ElementTypes[i] : TypeSymbol.Error)
                 : type.ElementType ?? TypeSymbol.Error;
             var read = new BoundIndex(new BoundVariable(temporary, name.Span, type), new BoundLiteral(i, name.Span, TypeSymbol.Int), name.Span, elementType);
-            var variable = new VariableSymbol(name.Text, elementType, name.Span, readOnly, syntax.ModifierKeyword?.Kind == TokenKind.ConstKeyword);
+            var variable = new VariableSymbol(name.Text, elementType, name.Span, BindsOnce(modifier), modifier == TokenKind.ConstKeyword);
             Declare(variable);
             declarations.Add(new BoundVariableDeclaration(variable, read, syntax.Span));
         }
@@ -197,15 +191,7 @@ internal sealed partial class Binder
     {
         var collection = BindValue(syntax.Collection);
         var type = collection.ResolvedType;
-        var element = type.Kind switch
-        {
-            SemanticType.Array or SemanticType.List or SemanticType.Set or SemanticType.Vector or SemanticType.Range or SemanticType.Stream => type.ElementType!,
-            SemanticType.Matrix => TypeSymbol.Array(type.ElementType!),
-            SemanticType.Tensor => type.Shape.Count > 1 ? TypeSymbol.Tensor(type.ElementType!, type.Shape.Skip(1).ToArray()) : type.ElementType!,
-            SemanticType.String => TypeSymbol.String,
-            SemanticType.Error => TypeSymbol.Error,
-            _ => null,
-        };
+        var element = IsError(type) ? TypeSymbol.Error : ElementOf(type);
         if (element is null)
         {
             Error("SS3001", $"Cannot loop over a value of type '{type}'.", syntax.Collection.Span);
@@ -215,7 +201,7 @@ internal sealed partial class Binder
         scope = new Scope(scope, comparer);
         var variable = new VariableSymbol(syntax.Identifier.Text, element, syntax.Identifier.Span);
         Declare(variable);
-        var body = (BoundStatement)BindLoopBody(syntax.Body);
+        var body = BindLoopBody(syntax.Body);
         scope = saved;
         return new BoundFor(variable, collection, body, syntax.Span);
     }
@@ -248,16 +234,17 @@ internal sealed partial class Binder
 
     private BoundStatement BindReturn(ReturnStatementSyntax syntax)
     {
+        BoundExpression[] Values() => syntax.Values.Select(v => BindValue(v)).ToArray();
         if (function is null)
         {
             Error("SS3010", "'return' is only allowed inside a function.", syntax.Span);
-            return new BoundReturn(syntax.Values.Select(v => BindValue(v)).ToArray(), syntax.Span);
+            return new BoundReturn(Values(), syntax.Span);
         }
         var symbol = function.Symbol;
         var name = DisplayName(symbol);
         if (function.InferReturn)
         {
-            var values = syntax.Values.Select(v => BindValue(v)).ToArray();
+            var values = Values();
             var type = values.Length switch
             {
                 0 => TypeSymbol.Unit,
@@ -275,7 +262,7 @@ internal sealed partial class Binder
         if (expected.Kind == SemanticType.Unit)
         {
             if (syntax.Values.Count > 0) Error("SS3010", $"Function '{name}' does not return a value.", syntax.Values[0].Span);
-            return new BoundReturn(syntax.Values.Select(v => BindValue(v)).ToArray(), syntax.Span);
+            return new BoundReturn(Values(), syntax.Span);
         }
         if (syntax.Values.Count == 0)
         {
@@ -286,7 +273,7 @@ internal sealed partial class Binder
         if (expected.Kind == SemanticType.Tuple && expected.ElementTypes.Count == syntax.Values.Count)
             return new BoundReturn(syntax.Values.Select((v, i) => BindConverted(v, expected.ElementTypes[i])).ToArray(), syntax.Span);
         if (!IsError(expected)) Error("SS3010", $"Function '{name}' returns '{expected}', not {syntax.Values.Count} values.", syntax.Span);
-        return new BoundReturn(syntax.Values.Select(v => BindValue(v)).ToArray(), syntax.Span);
+        return new BoundReturn(Values(), syntax.Span);
     }
 
     private BoundStatement BindUnitDeclaration(UnitDeclarationSyntax syntax)
@@ -380,9 +367,9 @@ internal sealed partial class Binder
             {
                 if (StaticTarget(access.Target) is { } target)
                 {
-                    if (target.Type is { } type && staticFields[type].TryGetValue(access.Name.Text, out var field))
+                    if (target.Type is { } type && StaticField(type, access.Name.Text) is { } field)
                         return AssignVariable(field, syntax.Value, access.Name, span);
-                    if (target.Module is { } imported && imported.Exports.OfType<VariableSymbol>().FirstOrDefault(v => comparer.Equals(v.Name, access.Name.Text)) is { } exported)
+                    if (target.Module is { } imported && ExportsOf<VariableSymbol>(imported, access.Name.Text).FirstOrDefault() is { } exported)
                         return AssignVariable(exported, syntax.Value, access.Name, span);
                     Error("SS3016", $"'{access.Name.Text}' cannot be assigned here.", access.Name.Span);
                     return new BoundExpressionStatement(BindValue(syntax.Value), span);
@@ -411,7 +398,7 @@ internal sealed partial class Binder
         if (IsError(type)) return new BoundExpressionStatement(BindValue(valueSyntax), span);
         if (type.UserType is { } user && FindStoredMember(user, name) is { } member)
         {
-            if (member.IsStatic && staticFields[member.DeclaringType].TryGetValue(member.Name, out var global))
+            if (member.IsStatic && StaticField(member.DeclaringType, member.Name) is { } global)
                 return AssignVariable(global, valueSyntax, nameToken, span);
             var value = BindConverted(valueSyntax, Substitute(member.Type, TypeArguments(type)));
             bool inside = InsideType(member.DeclaringType);
@@ -442,7 +429,7 @@ internal sealed partial class Binder
             var call = BindCallWith(setter, [receiver], [valueSyntax], [], Span(nameToken.Span, span), null);
             return new BoundExpressionStatement(call, span);
         }
-        if (type.UserType is not null && FindExtension(ExtensionMemberKind.ExtensionProperty, name, type) is not null || FindStoredMember(type.UserType, name) is not null)
+        if (type.UserType is not null && FindExtension(ExtensionMemberKind.ExtensionProperty, name, type) is not null)
             Error("SS3016", $"Property '{name}' has no setter.", nameToken.Span);
         else Error("SS3009", $"Type '{type}' has no member '{name}'.{Hint(name, MemberNames(type))}", nameToken.Span);
         return new BoundExpressionStatement(BindValue(valueSyntax), span);
@@ -463,13 +450,7 @@ internal sealed partial class Binder
             }
             return new BoundExpressionStatement(BindCallWith(setterSource.Setter, [collection], [target.Index, valueSyntax], [], target.Span, setterSource.Map), span);
         }
-        var element = type.Kind switch
-        {
-            SemanticType.Array or SemanticType.List or SemanticType.Vector => type.ElementType,
-            SemanticType.Matrix => TypeSymbol.Array(type.ElementType!),
-            SemanticType.Tensor => type.Shape.Count > 1 ? TypeSymbol.Tensor(type.ElementType!, type.Shape.Skip(1).ToArray()) : type.ElementType,
-            _ => null,
-        };
+        var element = type.Kind is SemanticType.Array or SemanticType.List or SemanticType.Vector or SemanticType.Matrix or SemanticType.Tensor ? ElementOf(type) : null;
         var index = BindConverted(target.Index, TypeSymbol.Int);
         if (element is null)
         {

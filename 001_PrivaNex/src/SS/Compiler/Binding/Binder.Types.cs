@@ -1,13 +1,34 @@
 /*
- * Types: resolving written types, implicit conversions (numeric widening, T to T? and Result,
- * derived to base type, arrays to vectors and matrices), common types of several values, and
- * generic type parameters (unification, substitution, constraints).
+ * Types: resolving written types, element types of containers, implicit conversions (numeric
+ * widening, T to T? and Result, derived to base type, arrays to vectors and matrices), common types
+ * of several values, and generic type parameters (unification, substitution, constraints).
  */
 namespace SS.Compiler;
 
 internal sealed partial class Binder
 {
     private static bool IsError(TypeSymbol? type) => type is null || type.Kind == SemanticType.Error;
+
+    /// <summary>What an Optional holds, or a Result on success; any other type itself.</summary>
+    private static TypeSymbol Payload(TypeSymbol type) => type.Kind switch
+    {
+        SemanticType.Optional => type.ElementType!,
+        SemanticType.Result => type.ElementTypes[0],
+        _ => type,
+    };
+
+    /// <summary>
+    /// The type of one element of a container, as a loop or an index reads it: a row of a matrix, a
+    /// one-character string of a string; null for a type that holds no elements.
+    /// </summary>
+    private static TypeSymbol? ElementOf(TypeSymbol type) => type.Kind switch
+    {
+        SemanticType.Array or SemanticType.List or SemanticType.Set or SemanticType.Vector or SemanticType.Range or SemanticType.Stream => type.ElementType,
+        SemanticType.String => TypeSymbol.String,
+        SemanticType.Matrix => TypeSymbol.Array(type.ElementType!),
+        SemanticType.Tensor => type.Shape.Count > 1 ? TypeSymbol.Tensor(type.ElementType!, type.Shape.Skip(1).ToArray()) : type.ElementType,
+        _ => null,
+    };
 
     private TypeSymbol BindType(TypeSyntax syntax)
     {
@@ -228,8 +249,7 @@ internal sealed partial class Binder
             return false;
         }
         if (!ContainsTypeParameter(declared)) return true;
-        if (declared.Kind == SemanticType.Optional && actual.Kind != SemanticType.Optional) return Unify(declared.ElementType!, actual, map);
-        if (declared.Kind == SemanticType.Result && actual.Kind != SemanticType.Result) return Unify(declared.ElementTypes[0], actual, map);
+        if (declared.Kind is SemanticType.Optional or SemanticType.Result && actual.Kind != declared.Kind) return Unify(Payload(declared), actual, map);
         if (declared.Kind != actual.Kind)
             return declared.Kind is SemanticType.Vector or SemanticType.Matrix or SemanticType.Array && actual.Kind is SemanticType.Vector or SemanticType.Array or SemanticType.Matrix
                 && actual.ElementType is not null && Unify(declared.ElementType!, actual.Kind == SemanticType.Array && declared.Kind == SemanticType.Matrix ? actual.ElementType.ElementType ?? actual.ElementType : actual.ElementType, map);
@@ -287,8 +307,7 @@ internal sealed partial class Binder
         _ => true,
     };
 
-    /// <summary>Type parameter constraints that hold for a numeric type parameter (`T: numeric` allows arithmetic).</summary>
-    private bool IsNumericParameter(TypeSymbol type) =>
-        type.Kind == SemanticType.TypeParameter && function?.Symbol.TypeParameters.TryGetValue(type.ParameterName, out var constraint) == true && constraint == "numeric"
-        || type.Kind == SemanticType.TypeParameter && currentType?.TypeParameters.TryGetValue(type.ParameterName, out var typeConstraint) == true && typeConstraint == "numeric";
+    /// <summary>True for a type parameter of the current function or type constrained `numeric` (which allows arithmetic).</summary>
+    private bool IsNumericParameter(TypeSymbol type) => type.Kind == SemanticType.TypeParameter
+        && (function?.Symbol.TypeParameters.GetValueOrDefault(type.ParameterName) == "numeric" || currentType?.TypeParameters.GetValueOrDefault(type.ParameterName) == "numeric");
 }

@@ -39,7 +39,6 @@ internal sealed class FunctionInfo(FunctionSymbol symbol, ModuleInfo module, Sco
     public Scope Parent { get; } = parent;
     public BlockStatementSyntax? Body { get; } = body;
     public SourceSpan Span { get; } = span;
-    public UserTypeSymbol? Type { get; init; }
     public Dictionary<string, TypeSymbol> TypeParameters { get; init; } = [];
     public bool InferReturn { get; init; }
     public bool ReturnSeen { get; set; }
@@ -60,7 +59,8 @@ internal sealed partial class Binder
     private readonly Dictionary<FunctionSymbol, FunctionInfo> infos = new(ReferenceEqualityComparer.Instance);
     private readonly Dictionary<UserTypeSymbol, Dictionary<string, VariableSymbol>> staticFields = new(ReferenceEqualityComparer.Instance);
     private readonly Dictionary<PropertySymbol, (FunctionSymbol? Get, FunctionSymbol? Set)> accessors = new(ReferenceEqualityComparer.Instance);
-    private readonly Dictionary<UserTypeSymbol, (TypeDeclarationSyntax Syntax, ModuleInfo Module)> typeDeclarations = new(ReferenceEqualityComparer.Instance);
+    private readonly Dictionary<UserTypeSymbol, TypeDeclarationSyntax> typeDeclarations = new(ReferenceEqualityComparer.Instance);
+    /// <summary>The function declared by a syntax node: a function or method declaration, or an accessor's body.</summary>
     private readonly Dictionary<object, FunctionInfo> syntaxInfos = new(ReferenceEqualityComparer.Instance);
     private readonly Dictionary<string, UnitSymbol> units = new(StringComparer.Ordinal);
     /// <summary>Constructors made for types that declare none: `new Point(1, 2)` sets the instance fields in order.</summary>
@@ -125,10 +125,11 @@ internal sealed partial class Binder
     {
         int limit = name.Length <= 2 ? 0 : name.Length <= 4 ? 1 : name.Length <= 7 ? 2 : 3, best = int.MaxValue;
         string? found = null;
+        var lower = name.ToLowerInvariant();
         foreach (var candidate in candidates)
         {
             if (candidate.Length == 0 || candidate[0] == '<' || candidate == name || Math.Abs(candidate.Length - name.Length) > limit) continue;
-            int distance = Distance(name.ToLowerInvariant(), candidate.ToLowerInvariant());
+            int distance = Distance(lower, candidate.ToLowerInvariant());
             if (distance <= limit && distance < best) (best, found) = (distance, candidate);
         }
         return found is null ? "" : $" Did you mean '{found}'?";
@@ -167,9 +168,9 @@ internal sealed partial class Binder
         if (!functionsOnly)
         {
             foreach (var name in module.Types.Keys) yield return name;
-            foreach (var constant in SafeConstants()) if (constant.Namespace == "Math") yield return constant.Name;
+            foreach (var constant in StandardConstants.All) if (constant.Namespace == "Math") yield return constant.Name;
         }
-        foreach (var api in SafeBuiltins()) yield return api.Name;
+        foreach (var api in Builtins) yield return api.Name;
     }
 
     private static string SymbolName(object symbol) => symbol switch
@@ -180,17 +181,8 @@ internal sealed partial class Binder
         _ => "",
     };
 
-    private static IEnumerable<StandardApi> SafeBuiltins()
-    {
-        try { return StandardLibrary.PreludeFunctions.Concat(StandardLibrary.MathFunctions).ToArray(); }
-        catch (NotImplementedException) { return []; }
-    }
-
-    private static IEnumerable<StandardConstant> SafeConstants()
-    {
-        try { return StandardConstants.All.ToArray(); }
-        catch (NotImplementedException) { return []; }
-    }
+    /// <summary>The built-in functions callable unqualified.</summary>
+    private static IEnumerable<StandardApi> Builtins => StandardLibrary.PreludeFunctions.Concat(StandardLibrary.MathFunctions);
 
     // ---- Scopes and lookup ----
 
@@ -238,8 +230,11 @@ internal sealed partial class Binder
     }
 
     /// <summary>Exported symbols of the imported modules with this name.</summary>
-    private IEnumerable<T> Exported<T>(string name) where T : class =>
-        module.Imports.SelectMany(item => item.Module.Exports.OfType<T>()).Where(symbol => comparer.Equals(SymbolName(symbol), name));
+    private IEnumerable<T> Exported<T>(string name) where T : class => module.Imports.SelectMany(item => ExportsOf<T>(item.Module, name));
+
+    /// <summary>Exported symbols of one module with this name.</summary>
+    private IEnumerable<T> ExportsOf<T>(ModuleInfo owner, string name) where T : class =>
+        owner.Exports.OfType<T>().Where(symbol => comparer.Equals(SymbolName(symbol), name));
 
     private ModuleInfo? FindModule(string name) =>
         module.Imports.Where(item => comparer.Equals(item.Binding, name)).Select(item => item.Module).FirstOrDefault();
@@ -249,7 +244,7 @@ internal sealed partial class Binder
         if (module.Types.TryGetValue(name, out var type)) return type;
         int dot = name.IndexOf('.');
         if (dot > 0 && FindModule(name[..dot]) is { } qualified)
-            return qualified.Types.TryGetValue(name[(dot + 1)..], out type) && qualified.Exports.Contains(type) ? type : null;
+            return ExportsOf<UserTypeSymbol>(qualified, name[(dot + 1)..]).FirstOrDefault();
         return Exported<UserTypeSymbol>(name).FirstOrDefault();
     }
 
@@ -257,27 +252,19 @@ internal sealed partial class Binder
     private IEnumerable<FunctionSymbol> Extensions() =>
         module.Extensions.Concat(module.Imports.SelectMany(item => item.Module.Extensions.Where(item.Module.Exports.Contains)));
 
-    private bool IsNamespace(string name)
-    {
-        try { return StandardLibrary.Namespaces.Any(item => comparer.Equals(item, name)); }
-        catch (NotImplementedException) { return false; }
-    }
+    /// <summary>The standard namespace with this name as it is declared ("Math" for `math` when identifiers are case-insensitive).</summary>
+    private string? FindNamespace(string name) => StandardLibrary.Namespaces.FirstOrDefault(item => comparer.Equals(item, name));
 
     private StandardApi? FindBuiltin(string name)
     {
-        try
-        {
-            if (StandardLibrary.TryGetPreludeFunction(name, out var api) || StandardLibrary.TryGetMathFunction(name, out api)) return api;
-        }
-        catch (NotImplementedException) { return null; }
-        return insensitive ? SafeBuiltins().FirstOrDefault(item => comparer.Equals(item.Name, name)) : null;
+        if (StandardLibrary.TryGetPreludeFunction(name, out var api) || StandardLibrary.TryGetMathFunction(name, out api)) return api;
+        return insensitive ? Builtins.FirstOrDefault(item => comparer.Equals(item.Name, name)) : null;
     }
 
     private StandardConstant? FindConstant(string name)
     {
-        try { if (StandardConstants.TryGetPrelude(name, out var constant)) return constant; }
-        catch (NotImplementedException) { return null; }
-        return insensitive ? SafeConstants().FirstOrDefault(item => item.Namespace == "Math" && comparer.Equals(item.Name, name)) : null;
+        if (StandardConstants.TryGetPrelude(name, out var constant)) return constant;
+        return insensitive ? StandardConstants.All.FirstOrDefault(item => item.Namespace == "Math" && comparer.Equals(item.Name, name)) : null;
     }
 
     private UnitSymbol? FindUnit(string name) => units.TryGetValue(name, out var unit) || Units.TryGet(name, out unit) ? unit : null;
@@ -302,7 +289,7 @@ internal sealed partial class Binder
             type.TypeParameters = TypeParameterConstraints(syntax.TypeParameters);
             if (item.Types.ContainsKey(name)) { Error("SS3007", $"Type '{name}' is already declared.", syntax.Name.Span); continue; }
             item.Types[name] = type;
-            typeDeclarations[type] = (syntax, item);
+            typeDeclarations[type] = syntax;
             staticFields[type] = new(comparer);
             if (type.IsExported) item.Exports.Add(type);
         }
@@ -340,7 +327,7 @@ internal sealed partial class Binder
     {
         foreach (var type in item.Types.Values)
         {
-            var (syntax, _) = typeDeclarations[type];
+            var syntax = typeDeclarations[type];
             currentType = type;
             typeParameters = TypeParameterTypes(type.TypeParameters, new(comparer), comparer);
             DeclareBaseTypes(type, syntax);
@@ -439,8 +426,9 @@ internal sealed partial class Binder
     private FunctionSymbol Accessor(UserTypeSymbol type, string name, IReadOnlyList<VariableSymbol> parameters, TypeSymbol returnType, MemberDeclarationSyntax member, BlockStatementSyntax body, ModuleInfo item)
     {
         var symbol = new FunctionSymbol(type.Name + "." + name, parameters, returnType, member.Name.Span) { DeclaringType = type };
-        var info = new FunctionInfo(symbol, item, item.Globals, body, member.Span) { Type = type, TypeParameters = typeParameters };
+        var info = new FunctionInfo(symbol, item, item.Globals, body, member.Span) { TypeParameters = typeParameters };
         infos[symbol] = info;
+        syntaxInfos[body] = info;
         return symbol;
     }
 
@@ -465,7 +453,7 @@ internal sealed partial class Binder
             TypeParameters = constraints, IsExternal = syntax.ExternalKeyword is not null,
         };
         type.Methods.Add(symbol);
-        var info = new FunctionInfo(symbol, item, item.Globals, syntax.Body, method.Span) { Type = type, TypeParameters = typeParameters, InferReturn = infer };
+        var info = new FunctionInfo(symbol, item, item.Globals, syntax.Body, method.Span) { TypeParameters = typeParameters, InferReturn = infer };
         infos[symbol] = info;
         syntaxInfos[method] = info;
         typeParameters = outer;
@@ -485,7 +473,7 @@ internal sealed partial class Binder
     {
         foreach (var type in item.Types.Values)
         {
-            var (syntax, _) = typeDeclarations[type];
+            var syntax = typeDeclarations[type];
             if (type.Kind is UserTypeKind.Class or UserTypeKind.Struct or UserTypeKind.Record)
             {
                 var methods = type.AllMethods.Where(m => !m.IsConstructor && !m.IsStatic).ToList();
@@ -531,7 +519,7 @@ internal sealed partial class Binder
         var parameters = fields.Select(f => new VariableSymbol(f.Name, f.Type, f.DeclarationSpan)).ToArray();
         var symbol = new FunctionSymbol(type.Name + "." + type.Name, [receiver, .. parameters], TypeSymbol.Unit, span) { DeclaringType = type, IsConstructor = true };
         var body = new BoundBlock(fields.Select((f, i) => (BoundStatement)new BoundFieldAssignment(new BoundVariable(receiver, span, self), f, new BoundVariable(parameters[i], span, f.Type), span)).ToArray(), span);
-        var info = new FunctionInfo(symbol, item, item.Globals, null, syntax.Span) { Type = type, State = 2, Bound = body };
+        var info = new FunctionInfo(symbol, item, item.Globals, null, syntax.Span) { State = 2, Bound = body };
         infos[symbol] = info;
         positional[type] = info;
     }
@@ -594,7 +582,7 @@ internal sealed partial class Binder
             IsExternal = syntax.ExternalKeyword is not null, IsExtension = receiver, TypeParameters = constraints,
             ExtensionMemberKind = kind, ExtensionMemberName = memberName, DeclaringType = declaringType, IsStatic = declaringType is not null || kind == ExtensionMemberKind.StaticMethod,
         };
-        var info = new FunctionInfo(symbol, item, target, syntax.Body, syntax.Span) { TypeParameters = typeParameters, InferReturn = infer, Type = declaringType };
+        var info = new FunctionInfo(symbol, item, target, syntax.Body, syntax.Span) { TypeParameters = typeParameters, InferReturn = infer };
         typeParameters = outer;
         infos[symbol] = info;
         syntaxInfos[syntax] = info;
@@ -628,8 +616,10 @@ internal sealed partial class Binder
             info.Bound = BindBody(info);
             if (info.InferReturn && info.NeedsRebind && info.Symbol.ReturnType.Kind != SemanticType.Error)
             {
-                // A recursive call was bound before the return type was known: bind again now that it is.
-                diagnostics.RemoveAll(d => diagnostics.IndexOf(d) >= mark && Within(d.Span, info.Span));
+                // A recursive call was bound before the return type was known: bind again, starting from
+                // the type inferred so far (its diagnostics are reported again).
+                for (int i = diagnostics.Count - 1; i >= mark; i--)
+                    if (Within(diagnostics[i].Span, info.Span)) diagnostics.RemoveAt(i);
                 info.NeedsRebind = false;
                 info.Bound = BindBody(info);
             }
@@ -649,13 +639,13 @@ internal sealed partial class Binder
         module = info.Module;
         scope = new Scope(info.Parent, comparer);
         function = info;
-        currentType = info.Type;
+        currentType = info.Symbol.DeclaringType;
         typeParameters = info.TypeParameters;
         loopDepth = breakDepth = 0;
         var symbol = info.Symbol;
         thisVariable = symbol.DeclaringType is not null && !symbol.IsStatic && symbol.Parameters.Count > 0 ? symbol.Parameters[0] : null;
         foreach (var parameter in symbol.Parameters) Declare(parameter);
-        if (info.InferReturn) { info.ReturnSeen = false; symbol.ReturnType = TypeSymbol.Error; }
+        if (info.InferReturn) info.ReturnSeen = false; // a second pass keeps the type the first one inferred
         if (info.Body is null) return new BoundBlock([], info.Span);
         var body = BindBlock(info.Body, newScope: false);
         if (info.InferReturn && !info.ReturnSeen) symbol.ReturnType = TypeSymbol.Unit;
@@ -699,6 +689,7 @@ internal sealed partial class Binder
         scope = item.Globals;
         function = null; currentType = null; thisVariable = null; loopDepth = breakDepth = 0;
         typeParameters = new(comparer);
+        var topLevel = Save();
         var statements = new List<BoundStatement>();
         foreach (var syntax in item.Root.Statements)
         {
@@ -706,7 +697,7 @@ internal sealed partial class Binder
             catch (Exception exception) when (exception is not OutOfMemoryException)
             {
                 Internal(exception, syntax.Span);
-                (module, scope, function, currentType, thisVariable, loopDepth, breakDepth) = (item, item.Globals, null, null, null, 0, 0);
+                Restore(topLevel);
             }
         }
         foreach (var info in item.Pending)
@@ -727,8 +718,9 @@ internal sealed partial class Binder
                 if (syntaxInfos.TryGetValue(declaration, out var info)) statements.Add(new PendingFunction(info));
                 break;
             case TypeDeclarationSyntax declaration:
-                var type = module.Types.Values.FirstOrDefault(t => typeDeclarations[t].Syntax == (object)declaration);
-                if (type is not null) BindTypeDeclaration(type, declaration, statements);
+                // A second declaration of a name declares nothing (DeclareTypes reported it).
+                if (module.Types.TryGetValue(declaration.Name.Text, out var type) && ReferenceEquals(typeDeclarations[type], declaration))
+                    BindTypeDeclaration(type, declaration, statements);
                 break;
             case VariableDeclarationSyntax declaration:
                 var bound = BindVariableDeclaration(declaration);
@@ -752,11 +744,8 @@ internal sealed partial class Binder
             if (syntaxInfos.TryGetValue(method, out var info)) { module.Pending.Add(info); statements.Add(new PendingFunction(info)); }
         if (positional.TryGetValue(type, out var made)) statements.Add(new PendingFunction(made));
         foreach (var member in syntax.Fields)
-            foreach (var accessor in infos.Values.Where(i => i.Type == type && i.Span == member.Span).ToList())
-            {
-                module.Pending.Add(accessor);
-                statements.Add(new PendingFunction(accessor));
-            }
+            foreach (var body in new[] { member.Getter?.Body, member.Setter?.Body })
+                if (body is not null && syntaxInfos.TryGetValue(body, out var accessor)) { module.Pending.Add(accessor); statements.Add(new PendingFunction(accessor)); }
         foreach (var member in syntax.Fields)
         {
             MemberSymbol? symbol = member.Kind switch
