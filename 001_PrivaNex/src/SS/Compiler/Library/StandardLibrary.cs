@@ -194,7 +194,7 @@ public static class StandardLibrary
 
     private static readonly Dictionary<string, StandardApi[]> ByNamespace = Groups.ToDictionary(
         group => group.Namespace,
-        group => group.Namespace == "Math" ? [.. group.Apis, .. StandardConstants.All.Select(ConstantApi)] : group.Apis,
+        group => group.Apis.Concat(StandardConstants.All.Where(constant => constant.Namespace == group.Namespace).Select(ConstantApi)).ToArray(),
         StringComparer.Ordinal);
     private static readonly Dictionary<string, StandardApi> MathApis = Groups[0].Apis.ToDictionary(api => api.Name, StringComparer.Ordinal);
     private static readonly Dictionary<string, StandardApi> Prelude = Groups.Skip(1).SelectMany(group => group.Apis).ToDictionary(api => api.Name, StringComparer.Ordinal);

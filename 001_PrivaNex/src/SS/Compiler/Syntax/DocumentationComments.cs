@@ -5,12 +5,7 @@
  */
 namespace SS.Compiler;
 
-public sealed class DocumentationEntry(string name, SourceSpan declarationSpan, string? markdown)
-{
-    public string Name { get; } = name;
-    public SourceSpan DeclarationSpan { get; } = declarationSpan;
-    public string? Markdown { get; } = markdown;
-}
+public sealed record DocumentationEntry(string Name, SourceSpan DeclarationSpan, string? Markdown);
 
 public sealed record DocumentationResult(IReadOnlyList<DocumentationEntry> Entries);
 

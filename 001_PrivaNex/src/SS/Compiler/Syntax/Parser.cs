@@ -59,7 +59,7 @@ public sealed class Parser(LexResult lexResult)
         IReadOnlyList<SyntaxToken> tokens = lexed.Tokens;
         if (tokens.Count > 0 && tokens[^1].Kind == EndOfFile) return tokens;
         var end = tokens.Count > 0 ? tokens[^1].Span.End : new SourcePosition(0, 1, 1, lexed.SourceName);
-        return [.. tokens, new SyntaxToken(EndOfFile, "", new SourceSpan(end, end))];
+        return [.. tokens, Synthetic(EndOfFile, end)];
     }
 
     // ---- Token helpers ----
@@ -99,8 +99,8 @@ public sealed class Parser(LexResult lexResult)
     }
 
     private static SourceSpan Empty(SourcePosition at) => new(at, at);
-    private SyntaxToken Missing(TokenKind kind) => new(kind, "", Empty(PreviousEnd));
     private static SyntaxToken Synthetic(TokenKind kind, SourcePosition at, string text = "") => new(kind, text, Empty(at));
+    private SyntaxToken Missing(TokenKind kind) => Synthetic(kind, PreviousEnd);
 
     /// <summary>Where to report an unexpected token: the token itself when on the same line, else just after the previous one.</summary>
     private SourceSpan ErrorSpan => AtEnd || NewLineBefore(position) ? Empty(PreviousEnd) : Current.Span;
@@ -131,6 +131,8 @@ public sealed class Parser(LexResult lexResult)
     }
 
     private bool AtVariableModifier => Current.Kind is LetKeyword or VarKeyword or ConstKeyword or ReadonlyKeyword;
+    /// <summary>At a name that a declaration's `=`, `;`, `}`, end of file or line break follows.</summary>
+    private bool AtDeclaredName => At(Identifier) && (Peek(1).Kind is Equal or Semicolon or CloseBrace or EndOfFile || NewLineBefore(position + 1));
     private bool AtTypeStart => At(Identifier) || IsTypeKeyword(Current.Kind) || At(OpenParen);
     private bool AtExternalFunction => At(Identifier) && Current.Text == "external" && Peek(1).Kind == FunctionKeyword;
     private static bool IsKeyword(TokenKind kind) => kind is >= IntKeyword and <= SetKeyword;
@@ -358,16 +360,16 @@ public sealed class Parser(LexResult lexResult)
     {
         if (At(OpenBrace)) return ParseBlock();
         ReportExpected("'{'");
-        return EmptyBlock(PreviousEnd);
+        return SyntheticBlock([], Empty(PreviousEnd));
     }
 
-    private static BlockStatementSyntax EmptyBlock(SourcePosition at) =>
-        new(Synthetic(OpenBrace, at), [], Synthetic(CloseBrace, at), Empty(at));
+    /// <summary>A block the parser makes up around statements: its braces are empty tokens at the span's ends.</summary>
+    private static BlockStatementSyntax SyntheticBlock(IReadOnlyList<StatementSyntax> statements, SourceSpan span) =>
+        new(Synthetic(OpenBrace, span.Start), statements, Synthetic(CloseBrace, span.End), span);
 
     /// <summary>`=> e` as a body: a synthetic block holding `return e`.</summary>
     private static BlockStatementSyntax ReturnBlock(ExpressionSyntax expression) =>
-        new(Synthetic(OpenBrace, expression.Span.Start), [new ReturnStatementSyntax([expression], expression.Span)],
-            Synthetic(CloseBrace, expression.Span.End), expression.Span);
+        SyntheticBlock([new ReturnStatementSyntax([expression], expression.Span)], expression.Span);
 
     private StatementSyntax ParseUnitDeclaration()
     {
@@ -471,8 +473,7 @@ public sealed class Parser(LexResult lexResult)
                 ExpressionSyntax? value = label.Kind == CaseKeyword ? ParseExpression() : null;
                 SyntaxToken colon = Expect(Colon, ":");
                 List<StatementSyntax> statements = ParseStatements(topLevel: false, inSwitch: true);
-                SourceSpan bodySpan = SpanFrom(colon.Span.End);
-                var body = new BlockStatementSyntax(Synthetic(OpenBrace, bodySpan.Start), statements, Synthetic(CloseBrace, bodySpan.End), bodySpan);
+                BlockStatementSyntax body = SyntheticBlock(statements, SpanFrom(colon.Span.End));
                 sections.Add(new SwitchSectionSyntax(value, body, SpanFrom(label.Span.Start)));
             }
             depth = savedDepth;
@@ -561,7 +562,7 @@ public sealed class Parser(LexResult lexResult)
     {
         SourcePosition start = (export ?? modifier ?? Current).Span.Start;
         TypeSyntax? type = null;
-        bool nameFirst = At(Identifier) && (Peek(1).Kind is Equal or Colon or Semicolon or CloseBrace or EndOfFile || NewLineBefore(position + 1));
+        bool nameFirst = AtDeclaredName || (At(Identifier) && Peek(1).Kind == Colon);
         if (!nameFirst && AtTypeStart) type = ParseType();
         SyntaxToken name = ExpectIdentifier();
         if (type is null && name.Text.Length > 0 && Accept(Colon)) type = ParseType();
@@ -576,15 +577,11 @@ public sealed class Parser(LexResult lexResult)
         if (!AtTypeStart) return null;
         int saved = position;
         TypeSyntax? type = TryParseType();
-        if (type is not null && At(Identifier) && !NewLineBefore(position))
+        if (type is not null && AtDeclaredName && !NewLineBefore(position))
         {
-            int after = position + 1;
-            if (tokens[after].Kind is Equal or Semicolon or CloseBrace or EndOfFile || NewLineBefore(after))
-            {
-                SyntaxToken name = Next();
-                ExpressionSyntax? initializer = Accept(Equal) ? ParseExpression() : null;
-                return new VariableDeclarationSyntax(export, null, type, name, initializer, SpanFrom((export ?? tokens[saved]).Span.Start));
-            }
+            SyntaxToken name = Next();
+            ExpressionSyntax? initializer = Accept(Equal) ? ParseExpression() : null;
+            return new VariableDeclarationSyntax(export, null, type, name, initializer, SpanFrom((export ?? tokens[saved]).Span.Start));
         }
         position = saved;
         return null;
@@ -644,7 +641,7 @@ public sealed class Parser(LexResult lexResult)
             ExpressionSyntax expression = ParseExpression();
             return (expression, ReturnBlock(expression));
         }
-        return (null, EmptyBlock(PreviousEnd));
+        return (null, SyntheticBlock([], Empty(PreviousEnd)));
     }
 
     private List<TypeParameterSyntax> ParseTypeParameters()
@@ -677,10 +674,9 @@ public sealed class Parser(LexResult lexResult)
         depth++;
         while (!At(CloseParen) && !AtEnd)
         {
-            int before = position;
-            if (!(At(Identifier) || At(ThisKeyword) || IsTypeKeyword(Current.Kind) || At(OpenParen))) break;
+            if (!AtTypeStart && !At(ThisKeyword)) break;
             parameters.Add(ParseParameter());
-            if (!Accept(Comma) || position == before) break;
+            if (!Accept(Comma)) break;
         }
         depth--;
         Expect(CloseParen, ")");
@@ -855,11 +851,11 @@ public sealed class Parser(LexResult lexResult)
         List<ParameterSyntax> parameters = ParseParameterList();
         if (!modifiers.Any(modifier => modifier.Kind == SyntaxKind.StaticKeyword))
         {
-            SourceSpan at = Empty(name.Span.Start);
-            var receiverType = new TypeSyntax(new SyntaxToken(Identifier, typeName.Text, typeName.Span),
-                typeTypeParameters.Select(parameter => new TypeSyntax(new SyntaxToken(Identifier, parameter.Identifier.Text, parameter.Identifier.Span), [], 0, false, [], parameter.Identifier.Span)).ToArray(),
+            SourcePosition at = name.Span.Start;
+            var receiverType = new TypeSyntax(typeName,
+                typeTypeParameters.Select(parameter => new TypeSyntax(parameter.Identifier, [], 0, false, [], parameter.Identifier.Span)).ToArray(),
                 0, false, [], typeName.Span);
-            parameters.Insert(0, new ParameterSyntax(new SyntaxToken(ThisKeyword, "this", at), receiverType, new SyntaxToken(Identifier, "this", at), at));
+            parameters.Insert(0, new ParameterSyntax(Synthetic(ThisKeyword, at, "this"), receiverType, Synthetic(Identifier, at, "this"), Empty(at)));
         }
         var (expressionBody, body) = ParseFunctionBody();
         SourceSpan span = SpanFrom(start);
@@ -895,7 +891,7 @@ public sealed class Parser(LexResult lexResult)
                 else
                 {
                     StatementSyntax statement = ParseSimpleStatement(allowDeclaration: false);
-                    body = new BlockStatementSyntax(Synthetic(OpenBrace, statement.Span.Start), [statement], Synthetic(CloseBrace, statement.Span.End), statement.Span);
+                    body = SyntheticBlock([statement], statement.Span);
                 }
             }
             Accept(Semicolon);
@@ -1154,13 +1150,10 @@ public sealed class Parser(LexResult lexResult)
         Next(); // '('
         depth++;
         List<ExpressionSyntax> arguments = [];
-        if (!At(CloseParen))
+        while (!At(CloseParen))
         {
-            do
-            {
-                if (At(CloseParen)) break;
-                arguments.Add(ParseExpression());
-            } while (Accept(Comma));
+            arguments.Add(ParseExpression());
+            if (!Accept(Comma)) break;
         }
         depth--;
         Expect(CloseParen, ")");
@@ -1199,9 +1192,8 @@ public sealed class Parser(LexResult lexResult)
                 List<ExpressionSyntax> elements = [];
                 while (!At(CloseBracket) && !AtEnd)
                 {
-                    int before = position;
                     elements.Add(ParseExpression());
-                    if (!Accept(Comma) || position == before) break;
+                    if (!Accept(Comma)) break;
                 }
                 depth--;
                 Expect(CloseBracket, "]");
@@ -1234,9 +1226,8 @@ public sealed class Parser(LexResult lexResult)
         bool tuple = At(CloseParen);
         while (!At(CloseParen) && !AtEnd)
         {
-            int before = position;
             elements.Add(ParseExpression());
-            if (!Accept(Comma) || position == before) break;
+            if (!Accept(Comma)) break;
             tuple = true;
         }
         depth--;
