@@ -75,6 +75,15 @@ public class EngineTests
     }
 
     [Fact]
+    public void IntRangeElementsAreIntsThatWrapLikeOtherInts()
+    {
+        const string source = "var s = 2147483647\nfor i in 1..=1 {\n    s = s + i\n}\nfor i in 0..1 {\n    print(i switch { int n => \"int \" + n, _ => \"other\" }, s)\n}";
+        var result = Native(Support.Request(source));
+        Assert.Equal("int 0 -2147483648\n", (string?)result["stdout"]);
+        Assert.Equal("int", (string?)result["inspection"]!["variables"]!["i"]!["type"]);
+    }
+
+    [Fact]
     public void RuntimeErrorNamesTheDocumentItHappenedIn()
     {
         var request = Project(Support.Request(""), "import Shapes\nprint(Shapes.ratio(1, 0))",

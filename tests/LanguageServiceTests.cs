@@ -59,6 +59,7 @@ public class LanguageServiceTests
     [InlineData("import Geo as G\nG.", "square", "square")]
     [InlineData("let name: string? = \"a\"\nname?.", "Length", "contains")]
     [InlineData("class Point {\n    public int x = 0\n}\nfunction norm(this Point p) -> int => p.x\nfunction get Twice(this Point p) -> int => p.x * 2\nlet p = new Point()\np.", "norm", "Twice")]
+    [InlineData("class Point {\n    public int x = 0\n}\nfunction Point.make(int x) -> Point => new Point()\nfunction get Point.Zero() -> Point => new Point()\nlet p = Point.", "make", "Zero")]
     public void CompletionOffersMembersAfterADot(string text, string first, string second)
     {
         var labels = Labels(Ask("textDocument/completion", text, library: Library));
@@ -168,6 +169,40 @@ public class LanguageServiceTests
             Assert.True(Support.Compile(Apply(text, action!["edit"]!["changes"]![MainUri]!.AsArray())).IsSuccessful, (string)action["title"]!);
         var extract = Ask("textDocument/codeAction", text, "return")!.AsArray().Single(item => (string?)item!["title"] == "Extract method body to RunCore")!;
         Assert.Contains("private int RunCore(int step) {", Apply(text, extract["edit"]!["changes"]![MainUri]!.AsArray()));
+    }
+
+    [Theory]
+    [InlineData("this.count", "Extract interface ICounter")]
+    [InlineData("count + 1", "Extract method body to NextCore")]
+    public void CodeActionsInAConstructorAndOnAnExpressionBodyCompile(string marker, string title)
+    {
+        const string text = "class Counter {\n    private int count = 0\n    public Counter(int start) {\n        this.count = start\n    }\n    public int Next() => count + 1\n}";
+        var actions = Ask("textDocument/codeAction", text, marker)!.AsArray();
+        Assert.Contains(actions, item => (string?)item!["title"] == title);
+        foreach (var action in actions)
+            Assert.True(Support.Compile(Apply(text, action!["edit"]!["changes"]![MainUri]!.AsArray())).IsSuccessful, (string)action["title"]!);
+    }
+
+    [Theory]
+    [InlineData("class Box {\n    public int this[int i] { get => i }\n    public int Size { get => 2 }\n}\nlet b = new Box()\nprint(b[1] + b.Size)", "Size)", "Count", "Count { get => 2 }", "b.Count)")]
+    [InlineData("class Box {\n    public int n = 1\n}\nfunction get Size(this Box b) -> int => b.n\nlet b = new Box()\nprint(b.Size)", "Size)", "Count", "get Count(this Box b)", "b.Count)")]
+    [InlineData("class Box {\n    public int n = 1\n}\nfunction get Box.Size() -> int => 2\nprint(Box.Size)", "Size)", "Count", "get Box.Count()", "Box.Count)")]
+    public void PropertyReferencesAndRenameReachEveryUse(string text, string marker, string newName, string declaration, string use)
+    {
+        Assert.Equal(2, Ask("textDocument/references", text, marker)!.AsArray().Count);
+        var renamed = Apply(text, Ask("textDocument/rename", text, marker, newName: newName)!["changes"]![MainUri]!.AsArray());
+        Assert.Contains(declaration, renamed);
+        Assert.Contains(use, renamed);
+        Assert.True(Support.Compile(renamed).IsSuccessful, renamed);
+    }
+
+    [Fact]
+    public void IndexerUsesRenameTheirReceiverAndCompleteWithoutAccessorNames()
+    {
+        const string text = "class Box {\n    public int this[int i] { get => i }\n}\nlet b = new Box()\nprint(b[1])";
+        var renamed = Apply(text, Ask("textDocument/rename", text, "b[1]", newName: "c")!["changes"]![MainUri]!.AsArray());
+        Assert.Equal("class Box {\n    public int this[int i] { get => i }\n}\nlet c = new Box()\nprint(c[1])", renamed);
+        Assert.Equal(new[] { "this[]" }, Labels(Ask("textDocument/completion", text + "\nb.")));
     }
 
     [Theory]

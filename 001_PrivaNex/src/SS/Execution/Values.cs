@@ -46,7 +46,7 @@ internal sealed class TupleValue(object?[] items)
 internal sealed record RangeValue(long Start, long End, bool IsInclusive, bool IsLong)
 {
     public long Count => Math.Max(0, (IsInclusive ? End + 1 : End) - Start);
-    public object Box(long value) => IsLong ? value : (int)value;
+    public object Box(long value) => IsLong ? value : (object)(int)value;
 }
 
 internal sealed class ObjectValue(UserTypeSymbol type, TypeSymbol? staticType, Dictionary<string, object?> fields)

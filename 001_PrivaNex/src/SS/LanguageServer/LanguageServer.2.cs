@@ -238,9 +238,9 @@ internal sealed partial class LanguageServer
                     });
                 }
 
-                // Only a method with a body that contains the selection can have its body moved
-                // out.
-                var method = type.Methods.FirstOrDefault(item => item.Span.Contains(selection) && item.Function.Body is not null);
+                // Only a method (not a constructor, which has no return type) with a body that
+                // contains the selection can have its body moved out.
+                var method = type.Methods.FirstOrDefault(item => item.Span.Contains(selection) && item.Function.Body is not null && !item.IsConstructor);
                 if (method is not null && insert >= 0)
                 {
                     string implementation = method.SourceName.Text + "Core";

@@ -308,7 +308,7 @@ internal sealed partial class LanguageServer
     /// text, and the span and source are carried through.
     /// </summary>
     private static CompletionCandidate ResolvedMemberCandidate(string typeName, string name, string detail, string kind,
-        SourceSpan span, string? source)
+        SourceSpan span, string source)
     {
         return new CompletionCandidate(name, 5, detail,
             $"Compiler-resolved {kind} `{typeName}.{name}`.", 0, span, source);

@@ -266,7 +266,7 @@ internal sealed partial class Binder
         }
         if (IsError(type)) return new BoundIndex(target, BindValue(syntax.Index), syntax.Span, TypeSymbol.Error);
         if (IndexerOf(type) is { } indexer)
-            return BindCallWith(indexer.Getter, [target], [syntax.Index], [], syntax.Span, indexer.Map);
+            return BindCallWith(indexer.Getter, [target], [syntax.Index], [], new SourceSpan(syntax.Target.Span.End, syntax.Span.End), indexer.Map);
         if (type.Kind == SemanticType.Tuple)
         {
             var index = BindValue(syntax.Index);

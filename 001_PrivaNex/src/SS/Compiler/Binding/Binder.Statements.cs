@@ -448,7 +448,7 @@ internal sealed partial class Binder
                 Error("SS3016", $"The indexer of '{type}' is read-only.", target.Span);
                 return new BoundExpressionStatement(BindValue(valueSyntax), span);
             }
-            return new BoundExpressionStatement(BindCallWith(setterSource.Setter, [collection], [target.Index, valueSyntax], [], target.Span, setterSource.Map), span);
+            return new BoundExpressionStatement(BindCallWith(setterSource.Setter, [collection], [target.Index, valueSyntax], [], indexSpan, setterSource.Map), span);
         }
         var element = type.Kind is SemanticType.Array or SemanticType.List or SemanticType.Vector or SemanticType.Matrix or SemanticType.Tensor ? ElementOf(type) : null;
         var index = BindConverted(target.Index, TypeSymbol.Int);

@@ -398,9 +398,9 @@ internal sealed partial class Binder
                     var receiver = new VariableSymbol("this", self, member.Name.Span, true);
                     FunctionSymbol? getter = null, setter = null;
                     if (member.Getter?.Body is { } getBody)
-                        getter = Accessor(type, "get_" + name, [receiver], memberType, member, getBody, item);
+                        getter = Accessor(type, name, [receiver], memberType, member, getBody, item);
                     if (member.Setter?.Body is { } setBody)
-                        setter = Accessor(type, "set_" + name, [receiver, new VariableSymbol("value", memberType, member.Setter.Keyword.Span)], TypeSymbol.Unit, member, setBody, item);
+                        setter = Accessor(type, name, [receiver, new VariableSymbol("value", memberType, member.Setter.Keyword.Span)], TypeSymbol.Unit, member, setBody, item);
                     accessors[property] = (getter, setter);
                 }
                 break;
@@ -415,8 +415,6 @@ internal sealed partial class Binder
                 var setter = member.Setter?.Body is { } setBody
                     ? Accessor(type, "set_Item", [receiver, index, new VariableSymbol("value", memberType, member.Setter.Keyword.Span)], TypeSymbol.Unit, member, setBody, item)
                     : null;
-                type.Methods.Add(getter);
-                if (setter is not null) type.Methods.Add(setter);
                 type.Indexers.Add(new IndexerSymbol(indexType, memberType, type, member.Name.Span, getter, setter));
                 break;
             }
@@ -560,7 +558,7 @@ internal sealed partial class Binder
             declaringType = FindUserType(typeName.Text);
             var prefix = declaringType?.Name ?? typeName.Text;
             if (accessor == TokenKind.SetKeyword) Error("SS3023", "A static property can only have a getter.", syntax.Identifier.Span);
-            (kind, symbolName, memberName) = accessor is null ? (ExtensionMemberKind.StaticMethod, prefix + "." + name, null) : (ExtensionMemberKind.StaticProperty, prefix + ".get_" + name, name);
+            (kind, symbolName, memberName) = accessor is null ? (ExtensionMemberKind.StaticMethod, prefix + "." + name, null) : (ExtensionMemberKind.StaticProperty, prefix + "." + name, name);
             receiver = false;
         }
         else if (accessor is not null)
@@ -568,7 +566,7 @@ internal sealed partial class Binder
             bool indexer = syntax.Identifier.Kind == TokenKind.ThisKeyword || name == "this";
             bool getter = accessor == TokenKind.GetKeyword;
             memberName = indexer ? "this" : name;
-            symbolName = (getter ? "get_" : "set_") + (indexer ? "Item" : name);
+            symbolName = indexer ? (getter ? "get_Item" : "set_Item") : name;
             kind = indexer ? (getter ? ExtensionMemberKind.ExtensionIndexer : ExtensionMemberKind.ExtensionIndexerSetter)
                 : getter ? ExtensionMemberKind.ExtensionProperty : ExtensionMemberKind.ExtensionPropertySetter;
             int expected = (indexer ? 2 : 1) + (getter ? 0 : 1);
@@ -587,6 +585,9 @@ internal sealed partial class Binder
         infos[symbol] = info;
         syntaxInfos[syntax] = info;
         if (syntax.ExportKeyword is not null) item.Exports.Add(symbol);
+        // A static method or property declared outside its type is listed among the type's methods,
+        // where completion after `Type.` finds the type's static members.
+        if (kind is ExtensionMemberKind.StaticMethod or ExtensionMemberKind.StaticProperty) declaringType?.Methods.Add(symbol);
         if (kind is ExtensionMemberKind.None or ExtensionMemberKind.ExtensionMethod)
         {
             if (!target.Functions.TryGetValue(name, out var list)) target.Functions[name] = list = [];

@@ -367,9 +367,9 @@ public sealed class Parser(LexResult lexResult)
     private static BlockStatementSyntax SyntheticBlock(IReadOnlyList<StatementSyntax> statements, SourceSpan span) =>
         new(Synthetic(OpenBrace, span.Start), statements, Synthetic(CloseBrace, span.End), span);
 
-    /// <summary>`=> e` as a body: a synthetic block holding `return e`.</summary>
-    private static BlockStatementSyntax ReturnBlock(ExpressionSyntax expression) =>
-        SyntheticBlock([new ReturnStatementSyntax([expression], expression.Span)], expression.Span);
+    /// <summary>`=> e` as a body: a synthetic block holding `return e`; a function's spans from its arrow.</summary>
+    private static BlockStatementSyntax ReturnBlock(ExpressionSyntax expression, SourcePosition? arrow = null) =>
+        SyntheticBlock([new ReturnStatementSyntax([expression], expression.Span)], new SourceSpan(arrow ?? expression.Span.Start, expression.Span.End));
 
     private StatementSyntax ParseUnitDeclaration()
     {
@@ -624,7 +624,7 @@ public sealed class Parser(LexResult lexResult)
                 returnType = null;
                 Report("SS2006", "'->' introduces a return type; use '=>' for an expression body.", arrow.Span);
                 expressionBody = ParseExpression();
-                body = ReturnBlock(expressionBody);
+                body = ReturnBlock(expressionBody, arrow.Span.Start);
             }
         }
         if (body is null) (expressionBody, body) = ParseFunctionBody();
@@ -636,10 +636,11 @@ public sealed class Parser(LexResult lexResult)
     private (ExpressionSyntax?, BlockStatementSyntax) ParseFunctionBody()
     {
         if (At(OpenBrace)) return (null, ParseBlock());
-        if (Accept(FatArrow))
+        if (At(FatArrow))
         {
+            SourcePosition arrow = Next().Span.Start;
             ExpressionSyntax expression = ParseExpression();
-            return (expression, ReturnBlock(expression));
+            return (expression, ReturnBlock(expression, arrow));
         }
         return (null, SyntheticBlock([], Empty(PreviousEnd)));
     }
