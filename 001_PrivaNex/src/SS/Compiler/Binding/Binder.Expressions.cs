@@ -9,7 +9,6 @@ internal sealed partial class Binder
 {
     private BoundExpression BindExpression(ExpressionSyntax syntax, TypeSymbol? expected = null)
     {
-        System.Runtime.CompilerServices.RuntimeHelpers.EnsureSufficientExecutionStack();
         switch (syntax)
         {
             case LiteralExpressionSyntax literal: return BindLiteral(literal, expected);

@@ -8,7 +8,6 @@ internal sealed partial class Binder
 {
     private BoundStatement BindStatement(StatementSyntax syntax)
     {
-        System.Runtime.CompilerServices.RuntimeHelpers.EnsureSufficientExecutionStack();
         switch (syntax)
         {
             case BlockStatementSyntax block: return BindBlock(block);

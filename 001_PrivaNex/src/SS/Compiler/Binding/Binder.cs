@@ -91,29 +91,20 @@ internal sealed partial class Binder
     /// <summary>Binds the modules (already in dependency order: imported ones first) into one statement list.</summary>
     public List<BoundStatement> Bind(IReadOnlyList<ModuleInfo> modules)
     {
-        foreach (var item in modules) Guard(item, () => DeclareTypes(item));
-        foreach (var item in modules) Guard(item, () => DeclareTypeMembers(item));
-        foreach (var item in modules) Guard(item, () => DeclareFunctions(item));
-        foreach (var item in modules) Guard(item, () => CheckTypes(item));
+        foreach (var item in modules) InModule(item, () => DeclareTypes(item));
+        foreach (var item in modules) InModule(item, () => DeclareTypeMembers(item));
+        foreach (var item in modules) InModule(item, () => DeclareFunctions(item));
+        foreach (var item in modules) InModule(item, () => CheckTypes(item));
         var statements = new List<BoundStatement>();
         foreach (var item in modules) statements.AddRange(BindModule(item));
         return statements;
     }
 
-    private void Guard(ModuleInfo item, Action action)
+    private void InModule(ModuleInfo item, Action action)
     {
-        try { module = item; scope = item.Globals; action(); }
-        catch (Exception exception) when (exception is not OutOfMemoryException)
-        {
-            Internal(exception, item.Root.Span);
-        }
-    }
-
-    /// <summary>Reports a failure of the binder itself (or code nested too deeply to bind) instead of throwing.</summary>
-    private void Internal(Exception exception, SourceSpan span)
-    {
-        if (exception is InsufficientExecutionStackException) Error("SS3024", "This code is nested too deeply to compile; split it into smaller parts.", span);
-        else Error("SS3000", "Internal compiler error: " + exception.Message, span);
+        module = item;
+        scope = item.Globals;
+        action();
     }
 
     // ---- Diagnostics ----
@@ -690,22 +681,9 @@ internal sealed partial class Binder
         scope = item.Globals;
         function = null; currentType = null; thisVariable = null; loopDepth = breakDepth = 0;
         typeParameters = new(comparer);
-        var topLevel = Save();
         var statements = new List<BoundStatement>();
-        foreach (var syntax in item.Root.Statements)
-        {
-            try { BindTopLevel(syntax, statements); }
-            catch (Exception exception) when (exception is not OutOfMemoryException)
-            {
-                Internal(exception, syntax.Span);
-                Restore(topLevel);
-            }
-        }
-        foreach (var info in item.Pending)
-        {
-            try { EnsureBound(info); }
-            catch (Exception exception) when (exception is not OutOfMemoryException) { Internal(exception, info.Span); }
-        }
+        foreach (var syntax in item.Root.Statements) BindTopLevel(syntax, statements);
+        foreach (var info in item.Pending) EnsureBound(info);
         return statements.Select(statement => statement is PendingFunction pending
             ? new BoundFunctionDeclaration(pending.Info.Symbol, pending.Info.Bound ?? new BoundBlock([], pending.Info.Span), pending.Info.Span)
             : statement).ToList();

@@ -24,58 +24,50 @@ public sealed class ProjectCompilation(IEnumerable<SourceDocument> documents, st
         options ??= new CompilationOptions(IdentifierCasePolicy.Sensitive);
         var diagnostics = new List<Diagnostic>();
         var statements = new List<BoundStatement>();
-        try
+        var binder = new Binder(options.Policy, diagnostics);
+        var parsed = new List<(ModuleInfo Module, IReadOnlyList<Diagnostic> Diagnostics, string? Path)>();
+        foreach (var (path, text) in sources)
         {
-            var binder = new Binder(options.Policy, diagnostics);
-            var parsed = new List<(ModuleInfo Module, IReadOnlyList<Diagnostic> Diagnostics, string? Path)>();
-            foreach (var (path, text) in sources)
-            {
-                var lexed = new Lexer(text, path).Lex();
-                var result = new Parser(lexed).Parse();
-                var name = result.Root.ModuleDeclaration?.Name.Text is { Length: > 0 } declared ? declared : ModuleName(path);
-                parsed.Add((new ModuleInfo(name, result.Root, binder.Comparer), lexed.Diagnostics.Except(result.Diagnostics).Concat(result.Diagnostics).ToArray(), path));
-            }
-            int start = entry is null ? 0 : parsed.FindIndex(p => p.Path == entry);
-            if (start < 0) start = parsed.FindIndex(p => string.Equals(p.Path, entry, StringComparison.OrdinalIgnoreCase));
-            if (start < 0 || start >= parsed.Count)
-            {
-                var position = new SourcePosition(0, 1, 1, entry);
-                diagnostics.Add(new Diagnostic("SS3015", DiagnosticSeverity.Error, $"The entry document '{entry}' is not among the project's documents.", new SourceSpan(position, position)));
-                return new SemanticResult(diagnostics, new BoundProgram(statements, options.Gpu ?? GpuExecutionOptions.Default));
-            }
-            // Depth first from the entry: each imported module comes before its importer; cycles stop.
-            var order = new List<int>();
-            var visited = new HashSet<int>();
-            void Visit(int index)
-            {
-                if (!visited.Add(index)) return;
-                var (module, _, _) = parsed[index];
-                foreach (var import in module.Root.Imports)
-                {
-                    var name = import.Name.Text;
-                    if (name.Length == 0) continue;
-                    int target = parsed.FindIndex(p => binder.Comparer.Equals(p.Module.Name, name));
-                    if (target < 0)
-                    {
-                        diagnostics.Add(new Diagnostic("SS3015", DiagnosticSeverity.Error, $"Unknown module '{name}'.", import.Name.Span));
-                        continue;
-                    }
-                    if (target == index) continue;
-                    module.Imports.Add((import.BindingName, parsed[target].Module));
-                    Visit(target);
-                }
-                order.Add(index);
-            }
-            Visit(start);
-            var lexical = order.SelectMany(i => parsed[i].Diagnostics).ToList();
-            diagnostics.InsertRange(0, lexical);
-            statements = binder.Bind(order.Select(i => parsed[i].Module).ToArray());
+            var lexed = new Lexer(text, path).Lex();
+            var result = new Parser(lexed).Parse();
+            var name = result.Root.ModuleDeclaration?.Name.Text is { Length: > 0 } declared ? declared : ModuleName(path);
+            parsed.Add((new ModuleInfo(name, result.Root, binder.Comparer), lexed.Diagnostics.Except(result.Diagnostics).Concat(result.Diagnostics).ToArray(), path));
         }
-        catch (Exception exception) when (exception is not OutOfMemoryException and not StackOverflowException)
+        int start = entry is null ? 0 : parsed.FindIndex(p => p.Path == entry);
+        if (start < 0) start = parsed.FindIndex(p => string.Equals(p.Path, entry, StringComparison.OrdinalIgnoreCase));
+        if (start < 0 || start >= parsed.Count)
         {
             var position = new SourcePosition(0, 1, 1, entry);
-            diagnostics.Add(new Diagnostic("SS3000", DiagnosticSeverity.Error, "Internal compiler error: " + exception.Message, new SourceSpan(position, position)));
+            diagnostics.Add(new Diagnostic("SS3015", DiagnosticSeverity.Error, $"The entry document '{entry}' is not among the project's documents.", new SourceSpan(position, position)));
+            return new SemanticResult(diagnostics, new BoundProgram(statements, options.Gpu ?? GpuExecutionOptions.Default));
         }
+        // Depth first from the entry: each imported module comes before its importer; cycles stop.
+        var order = new List<int>();
+        var visited = new HashSet<int>();
+        void Visit(int index)
+        {
+            if (!visited.Add(index)) return;
+            var (module, _, _) = parsed[index];
+            foreach (var import in module.Root.Imports)
+            {
+                var name = import.Name.Text;
+                if (name.Length == 0) continue;
+                int target = parsed.FindIndex(p => binder.Comparer.Equals(p.Module.Name, name));
+                if (target < 0)
+                {
+                    diagnostics.Add(new Diagnostic("SS3015", DiagnosticSeverity.Error, $"Unknown module '{name}'.", import.Name.Span));
+                    continue;
+                }
+                if (target == index) continue;
+                module.Imports.Add((import.BindingName, parsed[target].Module));
+                Visit(target);
+            }
+            order.Add(index);
+        }
+        Visit(start);
+        var lexical = order.SelectMany(i => parsed[i].Diagnostics).ToList();
+        diagnostics.InsertRange(0, lexical);
+        statements = binder.Bind(order.Select(i => parsed[i].Module).ToArray());
         return new SemanticResult(diagnostics, new BoundProgram(statements, options.Gpu ?? GpuExecutionOptions.Default));
     }
 

@@ -18,7 +18,6 @@ public sealed record ParseResult(CompilationUnitSyntax Root, IReadOnlyList<Diagn
 
 public sealed class Parser(LexResult lexResult)
 {
-    private const int MaxNesting = 150;
     private readonly IReadOnlyList<SyntaxToken> tokens = WithEndOfFile(lexResult);
     private readonly List<Diagnostic> diagnostics = [];
     private HashSet<string> declaredUnits = [];
@@ -27,11 +26,10 @@ public sealed class Parser(LexResult lexResult)
     private int position;
     /// <summary>Above zero inside ( ) or [ ], where line breaks do not end anything.</summary>
     private int depth;
-    private int nesting;
 
     public ParseResult Parse()
     {
-        position = 0; depth = 0; nesting = 0;
+        position = 0; depth = 0;
         diagnostics.Clear();
         diagnostics.AddRange(lexResult.Diagnostics);
         declaredUnits = Enumerable.Range(0, Math.Max(0, tokens.Count - 2))
@@ -39,16 +37,7 @@ public sealed class Parser(LexResult lexResult)
             .Select(i => tokens[i + 1].Text).ToHashSet(StringComparer.Ordinal);
         module = null;
         imports.Clear();
-        List<StatementSyntax> statements = [];
-        try
-        {
-            statements = ParseStatements(topLevel: true, inSwitch: false);
-        }
-        catch (Exception exception) when (exception is not OutOfMemoryException)
-        {
-            // A safety net: a parser bug must not take the editor down.
-            Report("SS2099", $"Internal parser error: {exception.Message}", Current.Span);
-        }
+        List<StatementSyntax> statements = ParseStatements(topLevel: true, inSwitch: false);
         SourcePosition start = tokens[0].Span.Start with { Offset = 0, Line = 1, Column = 1 };
         var root = new CompilationUnitSyntax(module, imports.ToArray(), statements, new SourceSpan(start, tokens[^1].Span.End));
         return new ParseResult(root, diagnostics.ToArray());
@@ -245,24 +234,6 @@ public sealed class Parser(LexResult lexResult)
     }
 
     private StatementSyntax? ParseStatement()
-    {
-        if (nesting >= MaxNesting)
-        {
-            Report("SS2009", "The program is nested too deeply.", ErrorSpan);
-            return null;
-        }
-        nesting++;
-        try
-        {
-            return ParseStatementCore();
-        }
-        finally
-        {
-            nesting--;
-        }
-    }
-
-    private StatementSyntax? ParseStatementCore()
     {
         switch (Current.Kind)
         {
@@ -926,80 +897,66 @@ public sealed class Parser(LexResult lexResult)
     private TypeSyntax? ParseTypeCore(bool strict)
     {
         SourcePosition start = Current.Span.Start;
-        if (nesting >= MaxNesting)
+        SyntaxToken name;
+        List<TypeSyntax> arguments = [], elements = [];
+        if (At(Identifier) || IsTypeKeyword(Current.Kind))
         {
-            if (!strict) return null;
-            Report("SS2009", "The program is nested too deeply.", ErrorSpan);
-            return new TypeSyntax(Missing(Identifier), [], 0, false, [], Empty(PreviousEnd));
-        }
-        nesting++;
-        try
-        {
-            SyntaxToken name;
-            List<TypeSyntax> arguments = [], elements = [];
-            if (At(Identifier) || IsTypeKeyword(Current.Kind))
+            name = At(Identifier) ? ParseDottedName() : Next();
+            if (name.Kind == Identifier && At(Less))
             {
-                name = At(Identifier) ? ParseDottedName() : Next();
-                if (name.Kind == Identifier && At(Less))
-                {
-                    Next();
-                    depth++;
-                    do
-                    {
-                        TypeSyntax? argument = ParseTypeCore(strict);
-                        if (argument is null) return null;
-                        arguments.Add(argument);
-                    } while (Accept(Comma));
-                    depth--;
-                    if (!At(Greater) && !strict) return null;
-                    Expect(Greater, ">");
-                }
-            }
-            else if (At(OpenParen))
-            {
-                SyntaxToken open = Next();
+                Next();
                 depth++;
                 do
                 {
-                    TypeSyntax? element = ParseTypeCore(strict);
-                    if (element is null) return null;
-                    elements.Add(element);
+                    TypeSyntax? argument = ParseTypeCore(strict);
+                    if (argument is null) return null;
+                    arguments.Add(argument);
                 } while (Accept(Comma));
                 depth--;
-                if (!strict && (!At(CloseParen) || elements.Count < 2)) return null;
-                Expect(CloseParen, ")");
-                if (elements.Count == 1) return elements[0];
-                string written = lexResult.Text.Length >= PreviousEnd.Offset && PreviousEnd.Offset >= open.Span.Start.Offset ? lexResult.Text[open.Span.Start.Offset..PreviousEnd.Offset] : "";
-                name = new SyntaxToken(Identifier, written, SpanFrom(open.Span.Start));
+                if (!At(Greater) && !strict) return null;
+                Expect(Greater, ">");
             }
-            else
-            {
-                if (!strict) return null;
-                ReportExpected("a type", "SS2004");
-                return new TypeSyntax(Missing(Identifier), [], 0, false, [], Empty(PreviousEnd));
-            }
-            int rank = 0;
-            bool nullable = false;
-            while (true)
-            {
-                if (At(OpenBracket) && Peek(1).Kind == CloseBracket && !AtLineBreak)
-                {
-                    Next(); Next();
-                    rank++;
-                }
-                else if (At(Question) && !AtLineBreak)
-                {
-                    Next();
-                    nullable = true;
-                }
-                else break;
-            }
-            return new TypeSyntax(name, arguments, rank, nullable, elements, SpanFrom(start));
         }
-        finally
+        else if (At(OpenParen))
         {
-            nesting--;
+            SyntaxToken open = Next();
+            depth++;
+            do
+            {
+                TypeSyntax? element = ParseTypeCore(strict);
+                if (element is null) return null;
+                elements.Add(element);
+            } while (Accept(Comma));
+            depth--;
+            if (!strict && (!At(CloseParen) || elements.Count < 2)) return null;
+            Expect(CloseParen, ")");
+            if (elements.Count == 1) return elements[0];
+            string written = lexResult.Text.Length >= PreviousEnd.Offset && PreviousEnd.Offset >= open.Span.Start.Offset ? lexResult.Text[open.Span.Start.Offset..PreviousEnd.Offset] : "";
+            name = new SyntaxToken(Identifier, written, SpanFrom(open.Span.Start));
         }
+        else
+        {
+            if (!strict) return null;
+            ReportExpected("a type", "SS2004");
+            return new TypeSyntax(Missing(Identifier), [], 0, false, [], Empty(PreviousEnd));
+        }
+        int rank = 0;
+        bool nullable = false;
+        while (true)
+        {
+            if (At(OpenBracket) && Peek(1).Kind == CloseBracket && !AtLineBreak)
+            {
+                Next(); Next();
+                rank++;
+            }
+            else if (At(Question) && !AtLineBreak)
+            {
+                Next();
+                nullable = true;
+            }
+            else break;
+        }
+        return new TypeSyntax(name, arguments, rank, nullable, elements, SpanFrom(start));
     }
 
     // ---- Expressions ----
@@ -1048,33 +1005,20 @@ public sealed class Parser(LexResult lexResult)
     /// <summary>`- not !` bind looser than `^`: -x^2 is -(x^2); `^` is right-associative and its exponent may be unary.</summary>
     private ExpressionSyntax ParseUnary()
     {
-        if (nesting >= MaxNesting)
+        if (Current.Kind is Minus or NotKeyword or Bang)
         {
-            Report("SS2009", "The expression is nested too deeply.", ErrorSpan);
-            return new NameExpressionSyntax(Missing(Identifier), Empty(PreviousEnd));
+            SyntaxToken op = Next();
+            ExpressionSyntax operand = ParseUnary();
+            return new UnaryExpressionSyntax(op, operand, SpanFrom(op.Span.Start));
         }
-        nesting++;
-        try
+        ExpressionSyntax power = ParsePostfix();
+        if (At(Caret) && !AtLineBreak)
         {
-            if (Current.Kind is Minus or NotKeyword or Bang)
-            {
-                SyntaxToken op = Next();
-                ExpressionSyntax operand = ParseUnary();
-                return new UnaryExpressionSyntax(op, operand, SpanFrom(op.Span.Start));
-            }
-            ExpressionSyntax power = ParsePostfix();
-            if (At(Caret) && !AtLineBreak)
-            {
-                SyntaxToken op = Next();
-                ExpressionSyntax exponent = ParseUnary();
-                return new BinaryExpressionSyntax(power, op, exponent, SpanFrom(power.Span.Start));
-            }
-            return power;
+            SyntaxToken op = Next();
+            ExpressionSyntax exponent = ParseUnary();
+            return new BinaryExpressionSyntax(power, op, exponent, SpanFrom(power.Span.Start));
         }
-        finally
-        {
-            nesting--;
-        }
+        return power;
     }
 
     private ExpressionSyntax ParsePostfix()
