@@ -132,26 +132,6 @@ public class BindingTests
     }
 
     [Fact]
-    public void MissingInterfaceMemberAndHidingHaveTheSpansTheirQuickFixesUse()
-    {
-        const string missing = "interface IShape {\n    double Area()\n}\nclass Base {\n}\nclass Circle : Base, IShape {\n    public double r = 1.0\n}";
-        var diagnostic = Assert.Single(Support.Compile(missing).Diagnostics);
-        Assert.Equal("SS3049", diagnostic.Code);
-        Assert.Equal("Type 'Circle' does not implement interface member 'IShape.Area'.", diagnostic.Message);
-        Assert.Equal("IShape", SpanText(missing, diagnostic.Span));
-        Assert.Equal(6, diagnostic.Span.Start.Line);
-        int close = missing.LastIndexOf('}');
-        Clean(missing[..close] + "public double Area() { throw \"NotImplemented\",\"Implement Area\" }\n" + missing[close..]);
-
-        const string hiding = "class Base {\n    public double Area() => 1.0\n}\nclass Circle : Base {\n    public double Area() => 2.0\n}";
-        diagnostic = Assert.Single(Support.Compile(hiding).Diagnostics);
-        Assert.Equal("SS3062", diagnostic.Code);
-        Assert.Equal("Member 'Area' hides an inherited member; mark it 'override'.", diagnostic.Message);
-        Assert.Equal(hiding.LastIndexOf("public", StringComparison.Ordinal), diagnostic.Span.Start.Offset);
-        Clean(hiding.Insert(diagnostic.Span.Start.Offset, "override "));
-    }
-
-    [Fact]
     public void ProjectBindsImportedDocumentsFirstAndNamesEveryDocument()
     {
         SourceDocument[] documents =

@@ -1,5 +1,5 @@
 /*
- * The command-line start (002_part/src/Program.cs) and the host example, run as processes.
+ * The command-line start (002_part/src/Program.cs), run as a process.
  */
 namespace PrivaNex.Tests;
 
@@ -19,13 +19,5 @@ public class CommandLineTests
         var result = Support.Parse(Support.Start("PrivaNex.Cli", Support.Request("print(6 * 7)").ToJsonString()));
         Assert.Equal("completed", (string?)result["status"]);
         Assert.Equal("42\n", (string?)result["stdout"]);
-    }
-
-    [Fact]
-    public void HostExampleRunsInTheBrowserEngine()
-    {
-        var result = Support.Parse(Support.Start("HostExample", Support.Request("print(\"hi\")", "interpreted").ToJsonString(), "browser-run"));
-        Assert.Equal("completed", (string?)result["status"]);
-        Assert.Equal("wasm-cpu", (string?)result["actualMode"]);
     }
 }

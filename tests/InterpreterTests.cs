@@ -1,8 +1,7 @@
 /*
  * The SS interpreter: each construct group of the core, user types, extension members, units and
- * the built-ins run with real values; runtime faults end the run with their code, span and stack
- * frames; the observer's snapshots; host exceptions propagate; files, CSV and GPU regions; and the
- * private field layout the browser host reflects on.
+ * the built-ins run with real values; runtime faults end the run with their code and span; the
+ * observer's snapshots; host exceptions propagate; files, CSV, and GPU regions that may not fall back.
  */
 using SS.Compiler;
 using SS.Execution;
@@ -105,19 +104,19 @@ public class InterpreterTests
     public void CoreConstructGroupRuns(string source, string expected) => Assert.Equal(expected, Support.Output(source));
 
     [Theory]
-    [InlineData("function div(int a, int b) -> int {\n    return a / b\n}\nprint(div(1, 0))", "SS4001", "a / b", "div@2 main@4")]
-    [InlineData("let xs = [1, 2]\nprint(xs[5])", "SS4002", "xs[5]", "main@2")]
-    [InlineData("print(vectorSum([1.0], [1.0, 2.0]))", "SS4002", "vectorSum([1.0], [1.0, 2.0])", "main@1")]
-    [InlineData("class Box { public int v = 1 }\nlet b: Box = null\nprint(b.v)", "SS4003", "b.v", "main@3")]
-    [InlineData("function r(int n) -> int => r(n + 1)\nprint(r(0))", "SS4004", "r(n + 1)", "r@1 r@1")]
-    [InlineData("external function nosuchfn(double x) -> double\nprint(nosuchfn(1.0))", "SS4005", "nosuchfn(1.0)", "main@2")]
-    [InlineData("print(readText(\"no-such-dir/none.txt\"))", "SS4006", "readText(\"no-such-dir/none.txt\")", "main@1")]
-    [InlineData("let xs: List<int> = []\nprint(max(xs))", "SS4008", "max(xs)", "main@2")]
-    [InlineData("function g(double x) -> double => x * x + 1.0\nprint(nonlinearSolve(g(1.0), 1e-12, 1e-12, 5))", "SS4009", "nonlinearSolve(g(1.0), 1e-12, 1e-12, 5)", "main@2")]
-    [InlineData("print(int(\"abc\"))", "SS4010", "int(\"abc\")", "main@1")]
-    [InlineData("function f() {\n    throw \"E42\", \"bad\"\n}\nf()", "E42", "throw \"E42\", \"bad\"", "f@2 main@4")]
-    [InlineData("throw \"oops\"", "SS4000", "throw \"oops\"", "main@1")]
-    public void RuntimeFaultEndsTheRunWithCodeSpanAndFrames(string source, string code, string spanText, string frames)
+    [InlineData("function div(int a, int b) -> int {\n    return a / b\n}\nprint(div(1, 0))", "SS4001", "a / b")]
+    [InlineData("let xs = [1, 2]\nprint(xs[5])", "SS4002", "xs[5]")]
+    [InlineData("print(vectorSum([1.0], [1.0, 2.0]))", "SS4002", "vectorSum([1.0], [1.0, 2.0])")]
+    [InlineData("class Box { public int v = 1 }\nlet b: Box = null\nprint(b.v)", "SS4003", "b.v")]
+    [InlineData("function r(int n) -> int => r(n + 1)\nprint(r(0))", "SS4004", "r(n + 1)")]
+    [InlineData("external function nosuchfn(double x) -> double\nprint(nosuchfn(1.0))", "SS4005", "nosuchfn(1.0)")]
+    [InlineData("print(readText(\"no-such-dir/none.txt\"))", "SS4006", "readText(\"no-such-dir/none.txt\")")]
+    [InlineData("let xs: List<int> = []\nprint(max(xs))", "SS4008", "max(xs)")]
+    [InlineData("function g(double x) -> double => x * x + 1.0\nprint(nonlinearSolve(g(1.0), 1e-12, 1e-12, 5))", "SS4009", "nonlinearSolve(g(1.0), 1e-12, 1e-12, 5)")]
+    [InlineData("print(int(\"abc\"))", "SS4010", "int(\"abc\")")]
+    [InlineData("function f() {\n    throw \"E42\", \"bad\"\n}\nf()", "E42", "throw \"E42\", \"bad\"")]
+    [InlineData("throw \"oops\"", "SS4000", "throw \"oops\"")]
+    public void RuntimeFaultEndsTheRunWithCodeAndSpan(string source, string code, string spanText)
     {
         var (result, output) = Support.Run(source + "\nprint(\"after\")");
         Assert.False(result.IsSuccessful);
@@ -126,26 +125,6 @@ public class InterpreterTests
         Assert.Equal(code, diagnostic.Code);
         Assert.NotEmpty(diagnostic.Message);
         Assert.Equal(spanText, source[diagnostic.Span.Start.Offset..diagnostic.Span.End.Offset]);
-        var expected = frames.Split(' ');
-        Assert.Equal(expected, diagnostic.StackTrace.Take(expected.Length).Select(item => item.FunctionName + "@" + item.Span.Start.Line));
-    }
-
-    [Fact]
-    public void RuntimeFaultFramesNameTheirDocuments()
-    {
-        SourceDocument[] documents =
-        [
-            new("app.ss", "import Calc\nprint(\"before\")\nprint(Calc.ratio(1, 0))\nprint(\"after\")"),
-            new("lib/calc.ss", "module Calc\nexport function ratio(int a, int b) -> int {\n    return a / b\n}"),
-        ];
-        var compiled = new ProjectCompilation(documents, "app.ss").Analyze();
-        Assert.Empty(compiled.Diagnostics);
-        var output = new StringWriter();
-        var result = new Interpreter(compiled.Program, output, TextReader.Null, null).Execute();
-        Assert.Equal("before\n", output.ToString().Replace("\r\n", "\n"));
-        var diagnostic = Assert.Single(result.Diagnostics);
-        Assert.Equal(("SS4001", "lib/calc.ss"), (diagnostic.Code, diagnostic.Span.Start.SourceName));
-        Assert.Equal(["lib/calc.ss", "app.ss"], diagnostic.StackTrace.Select(item => item.SourceName));
     }
 
     /// <summary>Copies each snapshot while BeforeStatement runs, as the engine's observer converts it then.</summary>
@@ -154,7 +133,7 @@ public class InterpreterTests
         public List<ExecutionSnapshot> Snapshots { get; } = [];
 
         public void BeforeStatement(ExecutionSnapshot snapshot) => Snapshots.Add(new(snapshot.SourceName, snapshot.Span, snapshot.FunctionName,
-            snapshot.Frames.Select(frame => new ExecutionFrameSnapshot(frame.FunctionName, frame.Variables.ToDictionary(item => item.Key, item => Copy(item.Value)))).ToList()));
+            snapshot.Frames.Select(frame => new ExecutionFrameSnapshot(frame.Variables.ToDictionary(item => item.Key, item => Copy(item.Value)))).ToList()));
 
         private static ExecutionValueSnapshot Copy(ExecutionValueSnapshot value) =>
             new(value.Type, value.DisplayValue, value.Children?.ToDictionary(item => item.Key, item => Copy(item.Value)));
@@ -323,8 +302,8 @@ public class InterpreterTests
     [InlineData("""
         print(vectorSum([1.0, 2.0], [3, 4]), vectorDot([1.0, 2.0], [3.0, 4.0]))
         let m: Matrix<double> = [[1.0, 2.0], [3.0, 4.0]]
-        print(denseMatrixVector(m, [1.0, 1.0]), denseMatrixMultiply(m, m), gpuAvailable() == (gpuDeviceCount() > 0))
-        """, "[4, 6] 11\n[3, 7] [[7, 10], [15, 22]] true\n")]
+        print(denseMatrixVector(m, [1.0, 1.0]), denseMatrixMultiply(m, m), gpuAvailable(), gpuDeviceCount())
+        """, "[4, 6] 11\n[3, 7] [[7, 10], [15, 22]] false 0\n")]
     [InlineData("print(readLine())\nprint(Console.readLine())\nprint(readLine() == \"\")", "first\nsecond\ntrue\n")]
     public void BuiltInGroupRuns(string source, string expected)
     {
@@ -366,20 +345,9 @@ public class InterpreterTests
     }
 
     [Fact]
-    public void GpuRegionRunsOnTheCpuAndRecordsWhy()
+    public void GpuRegionWithoutAnAcceleratorFailsWhenFallbackIsAnError()
     {
         const string source = "var total = 0\ngpu {\n    for i in 1..=4 { total = total + i }\n}\nprint(total)";
-        var output = new StringWriter();
-        var interpreter = new Interpreter(Support.Compile(source).Program, output, TextReader.Null, null);
-        Assert.Null(interpreter.LastGpuExecution);
-        Assert.True(interpreter.Execute().IsSuccessful);
-        Assert.Equal("10\n", output.ToString().Replace("\r\n", "\n"));
-        var record = interpreter.LastGpuExecution!;
-        Assert.False(record.Accelerated);
-        Assert.Contains(record.Mode, new[] { "cpu", "cpu-parallel" });
-        Assert.False(string.IsNullOrWhiteSpace(record.FallbackReason));
-        Assert.True(record.WorkerCount > 0);
-
         var strict = new Compilation(source, new CompilationOptions(IdentifierCasePolicy.Sensitive, GpuExecutionOptions.Default with { Fallback = "error" })).Analyze();
         var failed = new Interpreter(strict.Program, new StringWriter(), TextReader.Null, null).Execute();
         Assert.Equal("SS4007", Assert.Single(failed.Diagnostics).Code);

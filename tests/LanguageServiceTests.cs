@@ -68,6 +68,13 @@ public class LanguageServiceTests
     }
 
     [Fact]
+    public void MemberCompletionSeesLocalsOfTheEnclosingFunctionBody()
+    {
+        var labels = Labels(Ask("textDocument/completion", "function run() {\n    let xs = [1, 2]\n    xs.\n}", "xs.", after: true));
+        Assert.Contains("push", labels);
+    }
+
+    [Fact]
     public void HoverShowsStandardApiVariablesAndFunctions()
     {
         const string text = "function area(double r) -> double => r * r\nlet size = 2.5\nprint(sqrt(area(size)))";
@@ -105,6 +112,13 @@ public class LanguageServiceTests
         var changes = Ask("textDocument/rename", main, "square(2", library: Library, newName: "sq")!["changes"]!;
         Assert.Equal("import Geo\nlet a = Geo.sq(2.0)\nif a > 1.0 {\n    print(Geo.sq(a))\n}", Apply(main, changes[MainUri]!.AsArray()));
         Assert.Contains("export function sq(double x)", Apply(Library, changes[LibraryUri]!.AsArray()));
+    }
+
+    [Fact]
+    public void ReferencesFindCallsInConditionsLoopBodiesAndSwitches()
+    {
+        const string text = "function f() -> int => 1\nif f() > 0 {\n}\nwhile f() < 0 {\n    f()\n}\nfor i in 0..f() {\n    print(f())\n}\nswitch f() {\n    case 1: f()\n}";
+        Assert.Equal(8, Ask("textDocument/references", text, "f()")!.AsArray().Count);
     }
 
     [Fact]

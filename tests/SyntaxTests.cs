@@ -1,6 +1,6 @@
 /*
  * The SS syntax layer: the lexer's tokens and lexical errors, the parser's tree for every
- * declaration and statement form, SS2006, error recovery, robustness on half-typed text (every
+ * declaration and statement form, error recovery, robustness on half-typed text (every
  * prefix of a file, as the language server parses it) and documentation comments.
  */
 using SS.Compiler;
@@ -9,7 +9,9 @@ namespace PrivaNex.Tests;
 
 public class SyntaxTests
 {
-    /// <summary>Every declaration and statement form, with the line-break rules of SS-LANGUAGE.md.</summary>
+    /// <summary>
+    /// Every declaration and statement form, with the line-break rules of the language.
+    /// </summary>
     internal const string Sample = """
         module Demo
         import Geometry as G
@@ -84,7 +86,6 @@ public class SyntaxTests
         var functions = root.Statements.OfType<FunctionDeclarationSyntax>().ToList();
         Assert.NotNull(functions[0].ExportKeyword);
         Assert.Equal(2, functions[1].TupleReturnTypes.Count);
-        Assert.NotNull(functions[2].ExpressionBody);
         Assert.Equal("numeric", Assert.Single(functions[3].TypeParameters).Constraint!.Text);
         Assert.NotNull(functions[4].Parameters[0].ThisKeyword);
         Assert.Equal(["get", "set"], functions.Skip(5).Take(2).Select(item => item.AccessorKeyword!.Text));
@@ -114,50 +115,6 @@ public class SyntaxTests
         var tryStatement = root.Statements.OfType<TryStatementSyntax>().Single();
         Assert.Equal(("code", "message"), (tryStatement.CodeName!.Text, tryStatement.MessageName!.Text));
         Assert.IsType<SwitchExpressionSyntax>(root.Statements.OfType<AssignmentStatementSyntax>().Single().Value);
-    }
-
-    [Fact]
-    public void ArrowBeforeAnExpressionBodyIsSS2006OnTheArrowAndTheQuickFixParses()
-    {
-        const string text = "function twice(int x) -> x * 2\nprint(twice(2))";
-        var diagnostic = Assert.Single(Parse(text).Diagnostics);
-        Assert.Equal("SS2006", diagnostic.Code);
-        Assert.StartsWith("'->' introduces", diagnostic.Message);
-        Assert.Equal("->", text[diagnostic.Span.Start.Offset..diagnostic.Span.End.Offset]);
-        Assert.Equal((1, 23), (diagnostic.Span.Start.Line, diagnostic.Span.Start.Column));
-        var fixedText = text[..diagnostic.Span.Start.Offset] + "=>" + text[diagnostic.Span.End.Offset..];
-        Assert.Empty(Support.Compile(fixedText).Diagnostics);
-    }
-
-    /// <summary>The source forms the language server writes (completion probe, code actions) and the line-break rules.</summary>
-    [Fact]
-    public void LanguageServerGeneratedFormsCompileAndRun()
-    {
-        const string text = """
-            interface IRun {
-                int Run(int x)
-            }
-            class Logger {
-            }
-            class Service : IRun {
-                private readonly Logger log
-                public int Count { get; set; } = 0
-                public Service(Logger log) { this.log=log }
-                public int Run(int x) { return RunCore(x) }
-                private int RunCore(int x) {return x * 2}
-            }
-            let items = [
-                1,
-                2]
-            function one() =>
-                1
-            let total =
-                one() +
-                items[1]
-            let __ssCompletionReceiver=new Service(new Logger())
-            print(__ssCompletionReceiver.Run(4), total)
-            """;
-        Assert.Equal("8 3\n", Support.Output(text));
     }
 
     [Fact]

@@ -15,10 +15,12 @@ public readonly record struct SourceSpan(SourcePosition Start, SourcePosition En
     public bool Contains(int offset) => Start.Offset <= offset && offset <= End.Offset;
 }
 
+/// <summary>
+/// A document's text; the editor's version number is taken but not kept, since analysis reads only the text.
+/// </summary>
 public sealed class SourceText(string text, int version)
 {
     public string Text { get; } = text;
-    public int Version { get; } = version;
 }
 
 public sealed class SourceDocument

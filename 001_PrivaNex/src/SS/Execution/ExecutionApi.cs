@@ -11,14 +11,12 @@ public sealed record ExecutionResult(bool IsSuccessful, IReadOnlyList<RuntimeDia
 /// <summary>A runtime fault; StackTrace lists the frames innermost first.</summary>
 public sealed record RuntimeDiagnostic(string Code, string Message, SourceSpan Span, IReadOnlyList<RuntimeStackFrame> StackTrace);
 
-public sealed class RuntimeStackFrame(string functionName, string? sourceName, SourceSpan span)
+public sealed class RuntimeStackFrame(string? sourceName)
 {
-    public string FunctionName { get; } = functionName;
     public string? SourceName { get; } = sourceName;
-    public SourceSpan Span { get; } = span;
 }
 
-/// <summary>How the last GPU region ran: Mode "cpu" or "cpu-parallel" when no accelerator ran it.</summary>
+/// <summary>How the last GPU region ran: Mode "cpu" when no accelerator ran it (regions run sequentially).</summary>
 public sealed record GpuExecutionRecord(string Mode, bool Accelerated, string? SelectionReason, string? Backend, string? Device, string? FallbackReason, int WorkerCount);
 
 public interface IExecutionObserver
@@ -35,9 +33,8 @@ public sealed class ExecutionSnapshot(string? sourceName, SourceSpan span, strin
     public IReadOnlyList<ExecutionFrameSnapshot> Frames { get; } = frames;
 }
 
-public sealed class ExecutionFrameSnapshot(string functionName, IReadOnlyDictionary<string, ExecutionValueSnapshot> variables)
+public sealed class ExecutionFrameSnapshot(IReadOnlyDictionary<string, ExecutionValueSnapshot> variables)
 {
-    public string FunctionName { get; } = functionName;
     public IReadOnlyDictionary<string, ExecutionValueSnapshot> Variables { get; } = variables;
 }
 

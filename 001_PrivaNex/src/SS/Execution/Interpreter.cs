@@ -132,7 +132,7 @@ public sealed partial class Interpreter
         for (var index = frames.Count - 1; index >= 0; index--)
         {
             var at = index == frames.Count - 1 ? span : frames[index + 1].CallSite;
-            trace.Add(new RuntimeStackFrame(frames[index].Name, at.Start?.SourceName, at));
+            trace.Add(new RuntimeStackFrame(at.Start?.SourceName));
         }
         return trace;
     }

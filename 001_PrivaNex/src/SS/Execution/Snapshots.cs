@@ -21,7 +21,7 @@ public sealed partial class Interpreter
         for (var index = 0; index < frames.Count; index++)
         {
             var variables = frames[index].Variables.ToArray();
-            snapshots[index] = new ExecutionFrameSnapshot(frames[index].Name, new LazySnapshots(() =>
+            snapshots[index] = new ExecutionFrameSnapshot(new LazySnapshots(() =>
             {
                 var result = new Dictionary<string, ExecutionValueSnapshot>(StringComparer.Ordinal);
                 foreach (var (variable, value) in variables)

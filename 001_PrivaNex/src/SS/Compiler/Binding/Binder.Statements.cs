@@ -155,7 +155,7 @@ internal sealed partial class Binder
             Error("SS3014", $"Cannot infer the type of '{syntax.Identifier.Text}' from 'null'; give it a type such as 'int?'.", syntax.Identifier.Span);
             type = TypeSymbol.Error;
         }
-        var variable = new VariableSymbol(syntax.Identifier.Text, type, syntax.Identifier.Span, BindsOnce(modifier), modifier == TokenKind.ConstKeyword);
+        var variable = new VariableSymbol(syntax.Identifier.Text, type, syntax.Identifier.Span, BindsOnce(modifier));
         Declare(variable);
         return new BoundVariableDeclaration(variable, initializer, syntax.Span);
     }
@@ -179,7 +179,7 @@ internal sealed partial class Binder
             var elementType = type.Kind == SemanticType.Tuple ? (i < type.ElementTypes.Count ? type.ElementTypes[i] : TypeSymbol.Error)
                 : type.ElementType ?? TypeSymbol.Error;
             var read = new BoundIndex(new BoundVariable(temporary, name.Span, type), new BoundLiteral(i, name.Span, TypeSymbol.Int), name.Span, elementType);
-            var variable = new VariableSymbol(name.Text, elementType, name.Span, BindsOnce(modifier), modifier == TokenKind.ConstKeyword);
+            var variable = new VariableSymbol(name.Text, elementType, name.Span, BindsOnce(modifier));
             Declare(variable);
             declarations.Add(new BoundVariableDeclaration(variable, read, syntax.Span));
         }

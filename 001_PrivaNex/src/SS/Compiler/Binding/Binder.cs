@@ -406,7 +406,7 @@ internal sealed partial class Binder
                 var setter = member.Setter?.Body is { } setBody
                     ? Accessor(type, "set_Item", [receiver, index, new VariableSymbol("value", memberType, member.Setter.Keyword.Span)], TypeSymbol.Unit, member, setBody, item)
                     : null;
-                type.Indexers.Add(new IndexerSymbol(indexType, memberType, type, member.Name.Span, getter, setter));
+                type.Indexers.Add(new IndexerSymbol(indexType, memberType, member.Name.Span, getter, setter));
                 break;
             }
         }

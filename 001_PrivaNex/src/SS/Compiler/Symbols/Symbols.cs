@@ -14,7 +14,7 @@ public enum ExtensionMemberKind
     None, ExtensionMethod, ExtensionProperty, ExtensionPropertySetter, ExtensionIndexer, ExtensionIndexerSetter, StaticMethod, StaticProperty,
 }
 
-public sealed class VariableSymbol(string name, TypeSymbol resolvedType, SourceSpan declarationSpan, bool isReadOnly = false, bool isConstant = false)
+public sealed class VariableSymbol(string name, TypeSymbol resolvedType, SourceSpan declarationSpan, bool isReadOnly = false)
 {
     /// <summary>The identifier as written; compiler-made variables start with '&lt;'.</summary>
     public string Name { get; } = name;
@@ -23,7 +23,6 @@ public sealed class VariableSymbol(string name, TypeSymbol resolvedType, SourceS
     public SourceSpan DeclarationSpan { get; } = declarationSpan;
     /// <summary>Bound once (let, const, readonly, parameters of ...).</summary>
     public bool IsReadOnly { get; } = isReadOnly;
-    public bool IsConstant { get; } = isConstant;
     public override string ToString() => Name;
 }
 
@@ -82,12 +81,11 @@ public sealed class EventSymbol(string name, TypeSymbol type, UserTypeSymbol dec
     public AccessModifier Access { get; init; } = AccessModifier.Public;
 }
 
-/// <summary>An indexer `T this[I index] { get => ...; set => ... }`; its accessors are methods of the type.</summary>
-public sealed class IndexerSymbol(TypeSymbol indexType, TypeSymbol valueType, UserTypeSymbol declaringType, SourceSpan declarationSpan, FunctionSymbol getter, FunctionSymbol? setter)
+/// <summary>An indexer `T this[I index] { get => ...; set => ... }`; its accessors are functions of the type.</summary>
+public sealed class IndexerSymbol(TypeSymbol indexType, TypeSymbol valueType, SourceSpan declarationSpan, FunctionSymbol getter, FunctionSymbol? setter)
 {
     public TypeSymbol IndexType { get; } = indexType;
     public TypeSymbol ValueType { get; } = valueType;
-    public UserTypeSymbol DeclaringType { get; } = declaringType;
     public SourceSpan DeclarationSpan { get; } = declarationSpan;
     public FunctionSymbol Getter { get; } = getter;
     public FunctionSymbol? Setter { get; } = setter;

@@ -323,8 +323,8 @@ public sealed class Parser(LexResult lexResult)
         depth = 0;
         List<StatementSyntax> statements = ParseStatements(topLevel: false, inSwitch: false);
         depth = savedDepth;
-        SyntaxToken close = Expect(CloseBrace, "}");
-        return new BlockStatementSyntax(open, statements, close, SpanFrom(open.Span.Start));
+        Expect(CloseBrace, "}");
+        return new BlockStatementSyntax(open, statements, SpanFrom(open.Span.Start));
     }
 
     private BlockStatementSyntax ParseBlockOrMissing()
@@ -334,9 +334,9 @@ public sealed class Parser(LexResult lexResult)
         return SyntheticBlock([], Empty(PreviousEnd));
     }
 
-    /// <summary>A block the parser makes up around statements: its braces are empty tokens at the span's ends.</summary>
+    /// <summary>A block the parser makes up around statements: its open brace is an empty token at the span's start.</summary>
     private static BlockStatementSyntax SyntheticBlock(IReadOnlyList<StatementSyntax> statements, SourceSpan span) =>
-        new(Synthetic(OpenBrace, span.Start), statements, Synthetic(CloseBrace, span.End), span);
+        new(Synthetic(OpenBrace, span.Start), statements, span);
 
     /// <summary>`=> e` as a body: a synthetic block holding `return e`; a function's spans from its arrow.</summary>
     private static BlockStatementSyntax ReturnBlock(ExpressionSyntax expression, SourcePosition? arrow = null) =>
@@ -579,7 +579,6 @@ public sealed class Parser(LexResult lexResult)
         List<TypeParameterSyntax> typeParameters = ParseTypeParameters();
         List<ParameterSyntax> parameters = ParseParameterList();
         TypeSyntax? returnType = null;
-        ExpressionSyntax? expressionBody = null;
         BlockStatementSyntax? body = null;
         if (At(Arrow))
         {
@@ -594,26 +593,24 @@ public sealed class Parser(LexResult lexResult)
                 position = saved;
                 returnType = null;
                 Report("SS2006", "'->' introduces a return type; use '=>' for an expression body.", arrow.Span);
-                expressionBody = ParseExpression();
-                body = ReturnBlock(expressionBody, arrow.Span.Start);
+                body = ReturnBlock(ParseExpression(), arrow.Span.Start);
             }
         }
-        if (body is null) (expressionBody, body) = ParseFunctionBody();
+        body ??= ParseFunctionBody();
         return new FunctionDeclarationSyntax(export, external, accessor, receiverType, name, typeParameters, parameters, returnType,
-            returnType?.TupleElements ?? [], expressionBody, body, SpanFrom(start));
+            returnType?.TupleElements ?? [], body, SpanFrom(start));
     }
 
     /// <summary>`{ ... }`, `=> expr`, or nothing (an empty block at the current position).</summary>
-    private (ExpressionSyntax?, BlockStatementSyntax) ParseFunctionBody()
+    private BlockStatementSyntax ParseFunctionBody()
     {
-        if (At(OpenBrace)) return (null, ParseBlock());
+        if (At(OpenBrace)) return ParseBlock();
         if (At(FatArrow))
         {
             SourcePosition arrow = Next().Span.Start;
-            ExpressionSyntax expression = ParseExpression();
-            return (expression, ReturnBlock(expression, arrow));
+            return ReturnBlock(ParseExpression(), arrow);
         }
-        return (null, SyntheticBlock([], Empty(PreviousEnd)));
+        return SyntheticBlock([], Empty(PreviousEnd));
     }
 
     private List<TypeParameterSyntax> ParseTypeParameters()
@@ -745,7 +742,8 @@ public sealed class Parser(LexResult lexResult)
                 _ => null,
             };
             if (kind is null) return modifiers;
-            modifiers.Add(new ModifierSyntax(kind.Value, Next()));
+            modifiers.Add(new ModifierSyntax(kind.Value));
+            Next();
         }
     }
 
@@ -829,10 +827,10 @@ public sealed class Parser(LexResult lexResult)
                 0, false, [], typeName.Span);
             parameters.Insert(0, new ParameterSyntax(Synthetic(ThisKeyword, at, "this"), receiverType, Synthetic(Identifier, at, "this"), Empty(at)));
         }
-        var (expressionBody, body) = ParseFunctionBody();
+        BlockStatementSyntax body = ParseFunctionBody();
         SourceSpan span = SpanFrom(start);
         var function = new FunctionDeclarationSyntax(null, null, null, null, name, typeParameters, parameters, returnType,
-            returnType?.TupleElements ?? [], expressionBody, body, span);
+            returnType?.TupleElements ?? [], body, span);
         return new MethodDeclarationSyntax(modifiers, name, isConstructor, function, span);
     }
 
@@ -1128,7 +1126,7 @@ public sealed class Parser(LexResult lexResult)
                 return new NameExpressionSyntax(token, token.Span);
             case ThisKeyword:
                 Next();
-                return new ThisExpressionSyntax(token, token.Span);
+                return new ThisExpressionSyntax(token.Span);
             case OpenParen: return ParseParenthesized();
             case OpenBracket:
             {

@@ -33,11 +33,11 @@ public sealed record ParameterSyntax(SyntaxToken? ThisKeyword, TypeSyntax Type, 
 /// <summary>`T` or `T: numeric`.</summary>
 public sealed record TypeParameterSyntax(SyntaxToken Identifier, SyntaxToken? Constraint, SourceSpan Span) : SyntaxNode(Span);
 
-public sealed record ModifierSyntax(SyntaxKind Kind, SyntaxToken Token);
+public sealed record ModifierSyntax(SyntaxKind Kind);
 
 // ---- Statements ----
 
-public sealed record BlockStatementSyntax(SyntaxToken OpenBraceToken, IReadOnlyList<StatementSyntax> Statements, SyntaxToken CloseBraceToken, SourceSpan Span) : StatementSyntax(Span);
+public sealed record BlockStatementSyntax(SyntaxToken OpenBraceToken, IReadOnlyList<StatementSyntax> Statements, SourceSpan Span) : StatementSyntax(Span);
 
 /// <summary>
 /// `[export] [external] function [get|set] [Type.]name[&lt;T&gt;](params) [-> R | -> (A, B)] body`.
@@ -55,7 +55,6 @@ public sealed record FunctionDeclarationSyntax(
     IReadOnlyList<ParameterSyntax> Parameters,
     TypeSyntax? ReturnType,
     IReadOnlyList<TypeSyntax> TupleReturnTypes,
-    ExpressionSyntax? ExpressionBody,
     BlockStatementSyntax Body,
     SourceSpan Span) : StatementSyntax(Span);
 
@@ -162,7 +161,7 @@ public sealed record UnitTermSyntax(SyntaxToken Name, int Power);
 
 public sealed record NameExpressionSyntax(SyntaxToken Identifier, SourceSpan Span) : ExpressionSyntax(Span);
 
-public sealed record ThisExpressionSyntax(SyntaxToken Keyword, SourceSpan Span) : ExpressionSyntax(Span);
+public sealed record ThisExpressionSyntax(SourceSpan Span) : ExpressionSyntax(Span);
 
 /// <summary>`-x`, `not x`, `!x`.</summary>
 public sealed record UnaryExpressionSyntax(SyntaxToken OperatorToken, ExpressionSyntax Operand, SourceSpan Span) : ExpressionSyntax(Span);

@@ -28,7 +28,7 @@ public enum TokenKind
 /// <summary>Kinds of type members and of their modifier keywords.</summary>
 public enum SyntaxKind
 {
-    FieldDeclaration, PropertyDeclaration, EventDeclaration, IndexerDeclaration, MethodDeclaration, ConstructorDeclaration,
+    FieldDeclaration, PropertyDeclaration, EventDeclaration, IndexerDeclaration,
     PublicKeyword, PrivateKeyword, StaticKeyword, OverrideKeyword, ReadonlyKeyword, MutableKeyword,
 }
 
