@@ -6,15 +6,13 @@
  */
 using System.Globalization;
 
-using static SS.Compiler.TokenKind;
-
 namespace SS.Compiler;
 
 public sealed class Lexer(string text, string? sourceName = null)
 {
     /// <summary>Keyword texts: each TokenKind from IntKeyword to SetKeyword, lower-cased, without "Keyword".</summary>
     private static readonly Dictionary<string, TokenKind> Keywords = Enumerable
-        .Range((int)IntKeyword, SetKeyword - IntKeyword + 1).Select(value => (TokenKind)value)
+        .Range((int)TokenKind.IntKeyword, TokenKind.SetKeyword - TokenKind.IntKeyword + 1).Select(value => (TokenKind)value)
         .ToDictionary(kind => kind.ToString()[..^"Keyword".Length].ToLowerInvariant(), StringComparer.Ordinal);
 
     private readonly string text = text ?? "";
@@ -35,7 +33,7 @@ public sealed class Lexer(string text, string? sourceName = null)
             SourcePosition start = Here();
             if (position >= text.Length)
             {
-                tokens.Add(new SyntaxToken(EndOfFile, "", new SourceSpan(start, start)));
+                tokens.Add(new SyntaxToken(TokenKind.EndOfFile, "", new SourceSpan(start, start)));
                 break;
             }
             char c = text[position];
@@ -74,7 +72,7 @@ public sealed class Lexer(string text, string? sourceName = null)
                 SourcePosition start = Here();
                 while (position < text.Length && text[position] != '\n') Advance();
                 if (text.AsSpan(start.Offset, position - start.Offset).StartsWith("///"))
-                    DocumentationComments.Add(new SyntaxToken(Invalid, text[start.Offset..position].TrimEnd('\r'), new SourceSpan(start, Here())));
+                    DocumentationComments.Add(new SyntaxToken(TokenKind.Invalid, text[start.Offset..position].TrimEnd('\r'), new SourceSpan(start, Here())));
             }
             else if (c == '/' && Peek(1) == '*')
             {
@@ -92,7 +90,7 @@ public sealed class Lexer(string text, string? sourceName = null)
     {
         while (position < text.Length && (char.IsLetterOrDigit(text[position]) || text[position] == '_')) Advance();
         string word = text[start.Offset..position];
-        Add(Keywords.TryGetValue(word, out TokenKind kind) ? kind : Identifier, start);
+        Add(Keywords.TryGetValue(word, out TokenKind kind) ? kind : TokenKind.Identifier, start);
     }
 
     /// <summary>`12` (int, or long when it does not fit), `1.5`, `2e-3` (double); `1..3` keeps the dots.</summary>
@@ -124,7 +122,7 @@ public sealed class Lexer(string text, string? sourceName = null)
         else if (int.TryParse(digits, NumberStyles.None, CultureInfo.InvariantCulture, out int small)) value = small;
         else if (long.TryParse(digits, NumberStyles.None, CultureInfo.InvariantCulture, out long large)) value = large;
         else { Report("SS1004", $"Integer '{digits}' is too large.", start); value = 0L; }
-        Add(Number, start, value);
+        Add(TokenKind.Number, start, value);
     }
 
     /// <summary>`"..."` with the escapes \" \\ \n \t (and \r, \0); the token's value is the unescaped text.</summary>
@@ -159,33 +157,33 @@ public sealed class Lexer(string text, string? sourceName = null)
         char next = Peek(1);
         (TokenKind kind, int length) = c switch
         {
-            '+' => next == '+' ? (PlusPlus, 2) : (Plus, 1),
-            '-' => next == '-' ? (MinusMinus, 2) : next == '>' ? (Arrow, 2) : (Minus, 1),
-            '*' => (Star, 1),
-            '/' => (Slash, 1),
-            '%' => (Percent, 1),
-            '^' => (Caret, 1),
-            '=' => next == '=' ? (EqualEqual, 2) : next == '>' ? (FatArrow, 2) : (Equal, 1),
-            '!' => next == '=' ? (NotEqual, 2) : (Bang, 1),
-            '<' => next == '=' ? (LessEqual, 2) : (Less, 1),
-            '>' => next == '=' ? (GreaterEqual, 2) : (Greater, 1),
-            '&' when next == '&' => (AmpersandAmpersand, 2),
-            '|' when next == '|' => (PipePipe, 2),
-            '(' => (OpenParen, 1),
-            ')' => (CloseParen, 1),
-            '{' => (OpenBrace, 1),
-            '}' => (CloseBrace, 1),
-            '[' => (OpenBracket, 1),
-            ']' => (CloseBracket, 1),
-            ',' => (Comma, 1),
-            ':' => (Colon, 1),
-            ';' => (Semicolon, 1),
-            '.' => next == '.' ? (Peek(2) == '=' ? (DotDotEqual, 3) : (DotDot, 2)) : (Dot, 1),
-            '?' => next == '.' ? (QuestionDot, 2) : (Question, 1),
-            _ => (Invalid, char.IsHighSurrogate(c) && char.IsLowSurrogate(next) ? 2 : 1),
+            '+' => next == '+' ? (TokenKind.PlusPlus, 2) : (TokenKind.Plus, 1),
+            '-' => next == '-' ? (TokenKind.MinusMinus, 2) : next == '>' ? (TokenKind.Arrow, 2) : (TokenKind.Minus, 1),
+            '*' => (TokenKind.Star, 1),
+            '/' => (TokenKind.Slash, 1),
+            '%' => (TokenKind.Percent, 1),
+            '^' => (TokenKind.Caret, 1),
+            '=' => next == '=' ? (TokenKind.EqualEqual, 2) : next == '>' ? (TokenKind.FatArrow, 2) : (TokenKind.Equal, 1),
+            '!' => next == '=' ? (TokenKind.NotEqual, 2) : (TokenKind.Bang, 1),
+            '<' => next == '=' ? (TokenKind.LessEqual, 2) : (TokenKind.Less, 1),
+            '>' => next == '=' ? (TokenKind.GreaterEqual, 2) : (TokenKind.Greater, 1),
+            '&' when next == '&' => (TokenKind.AmpersandAmpersand, 2),
+            '|' when next == '|' => (TokenKind.PipePipe, 2),
+            '(' => (TokenKind.OpenParen, 1),
+            ')' => (TokenKind.CloseParen, 1),
+            '{' => (TokenKind.OpenBrace, 1),
+            '}' => (TokenKind.CloseBrace, 1),
+            '[' => (TokenKind.OpenBracket, 1),
+            ']' => (TokenKind.CloseBracket, 1),
+            ',' => (TokenKind.Comma, 1),
+            ':' => (TokenKind.Colon, 1),
+            ';' => (TokenKind.Semicolon, 1),
+            '.' => next == '.' ? (Peek(2) == '=' ? (TokenKind.DotDotEqual, 3) : (TokenKind.DotDot, 2)) : (TokenKind.Dot, 1),
+            '?' => next == '.' ? (TokenKind.QuestionDot, 2) : (TokenKind.Question, 1),
+            _ => (TokenKind.Invalid, char.IsHighSurrogate(c) && char.IsLowSurrogate(next) ? 2 : 1),
         };
         for (int i = 0; i < length; i++) Advance();
-        if (kind == Invalid) Report("SS1001", $"Invalid character '{text[start.Offset..position]}'.", start);
+        if (kind == TokenKind.Invalid) Report("SS1001", $"Invalid character '{text[start.Offset..position]}'.", start);
         Add(kind, start);
     }
 }

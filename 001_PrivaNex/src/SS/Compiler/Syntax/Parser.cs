@@ -10,8 +10,6 @@
  * ReturnType (the tuple) and TupleReturnTypes; a missing expression is a NameExpressionSyntax with
  * an empty identifier.
  */
-using static SS.Compiler.TokenKind;
-
 namespace SS.Compiler;
 
 public sealed record ParseResult(CompilationUnitSyntax Root, IReadOnlyList<Diagnostic> Diagnostics);
@@ -33,7 +31,7 @@ public sealed class Parser(LexResult lexResult)
         diagnostics.Clear();
         diagnostics.AddRange(lexResult.Diagnostics);
         declaredUnits = Enumerable.Range(0, Math.Max(0, tokens.Count - 2))
-            .Where(i => tokens[i].Kind == UnitKeyword && tokens[i + 1].Kind == Identifier && tokens[i + 2].Kind == Equal)
+            .Where(i => tokens[i].Kind == TokenKind.UnitKeyword && tokens[i + 1].Kind == TokenKind.Identifier && tokens[i + 2].Kind == TokenKind.Equal)
             .Select(i => tokens[i + 1].Text).ToHashSet(StringComparer.Ordinal);
         module = null;
         imports.Clear();
@@ -46,9 +44,9 @@ public sealed class Parser(LexResult lexResult)
     private static IReadOnlyList<SyntaxToken> WithEndOfFile(LexResult lexed)
     {
         IReadOnlyList<SyntaxToken> tokens = lexed.Tokens;
-        if (tokens.Count > 0 && tokens[^1].Kind == EndOfFile) return tokens;
+        if (tokens.Count > 0 && tokens[^1].Kind == TokenKind.EndOfFile) return tokens;
         var end = tokens.Count > 0 ? tokens[^1].Span.End : new SourcePosition(0, 1, 1, lexed.SourceName);
-        return [.. tokens, Synthetic(EndOfFile, end)];
+        return [.. tokens, Synthetic(TokenKind.EndOfFile, end)];
     }
 
     // ---- Token helpers ----
@@ -56,13 +54,13 @@ public sealed class Parser(LexResult lexResult)
     private SyntaxToken Current => Peek(0);
     private SyntaxToken Peek(int offset) => tokens[Math.Min(position + offset, tokens.Count - 1)];
     private bool At(TokenKind kind) => Current.Kind == kind;
-    private bool AtEnd => Current.Kind == EndOfFile;
+    private bool AtEnd => Current.Kind == TokenKind.EndOfFile;
     private SourcePosition PreviousEnd => position == 0 ? tokens[0].Span.Start : tokens[position - 1].Span.End;
 
     private SyntaxToken Next()
     {
         SyntaxToken token = Current;
-        if (token.Kind != EndOfFile) position++;
+        if (token.Kind != TokenKind.EndOfFile) position++;
         return token;
     }
 
@@ -79,7 +77,7 @@ public sealed class Parser(LexResult lexResult)
     /// <summary>The current token starts a new line and we are not inside ( ) or [ ].</summary>
     private bool AtLineBreak => depth == 0 && NewLineBefore(position);
 
-    private bool AtStatementEnd => Current.Kind is EndOfFile or Semicolon or CloseBrace || AtLineBreak;
+    private bool AtStatementEnd => Current.Kind is TokenKind.EndOfFile or TokenKind.Semicolon or TokenKind.CloseBrace || AtLineBreak;
 
     private SourceSpan SpanFrom(SourcePosition start)
     {
@@ -114,27 +112,27 @@ public sealed class Parser(LexResult lexResult)
 
     private SyntaxToken ExpectIdentifier()
     {
-        if (At(Identifier)) return Next();
+        if (At(TokenKind.Identifier)) return Next();
         ReportExpected("a name");
-        return Missing(Identifier);
+        return Missing(TokenKind.Identifier);
     }
 
-    private bool AtVariableModifier => Current.Kind is LetKeyword or VarKeyword or ConstKeyword or ReadonlyKeyword;
+    private bool AtVariableModifier => Current.Kind is TokenKind.LetKeyword or TokenKind.VarKeyword or TokenKind.ConstKeyword or TokenKind.ReadonlyKeyword;
     /// <summary>At a name that a declaration's `=`, `;`, `}`, end of file or line break follows.</summary>
-    private bool AtDeclaredName => At(Identifier) && (Peek(1).Kind is Equal or Semicolon or CloseBrace or EndOfFile || NewLineBefore(position + 1));
-    private bool AtTypeStart => At(Identifier) || IsTypeKeyword(Current.Kind) || At(OpenParen);
-    private bool AtExternalFunction => At(Identifier) && Current.Text == "external" && Peek(1).Kind == FunctionKeyword;
-    private static bool IsKeyword(TokenKind kind) => kind is >= IntKeyword and <= SetKeyword;
-    private static bool IsTypeKeyword(TokenKind kind) => kind is >= IntKeyword and <= UnitKeyword;
-    private bool IsUnitName(SyntaxToken token) => token.Kind == Identifier && (declaredUnits.Contains(token.Text) || Units.TryGet(token.Text, out _));
+    private bool AtDeclaredName => At(TokenKind.Identifier) && (Peek(1).Kind is TokenKind.Equal or TokenKind.Semicolon or TokenKind.CloseBrace or TokenKind.EndOfFile || NewLineBefore(position + 1));
+    private bool AtTypeStart => At(TokenKind.Identifier) || IsTypeKeyword(Current.Kind) || At(TokenKind.OpenParen);
+    private bool AtExternalFunction => At(TokenKind.Identifier) && Current.Text == "external" && Peek(1).Kind == TokenKind.FunctionKeyword;
+    private static bool IsKeyword(TokenKind kind) => kind is >= TokenKind.IntKeyword and <= TokenKind.SetKeyword;
+    private static bool IsTypeKeyword(TokenKind kind) => kind is >= TokenKind.IntKeyword and <= TokenKind.UnitKeyword;
+    private bool IsUnitName(SyntaxToken token) => token.Kind == TokenKind.Identifier && (declaredUnits.Contains(token.Text) || Units.TryGet(token.Text, out _));
 
     /// <summary>Skips the rest of a broken statement: to the line end, `;` or `}`, jumping over whole { } groups.</summary>
     private void SkipRestOfLine()
     {
-        while (!AtEnd && !At(CloseBrace) && !NewLineBefore(position))
+        while (!AtEnd && !At(TokenKind.CloseBrace) && !NewLineBefore(position))
         {
-            if (Accept(Semicolon)) return;
-            if (At(OpenBrace)) SkipBraces();
+            if (Accept(TokenKind.Semicolon)) return;
+            if (At(TokenKind.OpenBrace)) SkipBraces();
             else Next();
         }
     }
@@ -144,8 +142,8 @@ public sealed class Parser(LexResult lexResult)
         int level = 0;
         do
         {
-            if (At(OpenBrace)) level++;
-            else if (At(CloseBrace)) level--;
+            if (At(TokenKind.OpenBrace)) level++;
+            else if (At(TokenKind.CloseBrace)) level--;
             Next();
         } while (level > 0 && !AtEnd);
     }
@@ -157,23 +155,23 @@ public sealed class Parser(LexResult lexResult)
         List<StatementSyntax> statements = [];
         while (!AtEnd)
         {
-            if (At(CloseBrace))
+            if (At(TokenKind.CloseBrace))
             {
                 if (!topLevel) break;
                 Report("SS2003", "Unexpected '}'.", Current.Span);
                 Next();
                 continue;
             }
-            if (inSwitch && Current.Kind is CaseKeyword or DefaultKeyword) break;
-            if (Accept(Semicolon)) continue; // an empty statement
-            if (Current.Kind is ModuleKeyword or ImportKeyword)
+            if (inSwitch && Current.Kind is TokenKind.CaseKeyword or TokenKind.DefaultKeyword) break;
+            if (Accept(TokenKind.Semicolon)) continue; // an empty statement
+            if (Current.Kind is TokenKind.ModuleKeyword or TokenKind.ImportKeyword)
             {
                 // Only a file's top level opens with these; inside a block they mean a `}` is missing.
                 if (!topLevel) break;
                 ParseModuleOrImport();
                 continue;
             }
-            if (!topLevel && (At(ExportKeyword) || StartsTopLevelDeclaration())) break;
+            if (!topLevel && (At(TokenKind.ExportKeyword) || StartsTopLevelDeclaration())) break;
             int before = position;
             StatementSyntax? statement = ParseStatement();
             if (statement is not null)
@@ -191,22 +189,22 @@ public sealed class Parser(LexResult lexResult)
     }
 
     /// <summary>A function or type declaration at column 1 inside a block means the block's `}` is missing.</summary>
-    private bool StartsTopLevelDeclaration() => Current.Span.Start.Column == 1 && (Current.Kind is FunctionKeyword or ClassKeyword
-        or StructKeyword or RecordKeyword or InterfaceKeyword or EnumKeyword
+    private bool StartsTopLevelDeclaration() => Current.Span.Start.Column == 1 && (Current.Kind is TokenKind.FunctionKeyword or TokenKind.ClassKeyword
+        or TokenKind.StructKeyword or TokenKind.RecordKeyword or TokenKind.InterfaceKeyword or TokenKind.EnumKeyword
         || AtExternalFunction);
 
     private void ParseModuleOrImport()
     {
         SyntaxToken keyword = Next();
         SyntaxToken name = ParseDottedName();
-        if (keyword.Kind == ModuleKeyword)
+        if (keyword.Kind == TokenKind.ModuleKeyword)
         {
             if (module is null) module = new ModuleDeclarationSyntax(name, SpanFrom(keyword.Span.Start));
             else Report("SS2008", "A file has only one 'module' line.", keyword.Span);
         }
         else
         {
-            SyntaxToken? alias = Accept(AsKeyword) ? ExpectIdentifier() : null;
+            SyntaxToken? alias = Accept(TokenKind.AsKeyword) ? ExpectIdentifier() : null;
             imports.Add(new ImportDirectiveSyntax(name, alias, SpanFrom(keyword.Span.Start)));
         }
         ExpectStatementEnd();
@@ -216,19 +214,19 @@ public sealed class Parser(LexResult lexResult)
     private SyntaxToken ParseDottedName()
     {
         SyntaxToken name = ExpectIdentifier();
-        while (name.Text.Length > 0 && At(Dot) && Peek(1).Kind == Identifier && !NewLineBefore(position))
+        while (name.Text.Length > 0 && At(TokenKind.Dot) && Peek(1).Kind == TokenKind.Identifier && !NewLineBefore(position))
         {
             Next();
             SyntaxToken part = Next();
-            name = new SyntaxToken(Identifier, name.Text + "." + part.Text, new SourceSpan(name.Span.Start, part.Span.End));
+            name = new SyntaxToken(TokenKind.Identifier, name.Text + "." + part.Text, new SourceSpan(name.Span.Start, part.Span.End));
         }
         return name;
     }
 
     private void ExpectStatementEnd()
     {
-        if (Accept(Semicolon) || AtEnd || At(CloseBrace) || NewLineBefore(position)) return;
-        if (position > 0 && tokens[position - 1].Kind == CloseBrace) return;
+        if (Accept(TokenKind.Semicolon) || AtEnd || At(TokenKind.CloseBrace) || NewLineBefore(position)) return;
+        if (position > 0 && tokens[position - 1].Kind == TokenKind.CloseBrace) return;
         ReportExpected("the end of the statement (a line break or ';')", "SS2005");
         SkipRestOfLine();
     }
@@ -237,61 +235,61 @@ public sealed class Parser(LexResult lexResult)
     {
         switch (Current.Kind)
         {
-            case OpenBrace: return ParseBlock();
-            case ExportKeyword: return ParseExported();
-            case FunctionKeyword: return ParseFunction(null);
-            case ClassKeyword or StructKeyword or RecordKeyword or InterfaceKeyword or EnumKeyword:
+            case TokenKind.OpenBrace: return ParseBlock();
+            case TokenKind.ExportKeyword: return ParseExported();
+            case TokenKind.FunctionKeyword: return ParseFunction(null);
+            case TokenKind.ClassKeyword or TokenKind.StructKeyword or TokenKind.RecordKeyword or TokenKind.InterfaceKeyword or TokenKind.EnumKeyword:
                 return ParseTypeDeclaration(null);
-            case UnitKeyword when Peek(1).Kind == Identifier && Peek(2).Kind == Equal:
+            case TokenKind.UnitKeyword when Peek(1).Kind == TokenKind.Identifier && Peek(2).Kind == TokenKind.Equal:
                 return ParseUnitDeclaration();
-            case LetKeyword or VarKeyword or ConstKeyword or ReadonlyKeyword:
+            case TokenKind.LetKeyword or TokenKind.VarKeyword or TokenKind.ConstKeyword or TokenKind.ReadonlyKeyword:
                 return ParseVariableDeclaration(null);
-            case UsingKeyword: return ParseUsing();
-            case IfKeyword: return ParseIf();
-            case WhileKeyword:
+            case TokenKind.UsingKeyword: return ParseUsing();
+            case TokenKind.IfKeyword: return ParseIf();
+            case TokenKind.WhileKeyword:
             {
                 SyntaxToken keyword = Next();
                 ExpressionSyntax condition = ParseExpression();
                 StatementSyntax body = ParseBlockOrMissing();
                 return new WhileStatementSyntax(condition, body, SpanFrom(keyword.Span.Start));
             }
-            case ForKeyword: return ParseFor();
-            case SwitchKeyword: return ParseSwitchStatement();
-            case TryKeyword: return ParseTry();
-            case ThrowKeyword:
+            case TokenKind.ForKeyword: return ParseFor();
+            case TokenKind.SwitchKeyword: return ParseSwitchStatement();
+            case TokenKind.TryKeyword: return ParseTry();
+            case TokenKind.ThrowKeyword:
             {
                 SyntaxToken keyword = Next();
                 ExpressionSyntax? code = null, message = null;
                 if (!AtStatementEnd)
                 {
                     message = ParseExpression();
-                    if (Accept(Comma)) (code, message) = (message, ParseExpression());
+                    if (Accept(TokenKind.Comma)) (code, message) = (message, ParseExpression());
                 }
                 return new ThrowStatementSyntax(code, message, SpanFrom(keyword.Span.Start));
             }
-            case ReturnKeyword:
+            case TokenKind.ReturnKeyword:
             {
                 SyntaxToken keyword = Next();
                 List<ExpressionSyntax> values = [];
                 if (!AtStatementEnd)
                 {
                     do values.Add(ParseExpression());
-                    while (Accept(Comma));
+                    while (Accept(TokenKind.Comma));
                 }
                 return new ReturnStatementSyntax(values, SpanFrom(keyword.Span.Start));
             }
-            case BreakKeyword or ContinueKeyword:
+            case TokenKind.BreakKeyword or TokenKind.ContinueKeyword:
             {
                 SyntaxToken keyword = Next();
                 return new LoopControlStatementSyntax(keyword, keyword.Span);
             }
-            case GpuKeyword:
+            case TokenKind.GpuKeyword:
             {
                 SyntaxToken keyword = Next();
                 BlockStatementSyntax body = ParseBlockOrMissing();
                 return new GpuStatementSyntax(body, SpanFrom(keyword.Span.Start));
             }
-            case Identifier when AtExternalFunction:
+            case TokenKind.Identifier when AtExternalFunction:
                 return ParseFunction(null);
         }
         if (TryParseTypedDeclaration(null) is { } declaration) return declaration;
@@ -303,12 +301,12 @@ public sealed class Parser(LexResult lexResult)
         SyntaxToken export = Next();
         switch (Current.Kind)
         {
-            case FunctionKeyword:
-            case Identifier when AtExternalFunction:
+            case TokenKind.FunctionKeyword:
+            case TokenKind.Identifier when AtExternalFunction:
                 return ParseFunction(export);
-            case ClassKeyword or StructKeyword or RecordKeyword or InterfaceKeyword or EnumKeyword:
+            case TokenKind.ClassKeyword or TokenKind.StructKeyword or TokenKind.RecordKeyword or TokenKind.InterfaceKeyword or TokenKind.EnumKeyword:
                 return ParseTypeDeclaration(export);
-            case LetKeyword or VarKeyword or ConstKeyword or ReadonlyKeyword:
+            case TokenKind.LetKeyword or TokenKind.VarKeyword or TokenKind.ConstKeyword or TokenKind.ReadonlyKeyword:
                 return ParseVariableDeclaration(export);
         }
         if (TryParseTypedDeclaration(export) is { } declaration) return declaration;
@@ -318,25 +316,25 @@ public sealed class Parser(LexResult lexResult)
 
     private BlockStatementSyntax ParseBlock()
     {
-        SyntaxToken open = Expect(OpenBrace, "{");
+        SyntaxToken open = Expect(TokenKind.OpenBrace, "{");
         int savedDepth = depth;
         depth = 0;
         List<StatementSyntax> statements = ParseStatements(topLevel: false, inSwitch: false);
         depth = savedDepth;
-        Expect(CloseBrace, "}");
+        Expect(TokenKind.CloseBrace, "}");
         return new BlockStatementSyntax(open, statements, SpanFrom(open.Span.Start));
     }
 
     private BlockStatementSyntax ParseBlockOrMissing()
     {
-        if (At(OpenBrace)) return ParseBlock();
+        if (At(TokenKind.OpenBrace)) return ParseBlock();
         ReportExpected("'{'");
         return SyntheticBlock([], Empty(PreviousEnd));
     }
 
     /// <summary>A block the parser makes up around statements: its open brace is an empty token at the span's start.</summary>
     private static BlockStatementSyntax SyntheticBlock(IReadOnlyList<StatementSyntax> statements, SourceSpan span) =>
-        new(Synthetic(OpenBrace, span.Start), statements, span);
+        new(Synthetic(TokenKind.OpenBrace, span.Start), statements, span);
 
     /// <summary>`=> e` as a body: a synthetic block holding `return e`; a function's spans from its arrow.</summary>
     private static BlockStatementSyntax ReturnBlock(ExpressionSyntax expression, SourcePosition? arrow = null) =>
@@ -346,7 +344,7 @@ public sealed class Parser(LexResult lexResult)
     {
         SyntaxToken keyword = Next();
         SyntaxToken name = ExpectIdentifier();
-        Expect(Equal, "=");
+        Expect(TokenKind.Equal, "=");
         ExpressionSyntax definition = ParseExpression();
         return new UnitDeclarationSyntax(name, definition, SpanFrom(keyword.Span.Start));
     }
@@ -357,37 +355,37 @@ public sealed class Parser(LexResult lexResult)
         ExpressionSyntax condition = ParseExpression();
         StatementSyntax then = ParseBlockOrMissing();
         StatementSyntax? otherwise = null;
-        if (Accept(ElseKeyword)) otherwise = At(IfKeyword) ? ParseStatement() : ParseBlockOrMissing();
+        if (Accept(TokenKind.ElseKeyword)) otherwise = At(TokenKind.IfKeyword) ? ParseStatement() : ParseBlockOrMissing();
         return new IfStatementSyntax(condition, then, otherwise, SpanFrom(keyword.Span.Start));
     }
 
     private StatementSyntax ParseFor()
     {
         SyntaxToken keyword = Next();
-        if (At(OpenParen) && IsCStyleFor())
+        if (At(TokenKind.OpenParen) && IsCStyleFor())
         {
             Next();
             depth++;
-            StatementSyntax? initializer = At(Semicolon) ? null : ParseSimpleStatement(allowDeclaration: true);
-            Expect(Semicolon, ";");
-            ExpressionSyntax? condition = At(Semicolon) ? null : ParseExpression();
-            Expect(Semicolon, ";");
-            StatementSyntax? increment = At(CloseParen) ? null : ParseSimpleStatement(allowDeclaration: false);
+            StatementSyntax? initializer = At(TokenKind.Semicolon) ? null : ParseSimpleStatement(allowDeclaration: true);
+            Expect(TokenKind.Semicolon, ";");
+            ExpressionSyntax? condition = At(TokenKind.Semicolon) ? null : ParseExpression();
+            Expect(TokenKind.Semicolon, ";");
+            StatementSyntax? increment = At(TokenKind.CloseParen) ? null : ParseSimpleStatement(allowDeclaration: false);
             depth--;
-            Expect(CloseParen, ")");
+            Expect(TokenKind.CloseParen, ")");
             StatementSyntax body = ParseBlockOrMissing();
             return new CStyleForStatementSyntax(initializer, condition, increment, body, SpanFrom(keyword.Span.Start));
         }
-        bool parenthesized = Accept(OpenParen);
+        bool parenthesized = Accept(TokenKind.OpenParen);
         if (parenthesized) depth++;
-        if (Current.Kind is LetKeyword or VarKeyword) Next();
+        if (Current.Kind is TokenKind.LetKeyword or TokenKind.VarKeyword) Next();
         SyntaxToken name = ExpectIdentifier();
-        Expect(InKeyword, "in");
+        Expect(TokenKind.InKeyword, "in");
         ExpressionSyntax collection = ParseExpression();
         if (parenthesized)
         {
             depth--;
-            Expect(CloseParen, ")");
+            Expect(TokenKind.CloseParen, ")");
         }
         BlockStatementSyntax loopBody = ParseBlockOrMissing();
         return new ForStatementSyntax(name, collection, loopBody, SpanFrom(keyword.Span.Start));
@@ -401,10 +399,10 @@ public sealed class Parser(LexResult lexResult)
         {
             switch (tokens[i].Kind)
             {
-                case OpenParen or OpenBracket: level++; break;
-                case CloseParen or CloseBracket: if (--level == 0) return false; break;
-                case Semicolon when level == 1: return true;
-                case OpenBrace or CloseBrace or EndOfFile: return false;
+                case TokenKind.OpenParen or TokenKind.OpenBracket: level++; break;
+                case TokenKind.CloseParen or TokenKind.CloseBracket: if (--level == 0) return false; break;
+                case TokenKind.Semicolon when level == 1: return true;
+                case TokenKind.OpenBrace or TokenKind.CloseBrace or TokenKind.EndOfFile: return false;
             }
         }
         return false;
@@ -427,28 +425,28 @@ public sealed class Parser(LexResult lexResult)
         SyntaxToken keyword = Next();
         ExpressionSyntax expression = ParseExpression();
         List<SwitchSectionSyntax> sections = [];
-        if (At(OpenBrace))
+        if (At(TokenKind.OpenBrace))
         {
             Next();
             int savedDepth = depth;
             depth = 0;
-            while (!AtEnd && !At(CloseBrace))
+            while (!AtEnd && !At(TokenKind.CloseBrace))
             {
-                if (Current.Kind is not (CaseKeyword or DefaultKeyword))
+                if (Current.Kind is not (TokenKind.CaseKeyword or TokenKind.DefaultKeyword))
                 {
                     ReportExpected("'case' or 'default'");
                     Next();
                     continue;
                 }
                 SyntaxToken label = Next();
-                ExpressionSyntax? value = label.Kind == CaseKeyword ? ParseExpression() : null;
-                SyntaxToken colon = Expect(Colon, ":");
+                ExpressionSyntax? value = label.Kind == TokenKind.CaseKeyword ? ParseExpression() : null;
+                SyntaxToken colon = Expect(TokenKind.Colon, ":");
                 List<StatementSyntax> statements = ParseStatements(topLevel: false, inSwitch: true);
                 BlockStatementSyntax body = SyntheticBlock(statements, SpanFrom(colon.Span.End));
                 sections.Add(new SwitchSectionSyntax(value, body, SpanFrom(label.Span.Start)));
             }
             depth = savedDepth;
-            Expect(CloseBrace, "}");
+            Expect(TokenKind.CloseBrace, "}");
         }
         else ReportExpected("'{'");
         return new SwitchStatementSyntax(expression, sections, SpanFrom(keyword.Span.Start));
@@ -460,23 +458,23 @@ public sealed class Parser(LexResult lexResult)
         BlockStatementSyntax body = ParseBlockOrMissing();
         SyntaxToken? code = null, message = null;
         BlockStatementSyntax? catchBody = null, finallyBody = null;
-        if (Accept(CatchKeyword))
+        if (Accept(TokenKind.CatchKeyword))
         {
-            bool parenthesized = Accept(OpenParen);
-            if (parenthesized || At(Identifier))
+            bool parenthesized = Accept(TokenKind.OpenParen);
+            if (parenthesized || At(TokenKind.Identifier))
             {
                 if (parenthesized) depth++;
                 code = ExpectIdentifier();
-                if (Accept(Comma)) message = ExpectIdentifier();
+                if (Accept(TokenKind.Comma)) message = ExpectIdentifier();
                 if (parenthesized)
                 {
                     depth--;
-                    Expect(CloseParen, ")");
+                    Expect(TokenKind.CloseParen, ")");
                 }
             }
             catchBody = ParseBlockOrMissing();
         }
-        if (Accept(FinallyKeyword)) finallyBody = ParseBlockOrMissing();
+        if (Accept(TokenKind.FinallyKeyword)) finallyBody = ParseBlockOrMissing();
         if (catchBody is null && finallyBody is null) Report("SS2001", "Expected 'catch' or 'finally' after a 'try' block.", ErrorSpan);
         return new TryStatementSyntax(body, code, message, catchBody, finallyBody, SpanFrom(keyword.Span.Start));
     }
@@ -496,7 +494,7 @@ public sealed class Parser(LexResult lexResult)
     private StatementSyntax ParseExpressionOrAssignment()
     {
         ExpressionSyntax expression = ParseExpression();
-        if (!Accept(Equal)) return new ExpressionStatementSyntax(expression, expression.Span);
+        if (!Accept(TokenKind.Equal)) return new ExpressionStatementSyntax(expression, expression.Span);
         ExpressionSyntax value = ParseExpression();
         return new AssignmentStatementSyntax(expression, value, SpanFrom(expression.Span.Start));
     }
@@ -506,12 +504,12 @@ public sealed class Parser(LexResult lexResult)
     private StatementSyntax ParseVariableDeclaration(SyntaxToken? export)
     {
         SyntaxToken modifier = Next();
-        if (At(OpenParen) && IsDestructuring())
+        if (At(TokenKind.OpenParen) && IsDestructuring())
         {
             Next();
             List<SyntaxToken> names = [];
             do names.Add(Next());
-            while (Accept(Comma));
+            while (Accept(TokenKind.Comma));
             Next(); // ')'
             Next(); // '='
             ExpressionSyntax initializer = ParseExpression();
@@ -524,8 +522,8 @@ public sealed class Parser(LexResult lexResult)
     private bool IsDestructuring()
     {
         int i = position + 1;
-        while (tokens[i].Kind == Identifier && tokens[i + 1].Kind == Comma) i += 2;
-        return tokens[i].Kind == Identifier && tokens[i + 1].Kind == CloseParen && tokens[Math.Min(i + 2, tokens.Count - 1)].Kind == Equal;
+        while (tokens[i].Kind == TokenKind.Identifier && tokens[i + 1].Kind == TokenKind.Comma) i += 2;
+        return tokens[i].Kind == TokenKind.Identifier && tokens[i + 1].Kind == TokenKind.CloseParen && tokens[Math.Min(i + 2, tokens.Count - 1)].Kind == TokenKind.Equal;
     }
 
     /// <summary>After the modifier: `[Type] name [: Type] [= expr]`.</summary>
@@ -533,11 +531,11 @@ public sealed class Parser(LexResult lexResult)
     {
         SourcePosition start = (export ?? modifier ?? Current).Span.Start;
         TypeSyntax? type = null;
-        bool nameFirst = AtDeclaredName || (At(Identifier) && Peek(1).Kind == Colon);
+        bool nameFirst = AtDeclaredName || (At(TokenKind.Identifier) && Peek(1).Kind == TokenKind.Colon);
         if (!nameFirst && AtTypeStart) type = ParseType();
         SyntaxToken name = ExpectIdentifier();
-        if (type is null && name.Text.Length > 0 && Accept(Colon)) type = ParseType();
-        ExpressionSyntax? initializer = Accept(Equal) ? ParseExpression() : null;
+        if (type is null && name.Text.Length > 0 && Accept(TokenKind.Colon)) type = ParseType();
+        ExpressionSyntax? initializer = Accept(TokenKind.Equal) ? ParseExpression() : null;
         if (type is null && name.Span.Start.Offset < start.Offset) start = name.Span.Start; // nothing before a missing name
         return new VariableDeclarationSyntax(export, modifier, type, name, initializer, SpanFrom(start));
     }
@@ -551,7 +549,7 @@ public sealed class Parser(LexResult lexResult)
         if (type is not null && AtDeclaredName && !NewLineBefore(position))
         {
             SyntaxToken name = Next();
-            ExpressionSyntax? initializer = Accept(Equal) ? ParseExpression() : null;
+            ExpressionSyntax? initializer = Accept(TokenKind.Equal) ? ParseExpression() : null;
             return new VariableDeclarationSyntax(export, null, type, name, initializer, SpanFrom((export ?? tokens[saved]).Span.Start));
         }
         position = saved;
@@ -564,28 +562,28 @@ public sealed class Parser(LexResult lexResult)
     {
         SourcePosition start = (export ?? Current).Span.Start;
         SyntaxToken? external = AtExternalFunction ? Next() : null;
-        Expect(FunctionKeyword, "function");
+        Expect(TokenKind.FunctionKeyword, "function");
         SyntaxToken? accessor = null, receiverType = null;
-        if (Current.Kind is GetKeyword or SetKeyword && Peek(1).Kind is Identifier or ThisKeyword) accessor = Next();
+        if (Current.Kind is TokenKind.GetKeyword or TokenKind.SetKeyword && Peek(1).Kind is TokenKind.Identifier or TokenKind.ThisKeyword) accessor = Next();
         SyntaxToken name;
-        if (At(Identifier) && Peek(1).Kind == Dot && Peek(2).Kind == Identifier)
+        if (At(TokenKind.Identifier) && Peek(1).Kind == TokenKind.Dot && Peek(2).Kind == TokenKind.Identifier)
         {
             receiverType = Next();
             Next();
             name = Next();
         }
-        else if (At(Identifier) || (accessor is not null && At(ThisKeyword)) || (Current.Kind is GetKeyword or SetKeyword)) name = Next();
+        else if (At(TokenKind.Identifier) || (accessor is not null && At(TokenKind.ThisKeyword)) || (Current.Kind is TokenKind.GetKeyword or TokenKind.SetKeyword)) name = Next();
         else name = ExpectIdentifier();
         List<TypeParameterSyntax> typeParameters = ParseTypeParameters();
         List<ParameterSyntax> parameters = ParseParameterList();
         TypeSyntax? returnType = null;
         BlockStatementSyntax? body = null;
-        if (At(Arrow))
+        if (At(TokenKind.Arrow))
         {
             SyntaxToken arrow = Next();
             int saved = position;
             returnType = TryParseType();
-            bool lineEnds = Current.Kind is OpenBrace or FatArrow or Semicolon or CloseBrace or EndOfFile || NewLineBefore(position);
+            bool lineEnds = Current.Kind is TokenKind.OpenBrace or TokenKind.FatArrow or TokenKind.Semicolon or TokenKind.CloseBrace or TokenKind.EndOfFile || NewLineBefore(position);
             if (returnType is null && (lineEnds || !CanStartExpression(Current.Kind))) returnType = ParseType();
             else if (returnType is null || !lineEnds)
             {
@@ -604,8 +602,8 @@ public sealed class Parser(LexResult lexResult)
     /// <summary>`{ ... }`, `=> expr`, or nothing (an empty block at the current position).</summary>
     private BlockStatementSyntax ParseFunctionBody()
     {
-        if (At(OpenBrace)) return ParseBlock();
-        if (At(FatArrow))
+        if (At(TokenKind.OpenBrace)) return ParseBlock();
+        if (At(TokenKind.FatArrow))
         {
             SourcePosition arrow = Next().Span.Start;
             return ReturnBlock(ParseExpression(), arrow);
@@ -616,39 +614,39 @@ public sealed class Parser(LexResult lexResult)
     private List<TypeParameterSyntax> ParseTypeParameters()
     {
         List<TypeParameterSyntax> parameters = [];
-        if (!At(Less)) return parameters;
+        if (!At(TokenKind.Less)) return parameters;
         Next();
         depth++;
         do
         {
-            if (!At(Identifier)) break;
+            if (!At(TokenKind.Identifier)) break;
             SyntaxToken name = Next();
-            SyntaxToken? constraint = Accept(Colon) ? ExpectIdentifier() : null;
+            SyntaxToken? constraint = Accept(TokenKind.Colon) ? ExpectIdentifier() : null;
             parameters.Add(new TypeParameterSyntax(name, constraint, SpanFrom(name.Span.Start)));
-        } while (Accept(Comma));
+        } while (Accept(TokenKind.Comma));
         depth--;
-        Expect(Greater, ">");
+        Expect(TokenKind.Greater, ">");
         return parameters;
     }
 
     private List<ParameterSyntax> ParseParameterList()
     {
         List<ParameterSyntax> parameters = [];
-        if (!At(OpenParen))
+        if (!At(TokenKind.OpenParen))
         {
             ReportExpected("'('");
             return parameters;
         }
         Next();
         depth++;
-        while (!At(CloseParen) && !AtEnd)
+        while (!At(TokenKind.CloseParen) && !AtEnd)
         {
-            if (!AtTypeStart && !At(ThisKeyword)) break;
+            if (!AtTypeStart && !At(TokenKind.ThisKeyword)) break;
             parameters.Add(ParseParameter());
-            if (!Accept(Comma)) break;
+            if (!Accept(TokenKind.Comma)) break;
         }
         depth--;
-        Expect(CloseParen, ")");
+        Expect(TokenKind.CloseParen, ")");
         return parameters;
     }
 
@@ -656,10 +654,10 @@ public sealed class Parser(LexResult lexResult)
     private ParameterSyntax ParseParameter()
     {
         SourcePosition start = Current.Span.Start;
-        SyntaxToken? receiver = At(ThisKeyword) ? Next() : null;
+        SyntaxToken? receiver = At(TokenKind.ThisKeyword) ? Next() : null;
         TypeSyntax type;
         SyntaxToken name;
-        if (At(Identifier) && Peek(1).Kind == Colon)
+        if (At(TokenKind.Identifier) && Peek(1).Kind == TokenKind.Colon)
         {
             name = Next();
             Next();
@@ -682,30 +680,30 @@ public sealed class Parser(LexResult lexResult)
         SyntaxToken name = ExpectIdentifier();
         List<TypeParameterSyntax> typeParameters = ParseTypeParameters();
         List<TypeSyntax> baseTypes = [];
-        if (Accept(Colon))
+        if (Accept(TokenKind.Colon))
         {
             do baseTypes.Add(ParseType());
-            while (Accept(Comma));
+            while (Accept(TokenKind.Comma));
         }
         List<MemberDeclarationSyntax> fields = [];
         List<MethodDeclarationSyntax> methods = [];
         List<InterfaceMemberSyntax> interfaceMembers = [];
         List<SyntaxToken> enumMembers = [];
-        if (At(OpenBrace))
+        if (At(TokenKind.OpenBrace))
         {
             Next();
             int savedDepth = depth;
             depth = 0;
-            while (!AtEnd && !At(CloseBrace) && !EndsTypeBody())
+            while (!AtEnd && !At(TokenKind.CloseBrace) && !EndsTypeBody())
             {
                 int before = position;
-                if (kind.Kind == EnumKeyword)
+                if (kind.Kind == TokenKind.EnumKeyword)
                 {
-                    if (At(Identifier)) enumMembers.Add(Next());
+                    if (At(TokenKind.Identifier)) enumMembers.Add(Next());
                     else ReportExpected("an enum member name");
-                    Accept(Comma);
+                    Accept(TokenKind.Comma);
                 }
-                else if (kind.Kind == InterfaceKeyword) ParseInterfaceMember(interfaceMembers);
+                else if (kind.Kind == TokenKind.InterfaceKeyword) ParseInterfaceMember(interfaceMembers);
                 else ParseMember(name, typeParameters, fields, methods);
                 if (position == before)
                 {
@@ -714,17 +712,17 @@ public sealed class Parser(LexResult lexResult)
                 }
             }
             depth = savedDepth;
-            Expect(CloseBrace, "}");
+            Expect(TokenKind.CloseBrace, "}");
         }
         else ReportExpected("'{'");
         return new TypeDeclarationSyntax(export, kind, name, typeParameters, baseTypes, fields, methods, interfaceMembers, enumMembers, SpanFrom(start));
     }
 
     /// <summary>Inside a type body, a token that only starts a top-level statement means its `}` is missing.</summary>
-    private bool EndsTypeBody() => Current.Kind is ExportKeyword or ModuleKeyword or ImportKeyword
-        or FunctionKeyword or ClassKeyword or StructKeyword or RecordKeyword
-        or InterfaceKeyword or EnumKeyword or LetKeyword or VarKeyword
-        or IfKeyword or WhileKeyword or ForKeyword or ReturnKeyword or SwitchKeyword or TryKeyword;
+    private bool EndsTypeBody() => Current.Kind is TokenKind.ExportKeyword or TokenKind.ModuleKeyword or TokenKind.ImportKeyword
+        or TokenKind.FunctionKeyword or TokenKind.ClassKeyword or TokenKind.StructKeyword or TokenKind.RecordKeyword
+        or TokenKind.InterfaceKeyword or TokenKind.EnumKeyword or TokenKind.LetKeyword or TokenKind.VarKeyword
+        or TokenKind.IfKeyword or TokenKind.WhileKeyword or TokenKind.ForKeyword or TokenKind.ReturnKeyword or TokenKind.SwitchKeyword or TokenKind.TryKeyword;
 
     private List<ModifierSyntax> ParseModifiers()
     {
@@ -733,12 +731,12 @@ public sealed class Parser(LexResult lexResult)
         {
             SyntaxKind? kind = Current.Kind switch
             {
-                PublicKeyword => SyntaxKind.PublicKeyword,
-                PrivateKeyword => SyntaxKind.PrivateKeyword,
-                StaticKeyword => SyntaxKind.StaticKeyword,
-                OverrideKeyword => SyntaxKind.OverrideKeyword,
-                ReadonlyKeyword => SyntaxKind.ReadonlyKeyword,
-                MutableKeyword => SyntaxKind.MutableKeyword,
+                TokenKind.PublicKeyword => SyntaxKind.PublicKeyword,
+                TokenKind.PrivateKeyword => SyntaxKind.PrivateKeyword,
+                TokenKind.StaticKeyword => SyntaxKind.StaticKeyword,
+                TokenKind.OverrideKeyword => SyntaxKind.OverrideKeyword,
+                TokenKind.ReadonlyKeyword => SyntaxKind.ReadonlyKeyword,
+                TokenKind.MutableKeyword => SyntaxKind.MutableKeyword,
                 _ => null,
             };
             if (kind is null) return modifiers;
@@ -763,7 +761,7 @@ public sealed class Parser(LexResult lexResult)
     {
         SourcePosition start = Current.Span.Start;
         List<ModifierSyntax> modifiers = ParseModifiers();
-        if (Accept(EventKeyword))
+        if (Accept(TokenKind.EventKeyword))
         {
             TypeSyntax eventType = ParseType();
             SyntaxToken eventName = ExpectIdentifier();
@@ -771,8 +769,8 @@ public sealed class Parser(LexResult lexResult)
             ExpectStatementEnd();
             return;
         }
-        if ((At(Identifier) && Current.Text == typeName.Text && Peek(1).Kind == OpenParen)
-            || (At(ConstructorKeyword) && Peek(1).Kind == OpenParen))
+        if ((At(TokenKind.Identifier) && Current.Text == typeName.Text && Peek(1).Kind == TokenKind.OpenParen)
+            || (At(TokenKind.ConstructorKeyword) && Peek(1).Kind == TokenKind.OpenParen))
         {
             SyntaxToken constructorName = Next();
             methods.Add(ParseMethod(start, modifiers, typeName, typeParameters, null, constructorName, isConstructor: true));
@@ -781,33 +779,33 @@ public sealed class Parser(LexResult lexResult)
         }
         if (modifiers.Count == 0 && !AtTypeStart) return;
         TypeSyntax type = ParseType();
-        if (At(ThisKeyword) && Peek(1).Kind == OpenBracket)
+        if (At(TokenKind.ThisKeyword) && Peek(1).Kind == TokenKind.OpenBracket)
         {
             SyntaxToken thisToken = Next();
             Next();
             depth++;
             ParameterSyntax index = ParseParameter();
             depth--;
-            Expect(CloseBracket, "]");
+            Expect(TokenKind.CloseBracket, "]");
             var (getter, setter) = ParseAccessors();
             fields.Add(new MemberDeclarationSyntax(SyntaxKind.IndexerDeclaration, modifiers, type, thisToken, index, getter, setter, null, SpanFrom(start)));
             ExpectStatementEnd();
             return;
         }
         SyntaxToken name = ExpectIdentifier();
-        if (At(OpenParen) || (At(Less) && name.Text.Length > 0))
+        if (At(TokenKind.OpenParen) || (At(TokenKind.Less) && name.Text.Length > 0))
         {
             methods.Add(ParseMethod(start, modifiers, typeName, typeParameters, type, name, isConstructor: false));
         }
-        else if (At(OpenBrace))
+        else if (At(TokenKind.OpenBrace))
         {
             var (getter, setter) = ParseAccessors();
-            ExpressionSyntax? initializer = Accept(Equal) ? ParseExpression() : null;
+            ExpressionSyntax? initializer = Accept(TokenKind.Equal) ? ParseExpression() : null;
             fields.Add(new MemberDeclarationSyntax(SyntaxKind.PropertyDeclaration, modifiers, type, name, null, getter, setter, initializer, SpanFrom(start)));
         }
         else
         {
-            ExpressionSyntax? initializer = Accept(Equal) ? ParseExpression() : null;
+            ExpressionSyntax? initializer = Accept(TokenKind.Equal) ? ParseExpression() : null;
             fields.Add(new MemberDeclarationSyntax(SyntaxKind.FieldDeclaration, modifiers, type, name, null, null, null, initializer, SpanFrom(start)));
         }
         ExpectStatementEnd();
@@ -825,7 +823,7 @@ public sealed class Parser(LexResult lexResult)
             var receiverType = new TypeSyntax(typeName,
                 typeTypeParameters.Select(parameter => new TypeSyntax(parameter.Identifier, [], 0, false, [], parameter.Identifier.Span)).ToArray(),
                 0, false, [], typeName.Span);
-            parameters.Insert(0, new ParameterSyntax(Synthetic(ThisKeyword, at, "this"), receiverType, Synthetic(Identifier, at, "this"), Empty(at)));
+            parameters.Insert(0, new ParameterSyntax(Synthetic(TokenKind.ThisKeyword, at, "this"), receiverType, Synthetic(TokenKind.Identifier, at, "this"), Empty(at)));
         }
         BlockStatementSyntax body = ParseFunctionBody();
         SourceSpan span = SpanFrom(start);
@@ -838,39 +836,39 @@ public sealed class Parser(LexResult lexResult)
     private (AccessorSyntax?, AccessorSyntax?) ParseAccessors()
     {
         AccessorSyntax? getter = null, setter = null;
-        Expect(OpenBrace, "{");
+        Expect(TokenKind.OpenBrace, "{");
         int savedDepth = depth;
         depth = 0;
-        while (!AtEnd && !At(CloseBrace))
+        while (!AtEnd && !At(TokenKind.CloseBrace))
         {
             SourcePosition start = Current.Span.Start;
             List<ModifierSyntax> modifiers = ParseModifiers();
-            if (Current.Kind is not (GetKeyword or SetKeyword))
+            if (Current.Kind is not (TokenKind.GetKeyword or TokenKind.SetKeyword))
             {
                 ReportExpected("'get' or 'set'");
-                if (At(CloseBrace) || EndsTypeBody()) break;
+                if (At(TokenKind.CloseBrace) || EndsTypeBody()) break;
                 Next();
                 continue;
             }
             SyntaxToken keyword = Next();
             BlockStatementSyntax? body = null;
-            if (At(OpenBrace)) body = ParseBlock();
-            else if (Accept(FatArrow))
+            if (At(TokenKind.OpenBrace)) body = ParseBlock();
+            else if (Accept(TokenKind.FatArrow))
             {
-                if (keyword.Kind == GetKeyword) body = ReturnBlock(ParseExpression());
+                if (keyword.Kind == TokenKind.GetKeyword) body = ReturnBlock(ParseExpression());
                 else
                 {
                     StatementSyntax statement = ParseSimpleStatement(allowDeclaration: false);
                     body = SyntheticBlock([statement], statement.Span);
                 }
             }
-            Accept(Semicolon);
+            Accept(TokenKind.Semicolon);
             var accessor = new AccessorSyntax(keyword, modifiers, body, SpanFrom(start));
-            if (keyword.Kind == GetKeyword) getter = accessor;
+            if (keyword.Kind == TokenKind.GetKeyword) getter = accessor;
             else setter = accessor;
         }
         depth = savedDepth;
-        Expect(CloseBrace, "}");
+        Expect(TokenKind.CloseBrace, "}");
         return (getter, setter);
     }
 
@@ -897,10 +895,10 @@ public sealed class Parser(LexResult lexResult)
         SourcePosition start = Current.Span.Start;
         SyntaxToken name;
         List<TypeSyntax> arguments = [], elements = [];
-        if (At(Identifier) || IsTypeKeyword(Current.Kind))
+        if (At(TokenKind.Identifier) || IsTypeKeyword(Current.Kind))
         {
-            name = At(Identifier) ? ParseDottedName() : Next();
-            if (name.Kind == Identifier && At(Less))
+            name = At(TokenKind.Identifier) ? ParseDottedName() : Next();
+            if (name.Kind == TokenKind.Identifier && At(TokenKind.Less))
             {
                 Next();
                 depth++;
@@ -909,13 +907,13 @@ public sealed class Parser(LexResult lexResult)
                     TypeSyntax? argument = ParseTypeCore(strict);
                     if (argument is null) return null;
                     arguments.Add(argument);
-                } while (Accept(Comma));
+                } while (Accept(TokenKind.Comma));
                 depth--;
-                if (!At(Greater) && !strict) return null;
-                Expect(Greater, ">");
+                if (!At(TokenKind.Greater) && !strict) return null;
+                Expect(TokenKind.Greater, ">");
             }
         }
-        else if (At(OpenParen))
+        else if (At(TokenKind.OpenParen))
         {
             SyntaxToken open = Next();
             depth++;
@@ -924,30 +922,30 @@ public sealed class Parser(LexResult lexResult)
                 TypeSyntax? element = ParseTypeCore(strict);
                 if (element is null) return null;
                 elements.Add(element);
-            } while (Accept(Comma));
+            } while (Accept(TokenKind.Comma));
             depth--;
-            if (!strict && (!At(CloseParen) || elements.Count < 2)) return null;
-            Expect(CloseParen, ")");
+            if (!strict && (!At(TokenKind.CloseParen) || elements.Count < 2)) return null;
+            Expect(TokenKind.CloseParen, ")");
             if (elements.Count == 1) return elements[0];
             string written = lexResult.Text.Length >= PreviousEnd.Offset && PreviousEnd.Offset >= open.Span.Start.Offset ? lexResult.Text[open.Span.Start.Offset..PreviousEnd.Offset] : "";
-            name = new SyntaxToken(Identifier, written, SpanFrom(open.Span.Start));
+            name = new SyntaxToken(TokenKind.Identifier, written, SpanFrom(open.Span.Start));
         }
         else
         {
             if (!strict) return null;
             ReportExpected("a type", "SS2004");
-            return new TypeSyntax(Missing(Identifier), [], 0, false, [], Empty(PreviousEnd));
+            return new TypeSyntax(Missing(TokenKind.Identifier), [], 0, false, [], Empty(PreviousEnd));
         }
         int rank = 0;
         bool nullable = false;
         while (true)
         {
-            if (At(OpenBracket) && Peek(1).Kind == CloseBracket && !AtLineBreak)
+            if (At(TokenKind.OpenBracket) && Peek(1).Kind == TokenKind.CloseBracket && !AtLineBreak)
             {
                 Next(); Next();
                 rank++;
             }
-            else if (At(Question) && !AtLineBreak)
+            else if (At(TokenKind.Question) && !AtLineBreak)
             {
                 Next();
                 nullable = true;
@@ -959,15 +957,15 @@ public sealed class Parser(LexResult lexResult)
 
     // ---- Expressions ----
 
-    private static bool CanStartExpression(TokenKind kind) => kind is Number or TokenKind.String or Identifier
-        or TrueKeyword or FalseKeyword or NullKeyword or ThisKeyword or OpenParen
-        or OpenBracket or NewKeyword or TypeofKeyword or Minus or Bang
-        or NotKeyword || (kind is >= IntKeyword and <= StringKeyword);
+    private static bool CanStartExpression(TokenKind kind) => kind is TokenKind.Number or TokenKind.String or TokenKind.Identifier
+        or TokenKind.TrueKeyword or TokenKind.FalseKeyword or TokenKind.NullKeyword or TokenKind.ThisKeyword or TokenKind.OpenParen
+        or TokenKind.OpenBracket or TokenKind.NewKeyword or TokenKind.TypeofKeyword or TokenKind.Minus or TokenKind.Bang
+        or TokenKind.NotKeyword || (kind is >= TokenKind.IntKeyword and <= TokenKind.StringKeyword);
 
     private ExpressionSyntax MissingExpression()
     {
         ReportExpected("an expression", "SS2002");
-        return new NameExpressionSyntax(Missing(Identifier), Empty(PreviousEnd));
+        return new NameExpressionSyntax(Missing(TokenKind.Identifier), Empty(PreviousEnd));
     }
 
     private ExpressionSyntax ParseExpression() => ParseBinary(0);
@@ -975,13 +973,13 @@ public sealed class Parser(LexResult lexResult)
     /// <summary>Binary levels, loosest first; level 4 is the (non-associative) range.</summary>
     private static int Level(TokenKind kind) => kind switch
     {
-        PipePipe => 0,
-        AmpersandAmpersand => 1,
-        EqualEqual or NotEqual => 2,
-        Less or LessEqual or Greater or GreaterEqual => 3,
-        DotDot or DotDotEqual => 4,
-        Plus or Minus => 5,
-        Star or Slash or Percent => 6,
+        TokenKind.PipePipe => 0,
+        TokenKind.AmpersandAmpersand => 1,
+        TokenKind.EqualEqual or TokenKind.NotEqual => 2,
+        TokenKind.Less or TokenKind.LessEqual or TokenKind.Greater or TokenKind.GreaterEqual => 3,
+        TokenKind.DotDot or TokenKind.DotDotEqual => 4,
+        TokenKind.Plus or TokenKind.Minus => 5,
+        TokenKind.Star or TokenKind.Slash or TokenKind.Percent => 6,
         _ => -1,
     };
 
@@ -994,7 +992,7 @@ public sealed class Parser(LexResult lexResult)
             SyntaxToken op = Next();
             ExpressionSyntax right = ParseBinary(level + 1);
             SourceSpan span = SpanFrom(left.Span.Start);
-            if (level == 4) return new RangeExpressionSyntax(left, right, op.Kind == DotDotEqual, span);
+            if (level == 4) return new RangeExpressionSyntax(left, right, op.Kind == TokenKind.DotDotEqual, span);
             left = new BinaryExpressionSyntax(left, op, right, span);
         }
         return left;
@@ -1003,14 +1001,14 @@ public sealed class Parser(LexResult lexResult)
     /// <summary>`- not !` bind looser than `^`: -x^2 is -(x^2); `^` is right-associative and its exponent may be unary.</summary>
     private ExpressionSyntax ParseUnary()
     {
-        if (Current.Kind is Minus or NotKeyword or Bang)
+        if (Current.Kind is TokenKind.Minus or TokenKind.NotKeyword or TokenKind.Bang)
         {
             SyntaxToken op = Next();
             ExpressionSyntax operand = ParseUnary();
             return new UnaryExpressionSyntax(op, operand, SpanFrom(op.Span.Start));
         }
         ExpressionSyntax power = ParsePostfix();
-        if (At(Caret) && !AtLineBreak)
+        if (At(TokenKind.Caret) && !AtLineBreak)
         {
             SyntaxToken op = Next();
             ExpressionSyntax exponent = ParseUnary();
@@ -1025,43 +1023,43 @@ public sealed class Parser(LexResult lexResult)
         SourcePosition start = expression.Span.Start;
         while (true)
         {
-            if (Current.Kind is Dot or QuestionDot)
+            if (Current.Kind is TokenKind.Dot or TokenKind.QuestionDot)
             {
-                bool conditional = Next().Kind == QuestionDot;
+                bool conditional = Next().Kind == TokenKind.QuestionDot;
                 SyntaxToken name;
-                if ((At(Identifier) || IsKeyword(Current.Kind)) && !NewLineBefore(position)) name = Next();
+                if ((At(TokenKind.Identifier) || IsKeyword(Current.Kind)) && !NewLineBefore(position)) name = Next();
                 else
                 {
                     ReportExpected("a member name");
-                    name = Missing(Identifier);
+                    name = Missing(TokenKind.Identifier);
                 }
                 expression = new MemberAccessExpressionSyntax(expression, name, conditional, SpanFrom(start));
                 continue;
             }
             if (AtLineBreak) break;
-            if (At(OpenParen))
+            if (At(TokenKind.OpenParen))
             {
                 expression = new CallExpressionSyntax(expression, [], ParseArguments(), SpanFrom(start));
             }
-            else if (At(Less) && expression is NameExpressionSyntax or MemberAccessExpressionSyntax && TryParseGenericArguments() is { } typeArguments)
+            else if (At(TokenKind.Less) && expression is NameExpressionSyntax or MemberAccessExpressionSyntax && TryParseGenericArguments() is { } typeArguments)
             {
                 expression = new CallExpressionSyntax(expression, typeArguments, ParseArguments(), SpanFrom(start));
             }
-            else if (At(OpenBracket))
+            else if (At(TokenKind.OpenBracket))
             {
                 Next();
                 depth++;
                 ExpressionSyntax index = ParseExpression();
                 depth--;
-                Expect(CloseBracket, "]");
+                Expect(TokenKind.CloseBracket, "]");
                 expression = new IndexExpressionSyntax(expression, index, SpanFrom(start));
             }
-            else if (Current.Kind is PlusPlus or MinusMinus)
+            else if (Current.Kind is TokenKind.PlusPlus or TokenKind.MinusMinus)
             {
                 SyntaxToken op = Next();
                 expression = new PostfixExpressionSyntax(expression, op, SpanFrom(start));
             }
-            else if (At(SwitchKeyword)) expression = ParseSwitchExpression(expression);
+            else if (At(TokenKind.SwitchKeyword)) expression = ParseSwitchExpression(expression);
             else break;
         }
         return expression;
@@ -1078,8 +1076,8 @@ public sealed class Parser(LexResult lexResult)
             TypeSyntax? argument = TryParseType();
             if (argument is null) break;
             arguments.Add(argument);
-        } while (Accept(Comma));
-        if (arguments.Count > 0 && At(Greater) && Peek(1).Kind == OpenParen)
+        } while (Accept(TokenKind.Comma));
+        if (arguments.Count > 0 && At(TokenKind.Greater) && Peek(1).Kind == TokenKind.OpenParen)
         {
             Next();
             return arguments;
@@ -1093,13 +1091,13 @@ public sealed class Parser(LexResult lexResult)
         Next(); // '('
         depth++;
         List<ExpressionSyntax> arguments = [];
-        while (!At(CloseParen))
+        while (!At(TokenKind.CloseParen))
         {
             arguments.Add(ParseExpression());
-            if (!Accept(Comma)) break;
+            if (!Accept(TokenKind.Comma)) break;
         }
         depth--;
-        Expect(CloseParen, ")");
+        Expect(TokenKind.CloseParen, ")");
         return arguments;
     }
 
@@ -1108,52 +1106,52 @@ public sealed class Parser(LexResult lexResult)
         SyntaxToken token = Current;
         switch (token.Kind)
         {
-            case Number:
+            case TokenKind.Number:
                 Next();
                 if (IsUnitName(Current) && !NewLineBefore(position)) return ParseQuantity(token);
                 return new LiteralExpressionSyntax(token, token.Value, token.Span);
             case TokenKind.String:
                 Next();
                 return new LiteralExpressionSyntax(token, token.Value, token.Span);
-            case TrueKeyword or FalseKeyword:
+            case TokenKind.TrueKeyword or TokenKind.FalseKeyword:
                 Next();
-                return new LiteralExpressionSyntax(token, token.Kind == TrueKeyword, token.Span);
-            case NullKeyword:
+                return new LiteralExpressionSyntax(token, token.Kind == TokenKind.TrueKeyword, token.Span);
+            case TokenKind.NullKeyword:
                 Next();
                 return new LiteralExpressionSyntax(token, null, token.Span);
-            case Identifier:
+            case TokenKind.Identifier:
                 Next();
                 return new NameExpressionSyntax(token, token.Span);
-            case ThisKeyword:
+            case TokenKind.ThisKeyword:
                 Next();
                 return new ThisExpressionSyntax(token.Span);
-            case OpenParen: return ParseParenthesized();
-            case OpenBracket:
+            case TokenKind.OpenParen: return ParseParenthesized();
+            case TokenKind.OpenBracket:
             {
                 Next();
                 depth++;
                 List<ExpressionSyntax> elements = [];
-                while (!At(CloseBracket) && !AtEnd)
+                while (!At(TokenKind.CloseBracket) && !AtEnd)
                 {
                     elements.Add(ParseExpression());
-                    if (!Accept(Comma)) break;
+                    if (!Accept(TokenKind.Comma)) break;
                 }
                 depth--;
-                Expect(CloseBracket, "]");
+                Expect(TokenKind.CloseBracket, "]");
                 return new ArrayLiteralExpressionSyntax(elements, SpanFrom(token.Span.Start));
             }
-            case NewKeyword:
+            case TokenKind.NewKeyword:
             {
                 Next();
                 TypeSyntax type = ParseType();
                 List<ExpressionSyntax> arguments = [];
-                if (At(OpenParen)) arguments = ParseArguments();
+                if (At(TokenKind.OpenParen)) arguments = ParseArguments();
                 else ReportExpected("'('");
                 return new ObjectCreationExpressionSyntax(type, arguments, SpanFrom(token.Span.Start));
             }
-            case TypeofKeyword: return ParseTypeof();
+            case TokenKind.TypeofKeyword: return ParseTypeof();
         }
-        if (token.Kind is >= IntKeyword and <= StringKeyword)
+        if (token.Kind is >= TokenKind.IntKeyword and <= TokenKind.StringKeyword)
         {
             Next();
             return new NameExpressionSyntax(token, token.Span);
@@ -1166,15 +1164,15 @@ public sealed class Parser(LexResult lexResult)
         SyntaxToken open = Next();
         depth++;
         List<ExpressionSyntax> elements = [];
-        bool tuple = At(CloseParen);
-        while (!At(CloseParen) && !AtEnd)
+        bool tuple = At(TokenKind.CloseParen);
+        while (!At(TokenKind.CloseParen) && !AtEnd)
         {
             elements.Add(ParseExpression());
-            if (!Accept(Comma)) break;
+            if (!Accept(TokenKind.Comma)) break;
             tuple = true;
         }
         depth--;
-        Expect(CloseParen, ")");
+        Expect(TokenKind.CloseParen, ")");
         SourceSpan span = SpanFrom(open.Span.Start);
         return tuple || elements.Count != 1 ? new TupleExpressionSyntax(elements, span) : new ParenthesizedExpressionSyntax(elements[0], span);
     }
@@ -1183,18 +1181,18 @@ public sealed class Parser(LexResult lexResult)
     private ExpressionSyntax ParseTypeof()
     {
         SyntaxToken keyword = Next();
-        Expect(OpenParen, "(");
+        Expect(TokenKind.OpenParen, "(");
         depth++;
         int saved = position;
         TypeSyntax? type = TryParseType();
-        if (type is null || !At(CloseParen) || !(IsTypeKeyword(type.NameToken.Kind) || type.TypeArguments.Count > 0 || type.ArrayRank > 0 || type.IsNullable || type.TupleElements.Count > 0))
+        if (type is null || !At(TokenKind.CloseParen) || !(IsTypeKeyword(type.NameToken.Kind) || type.TypeArguments.Count > 0 || type.ArrayRank > 0 || type.IsNullable || type.TupleElements.Count > 0))
         {
             position = saved;
             type = null;
         }
         ExpressionSyntax? expression = type is null ? ParseExpression() : null;
         depth--;
-        Expect(CloseParen, ")");
+        Expect(TokenKind.CloseParen, ")");
         return new TypeofExpressionSyntax(expression, type, SpanFrom(keyword.Span.Start));
     }
 
@@ -1207,17 +1205,17 @@ public sealed class Parser(LexResult lexResult)
         {
             SyntaxToken name = Next();
             int power = 1;
-            if (At(Caret) && (Peek(1).Kind == Number || (Peek(1).Kind == Minus && Peek(2).Kind == Number)))
+            if (At(TokenKind.Caret) && (Peek(1).Kind == TokenKind.Number || (Peek(1).Kind == TokenKind.Minus && Peek(2).Kind == TokenKind.Number)))
             {
                 Next();
-                bool negative = Accept(Minus);
+                bool negative = Accept(TokenKind.Minus);
                 SyntaxToken exponent = Next();
                 if (exponent.Value is int whole) power = negative ? -whole : whole;
                 else Report("SS2007", "A unit power must be a whole number.", exponent.Span);
             }
             terms.Add(new UnitTermSyntax(name, sign * power));
-            if (Current.Kind is Star or Slash && IsUnitName(Peek(1)) && !NewLineBefore(position) && !NewLineBefore(position + 1))
-                sign = Next().Kind == Slash ? -1 : 1;
+            if (Current.Kind is TokenKind.Star or TokenKind.Slash && IsUnitName(Peek(1)) && !NewLineBefore(position) && !NewLineBefore(position + 1))
+                sign = Next().Kind == TokenKind.Slash ? -1 : 1;
             else break;
         }
         double value = number.Value switch { int i => i, long l => l, double d => d, _ => 0 };
@@ -1229,7 +1227,7 @@ public sealed class Parser(LexResult lexResult)
     {
         Next(); // 'switch'
         List<SwitchArmSyntax> arms = [];
-        if (!At(OpenBrace))
+        if (!At(TokenKind.OpenBrace))
         {
             ReportExpected("'{'");
             return new SwitchExpressionSyntax(governing, arms, SpanFrom(governing.Span.Start));
@@ -1237,19 +1235,19 @@ public sealed class Parser(LexResult lexResult)
         Next();
         int savedDepth = depth;
         depth = 0;
-        while (!AtEnd && !At(CloseBrace))
+        while (!AtEnd && !At(TokenKind.CloseBrace))
         {
             int before = position;
-            SourcePosition? start = At(Identifier) ? Current.Span.Start : null;
+            SourcePosition? start = At(TokenKind.Identifier) ? Current.Span.Start : null;
             TypeSyntax? patternType = null;
             SyntaxToken? designation = null;
             ExpressionSyntax? pattern = null;
-            if (At(Identifier) && Current.Text == "_" && Peek(1).Kind == FatArrow) Next();
+            if (At(TokenKind.Identifier) && Current.Text == "_" && Peek(1).Kind == TokenKind.FatArrow) Next();
             else
             {
                 int saved = position;
                 TypeSyntax? type = TryParseType();
-                if (type is not null && At(Identifier) && Peek(1).Kind == FatArrow)
+                if (type is not null && At(TokenKind.Identifier) && Peek(1).Kind == TokenKind.FatArrow)
                 {
                     patternType = type;
                     designation = Next();
@@ -1260,10 +1258,10 @@ public sealed class Parser(LexResult lexResult)
                     pattern = ParseExpression();
                 }
             }
-            Expect(FatArrow, "=>");
+            Expect(TokenKind.FatArrow, "=>");
             ExpressionSyntax value = ParseExpression();
             arms.Add(new SwitchArmSyntax(patternType, designation, pattern, value, SpanFrom(start ?? (patternType?.Span ?? pattern?.Span ?? value.Span).Start)));
-            if (!Accept(Comma) && !AtEnd && !At(CloseBrace) && !NewLineBefore(position))
+            if (!Accept(TokenKind.Comma) && !AtEnd && !At(TokenKind.CloseBrace) && !NewLineBefore(position))
             {
                 ReportExpected("',' or a line break between switch arms");
                 SkipRestOfLine();
@@ -1271,7 +1269,7 @@ public sealed class Parser(LexResult lexResult)
             if (position == before) Next();
         }
         depth = savedDepth;
-        Expect(CloseBrace, "}");
+        Expect(TokenKind.CloseBrace, "}");
         return new SwitchExpressionSyntax(governing, arms, SpanFrom(governing.Span.Start));
     }
 }
