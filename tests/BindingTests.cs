@@ -94,7 +94,10 @@ public class BindingTests
 
     private const string Access = "class C {\n    public int Hits { get; private set; } = 0\n    private int secret = 1\n    public readonly int fixed = 2\n    public int open = 0\n}\nlet c = new C()\n";
 
-    /// <summary>Each wrong program gives one diagnostic; replacing its span by the fix gives a program with none.</summary>
+    /// <summary>
+    /// Each wrong program gives one diagnostic; replacing its span by the fix gives a program with
+    /// none.
+    /// </summary>
     [Theory]
     [InlineData("let count = 1\nprint(cout)", "SS3002", "cout", "Undefined name 'cout'. Did you mean 'count'?", null)]
     [InlineData("function compute() -> int => 1\nprint(compte())", "SS3009", "compte", "Did you mean 'compute'?", null)]

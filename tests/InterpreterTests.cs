@@ -127,7 +127,9 @@ public class InterpreterTests
         Assert.Equal(spanText, source[diagnostic.Span.Start.Offset..diagnostic.Span.End.Offset]);
     }
 
-    /// <summary>Copies each snapshot while BeforeStatement runs, as the engine's observer converts it then.</summary>
+    /// <summary>
+    /// Copies each snapshot while BeforeStatement runs, as the engine's observer converts it then.
+    /// </summary>
     private sealed class Recorder : IExecutionObserver
     {
         public List<ExecutionSnapshot> Snapshots { get; } = [];

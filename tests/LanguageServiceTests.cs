@@ -13,7 +13,10 @@ public class LanguageServiceTests
     private const string LibraryUri = "file:///workspace/lib/geo.ss";
     private const string MainUri = "file:///workspace/main.ss";
 
-    /// <summary>Runs one method with the cursor at the first occurrence of marker in the active text (after it when after is true).</summary>
+    /// <summary>
+    /// Runs one method with the cursor at the first occurrence of marker in the active text (after
+    /// it when after is true).
+    /// </summary>
     private static JsonNode? Ask(string method, string text, string marker = "", bool after = false, string? library = null, string? newName = null, string? query = null)
     {
         int offset = marker.Length == 0 ? text.Length : text.IndexOf(marker, StringComparison.Ordinal) + (after ? marker.Length : 0);

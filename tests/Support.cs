@@ -14,7 +14,9 @@ internal static class Support
 {
     internal static SemanticResult Compile(string source) => new Compilation(source).Analyze();
 
-    /// <summary>Compiles (which must succeed) and runs; returns the result and what the program printed.</summary>
+    /// <summary>
+    /// Compiles (which must succeed) and runs; returns the result and what the program printed.
+    /// </summary>
     internal static (ExecutionResult Result, string Output) Run(string source, IExecutionObserver? observer = null, string input = "")
     {
         var compiled = Compile(source);
@@ -24,7 +26,9 @@ internal static class Support
         return (result, output.ToString().Replace("\r\n", "\n"));
     }
 
-    /// <summary>Runs and expects success; returns the output.</summary>
+    /// <summary>
+    /// Runs and expects success; returns the output.
+    /// </summary>
     internal static string Output(string source)
     {
         var (result, output) = Run(source);
@@ -32,7 +36,10 @@ internal static class Support
         return output;
     }
 
-    /// <summary>Starts a program of the solution (the CLI or the host example) with stdin and returns stdout.</summary>
+    /// <summary>
+    /// Starts a program of the solution (the CLI or the host example) with stdin and returns
+    /// stdout.
+    /// </summary>
     internal static string Start(string assembly, string input, params string[] arguments)
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };

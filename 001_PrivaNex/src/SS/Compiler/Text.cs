@@ -11,7 +11,9 @@ public readonly record struct SourceSpan(SourcePosition Start, SourcePosition En
 {
     public int Length => End.Offset - Start.Offset;
 
-    /// <summary>Both ends count: a cursor just after the last character is still inside.</summary>
+    /// <summary>
+    /// Both ends count: a cursor just after the last character is still inside.
+    /// </summary>
     public bool Contains(int offset) => Start.Offset <= offset && offset <= End.Offset;
 }
 

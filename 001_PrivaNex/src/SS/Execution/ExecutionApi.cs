@@ -8,7 +8,9 @@ namespace SS.Execution;
 
 public sealed record ExecutionResult(bool IsSuccessful, IReadOnlyList<RuntimeDiagnostic> Diagnostics);
 
-/// <summary>A runtime fault; StackTrace lists the frames innermost first.</summary>
+/// <summary>
+/// A runtime fault; StackTrace lists the frames innermost first.
+/// </summary>
 public sealed record RuntimeDiagnostic(string Code, string Message, SourceSpan Span, IReadOnlyList<RuntimeStackFrame> StackTrace);
 
 public sealed class RuntimeStackFrame(string? sourceName)
@@ -16,7 +18,9 @@ public sealed class RuntimeStackFrame(string? sourceName)
     public string? SourceName { get; } = sourceName;
 }
 
-/// <summary>How the last GPU region ran: Mode "cpu" when no accelerator ran it (regions run sequentially).</summary>
+/// <summary>
+/// How the last GPU region ran: Mode "cpu" when no accelerator ran it (regions run sequentially).
+/// </summary>
 public sealed record GpuExecutionRecord(string Mode, bool Accelerated, string? SelectionReason, string? Backend, string? Device, string? FallbackReason, int WorkerCount);
 
 public interface IExecutionObserver
@@ -24,7 +28,9 @@ public interface IExecutionObserver
     void BeforeStatement(ExecutionSnapshot snapshot);
 }
 
-/// <summary>The statement about to run and every call frame's variables, outermost frame first.</summary>
+/// <summary>
+/// The statement about to run and every call frame's variables, outermost frame first.
+/// </summary>
 public sealed class ExecutionSnapshot(string? sourceName, SourceSpan span, string functionName, IReadOnlyList<ExecutionFrameSnapshot> frames)
 {
     public string? SourceName { get; } = sourceName;

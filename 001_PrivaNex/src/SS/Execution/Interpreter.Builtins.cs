@@ -1,7 +1,7 @@
 /*
- * The built-in functions the binder turns into their own bound nodes (see BUILTINS.md): math,
- * collections, files and CSV, the numerics (jacobian, nonlinearSolve, dense vector and matrix
- * operations) and external functions of the C math library.
+ * The built-in functions the binder turns into their own bound nodes (documented in
+ * StandardLibrary): math, collections, files and CSV, the numerics (jacobian, nonlinearSolve, dense
+ * vector and matrix operations) and external functions of the C math library.
  */
 using System.Runtime.InteropServices;
 using System.Text;
@@ -12,8 +12,6 @@ namespace SS.Execution;
 public sealed partial class Interpreter
 {
     private readonly Dictionary<string, nint> nativeFunctions = [];
-
-    // ---- Math ----
 
     private static object? MathCall(MathOperation operation, object? value, TypeSymbol resultType)
     {
@@ -60,8 +58,6 @@ public sealed partial class Interpreter
         var text = operation.ToString();
         return operation is MathOperation.SquareRoot ? "sqrt" : char.ToLowerInvariant(text[0]) + text[1..];
     }
-
-    // ---- Collections ----
 
     private object? CollectionCall(CollectionOperation operation, object?[] arguments, TypeSymbol resultType)
     {
@@ -140,8 +136,6 @@ public sealed partial class Interpreter
 
     private static SsException NotACollection(Enum operation, object? value) =>
         Fault("SS4010", Name(operation) + " cannot use a value of type " + Values.TypeText(value) + ".");
-
-    // ---- Files ----
 
     private static T FileOperation<T>(Func<T> operation)
     {
@@ -259,8 +253,6 @@ public sealed partial class Interpreter
         return rows;
     }
 
-    // ---- Numerics ----
-
     private static double[] Doubles(object? value) => value switch
     {
         SeqValue item => item.Items.Select(Values.ToDouble).ToArray(),
@@ -328,7 +320,9 @@ public sealed partial class Interpreter
         }
     }
 
-    /// <summary>A value shaped like `template` whose numbers are taken from x (numbers become doubles).</summary>
+    /// <summary>
+    /// A value shaped like `template` whose numbers are taken from x (numbers become doubles).
+    /// </summary>
     private static object? Rebuild(object? template, double[] x, ref int position)
     {
         switch (template)
@@ -346,7 +340,9 @@ public sealed partial class Interpreter
         }
     }
 
-    /// <summary>f as a function of the flattened numbers of the call's arguments.</summary>
+    /// <summary>
+    /// f as a function of the flattened numbers of the call's arguments.
+    /// </summary>
     private Func<double[], double[]> Numeric(BoundFunctionCall call, object?[] arguments, int varied)
     {
         return point =>
@@ -420,7 +416,9 @@ public sealed partial class Interpreter
 
     private static double Norm(double[] values) => Math.Sqrt(values.Sum(value => value * value));
 
-    /// <summary>Solves a·x = b by Gaussian elimination with partial pivoting; null when a is singular.</summary>
+    /// <summary>
+    /// Solves a·x = b by Gaussian elimination with partial pivoting; null when a is singular.
+    /// </summary>
     private static double[]? SolveLinear(double[][] a, double[] b)
     {
         var n = b.Length;
@@ -446,8 +444,6 @@ public sealed partial class Interpreter
         }
         return x;
     }
-
-    // ---- External functions ----
 
     private static bool IsDouble(TypeSymbol type) => type.Kind is SemanticType.Double or SemanticType.Float64;
 

@@ -20,7 +20,10 @@ public sealed partial class Interpreter
     private readonly TextWriter output;
     private readonly TextReader input;
     private readonly IExecutionObserver? observer;
-    /// <summary>The OpenCL owner (a stand-in: no accelerator exists here); the browser host reflects on this field.</summary>
+    /// <summary>
+    /// The OpenCL owner (a stand-in: no accelerator exists here); the browser host reflects on this
+    /// field.
+    /// </summary>
     private readonly OpenClRuntime openCl;
     private readonly Dictionary<FunctionSymbol, BoundFunctionDeclaration> functions = [];
     private readonly Dictionary<(UserTypeSymbol, string), FunctionSymbol?> dispatchCache = [];
@@ -39,20 +42,27 @@ public sealed partial class Interpreter
         frames.Add(new Frame("main", default));
     }
 
-    /// <summary>How the last GPU region ran; null when the program ran none.</summary>
+    /// <summary>
+    /// How the last GPU region ran; null when the program ran none.
+    /// </summary>
     public GpuExecutionRecord? LastGpuExecution { get; private set; }
 
     private sealed class Frame(string name, SourceSpan callSite)
     {
         public string Name { get; } = name;
-        /// <summary>The span of the call (in the caller) that made this frame.</summary>
+        /// <summary>
+        /// The span of the call (in the caller) that made this frame.
+        /// </summary>
         public SourceSpan CallSite { get; } = callSite;
         public Dictionary<VariableSymbol, object?> Variables { get; } = [];
     }
 
     private enum Flow { Normal, Break, Continue, Return }
 
-    /// <summary>Runs the program; on most hosts on a thread with a large stack, so deep SS recursion meets SS4004 first.</summary>
+    /// <summary>
+    /// Runs the program; on most hosts on a thread with a large stack, so deep SS recursion meets
+    /// SS4004 first.
+    /// </summary>
     public ExecutionResult Execute()
     {
         if (OperatingSystem.IsBrowser() || OperatingSystem.IsWasi()) return Run();
@@ -111,11 +121,12 @@ public sealed partial class Interpreter
         }
     }
 
-    // ---- Faults ----
-
     private static SsException Fault(string code, string message) => new(code, message);
 
-    /// <summary>Gives a fault the span of the innermost running node and the stack at that moment; always false (used as an exception filter).</summary>
+    /// <summary>
+    /// Gives a fault the span of the innermost running node and the stack at that moment; always
+    /// false (used as an exception filter).
+    /// </summary>
     private bool Attach(SsException fault, SourceSpan span)
     {
         if (fault.Span is null)
@@ -137,11 +148,12 @@ public sealed partial class Interpreter
         return trace;
     }
 
-    // ---- Variables ----
-
     private Frame Current => frames[^1];
 
-    /// <summary>The variables of the frame that holds a variable, and its value: the current frame, the global one, then callers (nested functions); null when none does.</summary>
+    /// <summary>
+    /// The variables of the frame that holds a variable, and its value: the current frame, the
+    /// global one, then callers (nested functions); null when none does.
+    /// </summary>
     private Dictionary<VariableSymbol, object?>? Owner(VariableSymbol variable, out object? value)
     {
         if (Current.Variables.TryGetValue(variable, out value)) return Current.Variables;
@@ -155,7 +167,10 @@ public sealed partial class Interpreter
 
     private void Set(VariableSymbol variable, object? value) => (Owner(variable, out _) ?? Current.Variables)[variable] = Prepare(value, variable.ResolvedType);
 
-    /// <summary>What a store does to a value: copies structs, widens numbers to the target type, gives reals the target's unit.</summary>
+    /// <summary>
+    /// What a store does to a value: copies structs, widens numbers to the target type, gives reals
+    /// the target's unit.
+    /// </summary>
     private static object? Prepare(object? value, TypeSymbol? type)
     {
         switch (value)
@@ -172,7 +187,9 @@ public sealed partial class Interpreter
 
     private static bool IsFloating(TypeSymbol type) => type.IsNumeric && !type.IsInteger;
 
-    /// <summary>The value a variable or field of this type holds before it is assigned.</summary>
+    /// <summary>
+    /// The value a variable or field of this type holds before it is assigned.
+    /// </summary>
     private object? Default(TypeSymbol type) => type.Kind switch
     {
         SemanticType.Int or SemanticType.Short or SemanticType.Byte or SemanticType.SByte or SemanticType.UShort => 0,
@@ -191,8 +208,6 @@ public sealed partial class Interpreter
         SemanticType.UserType when type.UserType is { Kind: UserTypeKind.Enum, EnumMembers.Count: > 0 } user => new EnumValue(user, user.EnumMembers[0]),
         _ => null,
     };
-
-    // ---- Statements ----
 
     private Flow Execute(BoundStatement statement)
     {
@@ -293,7 +308,9 @@ public sealed partial class Interpreter
         }
     }
 
-    /// <summary>Runs a block; variables it declares leave the frame when it ends.</summary>
+    /// <summary>
+    /// Runs a block; variables it declares leave the frame when it ends.
+    /// </summary>
     private Flow ExecuteBlock(BoundBlock block)
     {
         var flow = Flow.Normal;
@@ -342,7 +359,9 @@ public sealed partial class Interpreter
         for (var value = range.Start; range.IsInclusive ? value <= range.End : value < range.End; value++) yield return range.Box(value);
     }
 
-    /// <summary>A list's elements by index, so that elements the loop body appends are visited too.</summary>
+    /// <summary>
+    /// A list's elements by index, so that elements the loop body appends are visited too.
+    /// </summary>
     private static IEnumerable<object?> Elements(List<object?> items)
     {
         for (var index = 0; index < items.Count; index++) yield return items[index];
@@ -422,8 +441,6 @@ public sealed partial class Interpreter
     }
 
     private static string Clause(string sentence) => char.ToLowerInvariant(sentence[0]) + sentence[1..].TrimEnd('.');
-
-    // ---- Expressions ----
 
     private object? Evaluate(BoundExpression expression)
     {
@@ -604,8 +621,6 @@ public sealed partial class Interpreter
         }
     }
 
-    // ---- Operators ----
-
     private object? EvaluateBinary(BoundBinary binary)
     {
         switch (binary.OperatorKind)
@@ -744,8 +759,6 @@ public sealed partial class Interpreter
         }
     }
 
-    // ---- Indexing ----
-
     private static int CheckIndex(object? index, int count)
     {
         var value = Values.ToLong(index);
@@ -798,8 +811,6 @@ public sealed partial class Interpreter
         return target is SeqValue items ? new SeqValue(items.Kind, items.Items.GetRange(start, length), items.Type) : ((string)target).Substring(start, length);
     }
 
-    // ---- Calls ----
-
     private object? CallFunction(FunctionSymbol function, IReadOnlyList<object?> arguments, SourceSpan callSite)
     {
         var hasReceiver = function.DeclaringType is not null && !function.IsStatic;
@@ -840,7 +851,9 @@ public sealed partial class Interpreter
         function.DeclaringType is { } type && function.Name.StartsWith(type.Name + ".", StringComparison.Ordinal) ? function.Name[(type.Name.Length + 1)..]
         : function.Name[(function.Name.LastIndexOf('.') + 1)..];
 
-    /// <summary>The most derived method named `name` (not a constructor) of the type or its bases.</summary>
+    /// <summary>
+    /// The most derived method named `name` (not a constructor) of the type or its bases.
+    /// </summary>
     private FunctionSymbol? FindMethod(UserTypeSymbol type, string name)
     {
         if (dispatchCache.TryGetValue((type, name), out var cached)) return cached;
@@ -849,8 +862,6 @@ public sealed partial class Interpreter
             found = current.Methods.FirstOrDefault(method => !method.IsConstructor && !method.IsStatic && SimpleName(method) == name);
         return dispatchCache[(type, name)] = found;
     }
-
-    // ---- Conversions and type tests ----
 
     private object? Convert(object? value, TypeSymbol type)
     {
@@ -939,12 +950,17 @@ public sealed partial class Interpreter
         }
     }
 
-    /// <summary>The payload of an Optional or a Result: a container already of the payload's type stays shared, as in a plain store.</summary>
+    /// <summary>
+    /// The payload of an Optional or a Result: a container already of the payload's type stays
+    /// shared, as in a plain store.
+    /// </summary>
     private object? Payload(object? value, TypeSymbol type) => value is SeqValue same && type.Equals(same.Type) ? value : Convert(value, type);
 
     private static string Quote(object? value) => value is string text ? "\"" + text + "\"" : Values.Display(value, 20);
 
-    /// <summary>Whether a runtime value belongs to a type (type patterns, Result payloads).</summary>
+    /// <summary>
+    /// Whether a runtime value belongs to a type (type patterns, Result payloads).
+    /// </summary>
     private static bool IsInstance(object? value, TypeSymbol type) => type.Kind switch
     {
         SemanticType.Int or SemanticType.Short or SemanticType.Byte or SemanticType.SByte or SemanticType.UShort => value is int,

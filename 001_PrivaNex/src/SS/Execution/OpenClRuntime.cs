@@ -39,10 +39,14 @@ internal sealed unsafe class OpenClRuntime : IDisposable
             : "The interpreter has no OpenCL kernel compiler, so GPU regions run on the CPU.";
     }
 
-    /// <summary>Devices the OpenCL platforms report; 0 without a library.</summary>
+    /// <summary>
+    /// Devices the OpenCL platforms report; 0 without a library.
+    /// </summary>
     public int DeviceCount { get; }
 
-    /// <summary>Why regions do not run on an accelerator (a sentence).</summary>
+    /// <summary>
+    /// Why regions do not run on an accelerator (a sentence).
+    /// </summary>
     public string UnavailableReason { get; }
 
     private int CountDevices()

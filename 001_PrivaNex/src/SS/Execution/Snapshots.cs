@@ -40,7 +40,9 @@ internal static class Snapshots
 
     public static ExecutionValueSnapshot Of(object? value) => new(Values.TypeText(value), Display(value), Children(value));
 
-    /// <summary>The display text, except that a real is its bare coherent SI number.</summary>
+    /// <summary>
+    /// The display text, except that a real is its bare coherent SI number.
+    /// </summary>
     private static string Display(object? value) => value is Quantity quantity
         ? quantity.Value.ToString(CultureInfo.InvariantCulture)
         : Values.Display(value, DisplayLimit);
@@ -61,7 +63,9 @@ internal static class Snapshots
     };
 }
 
-/// <summary>A read-only dictionary of snapshots built on first access.</summary>
+/// <summary>
+/// A read-only dictionary of snapshots built on first access.
+/// </summary>
 internal sealed class LazySnapshots(Func<Dictionary<string, ExecutionValueSnapshot>> build) : IReadOnlyDictionary<string, ExecutionValueSnapshot>
 {
     private Dictionary<string, ExecutionValueSnapshot>? items;

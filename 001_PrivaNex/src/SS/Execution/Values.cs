@@ -10,7 +10,10 @@ using SS.Compiler;
 
 namespace SS.Execution;
 
-/// <summary>A fault of the SS program; Span and Trace are filled in by the innermost node running when it is raised.</summary>
+/// <summary>
+/// A fault of the SS program; Span and Trace are filled in by the innermost node running when it is
+/// raised.
+/// </summary>
 internal sealed class SsException(string code, string message) : Exception(message)
 {
     public string Code { get; } = code;
@@ -18,20 +21,28 @@ internal sealed class SsException(string code, string message) : Exception(messa
     public IReadOnlyList<RuntimeStackFrame>? Trace { get; set; }
 }
 
-/// <summary>A real quantity: Value in coherent SI units; Unit is only the preferred display unit.</summary>
+/// <summary>
+/// A real quantity: Value in coherent SI units; Unit is only the preferred display unit.
+/// </summary>
 internal sealed record Quantity(double Value, Dimension Dimension, UnitSymbol? Unit);
 
 internal enum SeqKind { Array, List, Set, Vector, Matrix }
 
-/// <summary>An array, list, set, vector or matrix (a matrix holds its rows); shared by reference.</summary>
+/// <summary>
+/// An array, list, set, vector or matrix (a matrix holds its rows); shared by reference.
+/// </summary>
 internal sealed class SeqValue(SeqKind kind, List<object?> items, TypeSymbol? type)
 {
     public SeqKind Kind { get; } = kind;
     public List<object?> Items { get; } = items;
-    /// <summary>The static type the value was made with; it may still name type parameters.</summary>
+    /// <summary>
+    /// The static type the value was made with; it may still name type parameters.
+    /// </summary>
     public TypeSymbol? Type { get; } = type;
 
-    /// <summary>Appends an element; a set skips one equal to an element it holds.</summary>
+    /// <summary>
+    /// Appends an element; a set skips one equal to an element it holds.
+    /// </summary>
     public void Add(object? item)
     {
         if (Kind != SeqKind.Set || !Items.Any(element => Values.AreEqual(element, item))) Items.Add(item);
@@ -56,7 +67,9 @@ internal sealed class ObjectValue(UserTypeSymbol type, TypeSymbol? staticType, D
     public Dictionary<string, object?> Fields { get; } = fields;
     public bool IsStruct => Type.Kind == UserTypeKind.Struct;
 
-    /// <summary>A struct's copy; nested structs are copied too, references stay shared.</summary>
+    /// <summary>
+    /// A struct's copy; nested structs are copied too, references stay shared.
+    /// </summary>
     public ObjectValue Copy() => new(Type, StaticType, Fields.ToDictionary(item => item.Key, item => Values.CopyIfStruct(item.Value)));
 }
 
@@ -67,7 +80,9 @@ internal sealed record EnumValue(UserTypeSymbol Type, string Name)
 
 internal sealed record ResultValue(bool IsSuccess, object? Value);
 
-/// <summary>A file opened for writing by openFile.</summary>
+/// <summary>
+/// A file opened for writing by openFile.
+/// </summary>
 internal sealed class FileValue(string path, StreamWriter writer)
 {
     public string Path { get; } = path;
@@ -115,7 +130,9 @@ internal static class Values
 
     public static string Number(double value) => value.ToString(CultureInfo.InvariantCulture);
 
-    /// <summary>The display text; containers show at most `limit` elements per level, then "...".</summary>
+    /// <summary>
+    /// The display text; containers show at most `limit` elements per level, then "...".
+    /// </summary>
     public static string Display(object? value, int limit = int.MaxValue)
     {
         var builder = new StringBuilder();
@@ -177,7 +194,10 @@ internal static class Values
         builder.Append(close);
     }
 
-    /// <summary>The SS name of a value's runtime type: "int", "double[]", "List<int>", "(int, string)", "Point", "real".</summary>
+    /// <summary>
+    /// The SS name of a value's runtime type: "int", "double[]", "List<int>", "(int, string)",
+    /// "Point", "real".
+    /// </summary>
     public static string TypeText(object? value) => value switch
     {
         null => "null",
@@ -214,7 +234,9 @@ internal static class Values
         };
     }
 
-    /// <summary>False when the type still names a type parameter or an error.</summary>
+    /// <summary>
+    /// False when the type still names a type parameter or an error.
+    /// </summary>
     private static bool IsConcrete(TypeSymbol type) =>
         type.Kind is not (SemanticType.TypeParameter or SemanticType.Error) &&
         (type.ElementType is null || IsConcrete(type.ElementType)) && type.ElementTypes.All(IsConcrete) && type.TypeArguments.All(IsConcrete);
@@ -249,7 +271,9 @@ internal static class Values
         return true;
     }
 
-    /// <summary>Ordering of numbers, reals, strings, bools, enum values and tuples; anything else is SS4010.</summary>
+    /// <summary>
+    /// Ordering of numbers, reals, strings, bools, enum values and tuples; anything else is SS4010.
+    /// </summary>
     public static int Compare(object? left, object? right)
     {
         if (left is null || right is null) throw new SsException("SS4003", "Cannot compare a null value.");

@@ -12,7 +12,10 @@ internal sealed partial class Binder
 {
     private readonly record struct StaticName(UserTypeSymbol? Type, ModuleInfo? Module, string? Namespace);
 
-    /// <summary>A name before a dot that means a type, an imported module or a standard namespace (not a value).</summary>
+    /// <summary>
+    /// A name before a dot that means a type, an imported module or a standard namespace (not a
+    /// value).
+    /// </summary>
     private StaticName? StaticTarget(ExpressionSyntax target)
     {
         if (target is MemberAccessExpressionSyntax { IsConditional: false, Target: var inner, Name.Text: var typeName } && StaticTarget(inner)?.Module is { } owner)
@@ -25,8 +28,6 @@ internal sealed partial class Binder
         return null;
     }
 
-    // ---- Member lookup ----
-
     private MemberSymbol? FindStoredMember(UserTypeSymbol? type, string name) =>
         type is null ? null : (MemberSymbol?)type.AllFields.FirstOrDefault(f => comparer.Equals(f.Name, name))
             ?? (MemberSymbol?)type.AllProperties.FirstOrDefault(p => comparer.Equals(p.Name, name)) ?? type.AllEvents.FirstOrDefault(e => comparer.Equals(e.Name, name));
@@ -37,7 +38,9 @@ internal sealed partial class Binder
     private InterfaceMemberSymbol? FindInterfaceMember(UserTypeSymbol type, string name) =>
         InterfaceMembersOf(type).FirstOrDefault(m => comparer.Equals(m.Name, name));
 
-    /// <summary>An extension of the given kind and name whose receiver parameter accepts `receiver`.</summary>
+    /// <summary>
+    /// An extension of the given kind and name whose receiver parameter accepts `receiver`.
+    /// </summary>
     /// <remarks>One whose type parameter constraints fail is still found (when no other fits), so the call reports SS3013.</remarks>
     private FunctionSymbol? FindExtension(ExtensionMemberKind kind, string name, TypeSymbol receiver)
     {
@@ -55,12 +58,18 @@ internal sealed partial class Binder
             && (!constraints || function.TypeParameters.All(p => !map.TryGetValue(p.Key, out var actual) || Satisfies(actual, p.Value)));
     }
 
-    /// <summary>`function Type.name(...)` or `function get Type.Name()` declared for the type named `typeName`.</summary>
+    /// <summary>
+    /// `function Type.name(...)` or `function get Type.Name()` declared for the type named
+    /// `typeName`.
+    /// </summary>
     private FunctionSymbol? FindStatic(ExtensionMemberKind kind, string typeName, string name) =>
         Extensions().FirstOrDefault(f => f.ExtensionMemberKind == kind && f.Name.IndexOf('.') is var dot && dot > 0 && comparer.Equals(f.Name[..dot], typeName)
             && comparer.Equals(kind == ExtensionMemberKind.StaticMethod ? f.Name[(dot + 1)..] : f.ExtensionMemberName ?? "", name));
 
-    /// <summary>A free function `Type_name` whose first parameter accepts the receiver (`p.length()` calls `Point_length(p)`).</summary>
+    /// <summary>
+    /// A free function `Type_name` whose first parameter accepts the receiver (`p.length()` calls
+    /// `Point_length(p)`).
+    /// </summary>
     private FunctionSymbol? FindReceiverFunction(TypeSymbol receiver, string name)
     {
         var typeName = receiver.UserType?.Name ?? receiver.ToString();
@@ -72,7 +81,9 @@ internal sealed partial class Binder
     private static bool IsCollection(TypeSymbol type) => type.Kind is SemanticType.Array or SemanticType.List or SemanticType.Set or SemanticType.String
         or SemanticType.Vector or SemanticType.Matrix or SemanticType.Tensor or SemanticType.Range;
 
-    /// <summary>Member names of a receiver type, for "Did you mean" hints.</summary>
+    /// <summary>
+    /// Member names of a receiver type, for "Did you mean" hints.
+    /// </summary>
     private IEnumerable<string> MemberNames(TypeSymbol type)
     {
         if (type.UserType is { } user)
@@ -97,8 +108,6 @@ internal sealed partial class Binder
         if (type.Kind == SemanticType.Type) { yield return "Name"; yield return "FullName"; }
         if (type.IsScientificContainer) foreach (var name in new[] { "Rank", "Shape", "Rows", "Columns" }) yield return name;
     }
-
-    // ---- Member access ----
 
     private BoundExpression BindMemberAccess(MemberAccessExpressionSyntax syntax)
     {
@@ -197,8 +206,6 @@ internal sealed partial class Binder
         return new BoundError(span, TypeSymbol.Error);
     }
 
-    // ---- Calls ----
-
     private BoundExpression BindCall(CallExpressionSyntax syntax)
     {
         switch (syntax.Target)
@@ -227,7 +234,10 @@ internal sealed partial class Binder
         return new BoundDelegateCall(target, BindConvertedArguments(arguments, type.ElementTypes, "This function value", span), span, type.ElementType!);
     }
 
-    /// <summary>Binds arguments for parameters of the given types (extra ones as plain values), reporting a wrong count.</summary>
+    /// <summary>
+    /// Binds arguments for parameters of the given types (extra ones as plain values), reporting a
+    /// wrong count.
+    /// </summary>
     private BoundExpression[] BindConvertedArguments(IReadOnlyList<ExpressionSyntax> arguments, IReadOnlyList<TypeSymbol> parameters, string what, SourceSpan span)
     {
         if (arguments.Count != parameters.Count) Error("SS3003", $"{what} expects {parameters.Count} argument(s) but got {arguments.Count}.", span);
@@ -345,7 +355,9 @@ internal sealed partial class Binder
         return BindError(arguments, span);
     }
 
-    /// <summary>Binds a call of a declared function: `pre` holds arguments bound already (receivers).</summary>
+    /// <summary>
+    /// Binds a call of a declared function: `pre` holds arguments bound already (receivers).
+    /// </summary>
     private BoundExpression BindCallWith(FunctionSymbol function, IReadOnlyList<BoundExpression> pre, IReadOnlyList<ExpressionSyntax> arguments, IReadOnlyList<TypeSyntax> typeArguments, SourceSpan span, Dictionary<string, TypeSymbol>? map)
     {
         map = map is null ? new(comparer) : new(map, comparer);
@@ -362,7 +374,9 @@ internal sealed partial class Binder
         return new BoundFunctionCall(function, bound, span, Substitute(returnType, map));
     }
 
-    /// <summary>Binds the arguments after the first `skip` parameters, infers type parameters and converts.</summary>
+    /// <summary>
+    /// Binds the arguments after the first `skip` parameters, infers type parameters and converts.
+    /// </summary>
     private List<BoundExpression> BindArguments(FunctionSymbol function, int skip, IReadOnlyList<BoundExpression> pre, IReadOnlyList<ExpressionSyntax> arguments, Dictionary<string, TypeSymbol> map, SourceSpan span, string what)
     {
         var parameters = function.Parameters;
@@ -389,13 +403,16 @@ internal sealed partial class Binder
         return result;
     }
 
-    // ---- Conversions ----
-
-    /// <summary>The built-in type a type keyword used as a callee converts to: `int(x)`, `string(x)`.</summary>
+    /// <summary>
+    /// The built-in type a type keyword used as a callee converts to: `int(x)`, `string(x)`.
+    /// </summary>
     private static TypeSymbol? ConversionTarget(SyntaxToken token) =>
         token.Kind is TokenKind.VoidKeyword or TokenKind.UnitKeyword ? null : KeywordType(token);
 
-    /// <summary>`int(x)`, `double(x)`, `string(x)`, ...: an explicit conversion (strings are parsed at run time).</summary>
+    /// <summary>
+    /// `int(x)`, `double(x)`, `string(x)`, ...: an explicit conversion (strings are parsed at run
+    /// time).
+    /// </summary>
     private BoundExpression BindConversionCall(TypeSymbol target, CallExpressionSyntax syntax)
     {
         if (syntax.Arguments.Count != 1)
@@ -411,8 +428,6 @@ internal sealed partial class Binder
         if (!valid) Error("SS3001", $"Cannot convert a value of type '{type}' to '{target}'.", syntax.Arguments[0].Span);
         return new BoundConversion(value, syntax.Span, target);
     }
-
-    // ---- Built-ins ----
 
     private BoundExpression BindBuiltin(StandardApi api, BoundExpression? receiver, IReadOnlyList<ExpressionSyntax> syntaxArguments, SourceSpan span)
     {
@@ -577,7 +592,9 @@ internal sealed partial class Binder
         return new BoundCollectionCall(operation, arguments, span, result);
     }
 
-    /// <summary>The unit named by the second argument of `inUnit(q, km)` (also `km/h`, `m^2` or "km").</summary>
+    /// <summary>
+    /// The unit named by the second argument of `inUnit(q, km)` (also `km/h`, `m^2` or "km").
+    /// </summary>
     private UnitSymbol? BindUnitArgument(ExpressionSyntax syntax)
     {
         if (syntax is LiteralExpressionSyntax { Value: string text })

@@ -42,7 +42,9 @@ internal sealed partial class Binder
         }
     }
 
-    /// <summary>An expression whose value is used: reports one that has none (a call of a unit function).</summary>
+    /// <summary>
+    /// An expression whose value is used: reports one that has none (a call of a unit function).
+    /// </summary>
     private BoundExpression BindValue(ExpressionSyntax syntax, TypeSymbol? expected = null)
     {
         var bound = BindExpression(syntax, expected);
@@ -72,8 +74,6 @@ internal sealed partial class Binder
 
     private static SourceSpan Span(SourceSpan start, SourceSpan end) => new(start.Start, end.End);
 
-    // ---- Names ----
-
     private BoundExpression BindName(SyntaxToken identifier, SourceSpan span)
     {
         var name = identifier.Text;
@@ -97,22 +97,25 @@ internal sealed partial class Binder
     private BoundVariable ReadVariable(VariableSymbol variable, SourceSpan span) =>
         new(variable, span, narrowed.TryGetValue(variable, out var payload) ? payload : variable.ResolvedType);
 
-    /// <summary>`this` when the name is an instance field, property or event of the type whose method is being bound.</summary>
+    /// <summary>
+    /// `this` when the name is an instance field, property or event of the type whose method is
+    /// being bound.
+    /// </summary>
     private BoundExpression? ImplicitReceiver(string name, SourceSpan span)
     {
         if (thisVariable is null || currentType is null || FindStoredMember(currentType, name) is not { IsStatic: false }) return null;
         return new BoundVariable(thisVariable, new SourceSpan(span.Start, span.Start), thisVariable.ResolvedType);
     }
 
-    /// <summary>A function name used as a value: a literal holding the FunctionSymbol, of delegate type.</summary>
+    /// <summary>
+    /// A function name used as a value: a literal holding the FunctionSymbol, of delegate type.
+    /// </summary>
     private BoundExpression FunctionValue(FunctionSymbol function, SourceSpan span)
     {
         var returnType = ReturnTypeOf(function);
         var parameters = function.Parameters.Skip(function.DeclaringType is not null && !function.IsStatic ? 1 : 0).Select(p => p.ResolvedType).ToArray();
         return new BoundLiteral(function, span, TypeSymbol.Delegate(parameters, returnType));
     }
-
-    // ---- Operators ----
 
     private BoundExpression BindUnary(UnaryExpressionSyntax syntax)
     {
@@ -243,8 +246,6 @@ internal sealed partial class Binder
         return new BoundIncrement(variable, increment, syntax.Span, type);
     }
 
-    // ---- Indexing ----
-
     private BoundExpression BindIndex(IndexExpressionSyntax syntax)
     {
         var target = BindValue(syntax.Target);
@@ -284,7 +285,9 @@ internal sealed partial class Binder
         return new BoundIndex(target, boundIndex, syntax.Span, element);
     }
 
-    /// <summary>The indexer accessors for a receiver: the type's own indexer, else an extension indexer.</summary>
+    /// <summary>
+    /// The indexer accessors for a receiver: the type's own indexer, else an extension indexer.
+    /// </summary>
     private (FunctionSymbol Getter, FunctionSymbol? Setter, Dictionary<string, TypeSymbol>? Map)? IndexerOf(TypeSymbol type)
     {
         if (type.UserType?.AllIndexers.FirstOrDefault() is { } own) return (own.Getter, own.Setter, TypeArguments(type));
@@ -294,8 +297,6 @@ internal sealed partial class Binder
             return (setter, setter, null);
         return null;
     }
-
-    // ---- Literals of collections ----
 
     private BoundExpression BindArray(ArrayLiteralExpressionSyntax syntax, TypeSymbol? expected)
     {
@@ -358,7 +359,9 @@ internal sealed partial class Binder
         return new BoundArray(items.Select(item => Convert(item, common)).ToArray(), span, TypeSymbol.Array(common));
     }
 
-    /// <summary>Nested array literals as a matrix or tensor of `element`; shape null when ragged.</summary>
+    /// <summary>
+    /// Nested array literals as a matrix or tensor of `element`; shape null when ragged.
+    /// </summary>
     private BoundExpression[] BindNested(ArrayLiteralExpressionSyntax syntax, TypeSymbol element, out List<int>? shape)
     {
         shape = [syntax.Elements.Count];
@@ -386,8 +389,6 @@ internal sealed partial class Binder
         var items = syntax.Elements.Select(e => BindValue(e)).ToArray();
         return new BoundArray(items, syntax.Span, TypeSymbol.Tuple(items.Select(i => i.ResolvedType.Kind == SemanticType.Null ? TypeSymbol.Error : i.ResolvedType).ToArray()));
     }
-
-    // ---- Objects ----
 
     private BoundExpression BindNew(ObjectCreationExpressionSyntax syntax)
     {
@@ -461,7 +462,9 @@ internal sealed partial class Binder
         return new BoundSwitchExpression(value, converted, syntax.Span, type);
     }
 
-    /// <summary>`a?.b`: binds `access` on a compiler variable holding the payload of an Optional or Result.</summary>
+    /// <summary>
+    /// `a?.b`: binds `access` on a compiler variable holding the payload of an Optional or Result.
+    /// </summary>
     private BoundExpression BindConditional(BoundExpression target, Func<BoundExpression, BoundExpression> access, SourceSpan span)
     {
         var payload = Payload(target.ResolvedType);

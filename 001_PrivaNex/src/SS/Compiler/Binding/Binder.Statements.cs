@@ -89,7 +89,9 @@ internal sealed partial class Binder
         }
     }
 
-    /// <summary>`x != null` (or `x == null`, whenNotNull false) on an Optional variable.</summary>
+    /// <summary>
+    /// `x != null` (or `x == null`, whenNotNull false) on an Optional variable.
+    /// </summary>
     private static (VariableSymbol? Variable, bool WhenNotNull) NullTest(BoundExpression condition) => condition switch
     {
         BoundBinary { OperatorKind: TokenKind.NotEqual or TokenKind.EqualEqual } test when (Tested(test.Left, test.Right) ?? Tested(test.Right, test.Left)) is { } variable
@@ -100,7 +102,10 @@ internal sealed partial class Binder
     private static VariableSymbol? Tested(BoundExpression value, BoundExpression other) =>
         value is BoundVariable { Variable.ResolvedType.Kind: SemanticType.Optional } variable && other is BoundLiteral { Value: null } or BoundConversion { Expression: BoundLiteral { Value: null } } ? variable.Variable : null;
 
-    /// <summary>Binds a branch in which an Optional variable known to hold a value reads as its payload type.</summary>
+    /// <summary>
+    /// Binds a branch in which an Optional variable known to hold a value reads as its payload
+    /// type.
+    /// </summary>
     private T Narrowed<T>(VariableSymbol? variable, bool active, Func<T> bind)
     {
         if (variable is null || !active || narrowed.ContainsKey(variable)) return bind();
@@ -131,7 +136,9 @@ internal sealed partial class Binder
 
     private BoundExpression BindCondition(ExpressionSyntax syntax) => BindConverted(syntax, TypeSymbol.Bool);
 
-    /// <summary>`let`, `const` and `readonly` declare variables that are bound once.</summary>
+    /// <summary>
+    /// `let`, `const` and `readonly` declare variables that are bound once.
+    /// </summary>
     private static bool BindsOnce(TokenKind? modifier) => modifier is TokenKind.LetKeyword or TokenKind.ConstKeyword or TokenKind.ReadonlyKeyword;
 
     private BoundVariableDeclaration BindVariableDeclaration(VariableDeclarationSyntax syntax)
@@ -160,7 +167,9 @@ internal sealed partial class Binder
         return new BoundVariableDeclaration(variable, initializer, syntax.Span);
     }
 
-    /// <summary>`let (a, b) = e`: a compiler variable holds e, then each name reads one element of it.</summary>
+    /// <summary>
+    /// `let (a, b) = e`: a compiler variable holds e, then each name reads one element of it.
+    /// </summary>
     private BoundStatement BindDestructuring(DestructuringDeclarationSyntax syntax)
     {
         var value = BindValue(syntax.Initializer);
@@ -288,7 +297,9 @@ internal sealed partial class Binder
         return new BoundUnitDeclaration(unit, syntax.Span);
     }
 
-    /// <summary>The coherent value and dimension of a unit definition such as `1000 m` or `km / h`.</summary>
+    /// <summary>
+    /// The coherent value and dimension of a unit definition such as `1000 m` or `km / h`.
+    /// </summary>
     private (double Factor, Dimension Dimension)? EvaluateUnit(ExpressionSyntax syntax)
     {
         switch (syntax)
@@ -316,7 +327,10 @@ internal sealed partial class Binder
         }
     }
 
-    /// <summary>Factor, dimension and written text of a unit expression like `m/s^2`; null (reported) for an unknown unit.</summary>
+    /// <summary>
+    /// Factor, dimension and written text of a unit expression like `m/s^2`; null (reported) for an
+    /// unknown unit.
+    /// </summary>
     private (double Factor, Dimension Dimension, string Text, UnitSymbol? Single)? UnitTerms(IReadOnlyList<UnitTermSyntax> terms)
     {
         double factor = 1;
@@ -340,8 +354,6 @@ internal sealed partial class Binder
         var text = (numerator.Count == 0 ? "1" : string.Join("*", numerator)) + (denominator.Count == 0 ? "" : "/" + string.Join("/", denominator));
         return (factor, dimension, text, single);
     }
-
-    // ---- Assignments ----
 
     private BoundStatement BindAssignment(AssignmentStatementSyntax syntax)
     {
@@ -390,7 +402,10 @@ internal sealed partial class Binder
         return new BoundAssignment(variable, value, span);
     }
 
-    /// <summary>`o.f = v` for fields, auto-properties, events, computed properties and extension property setters.</summary>
+    /// <summary>
+    /// `o.f = v` for fields, auto-properties, events, computed properties and extension property
+    /// setters.
+    /// </summary>
     private BoundStatement AssignMember(BoundExpression receiver, string name, ExpressionSyntax valueSyntax, SyntaxToken nameToken, SourceSpan span)
     {
         var type = receiver.ResolvedType;

@@ -9,7 +9,9 @@ internal sealed partial class Binder
 {
     private static bool IsError(TypeSymbol? type) => type is null || type.Kind == SemanticType.Error;
 
-    /// <summary>What an Optional holds, or a Result on success; any other type itself.</summary>
+    /// <summary>
+    /// What an Optional holds, or a Result on success; any other type itself.
+    /// </summary>
     private static TypeSymbol Payload(TypeSymbol type) => type.Kind switch
     {
         SemanticType.Optional => type.ElementType!,
@@ -38,7 +40,9 @@ internal sealed partial class Binder
         return syntax.IsNullable && type.Kind != SemanticType.Optional ? TypeSymbol.Optional(type) : type;
     }
 
-    /// <summary>The type a built-in type keyword names; null for any other token.</summary>
+    /// <summary>
+    /// The type a built-in type keyword names; null for any other token.
+    /// </summary>
     private static TypeSymbol? KeywordType(SyntaxToken token) => token.Kind switch
     {
         TokenKind.IntKeyword => TypeSymbol.Int,
@@ -112,8 +116,6 @@ internal sealed partial class Binder
 
     private string? BuiltInTypeName(string name) => BuiltInTypeNames.Concat(["Range", "unit", "void"]).FirstOrDefault(item => comparer.Equals(item, name));
 
-    // ---- Numbers ----
-
     private static int Rank(TypeSymbol type) => type.Kind switch
     {
         SemanticType.SByte or SemanticType.Byte or SemanticType.Short or SemanticType.UShort => 0,
@@ -127,9 +129,10 @@ internal sealed partial class Binder
 
     private static TypeSymbol Wider(TypeSymbol a, TypeSymbol b) => Rank(b) > Rank(a) ? b : a;
 
-    // ---- Conversions ----
-
-    /// <summary>True when a value of type `from` may be used where `to` is expected (perhaps through a BoundConversion).</summary>
+    /// <summary>
+    /// True when a value of type `from` may be used where `to` is expected (perhaps through a
+    /// BoundConversion).
+    /// </summary>
     private static bool IsImplicit(TypeSymbol from, TypeSymbol to)
     {
         if (IsError(from) || IsError(to) || from.Equals(to)) return true;
@@ -166,7 +169,9 @@ internal sealed partial class Binder
     private static bool ShapeFits(IReadOnlyList<int> from, IReadOnlyList<int> to) =>
         to.Count == 0 || from.Count == to.Count && from.Zip(to).All(p => p.Second < 0 || p.First == p.Second);
 
-    /// <summary>Binds an expression for a place of the given type, converting it (or reporting SS3001).</summary>
+    /// <summary>
+    /// Binds an expression for a place of the given type, converting it (or reporting SS3001).
+    /// </summary>
     private BoundExpression BindConverted(ExpressionSyntax syntax, TypeSymbol target) => Convert(BindExpression(syntax, target), target);
 
     private BoundExpression Convert(BoundExpression expression, TypeSymbol target)
@@ -185,7 +190,10 @@ internal sealed partial class Binder
         return expression;
     }
 
-    /// <summary>One type all the given types convert to (numbers widen, null makes an Optional); null when none exists.</summary>
+    /// <summary>
+    /// One type all the given types convert to (numbers widen, null makes an Optional); null when
+    /// none exists.
+    /// </summary>
     private static TypeSymbol? CommonType(IEnumerable<TypeSymbol> types)
     {
         TypeSymbol? result = null;
@@ -210,7 +218,9 @@ internal sealed partial class Binder
         return a.Interfaces.Select(i => i.UserType).FirstOrDefault(i => i is not null && b.IsAssignableTo(i));
     }
 
-    /// <summary>A default value for a declaration with a type and no initializer.</summary>
+    /// <summary>
+    /// A default value for a declaration with a type and no initializer.
+    /// </summary>
     private static BoundExpression DefaultValue(TypeSymbol type, SourceSpan span) => type.Kind switch
     {
         SemanticType.Int => new BoundLiteral(0, span, type),
@@ -230,13 +240,13 @@ internal sealed partial class Binder
         _ => new BoundLiteral(null, span, type),
     };
 
-    // ---- Generics ----
-
     private static bool ContainsTypeParameter(TypeSymbol type) =>
         type.Kind == SemanticType.TypeParameter || type.ElementType is { } element && ContainsTypeParameter(element)
         || type.ElementTypes.Any(ContainsTypeParameter) || type.TypeArguments.Any(ContainsTypeParameter);
 
-    /// <summary>Binds the type parameters in `declared` so that `actual` fits it; false on a conflict.</summary>
+    /// <summary>
+    /// Binds the type parameters in `declared` so that `actual` fits it; false on a conflict.
+    /// </summary>
     private static bool Unify(TypeSymbol declared, TypeSymbol actual, Dictionary<string, TypeSymbol> map)
     {
         if (IsError(actual) || IsError(declared)) return true;
@@ -287,7 +297,9 @@ internal sealed partial class Binder
         };
     }
 
-    /// <summary>The type parameters of a generic user type bound to the type arguments of `type`.</summary>
+    /// <summary>
+    /// The type parameters of a generic user type bound to the type arguments of `type`.
+    /// </summary>
     private Dictionary<string, TypeSymbol> TypeArguments(TypeSymbol type)
     {
         var map = new Dictionary<string, TypeSymbol>(comparer);
@@ -307,7 +319,10 @@ internal sealed partial class Binder
         _ => true,
     };
 
-    /// <summary>True for a type parameter of the current function or type constrained `numeric` (which allows arithmetic).</summary>
+    /// <summary>
+    /// True for a type parameter of the current function or type constrained `numeric` (which
+    /// allows arithmetic).
+    /// </summary>
     private bool IsNumericParameter(TypeSymbol type) => type.Kind == SemanticType.TypeParameter
         && (function?.Symbol.TypeParameters.GetValueOrDefault(type.ParameterName) == "numeric" || currentType?.TypeParameters.GetValueOrDefault(type.ParameterName) == "numeric");
 }

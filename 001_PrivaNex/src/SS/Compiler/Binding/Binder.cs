@@ -9,7 +9,9 @@
  */
 namespace SS.Compiler;
 
-/// <summary>A parsed document: its module name, declarations and imports.</summary>
+/// <summary>
+/// A parsed document: its module name, declarations and imports.
+/// </summary>
 internal sealed class ModuleInfo(string name, CompilationUnitSyntax root, StringComparer comparer)
 {
     public string Name { get; } = name;
@@ -17,13 +19,17 @@ internal sealed class ModuleInfo(string name, CompilationUnitSyntax root, String
     public Scope Globals { get; } = new(null, comparer);
     public Dictionary<string, UserTypeSymbol> Types { get; } = new(comparer);
     public List<(string Binding, ModuleInfo Module)> Imports { get; } = [];
-    /// <summary>Extension accessors, extension methods and static extensions (`function Type.name`).</summary>
+    /// <summary>
+    /// Extension accessors, extension methods and static extensions (`function Type.name`).
+    /// </summary>
     public List<FunctionSymbol> Extensions { get; } = [];
     public HashSet<object> Exports { get; } = new(ReferenceEqualityComparer.Instance);
     public List<FunctionInfo> Pending { get; } = [];
 }
 
-/// <summary>Variables and local functions declared in one block (or a module's top level).</summary>
+/// <summary>
+/// Variables and local functions declared in one block (or a module's top level).
+/// </summary>
 internal sealed class Scope(Scope? parent, StringComparer comparer)
 {
     public Scope? Parent { get; } = parent;
@@ -31,7 +37,9 @@ internal sealed class Scope(Scope? parent, StringComparer comparer)
     public Dictionary<string, List<FunctionSymbol>> Functions { get; } = new(comparer);
 }
 
-/// <summary>What the binder needs to bind one function body (functions, methods, accessors).</summary>
+/// <summary>
+/// What the binder needs to bind one function body (functions, methods, accessors).
+/// </summary>
 internal sealed class FunctionInfo(FunctionSymbol symbol, ModuleInfo module, Scope parent, BlockStatementSyntax? body, SourceSpan span)
 {
     public FunctionSymbol Symbol { get; } = symbol;
@@ -43,12 +51,16 @@ internal sealed class FunctionInfo(FunctionSymbol symbol, ModuleInfo module, Sco
     public bool InferReturn { get; init; }
     public bool ReturnSeen { get; set; }
     public bool NeedsRebind { get; set; }
-    /// <summary>0 unbound, 1 binding, 2 bound.</summary>
+    /// <summary>
+    /// 0 unbound, 1 binding, 2 bound.
+    /// </summary>
     public int State { get; set; }
     public BoundBlock? Bound { get; set; }
 }
 
-/// <summary>Stands for a function declaration until its body is bound at the end of the module.</summary>
+/// <summary>
+/// Stands for a function declaration until its body is bound at the end of the module.
+/// </summary>
 internal sealed record PendingFunction(FunctionInfo Info) : BoundStatement(Info.Span);
 
 internal sealed partial class Binder
@@ -60,13 +72,22 @@ internal sealed partial class Binder
     private readonly Dictionary<UserTypeSymbol, Dictionary<string, VariableSymbol>> staticFields = new(ReferenceEqualityComparer.Instance);
     private readonly Dictionary<PropertySymbol, (FunctionSymbol? Get, FunctionSymbol? Set)> accessors = new(ReferenceEqualityComparer.Instance);
     private readonly Dictionary<UserTypeSymbol, TypeDeclarationSyntax> typeDeclarations = new(ReferenceEqualityComparer.Instance);
-    /// <summary>The function declared by a syntax node: a function or method declaration, or an accessor's body.</summary>
+    /// <summary>
+    /// The function declared by a syntax node: a function or method declaration, or an accessor's
+    /// body.
+    /// </summary>
     private readonly Dictionary<object, FunctionInfo> syntaxInfos = new(ReferenceEqualityComparer.Instance);
     private readonly Dictionary<string, UnitSymbol> units = new(StringComparer.Ordinal);
-    /// <summary>Constructors made for types that declare none: `new Point(1, 2)` sets the instance fields in order.</summary>
+    /// <summary>
+    /// Constructors made for types that declare none: `new Point(1, 2)` sets the instance fields in
+    /// order.
+    /// </summary>
     private readonly Dictionary<UserTypeSymbol, FunctionInfo> positional = new(ReferenceEqualityComparer.Instance);
     private int temporaries;
-    /// <summary>Optional variables known to hold a value in the branch being bound (`if x != null`), with their payload type.</summary>
+    /// <summary>
+    /// Optional variables known to hold a value in the branch being bound (`if x != null`), with
+    /// their payload type.
+    /// </summary>
     private readonly Dictionary<VariableSymbol, TypeSymbol> narrowed = new(ReferenceEqualityComparer.Instance);
 
     // The context of the code being bound; saved and restored around lazily bound function bodies.
@@ -88,7 +109,10 @@ internal sealed partial class Binder
 
     public StringComparer Comparer => comparer;
 
-    /// <summary>Binds the modules (already in dependency order: imported ones first) into one statement list.</summary>
+    /// <summary>
+    /// Binds the modules (already in dependency order: imported ones first) into one statement
+    /// list.
+    /// </summary>
     public List<BoundStatement> Bind(IReadOnlyList<ModuleInfo> modules)
     {
         foreach (var item in modules) InModule(item, () => DeclareTypes(item));
@@ -107,11 +131,11 @@ internal sealed partial class Binder
         action();
     }
 
-    // ---- Diagnostics ----
-
     private void Error(string code, string message, SourceSpan span) => diagnostics.Add(new Diagnostic(code, DiagnosticSeverity.Error, message, span));
 
-    /// <summary>" Did you mean 'x'?" for the closest candidate within a small edit distance, else "".</summary>
+    /// <summary>
+    /// " Did you mean 'x'?" for the closest candidate within a small edit distance, else "".
+    /// </summary>
     private static string Hint(string name, IEnumerable<string> candidates)
     {
         int limit = name.Length <= 2 ? 0 : name.Length <= 4 ? 1 : name.Length <= 7 ? 2 : 3, best = int.MaxValue;
@@ -143,7 +167,9 @@ internal sealed partial class Binder
         return row[b.Length];
     }
 
-    /// <summary>Every name visible from the current code: for "Did you mean" hints.</summary>
+    /// <summary>
+    /// Every name visible from the current code: for "Did you mean" hints.
+    /// </summary>
     private IEnumerable<string> VisibleNames(bool functionsOnly = false)
     {
         for (var item = scope; item is not null; item = item.Parent)
@@ -172,10 +198,10 @@ internal sealed partial class Binder
         _ => "",
     };
 
-    /// <summary>The built-in functions callable unqualified.</summary>
+    /// <summary>
+    /// The built-in functions callable unqualified.
+    /// </summary>
     private static IEnumerable<StandardApi> Builtins => StandardLibrary.PreludeFunctions.Concat(StandardLibrary.MathFunctions);
-
-    // ---- Scopes and lookup ----
 
     private (ModuleInfo, Scope, FunctionInfo?, UserTypeSymbol?, VariableSymbol?, int, int, Dictionary<string, TypeSymbol>) Save() =>
         (module, scope, function, currentType, thisVariable, loopDepth, breakDepth, typeParameters);
@@ -191,7 +217,9 @@ internal sealed partial class Binder
         else scope.Variables[variable.Name] = variable;
     }
 
-    /// <summary>The innermost variable with this name, and whether it is a module-level one.</summary>
+    /// <summary>
+    /// The innermost variable with this name, and whether it is a module-level one.
+    /// </summary>
     private (VariableSymbol? Variable, bool Global) FindVariable(string name)
     {
         for (var item = scope; item is not null; item = item.Parent)
@@ -202,7 +230,9 @@ internal sealed partial class Binder
         return (Exported<VariableSymbol>(name).FirstOrDefault(), true);
     }
 
-    /// <summary>The global variable holding a static field of the type or one of its base types.</summary>
+    /// <summary>
+    /// The global variable holding a static field of the type or one of its base types.
+    /// </summary>
     private VariableSymbol? StaticField(UserTypeSymbol? type, string name)
     {
         for (int depth = 0; type is not null && depth < 50; type = type.BaseType, depth++)
@@ -210,7 +240,9 @@ internal sealed partial class Binder
         return null;
     }
 
-    /// <summary>Ordinary (callable by name) functions visible here: nested scopes, the module, then imports.</summary>
+    /// <summary>
+    /// Ordinary (callable by name) functions visible here: nested scopes, the module, then imports.
+    /// </summary>
     private FunctionSymbol? FindFunction(string name, int argumentCount)
     {
         for (var item = scope; item is not null; item = item.Parent)
@@ -220,10 +252,14 @@ internal sealed partial class Binder
         return imported.FirstOrDefault(f => f.Parameters.Count == argumentCount) ?? imported.FirstOrDefault();
     }
 
-    /// <summary>Exported symbols of the imported modules with this name.</summary>
+    /// <summary>
+    /// Exported symbols of the imported modules with this name.
+    /// </summary>
     private IEnumerable<T> Exported<T>(string name) where T : class => module.Imports.SelectMany(item => ExportsOf<T>(item.Module, name));
 
-    /// <summary>Exported symbols of one module with this name.</summary>
+    /// <summary>
+    /// Exported symbols of one module with this name.
+    /// </summary>
     private IEnumerable<T> ExportsOf<T>(ModuleInfo owner, string name) where T : class =>
         owner.Exports.OfType<T>().Where(symbol => comparer.Equals(SymbolName(symbol), name));
 
@@ -239,11 +275,16 @@ internal sealed partial class Binder
         return Exported<UserTypeSymbol>(name).FirstOrDefault();
     }
 
-    /// <summary>Extension functions visible here (this module's and the imported modules' exported ones).</summary>
+    /// <summary>
+    /// Extension functions visible here (this module's and the imported modules' exported ones).
+    /// </summary>
     private IEnumerable<FunctionSymbol> Extensions() =>
         module.Extensions.Concat(module.Imports.SelectMany(item => item.Module.Extensions.Where(item.Module.Exports.Contains)));
 
-    /// <summary>The standard namespace with this name as it is declared ("Math" for `math` when identifiers are case-insensitive).</summary>
+    /// <summary>
+    /// The standard namespace with this name as it is declared ("Math" for `math` when identifiers
+    /// are case-insensitive).
+    /// </summary>
     private string? FindNamespace(string name) => StandardLibrary.Namespaces.FirstOrDefault(item => comparer.Equals(item, name));
 
     private StandardApi? FindBuiltin(string name)
@@ -259,8 +300,6 @@ internal sealed partial class Binder
     }
 
     private UnitSymbol? FindUnit(string name) => units.TryGetValue(name, out var unit) || Units.TryGet(name, out unit) ? unit : null;
-
-    // ---- Declarations: types ----
 
     private void DeclareTypes(ModuleInfo item)
     {
@@ -457,7 +496,9 @@ internal sealed partial class Binder
         return syntax.ExternalKeyword is not null ? (TypeSymbol.Unit, false) : (TypeSymbol.Error, true);
     }
 
-    /// <summary>Interfaces implemented, and methods that hide or override inherited ones.</summary>
+    /// <summary>
+    /// Interfaces implemented, and methods that hide or override inherited ones.
+    /// </summary>
     private void CheckTypes(ModuleInfo item)
     {
         foreach (var type in item.Types.Values)
@@ -490,7 +531,10 @@ internal sealed partial class Binder
         }
     }
 
-    /// <summary>The instance fields of a type and its base types, base fields first, each type's in declared order.</summary>
+    /// <summary>
+    /// The instance fields of a type and its base types, base fields first, each type's in declared
+    /// order.
+    /// </summary>
     private static List<FieldSymbol> FieldChain(UserTypeSymbol type)
     {
         var chain = new List<UserTypeSymbol>();
@@ -516,11 +560,11 @@ internal sealed partial class Binder
     private static IEnumerable<InterfaceMemberSymbol> InterfaceMembersOf(UserTypeSymbol face, int depth = 0) =>
         depth > 20 ? [] : face.Members.Concat(face.Interfaces.Where(i => i.UserType is not null).SelectMany(i => InterfaceMembersOf(i.UserType!, depth + 1)));
 
-    /// <summary>The member name of a method ("Area" for "Circle.Area").</summary>
+    /// <summary>
+    /// The member name of a method ("Area" for "Circle.Area").
+    /// </summary>
     private static string SimpleName(FunctionSymbol method) =>
         method.DeclaringType is { } type && method.Name.Length > type.Name.Length && method.Name[type.Name.Length] == '.' ? method.Name[(type.Name.Length + 1)..] : method.Name;
-
-    // ---- Declarations: functions ----
 
     private void DeclareFunctions(ModuleInfo item)
     {
@@ -528,7 +572,9 @@ internal sealed partial class Binder
             if (DeclareFunction(syntax, item.Globals, item) is { } info) item.Pending.Add(info);
     }
 
-    /// <summary>Creates the symbol of a free function, extension or static extension and registers it.</summary>
+    /// <summary>
+    /// Creates the symbol of a free function, extension or static extension and registers it.
+    /// </summary>
     private FunctionInfo? DeclareFunction(FunctionDeclarationSyntax syntax, Scope target, ModuleInfo item)
     {
         var name = syntax.Identifier.Text;
@@ -594,9 +640,10 @@ internal sealed partial class Binder
         return info;
     }
 
-    // ---- Function bodies ----
-
-    /// <summary>Binds a function's body if that has not happened yet (also on demand, for inferred return types).</summary>
+    /// <summary>
+    /// Binds a function's body if that has not happened yet (also on demand, for inferred return
+    /// types).
+    /// </summary>
     private void EnsureBound(FunctionInfo info)
     {
         if (info.State != 0) return;
@@ -662,7 +709,10 @@ internal sealed partial class Binder
         _ => false,
     };
 
-    /// <summary>The return type of a function about to be called, binding its body first when the type is inferred.</summary>
+    /// <summary>
+    /// The return type of a function about to be called, binding its body first when the type is
+    /// inferred.
+    /// </summary>
     private TypeSymbol ReturnTypeOf(FunctionSymbol symbol)
     {
         if (infos.TryGetValue(symbol, out var info) && info.InferReturn)
@@ -672,8 +722,6 @@ internal sealed partial class Binder
         }
         return symbol.ReturnType;
     }
-
-    // ---- Modules ----
 
     private List<BoundStatement> BindModule(ModuleInfo item)
     {
@@ -712,7 +760,9 @@ internal sealed partial class Binder
         }
     }
 
-    /// <summary>The type, then its methods and accessors, then its static fields as global variables.</summary>
+    /// <summary>
+    /// The type, then its methods and accessors, then its static fields as global variables.
+    /// </summary>
     private void BindTypeDeclaration(UserTypeSymbol type, TypeDeclarationSyntax syntax, List<BoundStatement> statements)
     {
         statements.Add(new BoundUserTypeDeclaration(type, syntax.Span));

@@ -15,14 +15,16 @@ public abstract record BoundStatement(SourceSpan Span)
 
 public abstract record BoundExpression(SourceSpan Span, TypeSymbol ResolvedType);
 
-// ---- Statements ----
-
 public sealed record BoundUnitDeclaration(UnitSymbol Unit, SourceSpan Span) : BoundStatement(Span);
 
-/// <summary>A type declaration. Its methods follow it in the program as BoundFunctionDeclarations.</summary>
+/// <summary>
+/// A type declaration. Its methods follow it in the program as BoundFunctionDeclarations.
+/// </summary>
 public sealed record BoundUserTypeDeclaration(UserTypeSymbol Type, SourceSpan Span) : BoundStatement(Span);
 
-/// <summary>`break` (IsBreak) or `continue`.</summary>
+/// <summary>
+/// `break` (IsBreak) or `continue`.
+/// </summary>
 public sealed record BoundLoopControl(bool IsBreak, SourceSpan Span) : BoundStatement(Span);
 
 public sealed record BoundVariableDeclaration(VariableSymbol Variable, BoundExpression Initializer, SourceSpan Span) : BoundStatement(Span);
@@ -43,18 +45,26 @@ public sealed record BoundIf(BoundExpression Condition, BoundStatement ThenBlock
 
 public sealed record BoundWhile(BoundExpression Condition, BoundStatement Body, SourceSpan Span) : BoundStatement(Span);
 
-/// <summary>`for x in collection`: arrays, lists, sets, ranges, strings, vectors.</summary>
+/// <summary>
+/// `for x in collection`: arrays, lists, sets, ranges, strings, vectors.
+/// </summary>
 public sealed record BoundFor(VariableSymbol Variable, BoundExpression Collection, BoundStatement Body, SourceSpan Span) : BoundStatement(Span);
 
-/// <summary>A missing condition binds as the literal true.</summary>
+/// <summary>
+/// A missing condition binds as the literal true.
+/// </summary>
 public sealed record BoundCStyleFor(BoundStatement? Initializer, BoundExpression Condition, BoundStatement? Increment, BoundStatement Body, SourceSpan Span) : BoundStatement(Span);
 
 public sealed record BoundSwitch(BoundExpression Expression, IReadOnlyList<BoundSwitchArm> Arms, SourceSpan Span) : BoundStatement(Span);
 
-/// <summary>A switch-statement section; Label null is `default`.</summary>
+/// <summary>
+/// A switch-statement section; Label null is `default`.
+/// </summary>
 public sealed record BoundSwitchArm(BoundExpression? Label, BoundStatement Body);
 
-/// <summary>Values is empty for a bare return; several values return a tuple.</summary>
+/// <summary>
+/// Values is empty for a bare return; several values return a tuple.
+/// </summary>
 public sealed record BoundReturn(IReadOnlyList<BoundExpression> Values, SourceSpan Span) : BoundStatement(Span);
 
 public sealed record BoundFunctionDeclaration(FunctionSymbol Function, BoundBlock Body, SourceSpan Span) : BoundStatement(Span)
@@ -62,23 +72,29 @@ public sealed record BoundFunctionDeclaration(FunctionSymbol Function, BoundBloc
     public ExtensionMemberKind ExtensionMemberKind => Function.ExtensionMemberKind;
 }
 
-/// <summary>`a[i] = v`; IndexSpan is the `[i]` part.</summary>
+/// <summary>
+/// `a[i] = v`; IndexSpan is the `[i]` part.
+/// </summary>
 public sealed record BoundIndexAssignment(BoundExpression Target, BoundExpression Index, BoundExpression Value, SourceSpan IndexSpan, SourceSpan Span) : BoundStatement(Span);
 
-/// <summary>`o.f = v` for a field or auto-property (Field) of the object Target.</summary>
+/// <summary>
+/// `o.f = v` for a field or auto-property (Field) of the object Target.
+/// </summary>
 public sealed record BoundFieldAssignment(BoundExpression Target, MemberSymbol Field, BoundExpression Value, SourceSpan Span) : BoundStatement(Span);
 
-/// <summary>`try { } catch (code, message) { } finally { }`; the catch variables are strings.</summary>
+/// <summary>
+/// `try { } catch (code, message) { } finally { }`; the catch variables are strings.
+/// </summary>
 public sealed record BoundTry(BoundBlock Body, VariableSymbol? CodeVariable, VariableSymbol? MessageVariable, BoundBlock? CatchBody, BoundBlock? FinallyBody, SourceSpan Span) : BoundStatement(Span);
 
 public sealed record BoundThrow(BoundExpression? Code, BoundExpression? Message, SourceSpan Span) : BoundStatement(Span);
 
 public sealed record BoundGpuBlock(BoundBlock Body, SourceSpan Span) : BoundStatement(Span);
 
-/// <summary>`using let f = openFile(...) { ... }`: the resource is closed when the body ends.</summary>
+/// <summary>
+/// `using let f = openFile(...) { ... }`: the resource is closed when the body ends.
+/// </summary>
 public sealed record BoundResourceScope(BoundVariableDeclaration Declaration, BoundBlock Body, SourceSpan Span) : BoundStatement(Span);
-
-// ---- Expressions ----
 
 /// <summary>
 /// A constant: int, long, double, string, bool or null. A function name used as a value is a
@@ -87,13 +103,20 @@ public sealed record BoundResourceScope(BoundVariableDeclaration Declaration, Bo
 /// </summary>
 public sealed record BoundLiteral(object? Value, SourceSpan Span, TypeSymbol ResolvedType) : BoundExpression(Span, ResolvedType);
 
-/// <summary>A quantity literal, its value in coherent SI units; its type is real with the written unit preferred.</summary>
+/// <summary>
+/// A quantity literal, its value in coherent SI units; its type is real with the written unit
+/// preferred.
+/// </summary>
 public sealed record BoundQuantityLiteral(double CoherentValue, SourceSpan Span, TypeSymbol ResolvedType) : BoundExpression(Span, ResolvedType);
 
-/// <summary>A variable, parameter, `this`, or a static field (a variable named "Type.field").</summary>
+/// <summary>
+/// A variable, parameter, `this`, or a static field (a variable named "Type.field").
+/// </summary>
 public sealed record BoundVariable(VariableSymbol Variable, SourceSpan Span, TypeSymbol ResolvedType) : BoundExpression(Span, ResolvedType);
 
-/// <summary>`x++` / `x--`: the value is the old value.</summary>
+/// <summary>
+/// `x++` / `x--`: the value is the old value.
+/// </summary>
 public sealed record BoundIncrement(VariableSymbol Variable, bool IsIncrement, SourceSpan Span, TypeSymbol ResolvedType) : BoundExpression(Span, ResolvedType);
 
 public sealed record BoundEnumValue(UserTypeSymbol Declaration, string Name, SourceSpan Span, TypeSymbol ResolvedType) : BoundExpression(Span, ResolvedType);
@@ -102,26 +125,40 @@ public sealed record BoundRange(BoundExpression Start, BoundExpression End, bool
 
 public sealed record BoundSlice(BoundExpression Target, BoundExpression Range, SourceSpan Span, TypeSymbol ResolvedType) : BoundExpression(Span, ResolvedType);
 
-/// <summary>`new T(args)`; Constructor is null when the type declares none (fields keep their initializers).</summary>
+/// <summary>
+/// `new T(args)`; Constructor is null when the type declares none (fields keep their initializers).
+/// </summary>
 public sealed record BoundObjectCreation(UserTypeSymbol Declaration, FunctionSymbol? Constructor, IReadOnlyList<BoundExpression> Arguments, SourceSpan Span, TypeSymbol ResolvedType) : BoundExpression(Span, ResolvedType);
 
-/// <summary>Reads a field or auto-property of an object.</summary>
+/// <summary>
+/// Reads a field or auto-property of an object.
+/// </summary>
 public sealed record BoundFieldAccess(BoundExpression Target, MemberSymbol Field, SourceSpan Span, TypeSymbol ResolvedType) : BoundExpression(Span, ResolvedType);
 
-/// <summary>A built-in property: Name, FullName of a Type; Rank, Shape, Rows, Columns of a container.</summary>
+/// <summary>
+/// A built-in property: Name, FullName of a Type; Rank, Shape, Rows, Columns of a container.
+/// </summary>
 public sealed record BoundPropertyAccess(BoundExpression Target, string Name, SourceSpan Span, TypeSymbol ResolvedType) : BoundExpression(Span, ResolvedType);
 
-/// <summary>A call through an interface-typed receiver, dispatched on the receiver's runtime type.</summary>
+/// <summary>
+/// A call through an interface-typed receiver, dispatched on the receiver's runtime type.
+/// </summary>
 public sealed record BoundInterfaceCall(BoundExpression Receiver, InterfaceMemberSymbol Member, IReadOnlyList<BoundExpression> Arguments, SourceSpan Span, TypeSymbol ResolvedType) : BoundExpression(Span, ResolvedType);
 
-/// <summary>`a?.b`: evaluates Target; when it holds no value (null, or an error Result) the result is null, else Access runs with Variable bound to the payload.</summary>
+/// <summary>
+/// `a?.b`: evaluates Target; when it holds no value (null, or an error Result) the result is null,
+/// else Access runs with Variable bound to the payload.
+/// </summary>
 public sealed record BoundConditionalAccess(BoundExpression Target, VariableSymbol Variable, BoundExpression Access, SourceSpan Span, TypeSymbol ResolvedType) : BoundExpression(Span, ResolvedType);
 
 public sealed record BoundUnary(TokenKind OperatorKind, BoundExpression Operand, SourceSpan Span, TypeSymbol ResolvedType) : BoundExpression(Span, ResolvedType);
 
 public sealed record BoundBinary(BoundExpression Left, TokenKind OperatorKind, BoundExpression Right, SourceSpan Span, TypeSymbol ResolvedType) : BoundExpression(Span, ResolvedType);
 
-/// <summary>Converts Expression to ResolvedType (numeric widening, T to Optional/Result, array literal to List/Set/Vector, ...).</summary>
+/// <summary>
+/// Converts Expression to ResolvedType (numeric widening, T to Optional/Result, array literal to
+/// List/Set/Vector, ...).
+/// </summary>
 public sealed record BoundConversion(BoundExpression Expression, SourceSpan Span, TypeSymbol ResolvedType) : BoundExpression(Span, ResolvedType);
 
 public sealed record BoundPrintCall(IReadOnlyList<BoundExpression> Arguments, SourceSpan Span, TypeSymbol ResolvedType) : BoundExpression(Span, ResolvedType);
@@ -138,7 +175,9 @@ public sealed record BoundMathCall(MathOperation Operation, BoundExpression Argu
 /// </summary>
 public sealed record BoundFunctionCall(FunctionSymbol Function, IReadOnlyList<BoundExpression> Arguments, SourceSpan Span, TypeSymbol ResolvedType) : BoundExpression(Span, ResolvedType);
 
-/// <summary>Calls a function value.</summary>
+/// <summary>
+/// Calls a function value.
+/// </summary>
 public sealed record BoundDelegateCall(BoundExpression Target, IReadOnlyList<BoundExpression> Arguments, SourceSpan Span, TypeSymbol ResolvedType) : BoundExpression(Span, ResolvedType);
 
 public sealed record BoundJacobianCall(BoundFunctionCall FunctionCall, SourceSpan Span, TypeSymbol ResolvedType) : BoundExpression(Span, ResolvedType);
@@ -149,10 +188,14 @@ public sealed record BoundHeterogeneousCall(HeterogeneousOperation Operation, IR
 
 public sealed record BoundGpuQuery(GpuQueryOperation Operation, IReadOnlyList<BoundExpression> Arguments, SourceSpan Span, TypeSymbol ResolvedType) : BoundExpression(Span, ResolvedType);
 
-/// <summary>`magnitude(q)` or `inUnit(q, unit)`; Unit is the unit named by the second argument.</summary>
+/// <summary>
+/// `magnitude(q)` or `inUnit(q, unit)`; Unit is the unit named by the second argument.
+/// </summary>
 public sealed record BoundQuantityCall(QuantityOperation Operation, BoundExpression Quantity, UnitSymbol? Unit, SourceSpan Span, TypeSymbol ResolvedType) : BoundExpression(Span, ResolvedType);
 
-/// <summary>A collection built-in; the collection is Arguments[0] (also for `xs.push(1)`).</summary>
+/// <summary>
+/// A collection built-in; the collection is Arguments[0] (also for `xs.push(1)`).
+/// </summary>
 public sealed record BoundCollectionCall(CollectionOperation Operation, IReadOnlyList<BoundExpression> Arguments, SourceSpan Span, TypeSymbol ResolvedType) : BoundExpression(Span, ResolvedType);
 
 public sealed record BoundIoCall(IoOperation Operation, IReadOnlyList<BoundExpression> Arguments, SourceSpan Span, TypeSymbol ResolvedType) : BoundExpression(Span, ResolvedType);
@@ -165,10 +208,14 @@ public sealed record BoundDataCall(DataOperation Operation, IReadOnlyList<BoundE
 /// </summary>
 public sealed record BoundArray(IReadOnlyList<BoundExpression> Elements, SourceSpan Span, TypeSymbol ResolvedType) : BoundExpression(Span, ResolvedType);
 
-/// <summary>`a[i]`: arrays, lists, strings, tuples (constant index), matrices (a row), vectors.</summary>
+/// <summary>
+/// `a[i]`: arrays, lists, strings, tuples (constant index), matrices (a row), vectors.
+/// </summary>
 public sealed record BoundIndex(BoundExpression Target, BoundExpression Index, SourceSpan Span, TypeSymbol ResolvedType) : BoundExpression(Span, ResolvedType);
 
-/// <summary>What an expression that could not be bound becomes.</summary>
+/// <summary>
+/// What an expression that could not be bound becomes.
+/// </summary>
 public sealed record BoundError(SourceSpan Span, TypeSymbol ResolvedType) : BoundExpression(Span, ResolvedType);
 
 public sealed record BoundSwitchExpression(BoundExpression Expression, IReadOnlyList<BoundSwitchExpressionArm> Arms, SourceSpan Span, TypeSymbol ResolvedType) : BoundExpression(Span, ResolvedType);

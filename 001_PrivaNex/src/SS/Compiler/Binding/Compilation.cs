@@ -18,7 +18,9 @@ public sealed class ProjectCompilation(IEnumerable<SourceDocument> documents, st
 
     public SemanticResult Analyze() => Analyze(documents.Select(d => ((string?)d.Path, d.Text?.Text ?? "")).ToArray(), entry, options);
 
-    /// <summary>Analyses the documents reachable from the entry (the first document when entry is null).</summary>
+    /// <summary>
+    /// Analyses the documents reachable from the entry (the first document when entry is null).
+    /// </summary>
     internal static SemanticResult Analyze(IReadOnlyList<(string? Path, string Text)> sources, string? entry, CompilationOptions? options)
     {
         options ??= new CompilationOptions(IdentifierCasePolicy.Sensitive);
@@ -71,7 +73,9 @@ public sealed class ProjectCompilation(IEnumerable<SourceDocument> documents, st
         return new SemanticResult(diagnostics, new BoundProgram(statements, options.Gpu ?? GpuExecutionOptions.Default));
     }
 
-    /// <summary>The file name without extension of a path such as `lib/a.ss` or `file:///c:/src/a.ss`.</summary>
+    /// <summary>
+    /// The file name without extension of a path such as `lib/a.ss` or `file:///c:/src/a.ss`.
+    /// </summary>
     private static string ModuleName(string? path)
     {
         if (string.IsNullOrEmpty(path)) return "main";

@@ -3,7 +3,9 @@
  */
 namespace SS.Compiler;
 
-/// <summary>How identifiers compare. Both spellings of each policy name the same value.</summary>
+/// <summary>
+/// How identifiers compare. Both spellings of each policy name the same value.
+/// </summary>
 public enum IdentifierCasePolicy
 {
     Sensitive,

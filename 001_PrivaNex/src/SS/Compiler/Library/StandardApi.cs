@@ -18,7 +18,9 @@ public sealed record StandardApi(string Name, StandardApiKind Kind, string Signa
     public Enum? Operation { get; init; }
 }
 
-/// <summary>A named constant such as Math.PI.</summary>
+/// <summary>
+/// A named constant such as Math.PI.
+/// </summary>
 public sealed record StandardConstant(string Namespace, string Name, double Value, string Description, string Example);
 
 public enum MathOperation { SquareRoot, Abs, Exp, Log, Log10, Sin, Cos, Tan, Asin, Acos, Atan, Floor, Ceil, Round }

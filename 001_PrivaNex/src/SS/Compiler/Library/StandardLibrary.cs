@@ -9,7 +9,9 @@ namespace SS.Compiler;
 
 public static class StandardLibrary
 {
-    /// <summary>The built-ins by namespace, in the order Namespaces lists them.</summary>
+    /// <summary>
+    /// The built-ins by namespace, in the order Namespaces lists them.
+    /// </summary>
     private static readonly (string Namespace, StandardApi[] Apis)[] Groups =
     [
         ("Math",
@@ -199,15 +201,21 @@ public static class StandardLibrary
     private static readonly Dictionary<string, StandardApi> MathApis = Groups[0].Apis.ToDictionary(api => api.Name, StringComparer.Ordinal);
     private static readonly Dictionary<string, StandardApi> Prelude = Groups.Skip(1).SelectMany(group => group.Apis).ToDictionary(api => api.Name, StringComparer.Ordinal);
 
-    /// <summary>Every built-in function except the math functions, callable unqualified.</summary>
+    /// <summary>
+    /// Every built-in function except the math functions, callable unqualified.
+    /// </summary>
     public static IEnumerable<StandardApi> PreludeFunctions => Prelude.Values;
     public static IEnumerable<StandardApi> MathFunctions => MathApis.Values;
     public static IEnumerable<string> Namespaces => Groups.Select(group => group.Namespace);
 
-    /// <summary>The APIs of one standard namespace (Math also lists PI and E); empty for any other text.</summary>
+    /// <summary>
+    /// The APIs of one standard namespace (Math also lists PI and E); empty for any other text.
+    /// </summary>
     public static IEnumerable<StandardApi> Members(string ns) => ns is not null && ByNamespace.TryGetValue(ns, out var apis) ? apis : [];
 
-    /// <summary>A Constant-kind view of a constant, for completion and hover.</summary>
+    /// <summary>
+    /// A Constant-kind view of a constant, for completion and hover.
+    /// </summary>
     public static StandardApi ConstantApi(StandardConstant constant) => new(constant.Name, StandardApiKind.Constant,
         $"const double {constant.Namespace}.{constant.Name} = {constant.Value.ToString("R", System.Globalization.CultureInfo.InvariantCulture)}",
         constant.Description, [], "A double: exact to about 16 significant digits. Also written unqualified.", constant.Example);
@@ -246,12 +254,16 @@ public static class StandardLibrary
 
     private static StandardParameter P(string name, string type, string description) => new(name, type, description);
 
-    /// <summary>An entry whose signature is built from its parameters: `name(Type a, Type b) -> returns`.</summary>
+    /// <summary>
+    /// An entry whose signature is built from its parameters: `name(Type a, Type b) -> returns`.
+    /// </summary>
     private static StandardApi Api(string name, Enum? operation, string returns, string description, string domain, string example, params StandardParameter[] parameters) =>
         new(name, StandardApiKind.Function, $"{name}({string.Join(", ", parameters.Select(p => p.Type + " " + p.Name))}) -> {returns}",
             description, parameters, domain, example) { Operation = operation };
 
-    /// <summary>A math function of one double: a number, or a dimensionless real.</summary>
+    /// <summary>
+    /// A math function of one double: a number, or a dimensionless real.
+    /// </summary>
     private static StandardApi Unary(string name, MathOperation operation, string description, string domain, string example) =>
         Api(name, operation, "double", description, domain, example, P("x", "double", "a number (an int is converted) or a dimensionless real"));
 }
@@ -266,7 +278,9 @@ public static class StandardConstants
 
     public static IEnumerable<StandardConstant> All => Constants;
 
-    /// <summary>The constants usable unqualified: PI and E (exact, case-sensitive names).</summary>
+    /// <summary>
+    /// The constants usable unqualified: PI and E (exact, case-sensitive names).
+    /// </summary>
     public static bool TryGetPrelude(string name, out StandardConstant constant)
     {
         constant = Constants.FirstOrDefault(item => item.Name == name)!;

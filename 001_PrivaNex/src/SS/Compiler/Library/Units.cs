@@ -23,6 +23,8 @@ public static class Units
 
     public static IEnumerable<UnitSymbol> BuiltIn => All.Values;
 
-    /// <summary>Looks up a built-in unit symbol (case-sensitive: "m" is metre, "M" is nothing).</summary>
+    /// <summary>
+    /// Looks up a built-in unit symbol (case-sensitive: "m" is metre, "M" is nothing).
+    /// </summary>
     public static bool TryGet(string symbol, out UnitSymbol unit) => All.TryGetValue(symbol, out unit!);
 }

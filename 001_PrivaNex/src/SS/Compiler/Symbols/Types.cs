@@ -18,7 +18,9 @@ public enum SemanticType
 
 public enum ScientificContainerKind { None, Vector, Matrix, Tensor }
 
-/// <summary>Exponents of the seven SI base units: m, kg, s, A, K, mol, cd.</summary>
+/// <summary>
+/// Exponents of the seven SI base units: m, kg, s, A, K, mol, cd.
+/// </summary>
 public readonly record struct Dimension(int Length, int Mass, int Time, int Current, int Temperature, int Amount, int Luminosity)
 {
     public static Dimension None => default;
@@ -29,7 +31,9 @@ public readonly record struct Dimension(int Length, int Mass, int Time, int Curr
     public static Dimension operator /(Dimension a, Dimension b) => From(a.Exponents.Zip(b.Exponents, (x, y) => x - y).ToArray());
     public Dimension Power(int power) => From(Exponents.Select(x => x * power).ToArray());
 
-    /// <summary>SI base-unit text such as "kg*m/s^2"; "1" for a dimensionless value.</summary>
+    /// <summary>
+    /// SI base-unit text such as "kg*m/s^2"; "1" for a dimensionless value.
+    /// </summary>
     public override string ToString()
     {
         string[] symbols = ["m", "kg", "s", "A", "K", "mol", "cd"];
@@ -42,7 +46,9 @@ public readonly record struct Dimension(int Length, int Mass, int Time, int Curr
     }
 }
 
-/// <summary>A unit: coherent value = value * Factor.</summary>
+/// <summary>
+/// A unit: coherent value = value * Factor.
+/// </summary>
 public sealed class UnitSymbol(string symbol, Dimension dimension, double factor)
 {
     public string Symbol { get; } = symbol;
@@ -57,14 +63,23 @@ public sealed class TypeSymbol : IEquatable<TypeSymbol>
     private TypeSymbol(SemanticType kind) => Kind = kind;
 
     public SemanticType Kind { get; }
-    /// <summary>Element of Array/List/Set/Stream/View/Vector/Matrix/Tensor, payload of Optional, result of Task, return type of a Delegate.</summary>
+    /// <summary>
+    /// Element of Array/List/Set/Stream/View/Vector/Matrix/Tensor, payload of Optional, result of
+    /// Task, return type of a Delegate.
+    /// </summary>
     public TypeSymbol? ElementType { get; private init; }
-    /// <summary>Tuple components, Result [success, error], Delegate parameter types.</summary>
+    /// <summary>
+    /// Tuple components, Result [success, error], Delegate parameter types.
+    /// </summary>
     public IReadOnlyList<TypeSymbol> ElementTypes { get; private init; } = [];
-    /// <summary>Type arguments of a generic user type.</summary>
+    /// <summary>
+    /// Type arguments of a generic user type.
+    /// </summary>
     public IReadOnlyList<TypeSymbol> TypeArguments { get; private init; } = [];
     public UserTypeSymbol? UserType { get; private init; }
-    /// <summary>For a TypeParameter: its name.</summary>
+    /// <summary>
+    /// For a TypeParameter: its name.
+    /// </summary>
     public string ParameterName { get; private init; } = "";
     public UnitSymbol? PreferredUnit { get; private init; }
     public Dimension Dimension { get; private init; }
@@ -77,7 +92,9 @@ public sealed class TypeSymbol : IEquatable<TypeSymbol>
         SemanticType.Tensor => ScientificContainerKind.Tensor,
         _ => ScientificContainerKind.None,
     };
-    /// <summary>Extents of a scientific container; -1 where unknown.</summary>
+    /// <summary>
+    /// Extents of a scientific container; -1 where unknown.
+    /// </summary>
     public IReadOnlyList<int> Shape { get; private init; } = [];
 
     public static readonly TypeSymbol Error = new(SemanticType.Error);

@@ -44,14 +44,18 @@ public static class DocumentationCommentProcessor
         return new DocumentationResult(entries);
     }
 
-    /// <summary>True when only whitespace precedes the offset on its line.</summary>
+    /// <summary>
+    /// True when only whitespace precedes the offset on its line.
+    /// </summary>
     private static bool StartsLine(string text, int offset)
     {
         int lineStart = offset == 0 ? 0 : text.LastIndexOf('\n', offset - 1) + 1;
         return string.IsNullOrWhiteSpace(text[lineStart..offset]);
     }
 
-    /// <summary>Every declaration in and under a statement, outer ones first.</summary>
+    /// <summary>
+    /// Every declaration in and under a statement, outer ones first.
+    /// </summary>
     private static void Collect(StatementSyntax? statement, List<(string, SourceSpan)> declarations)
     {
         switch (statement)

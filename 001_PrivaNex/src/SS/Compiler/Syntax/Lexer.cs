@@ -10,7 +10,9 @@ namespace SS.Compiler;
 
 public sealed class Lexer(string text, string? sourceName = null)
 {
-    /// <summary>Keyword texts: each TokenKind from IntKeyword to SetKeyword, lower-cased, without "Keyword".</summary>
+    /// <summary>
+    /// Keyword texts: each TokenKind from IntKeyword to SetKeyword, lower-cased, without "Keyword".
+    /// </summary>
     private static readonly Dictionary<string, TokenKind> Keywords = Enumerable
         .Range((int)TokenKind.IntKeyword, TokenKind.SetKeyword - TokenKind.IntKeyword + 1).Select(value => (TokenKind)value)
         .ToDictionary(kind => kind.ToString()[..^"Keyword".Length].ToLowerInvariant(), StringComparer.Ordinal);
@@ -20,7 +22,9 @@ public sealed class Lexer(string text, string? sourceName = null)
     private readonly List<Diagnostic> diagnostics = [];
     private int position, line = 1, column = 1;
 
-    /// <summary>The `///` comments the last Lex call skipped, as tokens holding the comment text.</summary>
+    /// <summary>
+    /// The `///` comments the last Lex call skipped, as tokens holding the comment text.
+    /// </summary>
     internal List<SyntaxToken> DocumentationComments { get; } = [];
 
     public LexResult Lex()
@@ -93,7 +97,9 @@ public sealed class Lexer(string text, string? sourceName = null)
         Add(Keywords.TryGetValue(word, out TokenKind kind) ? kind : TokenKind.Identifier, start);
     }
 
-    /// <summary>`12` (int, or long when it does not fit), `1.5`, `2e-3` (double); `1..3` keeps the dots.</summary>
+    /// <summary>
+    /// `12` (int, or long when it does not fit), `1.5`, `2e-3` (double); `1..3` keeps the dots.
+    /// </summary>
     private void LexNumber(SourcePosition start)
     {
         bool isReal = false;
@@ -125,7 +131,9 @@ public sealed class Lexer(string text, string? sourceName = null)
         Add(TokenKind.Number, start, value);
     }
 
-    /// <summary>`"..."` with the escapes \" \\ \n \t (and \r, \0); the token's value is the unescaped text.</summary>
+    /// <summary>
+    /// `"..."` with the escapes \" \\ \n \t (and \r, \0); the token's value is the unescaped text.
+    /// </summary>
     private void LexString(SourcePosition start)
     {
         var value = new System.Text.StringBuilder();

@@ -22,7 +22,9 @@ public sealed class Parser(LexResult lexResult)
     private ModuleDeclarationSyntax? module;
     private readonly List<ImportDirectiveSyntax> imports = [];
     private int position;
-    /// <summary>Above zero inside ( ) or [ ], where line breaks do not end anything.</summary>
+    /// <summary>
+    /// Above zero inside ( ) or [ ], where line breaks do not end anything.
+    /// </summary>
     private int depth;
 
     public ParseResult Parse()
@@ -49,8 +51,6 @@ public sealed class Parser(LexResult lexResult)
         return [.. tokens, Synthetic(TokenKind.EndOfFile, end)];
     }
 
-    // ---- Token helpers ----
-
     private SyntaxToken Current => Peek(0);
     private SyntaxToken Peek(int offset) => tokens[Math.Min(position + offset, tokens.Count - 1)];
     private bool At(TokenKind kind) => Current.Kind == kind;
@@ -71,10 +71,14 @@ public sealed class Parser(LexResult lexResult)
         return true;
     }
 
-    /// <summary>True when the token at index starts a later line than the token before it ends.</summary>
+    /// <summary>
+    /// True when the token at index starts a later line than the token before it ends.
+    /// </summary>
     private bool NewLineBefore(int index) => index > 0 && index < tokens.Count && tokens[index].Span.Start.Line > tokens[index - 1].Span.End.Line;
 
-    /// <summary>The current token starts a new line and we are not inside ( ) or [ ].</summary>
+    /// <summary>
+    /// The current token starts a new line and we are not inside ( ) or [ ].
+    /// </summary>
     private bool AtLineBreak => depth == 0 && NewLineBefore(position);
 
     private bool AtStatementEnd => Current.Kind is TokenKind.EndOfFile or TokenKind.Semicolon or TokenKind.CloseBrace || AtLineBreak;
@@ -89,7 +93,10 @@ public sealed class Parser(LexResult lexResult)
     private static SyntaxToken Synthetic(TokenKind kind, SourcePosition at, string text = "") => new(kind, text, Empty(at));
     private SyntaxToken Missing(TokenKind kind) => Synthetic(kind, PreviousEnd);
 
-    /// <summary>Where to report an unexpected token: the token itself when on the same line, else just after the previous one.</summary>
+    /// <summary>
+    /// Where to report an unexpected token: the token itself when on the same line, else just after
+    /// the previous one.
+    /// </summary>
     private SourceSpan ErrorSpan => AtEnd || NewLineBefore(position) ? Empty(PreviousEnd) : Current.Span;
 
     private void Report(string code, string message, SourceSpan span)
@@ -99,7 +106,9 @@ public sealed class Parser(LexResult lexResult)
         diagnostics.Add(new Diagnostic(code, DiagnosticSeverity.Error, message, span));
     }
 
-    /// <summary>Reports "Expected {what} but found ..." at the current token.</summary>
+    /// <summary>
+    /// Reports "Expected {what} but found ..." at the current token.
+    /// </summary>
     private void ReportExpected(string what, string code = "SS2001") =>
         Report(code, $"Expected {what} but found {(AtEnd ? "end of file" : $"'{Current.Text}'")}.", ErrorSpan);
 
@@ -118,7 +127,9 @@ public sealed class Parser(LexResult lexResult)
     }
 
     private bool AtVariableModifier => Current.Kind is TokenKind.LetKeyword or TokenKind.VarKeyword or TokenKind.ConstKeyword or TokenKind.ReadonlyKeyword;
-    /// <summary>At a name that a declaration's `=`, `;`, `}`, end of file or line break follows.</summary>
+    /// <summary>
+    /// At a name that a declaration's `=`, `;`, `}`, end of file or line break follows.
+    /// </summary>
     private bool AtDeclaredName => At(TokenKind.Identifier) && (Peek(1).Kind is TokenKind.Equal or TokenKind.Semicolon or TokenKind.CloseBrace or TokenKind.EndOfFile || NewLineBefore(position + 1));
     private bool AtTypeStart => At(TokenKind.Identifier) || IsTypeKeyword(Current.Kind) || At(TokenKind.OpenParen);
     private bool AtExternalFunction => At(TokenKind.Identifier) && Current.Text == "external" && Peek(1).Kind == TokenKind.FunctionKeyword;
@@ -126,7 +137,10 @@ public sealed class Parser(LexResult lexResult)
     private static bool IsTypeKeyword(TokenKind kind) => kind is >= TokenKind.IntKeyword and <= TokenKind.UnitKeyword;
     private bool IsUnitName(SyntaxToken token) => token.Kind == TokenKind.Identifier && (declaredUnits.Contains(token.Text) || Units.TryGet(token.Text, out _));
 
-    /// <summary>Skips the rest of a broken statement: to the line end, `;` or `}`, jumping over whole { } groups.</summary>
+    /// <summary>
+    /// Skips the rest of a broken statement: to the line end, `;` or `}`, jumping over whole { }
+    /// groups.
+    /// </summary>
     private void SkipRestOfLine()
     {
         while (!AtEnd && !At(TokenKind.CloseBrace) && !NewLineBefore(position))
@@ -147,8 +161,6 @@ public sealed class Parser(LexResult lexResult)
             Next();
         } while (level > 0 && !AtEnd);
     }
-
-    // ---- Statements ----
 
     private List<StatementSyntax> ParseStatements(bool topLevel, bool inSwitch)
     {
@@ -188,7 +200,9 @@ public sealed class Parser(LexResult lexResult)
         return statements;
     }
 
-    /// <summary>A function or type declaration at column 1 inside a block means the block's `}` is missing.</summary>
+    /// <summary>
+    /// A function or type declaration at column 1 inside a block means the block's `}` is missing.
+    /// </summary>
     private bool StartsTopLevelDeclaration() => Current.Span.Start.Column == 1 && (Current.Kind is TokenKind.FunctionKeyword or TokenKind.ClassKeyword
         or TokenKind.StructKeyword or TokenKind.RecordKeyword or TokenKind.InterfaceKeyword or TokenKind.EnumKeyword
         || AtExternalFunction);
@@ -210,7 +224,9 @@ public sealed class Parser(LexResult lexResult)
         ExpectStatementEnd();
     }
 
-    /// <summary>`A` or `A.B.C` as one identifier token spanning the whole name.</summary>
+    /// <summary>
+    /// `A` or `A.B.C` as one identifier token spanning the whole name.
+    /// </summary>
     private SyntaxToken ParseDottedName()
     {
         SyntaxToken name = ExpectIdentifier();
@@ -332,11 +348,16 @@ public sealed class Parser(LexResult lexResult)
         return SyntheticBlock([], Empty(PreviousEnd));
     }
 
-    /// <summary>A block the parser makes up around statements: its open brace is an empty token at the span's start.</summary>
+    /// <summary>
+    /// A block the parser makes up around statements: its open brace is an empty token at the
+    /// span's start.
+    /// </summary>
     private static BlockStatementSyntax SyntheticBlock(IReadOnlyList<StatementSyntax> statements, SourceSpan span) =>
         new(Synthetic(TokenKind.OpenBrace, span.Start), statements, span);
 
-    /// <summary>`=> e` as a body: a synthetic block holding `return e`; a function's spans from its arrow.</summary>
+    /// <summary>
+    /// `=> e` as a body: a synthetic block holding `return e`; a function's spans from its arrow.
+    /// </summary>
     private static BlockStatementSyntax ReturnBlock(ExpressionSyntax expression, SourcePosition? arrow = null) =>
         SyntheticBlock([new ReturnStatementSyntax([expression], expression.Span)], new SourceSpan(arrow ?? expression.Span.Start, expression.Span.End));
 
@@ -391,7 +412,9 @@ public sealed class Parser(LexResult lexResult)
         return new ForStatementSyntax(name, collection, loopBody, SpanFrom(keyword.Span.Start));
     }
 
-    /// <summary>At `(`: a `;` before the matching `)` makes a C-style for.</summary>
+    /// <summary>
+    /// At `(`: a `;` before the matching `)` makes a C-style for.
+    /// </summary>
     private bool IsCStyleFor()
     {
         int level = 0;
@@ -408,7 +431,10 @@ public sealed class Parser(LexResult lexResult)
         return false;
     }
 
-    /// <summary>A declaration, assignment or expression without the end-of-statement check (for-loop parts, `set =>`).</summary>
+    /// <summary>
+    /// A declaration, assignment or expression without the end-of-statement check (for-loop parts,
+    /// `set =>`).
+    /// </summary>
     private StatementSyntax ParseSimpleStatement(bool allowDeclaration)
     {
         if (allowDeclaration)
@@ -499,8 +525,6 @@ public sealed class Parser(LexResult lexResult)
         return new AssignmentStatementSyntax(expression, value, SpanFrom(expression.Span.Start));
     }
 
-    // ---- Variables ----
-
     private StatementSyntax ParseVariableDeclaration(SyntaxToken? export)
     {
         SyntaxToken modifier = Next();
@@ -518,7 +542,9 @@ public sealed class Parser(LexResult lexResult)
         return ParseVariableCore(export, modifier);
     }
 
-    /// <summary>At `(`: `(a, b) =` with only names inside.</summary>
+    /// <summary>
+    /// At `(`: `(a, b) =` with only names inside.
+    /// </summary>
     private bool IsDestructuring()
     {
         int i = position + 1;
@@ -526,7 +552,9 @@ public sealed class Parser(LexResult lexResult)
         return tokens[i].Kind == TokenKind.Identifier && tokens[i + 1].Kind == TokenKind.CloseParen && tokens[Math.Min(i + 2, tokens.Count - 1)].Kind == TokenKind.Equal;
     }
 
-    /// <summary>After the modifier: `[Type] name [: Type] [= expr]`.</summary>
+    /// <summary>
+    /// After the modifier: `[Type] name [: Type] [= expr]`.
+    /// </summary>
     private VariableDeclarationSyntax ParseVariableCore(SyntaxToken? export, SyntaxToken? modifier)
     {
         SourcePosition start = (export ?? modifier ?? Current).Span.Start;
@@ -540,7 +568,10 @@ public sealed class Parser(LexResult lexResult)
         return new VariableDeclarationSyntax(export, modifier, type, name, initializer, SpanFrom(start));
     }
 
-    /// <summary>The bare typed form `Type name = expr` or `Type name`, found by lookahead; null (nothing consumed) when it is not one.</summary>
+    /// <summary>
+    /// The bare typed form `Type name = expr` or `Type name`, found by lookahead; null (nothing
+    /// consumed) when it is not one.
+    /// </summary>
     private VariableDeclarationSyntax? TryParseTypedDeclaration(SyntaxToken? export)
     {
         if (!AtTypeStart) return null;
@@ -555,8 +586,6 @@ public sealed class Parser(LexResult lexResult)
         position = saved;
         return null;
     }
-
-    // ---- Functions ----
 
     private FunctionDeclarationSyntax ParseFunction(SyntaxToken? export)
     {
@@ -599,7 +628,9 @@ public sealed class Parser(LexResult lexResult)
             returnType?.TupleElements ?? [], body, SpanFrom(start));
     }
 
-    /// <summary>`{ ... }`, `=> expr`, or nothing (an empty block at the current position).</summary>
+    /// <summary>
+    /// `{ ... }`, `=> expr`, or nothing (an empty block at the current position).
+    /// </summary>
     private BlockStatementSyntax ParseFunctionBody()
     {
         if (At(TokenKind.OpenBrace)) return ParseBlock();
@@ -650,7 +681,9 @@ public sealed class Parser(LexResult lexResult)
         return parameters;
     }
 
-    /// <summary>`Type name`, `name: Type` or `this Type name`.</summary>
+    /// <summary>
+    /// `Type name`, `name: Type` or `this Type name`.
+    /// </summary>
     private ParameterSyntax ParseParameter()
     {
         SourcePosition start = Current.Span.Start;
@@ -670,8 +703,6 @@ public sealed class Parser(LexResult lexResult)
         }
         return new ParameterSyntax(receiver, type, name, SpanFrom(start));
     }
-
-    // ---- Types ----
 
     private TypeDeclarationSyntax ParseTypeDeclaration(SyntaxToken? export)
     {
@@ -718,7 +749,9 @@ public sealed class Parser(LexResult lexResult)
         return new TypeDeclarationSyntax(export, kind, name, typeParameters, baseTypes, fields, methods, interfaceMembers, enumMembers, SpanFrom(start));
     }
 
-    /// <summary>Inside a type body, a token that only starts a top-level statement means its `}` is missing.</summary>
+    /// <summary>
+    /// Inside a type body, a token that only starts a top-level statement means its `}` is missing.
+    /// </summary>
     private bool EndsTypeBody() => Current.Kind is TokenKind.ExportKeyword or TokenKind.ModuleKeyword or TokenKind.ImportKeyword
         or TokenKind.FunctionKeyword or TokenKind.ClassKeyword or TokenKind.StructKeyword or TokenKind.RecordKeyword
         or TokenKind.InterfaceKeyword or TokenKind.EnumKeyword or TokenKind.LetKeyword or TokenKind.VarKeyword
@@ -811,7 +844,10 @@ public sealed class Parser(LexResult lexResult)
         ExpectStatementEnd();
     }
 
-    /// <summary>A method or constructor: its Function has the synthetic receiver `this` first unless it is static.</summary>
+    /// <summary>
+    /// A method or constructor: its Function has the synthetic receiver `this` first unless it is
+    /// static.
+    /// </summary>
     private MethodDeclarationSyntax ParseMethod(SourcePosition start, List<ModifierSyntax> modifiers, SyntaxToken typeName,
         List<TypeParameterSyntax> typeTypeParameters, TypeSyntax? returnType, SyntaxToken name, bool isConstructor)
     {
@@ -832,7 +868,9 @@ public sealed class Parser(LexResult lexResult)
         return new MethodDeclarationSyntax(modifiers, name, isConstructor, function, span);
     }
 
-    /// <summary>`{ get; private set; }`, `{ get => expr; set => statement }` or accessors with block bodies.</summary>
+    /// <summary>
+    /// `{ get; private set; }`, `{ get => expr; set => statement }` or accessors with block bodies.
+    /// </summary>
     private (AccessorSyntax?, AccessorSyntax?) ParseAccessors()
     {
         AccessorSyntax? getter = null, setter = null;
@@ -872,11 +910,11 @@ public sealed class Parser(LexResult lexResult)
         return (getter, setter);
     }
 
-    // ---- Type syntax ----
-
     private TypeSyntax ParseType() => ParseTypeCore(strict: true)!;
 
-    /// <summary>Lookahead: a type, or null with the position unchanged when the tokens do not form one.</summary>
+    /// <summary>
+    /// Lookahead: a type, or null with the position unchanged when the tokens do not form one.
+    /// </summary>
     private TypeSyntax? TryParseType()
     {
         int saved = position, savedDepth = depth;
@@ -955,8 +993,6 @@ public sealed class Parser(LexResult lexResult)
         return new TypeSyntax(name, arguments, rank, nullable, elements, SpanFrom(start));
     }
 
-    // ---- Expressions ----
-
     private static bool CanStartExpression(TokenKind kind) => kind is TokenKind.Number or TokenKind.String or TokenKind.Identifier
         or TokenKind.TrueKeyword or TokenKind.FalseKeyword or TokenKind.NullKeyword or TokenKind.ThisKeyword or TokenKind.OpenParen
         or TokenKind.OpenBracket or TokenKind.NewKeyword or TokenKind.TypeofKeyword or TokenKind.Minus or TokenKind.Bang
@@ -970,7 +1006,9 @@ public sealed class Parser(LexResult lexResult)
 
     private ExpressionSyntax ParseExpression() => ParseBinary(0);
 
-    /// <summary>Binary levels, loosest first; level 4 is the (non-associative) range.</summary>
+    /// <summary>
+    /// Binary levels, loosest first; level 4 is the (non-associative) range.
+    /// </summary>
     private static int Level(TokenKind kind) => kind switch
     {
         TokenKind.PipePipe => 0,
@@ -998,7 +1036,10 @@ public sealed class Parser(LexResult lexResult)
         return left;
     }
 
-    /// <summary>`- not !` bind looser than `^`: -x^2 is -(x^2); `^` is right-associative and its exponent may be unary.</summary>
+    /// <summary>
+    /// `- not !` bind looser than `^`: -x^2 is -(x^2); `^` is right-associative and its exponent
+    /// may be unary.
+    /// </summary>
     private ExpressionSyntax ParseUnary()
     {
         if (Current.Kind is TokenKind.Minus or TokenKind.NotKeyword or TokenKind.Bang)
@@ -1065,7 +1106,10 @@ public sealed class Parser(LexResult lexResult)
         return expression;
     }
 
-    /// <summary>At `<`: `<Type, ...>` directly followed by `(` (a generic call); null, nothing consumed, otherwise.</summary>
+    /// <summary>
+    /// At `<`: `<Type, ...>` directly followed by `(` (a generic call); null, nothing consumed,
+    /// otherwise.
+    /// </summary>
     private List<TypeSyntax>? TryParseGenericArguments()
     {
         int saved = position;
@@ -1177,7 +1221,10 @@ public sealed class Parser(LexResult lexResult)
         return tuple || elements.Count != 1 ? new TupleExpressionSyntax(elements, span) : new ParenthesizedExpressionSyntax(elements[0], span);
     }
 
-    /// <summary>`typeof(T)` for a built-in, generic, array, nullable or tuple type; `typeof(x)` (a name included) otherwise.</summary>
+    /// <summary>
+    /// `typeof(T)` for a built-in, generic, array, nullable or tuple type; `typeof(x)` (a name
+    /// included) otherwise.
+    /// </summary>
     private ExpressionSyntax ParseTypeof()
     {
         SyntaxToken keyword = Next();
@@ -1196,7 +1243,9 @@ public sealed class Parser(LexResult lexResult)
         return new TypeofExpressionSyntax(expression, type, SpanFrom(keyword.Span.Start));
     }
 
-    /// <summary>`9.81 m/s^2`: unit terms joined by `*` or `/` (a term after `/` has its power negated).</summary>
+    /// <summary>
+    /// `9.81 m/s^2`: unit terms joined by `*` or `/` (a term after `/` has its power negated).
+    /// </summary>
     private ExpressionSyntax ParseQuantity(SyntaxToken number)
     {
         List<UnitTermSyntax> terms = [];
@@ -1222,7 +1271,9 @@ public sealed class Parser(LexResult lexResult)
         return new QuantityLiteralExpressionSyntax(number, value, terms, SpanFrom(number.Span.Start));
     }
 
-    /// <summary>`e switch { Circle c => ..., 0 => ..., _ => ... }`; arms end at `,` or a line break.</summary>
+    /// <summary>
+    /// `e switch { Circle c => ..., 0 => ..., _ => ... }`; arms end at `,` or a line break.
+    /// </summary>
     private ExpressionSyntax ParseSwitchExpression(ExpressionSyntax governing)
     {
         Next(); // 'switch'

@@ -17,7 +17,9 @@ public sealed record ModuleDeclarationSyntax(SyntaxToken Name, SourceSpan Span) 
 
 public sealed record ImportDirectiveSyntax(SyntaxToken Name, SyntaxToken? Alias, SourceSpan Span) : SyntaxNode(Span)
 {
-    /// <summary>The name the import is reachable under: the alias when given, else the module name.</summary>
+    /// <summary>
+    /// The name the import is reachable under: the alias when given, else the module name.
+    /// </summary>
     public string BindingName => (Alias ?? Name).Text;
 }
 
@@ -27,15 +29,17 @@ public sealed record ImportDirectiveSyntax(SyntaxToken Name, SyntaxToken? Alias,
 /// </summary>
 public sealed record TypeSyntax(SyntaxToken NameToken, IReadOnlyList<TypeSyntax> TypeArguments, int ArrayRank, bool IsNullable, IReadOnlyList<TypeSyntax> TupleElements, SourceSpan Span) : SyntaxNode(Span);
 
-/// <summary>`Type name`, `name: Type` or the receiver `this Type name`.</summary>
+/// <summary>
+/// `Type name`, `name: Type` or the receiver `this Type name`.
+/// </summary>
 public sealed record ParameterSyntax(SyntaxToken? ThisKeyword, TypeSyntax Type, SyntaxToken Identifier, SourceSpan Span) : SyntaxNode(Span);
 
-/// <summary>`T` or `T: numeric`.</summary>
+/// <summary>
+/// `T` or `T: numeric`.
+/// </summary>
 public sealed record TypeParameterSyntax(SyntaxToken Identifier, SyntaxToken? Constraint, SourceSpan Span) : SyntaxNode(Span);
 
 public sealed record ModifierSyntax(SyntaxKind Kind);
-
-// ---- Statements ----
 
 public sealed record BlockStatementSyntax(SyntaxToken OpenBraceToken, IReadOnlyList<StatementSyntax> Statements, SourceSpan Span) : StatementSyntax(Span);
 
@@ -58,10 +62,14 @@ public sealed record FunctionDeclarationSyntax(
     BlockStatementSyntax Body,
     SourceSpan Span) : StatementSyntax(Span);
 
-/// <summary>`[export] [let|var|const|readonly] [Type] name = expr` or `Type name = expr`.</summary>
+/// <summary>
+/// `[export] [let|var|const|readonly] [Type] name = expr` or `Type name = expr`.
+/// </summary>
 public sealed record VariableDeclarationSyntax(SyntaxToken? ExportKeyword, SyntaxToken? ModifierKeyword, TypeSyntax? DeclaredType, SyntaxToken Identifier, ExpressionSyntax? Initializer, SourceSpan Span) : StatementSyntax(Span);
 
-/// <summary>`let (a, b) = expr`; `_` discards.</summary>
+/// <summary>
+/// `let (a, b) = expr`; `_` discards.
+/// </summary>
 public sealed record DestructuringDeclarationSyntax(SyntaxToken? ModifierKeyword, IReadOnlyList<SyntaxToken> Names, ExpressionSyntax Initializer, SourceSpan Span) : StatementSyntax(Span);
 
 /// <summary>
@@ -79,7 +87,9 @@ public sealed record MemberDeclarationSyntax(
     ExpressionSyntax? Initializer,
     SourceSpan Span) : SyntaxNode(Span);
 
-/// <summary>`get;`, `private set;`, `get => expr`, `set { ... }`. Body is null for an auto accessor.</summary>
+/// <summary>
+/// `get;`, `private set;`, `get => expr`, `set { ... }`. Body is null for an auto accessor.
+/// </summary>
 public sealed record AccessorSyntax(SyntaxToken Keyword, IReadOnlyList<ModifierSyntax> Modifiers, BlockStatementSyntax? Body, SourceSpan Span) : SyntaxNode(Span);
 
 /// <summary>
@@ -91,10 +101,14 @@ public sealed record MethodDeclarationSyntax(IReadOnlyList<ModifierSyntax> Modif
     public SyntaxToken SourceName => Name;
 }
 
-/// <summary>An interface member `Type Name(params)` (no body).</summary>
+/// <summary>
+/// An interface member `Type Name(params)` (no body).
+/// </summary>
 public sealed record InterfaceMemberSyntax(TypeSyntax ReturnType, SyntaxToken Name, IReadOnlyList<ParameterSyntax> Parameters, SourceSpan Span) : SyntaxNode(Span);
 
-/// <summary>`[export] class|struct|record|interface|enum Name[&lt;T&gt;] [: Base, IFace] { members }`.</summary>
+/// <summary>
+/// `[export] class|struct|record|interface|enum Name[&lt;T&gt;] [: Base, IFace] { members }`.
+/// </summary>
 public sealed record TypeDeclarationSyntax(
     SyntaxToken? ExportKeyword,
     SyntaxToken KindKeyword,
@@ -107,97 +121,146 @@ public sealed record TypeDeclarationSyntax(
     IReadOnlyList<SyntaxToken> EnumMembers,
     SourceSpan Span) : StatementSyntax(Span);
 
-/// <summary>`unit km = 1000 m`.</summary>
+/// <summary>
+/// `unit km = 1000 m`.
+/// </summary>
 public sealed record UnitDeclarationSyntax(SyntaxToken Identifier, ExpressionSyntax Definition, SourceSpan Span) : StatementSyntax(Span);
 
 public sealed record IfStatementSyntax(ExpressionSyntax Condition, StatementSyntax ThenBlock, StatementSyntax? ElseStatement, SourceSpan Span) : StatementSyntax(Span);
 
 public sealed record WhileStatementSyntax(ExpressionSyntax Condition, StatementSyntax Body, SourceSpan Span) : StatementSyntax(Span);
 
-/// <summary>`for x in collection { ... }`.</summary>
+/// <summary>
+/// `for x in collection { ... }`.
+/// </summary>
 public sealed record ForStatementSyntax(SyntaxToken Identifier, ExpressionSyntax Collection, BlockStatementSyntax Body, SourceSpan Span) : StatementSyntax(Span);
 
-/// <summary>`for (init; cond; step) body`; each part may be missing.</summary>
+/// <summary>
+/// `for (init; cond; step) body`; each part may be missing.
+/// </summary>
 public sealed record CStyleForStatementSyntax(StatementSyntax? Initializer, ExpressionSyntax? Condition, StatementSyntax? Increment, StatementSyntax Body, SourceSpan Span) : StatementSyntax(Span);
 
-/// <summary>`switch e { case v: ... default: ... }`. A default section has a null Label.</summary>
+/// <summary>
+/// `switch e { case v: ... default: ... }`. A default section has a null Label.
+/// </summary>
 public sealed record SwitchStatementSyntax(ExpressionSyntax Expression, IReadOnlyList<SwitchSectionSyntax> Sections, SourceSpan Span) : StatementSyntax(Span);
 
 public sealed record SwitchSectionSyntax(ExpressionSyntax? Label, BlockStatementSyntax Body, SourceSpan Span) : SyntaxNode(Span);
 
-/// <summary>`try { } catch (code, message) { } finally { }`.</summary>
+/// <summary>
+/// `try { } catch (code, message) { } finally { }`.
+/// </summary>
 public sealed record TryStatementSyntax(BlockStatementSyntax Body, SyntaxToken? CodeName, SyntaxToken? MessageName, BlockStatementSyntax? CatchBody, BlockStatementSyntax? FinallyBody, SourceSpan Span) : StatementSyntax(Span);
 
-/// <summary>`throw "Code", "Message"`.</summary>
+/// <summary>
+/// `throw "Code", "Message"`.
+/// </summary>
 public sealed record ThrowStatementSyntax(ExpressionSyntax? Code, ExpressionSyntax? Message, SourceSpan Span) : StatementSyntax(Span);
 
-/// <summary>`return`, `return x` or `return a, b`.</summary>
+/// <summary>
+/// `return`, `return x` or `return a, b`.
+/// </summary>
 public sealed record ReturnStatementSyntax(IReadOnlyList<ExpressionSyntax> Values, SourceSpan Span) : StatementSyntax(Span);
 
-/// <summary>`break` or `continue`.</summary>
+/// <summary>
+/// `break` or `continue`.
+/// </summary>
 public sealed record LoopControlStatementSyntax(SyntaxToken Keyword, SourceSpan Span) : StatementSyntax(Span);
 
-/// <summary>`using let f = openFile("out.txt") { ... }`.</summary>
+/// <summary>
+/// `using let f = openFile("out.txt") { ... }`.
+/// </summary>
 public sealed record ResourceScopeStatementSyntax(VariableDeclarationSyntax Declaration, BlockStatementSyntax Body, SourceSpan Span) : StatementSyntax(Span);
 
-/// <summary>`gpu { ... }`.</summary>
+/// <summary>
+/// `gpu { ... }`.
+/// </summary>
 public sealed record GpuStatementSyntax(BlockStatementSyntax Body, SourceSpan Span) : StatementSyntax(Span);
 
-/// <summary>`target = value` where target is a name, `a[i]` or `o.f`.</summary>
+/// <summary>
+/// `target = value` where target is a name, `a[i]` or `o.f`.
+/// </summary>
 public sealed record AssignmentStatementSyntax(ExpressionSyntax Target, ExpressionSyntax Value, SourceSpan Span) : StatementSyntax(Span);
 
 public sealed record ExpressionStatementSyntax(ExpressionSyntax Expression, SourceSpan Span) : StatementSyntax(Span);
 
-// ---- Expressions ----
-
-/// <summary>A number, string, `true`, `false` or `null`; Value is the token's value (bool for true/false, null for null).</summary>
+/// <summary>
+/// A number, string, `true`, `false` or `null`; Value is the token's value (bool for true/false,
+/// null for null).
+/// </summary>
 public sealed record LiteralExpressionSyntax(SyntaxToken Token, object? Value, SourceSpan Span) : ExpressionSyntax(Span);
 
-/// <summary>A number followed by a unit expression: `9.81 m/s^2`.</summary>
+/// <summary>
+/// A number followed by a unit expression: `9.81 m/s^2`.
+/// </summary>
 public sealed record QuantityLiteralExpressionSyntax(SyntaxToken NumberToken, double Value, IReadOnlyList<UnitTermSyntax> Terms, SourceSpan Span) : ExpressionSyntax(Span);
 
-/// <summary>One unit factor of a quantity literal: `s^2` in the denominator has Power -2.</summary>
+/// <summary>
+/// One unit factor of a quantity literal: `s^2` in the denominator has Power -2.
+/// </summary>
 public sealed record UnitTermSyntax(SyntaxToken Name, int Power);
 
 public sealed record NameExpressionSyntax(SyntaxToken Identifier, SourceSpan Span) : ExpressionSyntax(Span);
 
 public sealed record ThisExpressionSyntax(SourceSpan Span) : ExpressionSyntax(Span);
 
-/// <summary>`-x`, `not x`, `!x`.</summary>
+/// <summary>
+/// `-x`, `not x`, `!x`.
+/// </summary>
 public sealed record UnaryExpressionSyntax(SyntaxToken OperatorToken, ExpressionSyntax Operand, SourceSpan Span) : ExpressionSyntax(Span);
 
 public sealed record BinaryExpressionSyntax(ExpressionSyntax Left, SyntaxToken OperatorToken, ExpressionSyntax Right, SourceSpan Span) : ExpressionSyntax(Span);
 
-/// <summary>`a..b` or `a..=b`.</summary>
+/// <summary>
+/// `a..b` or `a..=b`.
+/// </summary>
 public sealed record RangeExpressionSyntax(ExpressionSyntax Start, ExpressionSyntax End, bool IsInclusive, SourceSpan Span) : ExpressionSyntax(Span);
 
-/// <summary>`x++` or `x--`.</summary>
+/// <summary>
+/// `x++` or `x--`.
+/// </summary>
 public sealed record PostfixExpressionSyntax(ExpressionSyntax Operand, SyntaxToken OperatorToken, SourceSpan Span) : ExpressionSyntax(Span);
 
-/// <summary>`f(a, b)`, `o.m(a)`, `first&lt;int&gt;(xs)`, `int(x)`.</summary>
+/// <summary>
+/// `f(a, b)`, `o.m(a)`, `first&lt;int&gt;(xs)`, `int(x)`.
+/// </summary>
 public sealed record CallExpressionSyntax(ExpressionSyntax Target, IReadOnlyList<TypeSyntax> TypeArguments, IReadOnlyList<ExpressionSyntax> Arguments, SourceSpan Span) : ExpressionSyntax(Span);
 
-/// <summary>`a[i]`; a slice when Index is a range.</summary>
+/// <summary>
+/// `a[i]`; a slice when Index is a range.
+/// </summary>
 public sealed record IndexExpressionSyntax(ExpressionSyntax Target, ExpressionSyntax Index, SourceSpan Span) : ExpressionSyntax(Span);
 
-/// <summary>`a.b` or `a?.b`.</summary>
+/// <summary>
+/// `a.b` or `a?.b`.
+/// </summary>
 public sealed record MemberAccessExpressionSyntax(ExpressionSyntax Target, SyntaxToken Name, bool IsConditional, SourceSpan Span) : ExpressionSyntax(Span);
 
-/// <summary>`[1, 2, 3]`.</summary>
+/// <summary>
+/// `[1, 2, 3]`.
+/// </summary>
 public sealed record ArrayLiteralExpressionSyntax(IReadOnlyList<ExpressionSyntax> Elements, SourceSpan Span) : ExpressionSyntax(Span);
 
-/// <summary>`(1, "a")`.</summary>
+/// <summary>
+/// `(1, "a")`.
+/// </summary>
 public sealed record TupleExpressionSyntax(IReadOnlyList<ExpressionSyntax> Elements, SourceSpan Span) : ExpressionSyntax(Span);
 
 public sealed record ParenthesizedExpressionSyntax(ExpressionSyntax Expression, SourceSpan Span) : ExpressionSyntax(Span);
 
-/// <summary>`new Name(args)` or `new Box&lt;int&gt;(args)`.</summary>
+/// <summary>
+/// `new Name(args)` or `new Box&lt;int&gt;(args)`.
+/// </summary>
 public sealed record ObjectCreationExpressionSyntax(TypeSyntax Type, IReadOnlyList<ExpressionSyntax> Arguments, SourceSpan Span) : ExpressionSyntax(Span);
 
-/// <summary>`typeof(x)` or `typeof(int)`: exactly one of Expression and Type is set.</summary>
+/// <summary>
+/// `typeof(x)` or `typeof(int)`: exactly one of Expression and Type is set.
+/// </summary>
 public sealed record TypeofExpressionSyntax(ExpressionSyntax? Expression, TypeSyntax? Type, SourceSpan Span) : ExpressionSyntax(Span);
 
-/// <summary>`v switch { Circle c => c.radius, 0 => 1, _ => 0 }`.</summary>
+/// <summary>
+/// `v switch { Circle c => c.radius, 0 => 1, _ => 0 }`.
+/// </summary>
 public sealed record SwitchExpressionSyntax(ExpressionSyntax Expression, IReadOnlyList<SwitchArmSyntax> Arms, SourceSpan Span) : ExpressionSyntax(Span);
 
 /// <summary>

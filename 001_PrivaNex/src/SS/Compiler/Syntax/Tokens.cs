@@ -25,7 +25,9 @@ public enum TokenKind
     Arrow, FatArrow, Question, QuestionDot,
 }
 
-/// <summary>Kinds of type members and of their modifier keywords.</summary>
+/// <summary>
+/// Kinds of type members and of their modifier keywords.
+/// </summary>
 public enum SyntaxKind
 {
     FieldDeclaration, PropertyDeclaration, EventDeclaration, IndexerDeclaration,
@@ -40,10 +42,14 @@ public static class SyntaxKindExtensions
 public sealed class SyntaxToken(TokenKind kind, string text, SourceSpan span, object? value = null)
 {
     public TokenKind Kind { get; } = kind;
-    /// <summary>The exact source text ("" for a token the parser made up while recovering).</summary>
+    /// <summary>
+    /// The exact source text ("" for a token the parser made up while recovering).
+    /// </summary>
     public string Text { get; } = text;
     public SourceSpan Span { get; } = span;
-    /// <summary>The value of a number (int, long or double) or string literal.</summary>
+    /// <summary>
+    /// The value of a number (int, long or double) or string literal.
+    /// </summary>
     public object? Value { get; } = value;
 }
 
