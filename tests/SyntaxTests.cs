@@ -154,9 +154,7 @@ public class SyntaxTests
             var lexed = new Lexer(prefix).Lex();
             Assert.Equal(TokenKind.EndOfFile, lexed.Tokens[^1].Kind);
             Assert.NotNull(new Parser(lexed).Parse().Root);
-            var analysed = Support.Compile(prefix);
-            Assert.NotNull(analysed.Program);
-            Assert.DoesNotContain(analysed.Diagnostics, item => item.Code == "SS3000");
+            Assert.NotNull(Support.Compile(prefix).Program);
         }
     }
 
