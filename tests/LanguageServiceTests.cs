@@ -1,6 +1,7 @@
 /*
  * LanguageServiceRunner.ExecuteJson, one test per method, plus the rules its answers rest on:
- * call sites across documents, extension completion, the SS3049 quick fix and request validation.
+ * call sites across documents and nested statements, property and indexer uses, member and static
+ * completion, code actions that compile, the SS3049 quick fix and request validation.
  */
 using System.Text.Json.Nodes;
 using PrivaNex.Engine;
