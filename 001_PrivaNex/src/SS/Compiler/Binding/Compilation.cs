@@ -25,7 +25,6 @@ public sealed class ProjectCompilation(IEnumerable<SourceDocument> documents, st
     {
         options ??= new CompilationOptions(IdentifierCasePolicy.Sensitive);
         var diagnostics = new List<Diagnostic>();
-        var statements = new List<BoundStatement>();
         var binder = new Binder(options.Policy, diagnostics);
         var parsed = new List<(ModuleInfo Module, IReadOnlyList<Diagnostic> Diagnostics, string? Path)>();
         foreach (var (path, text) in sources)
@@ -41,7 +40,7 @@ public sealed class ProjectCompilation(IEnumerable<SourceDocument> documents, st
         {
             var position = new SourcePosition(0, 1, 1, entry);
             diagnostics.Add(new Diagnostic("SS3015", DiagnosticSeverity.Error, $"The entry document '{entry}' is not among the project's documents.", new SourceSpan(position, position)));
-            return new SemanticResult(diagnostics, new BoundProgram(statements, options.Gpu ?? GpuExecutionOptions.Default));
+            return new SemanticResult(diagnostics, new BoundProgram([], options.Gpu ?? GpuExecutionOptions.Default));
         }
         // Depth first from the entry: each imported module comes before its importer; cycles stop.
         var order = new List<int>();
@@ -69,7 +68,7 @@ public sealed class ProjectCompilation(IEnumerable<SourceDocument> documents, st
         Visit(start);
         var lexical = order.SelectMany(i => parsed[i].Diagnostics).ToList();
         diagnostics.InsertRange(0, lexical);
-        statements = binder.Bind(order.Select(i => parsed[i].Module).ToArray());
+        var statements = binder.Bind(order.Select(i => parsed[i].Module).ToArray());
         return new SemanticResult(diagnostics, new BoundProgram(statements, options.Gpu ?? GpuExecutionOptions.Default));
     }
 
