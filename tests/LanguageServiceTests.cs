@@ -72,10 +72,12 @@ public class LanguageServiceTests
     }
 
     [Fact]
-    public void MemberCompletionSeesLocalsOfTheEnclosingFunctionBody()
+    public void MemberCompletionFindsTheReceiverInTheFunctionBodyAndDocumentOfTheCursor()
     {
         var labels = Labels(Ask("textDocument/completion", "function run() {\n    let xs = [1, 2]\n    xs.\n}", "xs.", after: true));
         Assert.Contains("push", labels);
+        // The imported library declares a real xs after main's offset of xs, before the cursor.
+        Assert.Contains("push", Labels(Ask("textDocument/completion", "import Geo\nlet xs = [1, 2]\nxs.", library: "module Geo\n\n\n\nlet xs = 2.5\n")));
     }
 
     [Fact]
@@ -103,6 +105,11 @@ public class LanguageServiceTests
         var location = Ask("textDocument/definition", "import Geo\nprint(Geo.square(3.0))", "square", library: Library)!;
         Assert.Equal(LibraryUri, (string?)location["uri"]);
         Assert.Equal(2, (int)location["range"]!["start"]!["line"]!);
+        // The library's call to square lies at the same offsets as the cursor in main.
+        const string library = Library + "export function cube(double x) -> double => square(x) * x\n";
+        string main = "import Geo\n//" + new string(' ', 78) + "\nfunction half(double v) -> double => v / 2.0\nprint(half(Geo.cube(3.0)))";
+        Assert.Equal(library.IndexOf("square(x)"), main.IndexOf("half(Geo") - 2);
+        Assert.Equal(MainUri, (string?)Ask("textDocument/definition", main, "half(Geo", library: library)!["uri"]);
     }
 
     [Fact]

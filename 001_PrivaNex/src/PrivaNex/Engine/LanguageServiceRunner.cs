@@ -91,9 +91,15 @@ public static class LanguageServiceRunner
         // Blocks until the server has processed the exit notification.
         new LanguageServer(incoming, outgoing).RunAsync().GetAwaiter().GetResult();
         // Notifications in the output have no id and are passed over. If no response has id 999,
-        // First throws, and a missing result becomes JSON null.
+        // First throws; an error response throws with the server's message, and a missing result
+        // becomes JSON null.
         IReadOnlyList<JsonObject> messages = ReadMessages(outgoing.ToArray());
-        using JsonDocument result = JsonDocument.Parse(messages.First(message => message["id"]?.GetValue<int>() == 999)["result"]?.ToJsonString() ?? "null");
+        JsonObject response = messages.First(message => message["id"]?.GetValue<int>() == 999);
+        if (response["error"] is JsonNode error)
+        {
+            throw new InvalidOperationException(error["message"]?.GetValue<string>());
+        }
+        using JsonDocument result = JsonDocument.Parse(response["result"]?.ToJsonString() ?? "null");
         // Clone detaches the element from the JsonDocument that is disposed when the method ends.
         JsonElement resultClone = result.RootElement.Clone();
         return JsonSerializer.Serialize(new LanguageServiceResultDto(ContractVersion, request.RequestId, resultClone), BridgeJsonContext.Default.LanguageServiceResultDto);
@@ -121,7 +127,7 @@ public static class LanguageServiceRunner
         {
             value["context"] = new JsonObject { ["includeDeclaration"] = true };
         }
-        if (request.Method == "textDocument/formatting")
+        if (request.Method is "textDocument/formatting" or "textDocument/rangeFormatting")
         {
             value["options"] = new JsonObject { ["tabSize"] = 4, ["insertSpaces"] = true };
         }

@@ -100,7 +100,7 @@ internal sealed class LatestExecutionObserver : IExecutionObserver
         var magnitude = unit?.FromCoherent(coherent) ?? coherent;
         // With no preferred unit, the dimension's text stands in as the symbol.
         var symbol = unit?.Symbol ?? expectedType.Dimension.ToString();
-        return magnitude.ToString("G17", CultureInfo.InvariantCulture) + " " + symbol;
+        return magnitude.ToString("R", CultureInfo.InvariantCulture) + " " + symbol;
     }
 
     private static SourceSpanDto ToDto(SourceSpan span) => new(new SourcePointDto(span.Start.Offset, span.Start.Line, span.Start.Column), new SourcePointDto(span.End.Offset, span.End.Line, span.End.Column));

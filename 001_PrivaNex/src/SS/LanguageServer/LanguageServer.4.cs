@@ -134,10 +134,10 @@ internal sealed partial class LanguageServer
             return new JsonObject { ["contents"] = new JsonObject { ["kind"] = "markdown", ["value"] = $"```ss\n{compilerMember.Detail}\n```\n\n{compilerMember.Documentation}" } };
         // Later lookups use only the last segment, e.g. "obj.count" becomes "count".
         string simple = name.Contains('.') ? name[(name.LastIndexOf('.') + 1)..] : name;
-        // Picks the declaration nearest before the cursor, so a later redeclaration with the same
-        // name wins; block scope is not considered.
+        // Picks the declaration in this document nearest before the cursor, so a later
+        // redeclaration with the same name wins; block scope is not considered.
         var variable = Statements(AnalyzeDocument(document, document.Text).Program.Statements).OfType<BoundVariableDeclaration>().Select(item => item.Variable)
-            .Where(item => Equal(document, item.Name, simple) && item.DeclarationSpan.Start.Offset <= offset).OrderByDescending(item => item.DeclarationSpan.Start.Offset).FirstOrDefault();
+            .Where(item => Equal(document, item.Name, simple) && item.DeclarationSpan.Start.SourceName == document.Uri && item.DeclarationSpan.Start.Offset <= offset).OrderByDescending(item => item.DeclarationSpan.Start.Offset).FirstOrDefault();
         if (variable is not null)
         {
             string receiver = ReceiverState(variable.ResolvedType, false);
@@ -224,7 +224,7 @@ internal sealed partial class LanguageServer
         if (document is null) return null;
         int offset = Offset(document.Text, parameters!["position"]);
         var result = AnalyzeDocument(document, document.Text);
-        var selectedFunction = ResolveFunctionAt(result, offset);
+        var selectedFunction = ResolveFunctionAt(result, offset, document.Uri);
         // The declaring statement's SourceName gives the target file; without a declaring
         // statement in this program the current document's Uri is used.
         if (selectedFunction is not null)
@@ -248,19 +248,20 @@ internal sealed partial class LanguageServer
     /// Reanalyzes the whole document on every call.
     /// </summary>
     private SS.Compiler.FunctionSymbol? ResolvedFunctionAt(DocumentState document, int offset) =>
-        ResolveFunctionAt(AnalyzeDocument(document, document.Text), offset);
+        ResolveFunctionAt(AnalyzeDocument(document, document.Text), offset, document.Uri);
 
     /// <summary>
     /// The innermost call containing the offset wins by shortest span, bounds inclusive; in
     /// "f(g(x))" a cursor on x resolves g. Without an enclosing call, a function whose declaration
-    /// span contains the offset is used.
+    /// span contains the offset is used. Only spans in the cursor's document count, not those of
+    /// imported documents at the same offset.
     /// </summary>
-    private static SS.Compiler.FunctionSymbol? ResolveFunctionAt(SemanticResult result, int offset) =>
+    private static SS.Compiler.FunctionSymbol? ResolveFunctionAt(SemanticResult result, int offset, string sourceName) =>
         BoundExpressions(result.Program.Statements).OfType<BoundFunctionCall>()
-            .Where(call => call.Span.Start.Offset <= offset && offset <= call.Span.End.Offset).OrderBy(call => call.Span.Length)
+            .Where(call => call.Span.Start.SourceName == sourceName && call.Span.Start.Offset <= offset && offset <= call.Span.End.Offset).OrderBy(call => call.Span.Length)
             .Select(call => call.Function).FirstOrDefault() ??
         Statements(result.Program.Statements).OfType<BoundFunctionDeclaration>().Select(item => item.Function)
-            .FirstOrDefault(function => function.DeclarationSpan.Start.Offset <= offset && offset <= function.DeclarationSpan.End.Offset);
+            .FirstOrDefault(function => function.DeclarationSpan.Start.SourceName == sourceName && function.DeclarationSpan.Start.Offset <= offset && offset <= function.DeclarationSpan.End.Offset);
 
     /// <summary>
     /// Calls are matched by source name and declaration start offset, not by symbol identity.

@@ -113,7 +113,7 @@ internal sealed partial class LanguageServer
         DocumentState? document = GetDocument(parameters); if (document is null) { return locations; }
         int offset = Offset(document.Text, parameters?["position"]);
         SemanticResult semantic = AnalyzeDocument(document, document.Text);
-        FunctionSymbol? target = ResolveFunctionAt(semantic, offset);
+        FunctionSymbol? target = ResolveFunctionAt(semantic, offset, document.Uri);
         if (target is not null)
         {
             // The declaration is included unless the client sends false explicitly, because a
@@ -148,7 +148,7 @@ internal sealed partial class LanguageServer
         // method.
         JsonObject changes = new(); if (document is null || word is null || !IsIdentifier(replacement)) { return new JsonObject { ["changes"] = changes }; }
         SemanticResult semantic = AnalyzeDocument(document, document.Text);
-        FunctionSymbol? target = ResolveFunctionAt(semantic, offset);
+        FunctionSymbol? target = ResolveFunctionAt(semantic, offset, document.Uri);
         if (target is not null)
         {
             // A free function declared with its receiver prefix keeps that prefix at the

@@ -26,6 +26,11 @@ internal sealed partial class LanguageServer
     /// holds workspace files.
     /// </summary>
     private readonly HashSet<string> synchronizedDocuments = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>
+    /// The URIs loaded from the workspace during initialize, which stay in documents when the
+    /// editor closes them.
+    /// </summary>
+    private readonly HashSet<string> workspaceDocuments = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, SemanticCacheEntry> semanticCache = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>
     /// Set from the project's identifierCase setting and turned into the case policy for each
@@ -158,6 +163,7 @@ internal sealed partial class LanguageServer
             string uri = new Uri(path).AbsoluteUri;
             // Workspace files start at version 0 and replace any entry with the same URI.
             documents[uri] = new DocumentState(uri, File.ReadAllText(path), 0);
+            workspaceDocuments.Add(uri);
         }
         foreach (JsonNode? source in project?["sources"]?.AsArray() ?? [])
             AddSource(Path.GetFullPath(source?.GetValue<string>() ?? "", root));
@@ -237,8 +243,12 @@ internal sealed partial class LanguageServer
     {
         string uri = parameters["textDocument"]!["uri"]!.GetValue<string>();
         synchronizedDocuments.Remove(uri);
-        // Removing the entry also drops a workspace-loaded file from later project compilations.
-        documents.Remove(uri);
+        // A workspace-loaded file goes back to its text on disk, one version up, and stays in later
+        // project compilations; any other file is dropped.
+        if (workspaceDocuments.Contains(uri) && TryGetFilePath(uri, out string? path) && File.Exists(path))
+            documents[uri] = new DocumentState(uri, File.ReadAllText(path), documents.TryGetValue(uri, out DocumentState? state) ? state.Version + 1 : 0);
+        else
+            documents.Remove(uri);
         // An empty list clears the editor's markers for the closed file.
         await connection.WriteAsync(new JsonObject { ["jsonrpc"] = "2.0", ["method"] = "textDocument/publishDiagnostics", ["params"] = new JsonObject { ["uri"] = uri, ["diagnostics"] = new JsonArray() } }).ConfigureAwait(false);
         return null;

@@ -65,10 +65,12 @@ namespace SS.LanguageServer
             {
                 var directStandardExtensions = new List<CompletionCandidate>();
                 foreach (var function in directExtensions.Where(method =>
-                    StandardLibrary.IsLibraryMember(method, out _)))
+                    method.ExtensionMemberKind is ExtensionMemberKind.StaticMethod or ExtensionMemberKind.StaticProperty
+                    && Equal(document, method.Name.Split('.')[0], qualifier)
+                    && StandardLibrary.IsLibraryMember(method, out _)))
                 {
-                    // Each standard library static extension is labelled with the qualifier as its
-                    // receiver name, with no inferred types.
+                    // Each standard library static extension declared on the qualifier is labelled
+                    // with the qualifier as its receiver name, with no inferred types.
                     directStandardExtensions.Add(ExtensionCompletion(function, qualifier, new Dictionary<string, TypeSymbol>(), true, null));
                 }
                 // If any such member exists, those are returned alone and the receiver lookup is
@@ -78,12 +80,12 @@ namespace SS.LanguageServer
             }
 
             // For an expression receiver, the synthetic variable is used. Otherwise the variables
-            // visible from statements starting at or before offset are filtered by name, and the
-            // latest declaration wins, so an inner shadowing declaration is preferred: with `x`
-            // declared at offsets 10 and 40, completion at 60 picks 40.
+            // visible from this document's statements starting at or before offset are filtered by
+            // name, and the latest declaration wins, so an inner shadowing declaration is
+            // preferred: with `x` declared at offsets 10 and 40, completion at 60 picks 40.
             VariableSymbol? receiver = staticReceiver
                 ? Statements(semanticResult.Program.Statements).OfType<BoundVariableDeclaration>().Select(item => item.Variable).FirstOrDefault(variable => variable.Name == "__ssCompletionReceiver")
-                : VisibleVariables(semanticResult.Program.Statements.Where(statement => statement.Span.Start.Offset <= offset), offset)
+                : VisibleVariables(semanticResult.Program.Statements.Where(statement => statement.Span.Start.SourceName == document.Uri && statement.Span.Start.Offset <= offset), offset)
                     .Where(variable => variable.Name == qualifier)
                     .OrderByDescending(variable => variable.DeclarationSpan.Start.Offset)
                     .FirstOrDefault();
