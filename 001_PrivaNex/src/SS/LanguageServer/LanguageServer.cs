@@ -243,10 +243,11 @@ internal sealed partial class LanguageServer
     {
         string uri = parameters["textDocument"]!["uri"]!.GetValue<string>();
         synchronizedDocuments.Remove(uri);
-        // A workspace-loaded file goes back to its text on disk, one version up, and stays in later
-        // project compilations; any other file is dropped.
+        // A workspace-loaded file still on disk is read again, as GetDocument does for every file
+        // the editor no longer synchronizes, and stays in later project compilations; any other
+        // file is dropped.
         if (workspaceDocuments.Contains(uri) && TryGetFilePath(uri, out string? path) && File.Exists(path))
-            documents[uri] = new DocumentState(uri, File.ReadAllText(path), documents.TryGetValue(uri, out DocumentState? state) ? state.Version + 1 : 0);
+            GetDocument(parameters);
         else
             documents.Remove(uri);
         // An empty list clears the editor's markers for the closed file.
