@@ -1,5 +1,5 @@
 /*
- * The command-line start (002_part/src/Program.cs), run as a process.
+ * The command-line start (src/PrivaNex.Cli/Program.cs), run as a process.
  */
 namespace PrivaNex.Tests;
 
