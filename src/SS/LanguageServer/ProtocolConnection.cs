@@ -1,10 +1,9 @@
 /*
- * Reads and writes JSON messages framed by a Content-Length header over a pair of streams, and
- * separately re-indents brace-delimited source text. ReadAsync takes header lines from
- * ReadLineAsync until a blank line, then reads exactly the declared number of body bytes and
- * parses them as a JSON object. WriteAsync serializes a message, prefixes the header and writes
- * both under a one-slot semaphore, so concurrent senders never interleave frames. Format is a
- * single pass that tracks a depth counter across lines.
+ * Reads and writes JSON messages framed by a Content-Length header over a pair of streams.
+ * ReadAsync takes header lines from ReadLineAsync until a blank line, then reads exactly the
+ * declared number of body bytes and parses them as a JSON object. WriteAsync serializes a message,
+ * prefixes the header and writes both under a one-slot semaphore, so concurrent senders never
+ * interleave frames.
  */
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -69,27 +68,5 @@ internal sealed class ProtocolConnection
             if (one[0] == '\n') break; if (one[0] != '\r') bytes.Add(one[0]);
         }
         return System.Text.Encoding.ASCII.GetString(bytes.ToArray());
-    }
-}
-
-// Deterministic indentation formatter for brace blocks.
-internal sealed class Formatter
-{
-    internal static string Format(string source, int initialIndent = 0)
-    {
-        string[] lines = source.Replace("\r\n", "\n", StringComparison.Ordinal).Replace('\r', '\n').Split('\n');
-        string[] result = new string[lines.Length]; int indent = initialIndent;
-        for (int i = 0; i < lines.Length; i++)
-        {
-            string line = lines[i].Trim();
-            if (line.Length == 0) { result[i] = string.Empty; continue; }
-            // A line starting with '}' is outdented before it is written, and one ending with '{'
-            // indents the lines after it. For example, "} else {" at depth 1 is written at depth 0
-            // and leaves the depth at 1. The depth never drops below zero.
-            if (line.StartsWith('}')) indent = Math.Max(0, indent - 1);
-            result[i] = new string(' ', indent * 4) + line;
-            if (line.EndsWith('{')) indent++;
-        }
-        return string.Join('\n', result);
     }
 }
