@@ -6,10 +6,8 @@
  * returns the first CapabilityFailure it finds, or null when every node is allowed. Node types not
  * listed fall through to a generic SSLB1099 rejection, so any IR kind not named here is denied.
  */
-using System.Runtime.CompilerServices;
 using System.Text;
 using SS.Compiler;
-using SS.Execution;
 
 namespace PrivaNex.Engine;
 
@@ -60,7 +58,7 @@ internal static class BrowserCapabilityPolicy
     {
         BoundUnitDeclaration or BoundUserTypeDeclaration or BoundLoopControl => null,
         BoundVariableDeclaration v => Validate(v.Initializer),
-        BoundDestructuringDeclaration d => First(d.Declarations.Cast<BoundStatement>()),
+        BoundDestructuringDeclaration d => First(d.Declarations),
         BoundAssignment a => Validate(a.Expression), BoundExpressionStatement s => Validate(s.Expression), BoundBlock b => First(b.Statements),
         BoundIf f => First(Validate(f.Condition), Validate(f.ThenBlock), f.ElseStatement is null ? null : Validate(f.ElseStatement)),
         BoundWhile w => First(Validate(w.Condition), Validate(w.Body)), BoundFor f => First(Validate(f.Collection), Validate(f.Body)),

@@ -13,13 +13,13 @@ internal static class BrowserInterpreterCompatibility
 {
     public static void DisableNativeOpenClDisposal(Interpreter interpreter)
     {
-        FieldInfo owner = typeof(Interpreter).GetField("openCl", BindingFlags.Instance | BindingFlags.NonPublic)
+        FieldInfo ownerField = typeof(Interpreter).GetField("openCl", BindingFlags.Instance | BindingFlags.NonPublic)
             ?? throw new NotSupportedException("The pinned SS interpreter no longer exposes the expected OpenCL owner layout.");
-        object disposal = owner.GetValue(interpreter)
+        object owner = ownerField.GetValue(interpreter)
             ?? throw new NotSupportedException("The pinned SS interpreter OpenCL owner is unavailable.");
-        FieldInfo guard = disposal.GetType().GetField("disposed", BindingFlags.Instance | BindingFlags.NonPublic)
+        FieldInfo guard = owner.GetType().GetField("disposed", BindingFlags.Instance | BindingFlags.NonPublic)
             ?? throw new NotSupportedException("The pinned SS interpreter no longer exposes the expected OpenCL disposal guard.");
         // The field is set on this interpreter's owner object only, not on any other instance.
-        guard.SetValue(disposal, true);
+        guard.SetValue(owner, true);
     }
 }

@@ -14,9 +14,6 @@ using System.Reflection;
 using System.Text.Json;
 using SS.Compiler;
 using SS.Execution;
-using IOPath = System.IO.Path;
-using InputReader = System.IO.TextReader;
-using RuntimeException = System.Exception;
 
 namespace PrivaNex.Engine;
 
@@ -69,9 +66,9 @@ public static class EngineRunner
             var writer = new BoundedTextWriter(request.Budget.MaxOutputBytes);
             // Both the process console and the interpreter get an empty reader, so any program
             // read sees end of input and never blocks.
-            Console.SetIn(InputReader.Null);
+            Console.SetIn(TextReader.Null);
             var observer = new LatestExecutionObserver(compilation.Program);
-            var interpreter = new Interpreter(compilation.Program, writer, InputReader.Null, observer);
+            var interpreter = new Interpreter(compilation.Program, writer, TextReader.Null, observer);
             BrowserInterpreterCompatibility.DisableNativeOpenClDisposal(interpreter);
             var runtimeResult = interpreter.Execute();
             // Each runtime diagnostic is attributed to the source named by its first stack frame.
@@ -87,7 +84,7 @@ public static class EngineRunner
         {
             return Serialize(Failure(request, "resource-limit", "SSLB2001", error.Message, stopwatch));
         }
-        catch (RuntimeException error)
+        catch (Exception error)
         {
             return Serialize(Failure(request, "incompatible", "SSLB9000", "Browser engine failure: " + error.Message, stopwatch));
         }
@@ -126,7 +123,7 @@ public static class EngineRunner
             }
             return Serialize(new AnalysisResultDto(ContractVersion, request.RequestId, request.Revision, "valid", diagnostics, Identity(), document, symbols, tokens));
         }
-        catch (RuntimeException error)
+        catch (Exception error)
         {
             // If parsing failed, a placeholder identity fills the result, and the math document,
             // symbols and tokens are left null.
@@ -168,7 +165,7 @@ public static class EngineRunner
     /// as distinct.
     /// </summary>
     private static void ValidateProject(IReadOnlyList<ExecutionDocumentDto>? documents, string entryPath)
-    { if (documents is null) return; var count = documents.Count; if (count < 1 || count > 1000) throw new InvalidOperationException("A project execution must contain from 1 through 1000 source documents."); if (documents.Any(document => string.IsNullOrWhiteSpace(document.Path) || document.Text is null || IOPath.IsPathRooted(document.Path) || document.Path.Split('/', '\\').Any(part => part is "" or "." or ".."))) throw new InvalidOperationException("Project source paths must be safe relative paths."); if (documents.Select(document => document.Path).Distinct(StringComparer.Ordinal).Count() != documents.Count) throw new InvalidOperationException("Project source paths must be unique."); if (!documents.Any(document => string.Equals(document.Path, entryPath, StringComparison.Ordinal))) throw new InvalidOperationException("The project entry source must be present in the source documents."); }
+    { if (documents is null) return; var count = documents.Count; if (count < 1 || count > 1000) throw new InvalidOperationException("A project execution must contain from 1 through 1000 source documents."); if (documents.Any(document => string.IsNullOrWhiteSpace(document.Path) || document.Text is null || Path.IsPathRooted(document.Path) || document.Path.Split('/', '\\').Any(part => part is "" or "." or ".."))) throw new InvalidOperationException("Project source paths must be safe relative paths."); if (documents.Select(document => document.Path).Distinct(StringComparer.Ordinal).Count() != documents.Count) throw new InvalidOperationException("Project source paths must be unique."); if (!documents.Any(document => string.Equals(document.Path, entryPath, StringComparison.Ordinal))) throw new InvalidOperationException("The project entry source must be present in the source documents."); }
     /// <summary>
     /// Unlike execution, analysis has no budget checks and accepts a null, interpreted or native
     /// mode.

@@ -7,10 +7,7 @@
  * to Tokens should therefore come from Build over the same text so that offsets line up; built-in
  * entries have no span and never label a token.
  */
-using System.Diagnostics.CodeAnalysis;
 using System.Text;
-using System.Text.Json;
-using System.Text.Json.Nodes;
 using SS.Compiler;
 
 namespace PrivaNex.Engine;
@@ -70,8 +67,7 @@ internal static class LanguageIntelligenceBuilder
         List<LanguageSymbolDto> symbols = [];
         // Only the syntax root is used, so text with parse errors still yields whatever
         // declarations the parser recovered.
-        ParseResult parse = new Parser(new Lexer(source).Lex()).Parse();
-        CompilationUnitSyntax root = parse.Root;
+        CompilationUnitSyntax root = new Parser(new Lexer(source).Lex()).Parse().Root;
         if (root.ModuleDeclaration is not null)
         {
             Add(symbols, root.ModuleDeclaration.Name.Text, "module", $"module {root.ModuleDeclaration.Name.Text}", root.ModuleDeclaration.Name.Span);

@@ -93,8 +93,7 @@ public static class LanguageServiceRunner
         // Notifications in the output have no id and are passed over. If no response has id 999,
         // First throws; an error response throws with the server's message, and a missing result
         // becomes JSON null.
-        IReadOnlyList<JsonObject> messages = ReadMessages(outgoing.ToArray());
-        JsonObject response = messages.First(message => message["id"]?.GetValue<int>() == 999);
+        JsonObject response = ReadMessages(outgoing.ToArray()).First(message => message["id"]?.GetValue<int>() == 999);
         if (response["error"] is JsonNode error)
         {
             throw new InvalidOperationException(error["message"]?.GetValue<string>());

@@ -2,7 +2,7 @@
  * Turns the statements of a checked program, in order, into one flat list of display nodes and
  * wraps that list with a fixed format version and the given revision. Add walks each statement and
  * flattens nested bodies into the same list. Create turns each expression into a leaf or a
- * composite node, and every node is built by Leaf, which takes its id from a counter. After all
+ * composite node, and every node is built by BuildNode, which takes its id from a counter. After all
  * statements are done, error diagnostics whose spans no node covers become "invalid" quantity
  * nodes, so Build must finish the statements before it checks the errors.
  */
@@ -23,10 +23,10 @@ internal sealed class MathematicalDocumentBuilder
     private readonly string source;
     private readonly string revision;
     /// <summary>
-    /// Rises by one for every node Leaf creates, including nodes that are later dropped, so ids can
+    /// Rises by one for every node BuildNode creates, including nodes that are later dropped, so ids can
     /// skip numbers. Children are created before their parent, so they get lower numbers.
     /// </summary>
-    private int identity;
+    private int nextId;
 
     public MathematicalDocumentBuilder(string source, string revision)
     {
@@ -58,7 +58,7 @@ internal sealed class MathematicalDocumentBuilder
                 // the next check then drops.
                 var display = Slice(diagnostic.Span, string.Empty);
                 if (display.Length > 0)
-                    expressions.Add(Leaf("quantity", display, "invalid", diagnostic.Span));
+                    expressions.Add(BuildNode("quantity", display, "invalid", diagnostic.Span));
             }
         }
 
@@ -89,7 +89,7 @@ internal sealed class MathematicalDocumentBuilder
         {
             case BoundUnitDeclaration unit:
                 // Shows the unit symbol instead when the span falls outside the source.
-                expressions.Add(Leaf("quantity", Slice(unit.Span, unit.Unit.Symbol), $"unit {unit.Unit.Dimension}", unit.Span));
+                expressions.Add(BuildNode("quantity", Slice(unit.Span, unit.Unit.Symbol), $"unit {unit.Unit.Dimension}", unit.Span));
                 break;
             case BoundUserTypeDeclaration:
             case BoundLoopControl:
@@ -99,12 +99,12 @@ internal sealed class MathematicalDocumentBuilder
                 // takes the variable's type and its declaration span.
                 if (Create(declaration.Initializer) is { } value)
                     expressions.Add(Statement(declaration.Variable.Name, declaration.Initializer.ResolvedType.ToString(), declaration.Span,
-                        [Leaf("identifier", declaration.Variable.Name, declaration.Variable.ResolvedType.ToString(), declaration.Variable.DeclarationSpan), value]));
+                        [BuildNode("identifier", declaration.Variable.Name, declaration.Variable.ResolvedType.ToString(), declaration.Variable.DeclarationSpan), value]));
                 break;
             case BoundAssignment assignment:
                 if (Create(assignment.Expression) is { } expression)
                     expressions.Add(Statement(assignment.Variable.Name, assignment.Expression.ResolvedType.ToString(), assignment.Span,
-                        [Leaf("identifier", assignment.Variable.Name, assignment.Variable.ResolvedType.ToString(), assignment.Variable.DeclarationSpan), expression]));
+                        [BuildNode("identifier", assignment.Variable.Name, assignment.Variable.ResolvedType.ToString(), assignment.Variable.DeclarationSpan), expression]));
                 break;
             case BoundDestructuringDeclaration deconstruction:
                 foreach (var declaration in deconstruction.Declarations)
@@ -114,10 +114,10 @@ internal sealed class MathematicalDocumentBuilder
                 Add(resource.Declaration, expressions);
                 Add(resource.Body, expressions);
                 break;
-            case BoundTry exception:
-                Add(exception.Body, expressions);
-                if (exception.CatchBody is not null) Add(exception.CatchBody, expressions);
-                if (exception.FinallyBody is not null) Add(exception.FinallyBody, expressions);
+            case BoundTry tryStatement:
+                Add(tryStatement.Body, expressions);
+                if (tryStatement.CatchBody is not null) Add(tryStatement.CatchBody, expressions);
+                if (tryStatement.FinallyBody is not null) Add(tryStatement.FinallyBody, expressions);
                 break;
             case BoundThrow exception:
                 // Code or message may be null; AddExpressions skips nulls.
@@ -167,14 +167,14 @@ internal sealed class MathematicalDocumentBuilder
                     expressions.Add(Equation(Composite("call", assignment.Target.ResolvedType, assignment.Target.Span, [target], "." + assignment.Field.Name, $"{target.Display}.{assignment.Field.Name}"), assigned, assignment.Span));
                 break;
             }
-            case BoundIf condition:
-                AddExpression(condition.Condition, expressions);
-                Add(condition.ThenBlock, expressions);
-                if (condition.ElseStatement is not null) Add(condition.ElseStatement, expressions);
+            case BoundIf conditional:
+                AddExpression(conditional.Condition, expressions);
+                Add(conditional.ThenBlock, expressions);
+                if (conditional.ElseStatement is not null) Add(conditional.ElseStatement, expressions);
                 break;
-            case BoundWhile condition:
-                AddExpression(condition.Condition, expressions);
-                Add(condition.Body, expressions);
+            case BoundWhile loop:
+                AddExpression(loop.Condition, expressions);
+                Add(loop.Body, expressions);
                 break;
             case BoundFor iteration:
                 AddExpression(iteration.Collection, expressions);
@@ -226,18 +226,18 @@ internal sealed class MathematicalDocumentBuilder
         return expression switch
         {
             BoundLiteral { Value: sbyte or byte or short or ushort or int or uint or long or ulong or float or double or decimal } literal =>
-                Leaf("number", Slice(literal.Span, Convert.ToString(literal.Value, CultureInfo.InvariantCulture) ?? "0"), literal.ResolvedType.ToString(), literal.Span),
+                BuildNode("number", Slice(literal.Span, Convert.ToString(literal.Value, CultureInfo.InvariantCulture) ?? "0"), literal.ResolvedType.ToString(), literal.Span),
             BoundQuantityLiteral quantity =>
-                Leaf("quantity", Slice(quantity.Span, quantity.CoherentValue.ToString("R", CultureInfo.InvariantCulture)), quantity.ResolvedType.ToString(), quantity.Span),
+                BuildNode("quantity", Slice(quantity.Span, quantity.CoherentValue.ToString("R", CultureInfo.InvariantCulture)), quantity.ResolvedType.ToString(), quantity.Span),
             BoundVariable variable =>
-                Leaf("identifier", variable.Variable.Name, variable.ResolvedType.ToString(), variable.Span),
+                BuildNode("identifier", variable.Variable.Name, variable.ResolvedType.ToString(), variable.Span),
             BoundEnumValue value =>
-                Leaf("identifier", $"{value.Declaration.Name}.{value.Name}", value.ResolvedType.ToString(), value.Span),
+                BuildNode("identifier", $"{value.Declaration.Name}.{value.Name}", value.ResolvedType.ToString(), value.Span),
             BoundRange range =>
                 Composite("call", range, [range.Start, range.End], range.IsInclusive ? "rangeInclusive" : "range"),
             BoundIncrement increment =>
-                Leaf("call", Slice(increment.Span, increment.Variable.Name), increment.ResolvedType.ToString(), increment.Span,
-                    [Leaf("identifier", increment.Variable.Name, increment.Variable.ResolvedType.ToString(), increment.Span)], increment.IsIncrement ? "increment" : "decrement"),
+                BuildNode("call", Slice(increment.Span, increment.Variable.Name), increment.ResolvedType.ToString(), increment.Span,
+                    [BuildNode("identifier", increment.Variable.Name, increment.Variable.ResolvedType.ToString(), increment.Span)], increment.IsIncrement ? "increment" : "decrement"),
             BoundSlice slice =>
                 Composite("call", slice, [slice.Target, slice.Range], "slice"),
             BoundUnary unary =>
@@ -298,7 +298,7 @@ internal sealed class MathematicalDocumentBuilder
     private MathNodeDto Composite(string kind, BoundExpression expression, IEnumerable<BoundExpression?> childExpressions, string? symbol = null)
     {
         var children = childExpressions.Select(Create).Where(node => node is not null).Cast<MathNodeDto>().ToList();
-        return Leaf(kind, Slice(expression.Span, expression.GetType().Name), expression.ResolvedType.ToString(), expression.Span, children, symbol);
+        return BuildNode(kind, Slice(expression.Span, expression.GetType().Name), expression.ResolvedType.ToString(), expression.Span, children, symbol);
     }
 
     /// <summary>
@@ -307,26 +307,26 @@ internal sealed class MathematicalDocumentBuilder
     /// </summary>
     private MathNodeDto Composite(string kind, TypeSymbol type, SourceSpan span, IReadOnlyList<MathNodeDto> children, string symbol, string? display = null)
     {
-        return Leaf(kind, display ?? Slice(span, symbol), type.ToString(), span, children, symbol);
+        return BuildNode(kind, display ?? Slice(span, symbol), type.ToString(), span, children, symbol);
     }
 
     private MathNodeDto Equation(MathNodeDto left, MathNodeDto right, SourceSpan span)
     {
         // The equation takes the right side's type.
-        return Leaf("binary", left.Display + " = " + right.Display, right.TypeName, span, [left, right], "=");
+        return BuildNode("binary", left.Display + " = " + right.Display, right.TypeName, span, [left, right], "=");
     }
 
     private MathNodeDto Statement(string name, string type, SourceSpan span, IReadOnlyList<MathNodeDto> children)
     {
         // The display uses the last child, so children must not be empty or children[^1] throws.
-        return Leaf("binary", name + " = " + children[^1].Display, type, span, children, "=");
+        return BuildNode("binary", name + " = " + children[^1].Display, type, span, children, "=");
     }
 
-    private MathNodeDto Leaf(string kind, string display, string type, SourceSpan span, IReadOnlyList<MathNodeDto>? children = null, string? symbol = null)
+    private MathNodeDto BuildNode(string kind, string display, string type, SourceSpan span, IReadOnlyList<MathNodeDto>? children = null, string? symbol = null)
     {
         // Example: span 4..9 with the counter at 12 gives "expr-4-9-12". The counter keeps ids
         // distinct for nodes sharing a span, such as a conversion's inner node.
-        return new MathNodeDto($"expr-{span.Start.Offset}-{span.End.Offset}-{identity++}", kind, display, type, ToDto(span), children ?? [], symbol);
+        return new MathNodeDto($"expr-{span.Start.Offset}-{span.End.Offset}-{nextId++}", kind, display, type, ToDto(span), children ?? [], symbol);
     }
 
     private static string Operator(TokenKind kind)

@@ -52,10 +52,10 @@ public static class NativeEngineRunner
             using var output = new BoundedTextWriter(request.Budget.MaxOutputBytes);
             var observer = new LatestExecutionObserver(compiled.Program);
             var interpreter = new Interpreter(compiled.Program, output, TextReader.Null, observer);
-            var runtime = interpreter.Execute();
+            var runtimeResult = interpreter.Execute();
             // Runtime diagnostics are always "error" and take their source name from the first
             // stack frame, falling back to the request's source name.
-            var runtimeDiagnostics = runtime.Diagnostics.Select(item => new DiagnosticDto(item.Code, "error", item.Message, ToDto(item.Span), item.StackTrace.FirstOrDefault()?.SourceName ?? request.SourceName)).ToArray();
+            var runtimeDiagnostics = runtimeResult.Diagnostics.Select(item => new DiagnosticDto(item.Code, "error", item.Message, ToDto(item.Span), item.StackTrace.FirstOrDefault()?.SourceName ?? request.SourceName)).ToArray();
             var gpu = interpreter.LastGpuExecution;
             // A null record or any mode other than accelerated or "cpu-parallel" reports
             // "native-cpu".
@@ -70,12 +70,12 @@ public static class NativeEngineRunner
 
             // Advice text is set only when a GPU record exists, was not accelerated and gives a
             // non-blank fallback reason.
-            var fallbackReason = gpu is { Accelerated: false } && !string.IsNullOrWhiteSpace(gpu.FallbackReason)
+            var advice = gpu is { Accelerated: false } && !string.IsNullOrWhiteSpace(gpu.FallbackReason)
                 ? "Review the reported fallback before relying on accelerator performance."
                 : null;
             return Serialize(Result(
                 request,
-                runtime.IsSuccessful ? "completed" : "runtime-error",
+                runtimeResult.IsSuccessful ? "completed" : "runtime-error",
                 output.ToString(),
                 "",
                 [.. diagnostics, .. runtimeDiagnostics],
@@ -87,7 +87,7 @@ public static class NativeEngineRunner
                 backend: gpu?.Backend,
                 device: gpu?.Device,
                 fallbackReason: gpu?.FallbackReason,
-                advice: fallbackReason,
+                advice: advice,
                 workerCount: gpu is { WorkerCount: > 0 } ? gpu.WorkerCount : null));
         }
         catch (OutputLimitException exception)

@@ -1,5 +1,3 @@
-using SS.Compiler;
-
 namespace PrivaNex.Engine;
 
 // Source position for browser editor ranges: offset, line and column.
