@@ -34,21 +34,21 @@ internal sealed partial class LanguageServer
      /// The offset is clamped to the text length, then moved back over word characters to get the
      /// partial token. For "foo.ba" at offset 6 the token is "ba", text[3] is '.', end becomes 3,
      /// and the qualifier scan returns 0, giving ("foo", "ba"). With "a?.b" the '?' is skipped and
-     /// re-appended, giving prefix "a?".
+     /// re-appended, giving qualifier "a?".
      /// </summary>
-     private static (string? Prefix, string Token) CompletionContext(string text, int offset)
+     private static (string? Qualifier, string Prefix) CompletionContext(string text, int offset)
     {
-        var offsetStart = Math.Min(offset, text.Length);
-        while (offsetStart > 0 && IsWord(text[offsetStart - 1]))
-            offsetStart--;
-        var token = text[offsetStart..Math.Min(offset, text.Length)];
-        if (offsetStart == 0 || text[offsetStart - 1] != '.')
+        var tokenStart = Math.Min(offset, text.Length);
+        while (tokenStart > 0 && IsWord(text[tokenStart - 1]))
+            tokenStart--;
+        var token = text[tokenStart..Math.Min(offset, text.Length)];
+        if (tokenStart == 0 || text[tokenStart - 1] != '.')
             return (null, token);
-        var optional = offsetStart >= 2 && text[offsetStart - 2] == '?';
-        var end = offsetStart - (optional ? 2 : 1);
+        var optional = tokenStart >= 2 && text[tokenStart - 2] == '?';
+        var end = tokenStart - (optional ? 2 : 1);
         var start = ExpressionQualifierStart(text, end);
         // When the qualifier scan cannot move back from end, nothing usable precedes the dot and
-        // the prefix is null.
+        // the qualifier is null.
         return (start == end ? null : text[start..end] + (optional ? "?" : string.Empty), token);
     }
     /// <summary>
@@ -245,21 +245,21 @@ internal sealed partial class LanguageServer
         }
         append(entry);
         // An edited in-memory entry is kept out of the semantic cache.
-        var useBackgroundCompiler = string.Equals(entryText, entry.Text, StringComparison.Ordinal);
+        var usesStoredText = string.Equals(entryText, entry.Text, StringComparison.Ordinal);
         // The cache key lists each closure Uri with its version, sorted, plus the case setting, so
         // a version change in any imported document or a switch of case policy misses the cache.
         var closureVersion = string.Join("\u001F", closure.OrderBy(item => item.Uri, StringComparer.OrdinalIgnoreCase)
             .Select(item => $"{item.Uri}\u001E{item.Version}")) + $"\u001D{caseInsensitive}";
-        if (useBackgroundCompiler && semanticCache.TryGetValue(entry.Uri, out var cached) &&
+        if (usesStoredText && semanticCache.TryGetValue(entry.Uri, out var cached) &&
             cached.Key == closureVersion)
             return cached.Result;
         // When the texts differ, only the entry is compiled from entryText; imported documents
         // always use their stored text, and the entry's Uri marks the entry point.
         var result = new ProjectCompilation(closure.Select(candidate => new SourceDocument(candidate.Uri,
-            new SourceText(useBackgroundCompiler ? candidate.Text : candidate == entry ? entryText : candidate.Text,
+            new SourceText(usesStoredText ? candidate.Text : candidate == entry ? entryText : candidate.Text,
                 candidate.Version)))
             .ToArray(), entry.Uri, options).Analyze();
-        if (useBackgroundCompiler)
+        if (usesStoredText)
             semanticCache[entry.Uri] = new(closureVersion, result);
         return result;
     }

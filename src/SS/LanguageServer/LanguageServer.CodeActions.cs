@@ -127,13 +127,13 @@ internal sealed partial class LanguageServer
                 int end = message.IndexOf('\'', start);
                 var identity = end <= start ? Array.Empty<string>() : message[start..end].Split('.', 2);
                 // Reparses the current text so that spans match the document being edited.
-                var declaration = new Parser(new Lexer(document.Text).Lex()).Parse().Root;
+                var root = new Parser(new Lexer(document.Text).Lex()).Parse().Root;
                 int diagnosticOffset = Offset(document.Text, range["start"]);
                 // Picks the first declared type that lists the named interface (compared
                 // case-insensitively) where the interface entry's span covers the diagnostic
                 // start, so the fix targets the type the diagnostic points at. Compilations from
                 // all open documents are passed so interfaces declared elsewhere resolve.
-                var type = declaration.Statements.OfType<TypeDeclarationSyntax>().FirstOrDefault(item => item.GetAllInterfaces(documents.Values.Select(static item => item.Compilation), null).Any(entry => entry.TypeInfo.QualifiedName.Equals(identity[0], StringComparison.OrdinalIgnoreCase) && entry.Syntax.Span.Contains(diagnosticOffset)));
+                var type = root.Statements.OfType<TypeDeclarationSyntax>().FirstOrDefault(item => item.GetAllInterfaces(documents.Values.Select(static item => item.Compilation), null).Any(entry => entry.TypeInfo.QualifiedName.Equals(identity[0], StringComparison.OrdinalIgnoreCase) && entry.Syntax.Span.Contains(diagnosticOffset)));
                 // The cast to a nullable tuple lets FirstOrDefault give null when no open document
                 // declares the method; a one-part identity also gives null, and either null skips
                 // the fix.
@@ -210,23 +210,23 @@ internal sealed partial class LanguageServer
                     actions.Add(CreatePropertyAction("Encapsulate field as an auto-property", document.Uri, field.Span, $"public {fieldType} {field.Name.Text} {{ get; set; }}" + (field.Initializer is null ? string.Empty : " = " + document.Text[field.Initializer.Span.Start.Offset..field.Initializer.Span.End.Offset])));
                 }
 
-                var field2 = type.Fields.FirstOrDefault(item => item.Kind == SyntaxKind.FieldDeclaration && item.Span.Contains(selection));
+                var dependencyField = type.Fields.FirstOrDefault(item => item.Kind == SyntaxKind.FieldDeclaration && item.Span.Contains(selection));
                 // Offered only when the type has no method named like the type and the text
                 // nowhere contains "new TypeName(", so the refactoring is withheld once any such
                 // construction appears.
-                if (field2 is not null && insert >= 0 && !type.Methods.Any(item => item.Name.Text.Equals(type.Name.Text, StringComparison.OrdinalIgnoreCase)) && !document.Text.Contains("new " + type.Name.Text + "(", StringComparison.Ordinal))
+                if (dependencyField is not null && insert >= 0 && !type.Methods.Any(item => item.Name.Text.Equals(type.Name.Text, StringComparison.OrdinalIgnoreCase)) && !document.Text.Contains("new " + type.Name.Text + "(", StringComparison.Ordinal))
                 {
-                    string typeText = SpanText(field2.Type.Span);
+                    string typeText = SpanText(dependencyField.Type.Span);
                     var edits = new JsonArray();
                     // Two edits: the field is rewritten as private readonly, and a one-parameter
                     // constructor assigning it is inserted before the closing brace; field "log"
                     // of type "Logger" in "Service" yields "public Service(Logger log) {
                     // this.log=log }".
-                    edits.Add(CreateEdit(field2.Span.Start.Offset, field2.Span.End.Offset, "private readonly " + typeText + " " + field2.Name.Text));
-                    edits.Add(CreateEdit(insert, insert, $"{Environment.NewLine}public {type.Name.Text}({typeText} {field2.Name.Text}) {{ this.{field2.Name.Text}={field2.Name.Text} }}{Environment.NewLine}"));
+                    edits.Add(CreateEdit(dependencyField.Span.Start.Offset, dependencyField.Span.End.Offset, "private readonly " + typeText + " " + dependencyField.Name.Text));
+                    edits.Add(CreateEdit(insert, insert, $"{Environment.NewLine}public {type.Name.Text}({typeText} {dependencyField.Name.Text}) {{ this.{dependencyField.Name.Text}={dependencyField.Name.Text} }}{Environment.NewLine}"));
                     actions.Add(new JsonObject
                     {
-                        ["title"] = "Introduce constructor dependency for " + field2.Name.Text,
+                        ["title"] = "Introduce constructor dependency for " + dependencyField.Name.Text,
                         ["kind"] = "refactor.rewrite",
                         ["edit"] = new JsonObject
                         {

@@ -6,11 +6,9 @@
  * first match wins and is returned as a JSON object. Name matching goes through Equal with the
  * current document, so one case rule applies to every comparison.
  */
-using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using SS.Compiler;
-using SS.Execution;
 
 namespace SS.LanguageServer;
 
@@ -126,9 +124,9 @@ internal sealed partial class LanguageServer
         if (name is null) return null;
         // Standard API is checked first, so a standard name shadows any local symbol or variable
         // with the same name.
-        var standardEarly = FindStandardApi(name);
-        if (standardEarly is not null)
-            return new JsonObject { ["contents"] = new JsonObject { ["kind"] = "markdown", ["value"] = Documentation(standardEarly) } };
+        var standard = FindStandardApi(name);
+        if (standard is not null)
+            return new JsonObject { ["contents"] = new JsonObject { ["kind"] = "markdown", ["value"] = Documentation(standard) } };
         var compilerMember = FindCompilerMember(document, name, offset);
         if (compilerMember is not null)
             return new JsonObject { ["contents"] = new JsonObject { ["kind"] = "markdown", ["value"] = $"```ss\n{compilerMember.Detail}\n```\n\n{compilerMember.Documentation}" } };
@@ -183,20 +181,19 @@ internal sealed partial class LanguageServer
                 ["activeParameter"] = Math.Min(standard.Parameters.Count - 1, open < 0 ? 0 : document.Text[open..Math.Min(offset, document.Text.Length)].Count(character => character == ',')),
             };
         }
-        // Each compiler overload becomes one whole signature entry, so parameterArray holds
-        // signatures here.
+        // Each compiler overload becomes one whole signature entry.
         var compilerMembers = name is null ? [] : FindCompilerMembers(document, name, offset);
         if (compilerMembers.Count > 0)
         {
-            var parameterArray = new JsonArray();
-            foreach (var member in compilerMembers) parameterArray.Add(new JsonObject { ["label"] = member.Detail, ["documentation"] = member.Documentation });
+            var signatures = new JsonArray();
+            foreach (var member in compilerMembers) signatures.Add(new JsonObject { ["label"] = member.Detail, ["documentation"] = member.Documentation });
             // The overload whose definition span equals the resolved call's declaration span
             // becomes active; no match gives -1, which is clamped to 0 below.
             var resolved = ResolvedFunctionAt(document, open);
             int active = resolved is null ? 0 : compilerMembers.ToList().FindIndex(item => item.DefinitionSpan == resolved.DeclarationSpan);
             return new JsonObject
             {
-                ["signatures"] = parameterArray,
+                ["signatures"] = signatures,
                 ["activeSignature"] = Math.Max(0, active),
                 ["activeParameter"] = open < 0 ? 0 : document.Text[open..Math.Min(offset, document.Text.Length)].Count(character => character == ','),
             };

@@ -8,7 +8,6 @@
  * FindCompilerMembers, or null when there is none.
  */
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
@@ -32,22 +31,22 @@ namespace SS.LanguageServer
                 qualifier = qualifier[..^1];
             // When IsIdentifier rejects the qualifier, it is treated as an expression receiver
             // whose type must come from analysis instead of a variable lookup.
-            bool staticReceiver = !IsIdentifier(qualifier);
+            bool expressionReceiver = !IsIdentifier(qualifier);
             var completionSource = document.Text;
-            if (staticReceiver)
+            if (expressionReceiver)
             {
                 // The start index is clamped into the text, so offset 0 or an offset past the end
                 // cannot throw. For "a.b(x)." with offset 7, the search starts at 6 and finds the
                 // dot at 6; qualifier "a.b(x)" has length 6, so the receiver starts at 0.
-                int staticReceiverDot = document.Text.LastIndexOf('.', Math.Min(document.Text.Length - 1, Math.Max(0, offset - 1)));
-                int staticReceiverStart = staticReceiverDot - qualifier.Length;
+                int receiverDot = document.Text.LastIndexOf('.', Math.Min(document.Text.Length - 1, Math.Max(0, offset - 1)));
+                int receiverStart = receiverDot - qualifier.Length;
                 // Gives up unless the qualifier text sits directly before that dot.
-                if (staticReceiverDot < 0 || staticReceiverStart < 0 || !document.Text.AsSpan(staticReceiverStart, qualifier.Length).SequenceEqual(qualifier.AsSpan()))
+                if (receiverDot < 0 || receiverStart < 0 || !document.Text.AsSpan(receiverStart, qualifier.Length).SequenceEqual(qualifier.AsSpan()))
                     return (false, Array.Empty<CompletionCandidate>());
                 // Replaces the receiver and the dot with a synthetic let declaration of the
                 // receiver expression, keeping the text before it and from offset onward, so the
                 // analyzer infers the receiver's type as a variable.
-                completionSource = document.Text[..staticReceiverStart] + "let __ssCompletionReceiver=" + qualifier + document.Text[offset..];
+                completionSource = document.Text[..receiverStart] + "let __ssCompletionReceiver=" + qualifier + document.Text[offset..];
             }
             // The possibly rewritten source is analyzed, and both declaration lists come from that
             // result, so they reflect the synthetic declaration when one was added.
@@ -56,12 +55,12 @@ namespace SS.LanguageServer
             var functions = Statements(semanticResult.Program.Statements).OfType<BoundFunctionDeclaration>().ToArray();
             // An identifier that names a user type yields static members at once. Type names take
             // precedence over variables with the same name.
-            var directTypeSymbol = staticReceiver ? null
+            var directTypeSymbol = expressionReceiver ? null
                 : declarations.Select(item => item.Type).FirstOrDefault(candidate => candidate.Name == qualifier);
             if (directTypeSymbol is not null)
                 return (true, StaticMembers(directTypeSymbol));
             var directExtensions = functions.Where(function => function.ExtensionMemberKind != ExtensionMemberKind.None).Select(item => item.Function).ToArray();
-            if (!staticReceiver)
+            if (!expressionReceiver)
             {
                 var directStandardExtensions = new List<CompletionCandidate>();
                 foreach (var function in directExtensions.Where(method =>
@@ -83,7 +82,7 @@ namespace SS.LanguageServer
             // visible from this document's statements starting at or before offset are filtered by
             // name, and the latest declaration wins, so an inner shadowing declaration is
             // preferred: with `x` declared at offsets 10 and 40, completion at 60 picks 40.
-            VariableSymbol? receiver = staticReceiver
+            VariableSymbol? receiver = expressionReceiver
                 ? Statements(semanticResult.Program.Statements).OfType<BoundVariableDeclaration>().Select(item => item.Variable).FirstOrDefault(variable => variable.Name == "__ssCompletionReceiver")
                 : VisibleVariables(semanticResult.Program.Statements.Where(statement => statement.Span.Start.SourceName == document.Uri && statement.Span.Start.Offset <= offset), offset)
                     .Where(variable => variable.Name == qualifier)
@@ -92,7 +91,7 @@ namespace SS.LanguageServer
             // Fallback for a name bound by a switch arm pattern, which is not found among the
             // visible variables. The text is re-analyzed with the dot removed so the arm parses,
             // and declaration variables are searched in statements and nested expressions.
-            if (receiver is null && !staticReceiver && offset > 0 && document.Text[offset - 1] == '.' && IsDeclarationPatternCompletion(document.Text, offset - 1, qualifier))
+            if (receiver is null && !expressionReceiver && offset > 0 && document.Text[offset - 1] == '.' && IsDeclarationPatternCompletion(document.Text, offset - 1, qualifier))
             {
                 var patternSource = document.Text.Remove(offset - 1, 1);
                 var patternResult = AnalyzeDocument(document, patternSource);

@@ -130,8 +130,7 @@ internal sealed partial class LanguageServer
         string? word = WordAt(document.Text, offset); if (word is null) { return locations; }
         foreach (DocumentState item in documents.Values)
         {
-            var lexer = new Lexer(item.Text); var result = lexer.Lex();
-            foreach (var token in result.Tokens.Where(token => token.Kind == TokenKind.Identifier && Equal(document, token.Text, word)))
+            foreach (var token in new Lexer(item.Text).Lex().Tokens.Where(token => token.Kind == TokenKind.Identifier && Equal(document, token.Text, word)))
             {
                 locations.Add(Location(item.Uri, token.Span));
             }
@@ -154,14 +153,14 @@ internal sealed partial class LanguageServer
             // A free function declared with its receiver prefix keeps that prefix at the
             // declaration but not at call sites. Renaming "Vec_norm" (first parameter Vec) to
             // "length" writes "Vec_length" at the declaration and "length" at each call.
-            string targetWireName = target.DeclaringType is null && target.Parameters.FirstOrDefault()?.ResolvedType.UserType is { } receiverType && target.Name.StartsWith(receiverType.Name + "_", StringComparison.Ordinal)
+            string declarationName = target.DeclaringType is null && target.Parameters.FirstOrDefault()?.ResolvedType.UserType is { } receiverType && target.Name.StartsWith(receiverType.Name + "_", StringComparison.Ordinal)
                 ? receiverType.Name + "_" + replacement : replacement;
             foreach (var group in FunctionLocations(document, semantic, target, true).GroupBy(item => item.Uri, StringComparer.Ordinal))
             {
                 JsonArray edits = new();
                 foreach (FunctionLocation location in group)
                 {
-                    edits.Add(new JsonObject { ["range"] = Range(location.Span), ["newText"] = location.IsDeclaration ? targetWireName : replacement });
+                    edits.Add(new JsonObject { ["range"] = Range(location.Span), ["newText"] = location.IsDeclaration ? declarationName : replacement });
                 }
                 changes[group.Key] = edits;
             }
@@ -176,8 +175,8 @@ internal sealed partial class LanguageServer
         { return new JsonObject { ["changes"] = changes }; }
         foreach (DocumentState item in documents.Values)
         {
-            var lexer = new Lexer(item.Text); var result = lexer.Lex(); JsonArray edits = new();
-            foreach (var token in result.Tokens.Where(token => token.Kind == TokenKind.Identifier && Equal(document, token.Text, word)))
+            JsonArray edits = new();
+            foreach (var token in new Lexer(item.Text).Lex().Tokens.Where(token => token.Kind == TokenKind.Identifier && Equal(document, token.Text, word)))
             {
                 edits.Add(new JsonObject { ["range"] = Range(token.Span), ["newText"] = replacement });
             }
@@ -242,8 +241,7 @@ internal sealed partial class LanguageServer
         // If formatting changes nothing, no edit is sent.
         if (formatted == original) { return new JsonArray(); }
         SourcePosition begin = Position(document.Text, start), finish = Position(document.Text, end);
-        JsonNode edit = new JsonObject { ["range"] = new JsonObject { ["start"] = Point(begin.Line - 1, begin.Column - 1), ["end"] = Point(finish.Line - 1, finish.Column - 1) }, ["newText"] = formatted };
-        return new JsonArray(edit);
+        return new JsonArray(new JsonObject { ["range"] = new JsonObject { ["start"] = Point(begin.Line - 1, begin.Column - 1), ["end"] = Point(finish.Line - 1, finish.Column - 1) }, ["newText"] = formatted });
     }
 
     /// <summary>
@@ -256,8 +254,7 @@ internal sealed partial class LanguageServer
         // The collector is a local value that is never constructed, so its fields must be assigned
         // before it can be passed by ref to CollectSymbols.
         collector.symbols = new List<SymbolInfo>();
-        var parse = new Parser(new Lexer(document.Text).Lex()).Parse();
-        CompilationUnitSyntax unit = parse.Root;
+        CompilationUnitSyntax unit = new Parser(new Lexer(document.Text).Lex()).Parse().Root;
         collector.documentation = DocumentationCommentProcessor.Process(document.Text, null).Entries;
         if (unit.ModuleDeclaration is not null) { collector.symbols.Add(new SymbolInfo(unit.ModuleDeclaration.Name.Text, "Module", "module " + unit.ModuleDeclaration.Name.Text, unit.ModuleDeclaration.Name.Span)); }
         // An import is listed under its binding name, and its span is the alias when one is given,

@@ -7,11 +7,7 @@
  * VisibleFrom to VisibleTo.
  */
 using System;
-using System.Collections.Concurrent;
-using System.IO.Compression;
 using System.Linq;
-using System.Net.Http;
-using System.Runtime.InteropServices;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using SS.Compiler;

@@ -135,9 +135,9 @@ internal sealed partial class LanguageServer
                     ["change"] = 2,
                     ["save"] = new JsonObject { ["includeText"] = true }
                 },
-                ["completionProvider"] = new JsonObject { ["resolveProvider"] = false, ["triggerCharacters"] = new JsonArray((JsonNode)".") },
+                ["completionProvider"] = new JsonObject { ["resolveProvider"] = false, ["triggerCharacters"] = new JsonArray(".") },
                 ["hoverProvider"] = true,
-                ["signatureHelpProvider"] = new JsonObject { ["triggerCharacters"] = new JsonArray((JsonNode)"(", (JsonNode)",") },
+                ["signatureHelpProvider"] = new JsonObject { ["triggerCharacters"] = new JsonArray("(", ",") },
                 ["definitionProvider"] = true,
                 ["referencesProvider"] = true,
                 ["renameProvider"] = new JsonObject { ["prepareProvider"] = false },

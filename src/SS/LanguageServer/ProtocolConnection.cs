@@ -15,7 +15,7 @@ internal sealed class ProtocolConnection
 {
     private readonly Stream input;
     private readonly Stream output;
-    private readonly SemaphoreSlim writer = new(1, 1);
+    private readonly SemaphoreSlim writeLock = new(1, 1);
     internal ProtocolConnection(Stream input, Stream output) { this.input = input; this.output = output; }
     internal async Task<JsonObject?> ReadAsync()
     {
@@ -48,9 +48,9 @@ internal sealed class ProtocolConnection
     {
         byte[] json = System.Text.Encoding.UTF8.GetBytes(message.ToJsonString());
         byte[] header = System.Text.Encoding.ASCII.GetBytes($"Content-Length: {json.Length}\r\n\r\n");
-        await writer.WaitAsync().ConfigureAwait(false);
+        await writeLock.WaitAsync().ConfigureAwait(false);
         try { await output.WriteAsync(header).ConfigureAwait(false); await output.WriteAsync(json).ConfigureAwait(false); await output.FlushAsync().ConfigureAwait(false); }
-        finally { writer.Release(); }
+        finally { writeLock.Release(); }
     }
     /// <summary>
     /// Reads one byte at a time so nothing past the header's blank line is consumed; CR is dropped
