@@ -39,7 +39,7 @@ public class EngineTests
     }
 
     [Fact]
-    public void AnalysisReportsStatusDiagnosticsMathDocumentSymbolsAndTokens()
+    public void AnalysisReportsStatusDiagnosticsMathDocumentAndTokens()
     {
         var valid = Analyze(Support.Request("let d = 3 km\nprint(d)", null!, budget: false));
         Assert.Equal("valid", (string?)valid["status"]);

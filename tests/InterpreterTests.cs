@@ -142,7 +142,7 @@ public class InterpreterTests
     }
 
     [Fact]
-    public void ObserverSeesEveryStatementWithTheInnermostFrameValues()
+    public void ObserverSeesTheGlobalAndInnermostFrameValues()
     {
         const string source = """
             class Pt { public int x = 1; public int y = 2 }

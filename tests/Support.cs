@@ -1,9 +1,8 @@
 /*
- * Helpers shared by the tests: compile and run SS text, start the command-line program and the
- * host example as processes, and build engine requests.
+ * Helpers shared by the tests: compile and run SS text, start the command-line program as a
+ * process, and build engine requests.
  */
 using System.Diagnostics;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using SS.Compiler;
 using SS.Execution;
@@ -37,14 +36,13 @@ internal static class Support
     }
 
     /// <summary>
-    /// Starts a program of the solution (the CLI or the host example) with stdin and returns
+    /// Starts a program of the solution (the command-line program) with stdin and returns
     /// stdout.
     /// </summary>
-    internal static string Start(string assembly, string input, params string[] arguments)
+    internal static string Start(string assembly, string input)
     {
         var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, assembly + ".dll"));
-        foreach (var argument in arguments) start.ArgumentList.Add(argument);
         using var process = Process.Start(start)!;
         process.StandardInput.Write(input);
         process.StandardInput.Close();

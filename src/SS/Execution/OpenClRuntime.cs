@@ -51,21 +51,21 @@ internal sealed unsafe class OpenClRuntime : IDisposable
 
     private int CountDevices()
     {
-        if (!NativeLibrary.TryGetExport(library, "clGetPlatformIDs", out var getPlatforms) ||
-            !NativeLibrary.TryGetExport(library, "clGetDeviceIDs", out var getDevices))
+        if (!NativeLibrary.TryGetExport(library, "clGetPlatformIDs", out var platformsExport) ||
+            !NativeLibrary.TryGetExport(library, "clGetDeviceIDs", out var devicesExport))
             return 0;
-        var platformIds = (delegate* unmanaged<uint, nint*, uint*, int>)getPlatforms;
-        var deviceIds = (delegate* unmanaged<nint, ulong, uint, nint*, uint*, int>)getDevices;
+        var getPlatformIds = (delegate* unmanaged<uint, nint*, uint*, int>)platformsExport;
+        var getDeviceIds = (delegate* unmanaged<nint, ulong, uint, nint*, uint*, int>)devicesExport;
         uint platformCount = 0;
-        if (platformIds(0, null, &platformCount) != 0 || platformCount == 0) return 0;
+        if (getPlatformIds(0, null, &platformCount) != 0 || platformCount == 0) return 0;
         var platforms = new nint[platformCount];
         fixed (nint* pointer = platforms)
-            if (platformIds(platformCount, pointer, null) != 0) return 0;
+            if (getPlatformIds(platformCount, pointer, null) != 0) return 0;
         var total = 0;
         foreach (var platform in platforms)
         {
             uint count = 0;
-            if (deviceIds(platform, AllDeviceTypes, 0, null, &count) == 0) total += (int)count;
+            if (getDeviceIds(platform, AllDeviceTypes, 0, null, &count) == 0) total += (int)count;
         }
         return total;
     }

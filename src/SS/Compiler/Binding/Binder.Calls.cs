@@ -29,7 +29,7 @@ internal sealed partial class Binder
     }
 
     private MemberSymbol? FindStoredMember(UserTypeSymbol? type, string name) =>
-        type is null ? null : (MemberSymbol?)type.AllFields.FirstOrDefault(f => comparer.Equals(f.Name, name))
+        type is null ? null : type.AllFields.FirstOrDefault(f => comparer.Equals(f.Name, name))
             ?? (MemberSymbol?)type.AllProperties.FirstOrDefault(p => comparer.Equals(p.Name, name)) ?? type.AllEvents.FirstOrDefault(e => comparer.Equals(e.Name, name));
 
     private FunctionSymbol? FindMethod(UserTypeSymbol type, string name) =>

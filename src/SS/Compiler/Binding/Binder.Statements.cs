@@ -440,8 +440,7 @@ internal sealed partial class Binder
         }
         if (FindExtension(ExtensionMemberKind.ExtensionPropertySetter, name, type) is { } setter)
         {
-            var call = BindCallWith(setter, [receiver], [valueSyntax], [], Span(nameToken.Span, span), null);
-            return new BoundExpressionStatement(call, span);
+            return new BoundExpressionStatement(BindCallWith(setter, [receiver], [valueSyntax], [], Span(nameToken.Span, span), null), span);
         }
         if (type.UserType is not null && FindExtension(ExtensionMemberKind.ExtensionProperty, name, type) is not null)
             Error("SS3016", $"Property '{name}' has no setter.", nameToken.Span);
@@ -455,14 +454,14 @@ internal sealed partial class Binder
         var type = collection.ResolvedType;
         var indexSpan = new SourceSpan(target.Target.Span.End, target.Span.End);
         if (IsError(type)) return new BoundIndexAssignment(collection, BindValue(target.Index), BindValue(valueSyntax), indexSpan, span);
-        if (IndexerOf(type) is { } setterSource)
+        if (IndexerOf(type) is { } indexer)
         {
-            if (setterSource.Setter is null)
+            if (indexer.Setter is null)
             {
                 Error("SS3016", $"The indexer of '{type}' is read-only.", target.Span);
                 return new BoundExpressionStatement(BindValue(valueSyntax), span);
             }
-            return new BoundExpressionStatement(BindCallWith(setterSource.Setter, [collection], [target.Index, valueSyntax], [], indexSpan, setterSource.Map), span);
+            return new BoundExpressionStatement(BindCallWith(indexer.Setter, [collection], [target.Index, valueSyntax], [], indexSpan, indexer.Map), span);
         }
         var element = type.Kind is SemanticType.Array or SemanticType.List or SemanticType.Vector or SemanticType.Matrix or SemanticType.Tensor ? ElementOf(type) : null;
         var index = BindConverted(target.Index, TypeSymbol.Int);
@@ -487,10 +486,10 @@ internal sealed partial class Binder
                 Error("SS3011", $"Operator '{postfix.OperatorToken.Text}' needs a number, not '{current.ResolvedType}'.", postfix.OperatorToken.Span);
                 return new BoundExpressionStatement(current, syntax.Span);
             }
-            var one = new BinaryExpressionSyntax(postfix.Operand,
+            var stepped = new BinaryExpressionSyntax(postfix.Operand,
                 new SyntaxToken(postfix.OperatorToken.Kind == TokenKind.PlusPlus ? TokenKind.Plus : TokenKind.Minus, postfix.OperatorToken.Kind == TokenKind.PlusPlus ? "+" : "-", postfix.OperatorToken.Span),
                 new LiteralExpressionSyntax(new SyntaxToken(TokenKind.Number, "1", postfix.OperatorToken.Span, 1), 1, postfix.OperatorToken.Span), postfix.Span);
-            return BindAssignment(new AssignmentStatementSyntax(postfix.Operand, one, syntax.Span));
+            return BindAssignment(new AssignmentStatementSyntax(postfix.Operand, stepped, syntax.Span));
         }
         return new BoundExpressionStatement(BindExpression(syntax.Expression), syntax.Span);
     }

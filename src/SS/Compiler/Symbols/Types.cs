@@ -38,7 +38,7 @@ public readonly record struct Dimension(int Length, int Mass, int Time, int Curr
     {
         string[] symbols = ["m", "kg", "s", "A", "K", "mol", "cd"];
         var e = Exponents;
-        string Part(Func<int, bool> keep, int sign) => string.Join("*", Enumerable.Range(0, 7).Where(i => keep(e[i]))
+        string Part(Func<int, bool> keep, int sign) => string.Join("*", Enumerable.Range(0, symbols.Length).Where(i => keep(e[i]))
             .OrderBy(i => i == 1 ? -1 : i).Select(i => symbols[i] + (e[i] * sign == 1 ? "" : "^" + (e[i] * sign).ToString(CultureInfo.InvariantCulture))));
         string numerator = Part(x => x > 0, 1), denominator = Part(x => x < 0, -1);
         if (denominator.Length == 0) return numerator.Length == 0 ? "1" : numerator;

@@ -707,7 +707,7 @@ public sealed class Parser(LexResult lexResult)
     private TypeDeclarationSyntax ParseTypeDeclaration(SyntaxToken? export)
     {
         SourcePosition start = (export ?? Current).Span.Start;
-        SyntaxToken kind = Next();
+        SyntaxToken kindKeyword = Next();
         SyntaxToken name = ExpectIdentifier();
         List<TypeParameterSyntax> typeParameters = ParseTypeParameters();
         List<TypeSyntax> baseTypes = [];
@@ -728,13 +728,13 @@ public sealed class Parser(LexResult lexResult)
             while (!AtEnd && !At(TokenKind.CloseBrace) && !EndsTypeBody())
             {
                 int before = position;
-                if (kind.Kind == TokenKind.EnumKeyword)
+                if (kindKeyword.Kind == TokenKind.EnumKeyword)
                 {
                     if (At(TokenKind.Identifier)) enumMembers.Add(Next());
                     else ReportExpected("an enum member name");
                     Accept(TokenKind.Comma);
                 }
-                else if (kind.Kind == TokenKind.InterfaceKeyword) ParseInterfaceMember(interfaceMembers);
+                else if (kindKeyword.Kind == TokenKind.InterfaceKeyword) ParseInterfaceMember(interfaceMembers);
                 else ParseMember(name, typeParameters, fields, methods);
                 if (position == before)
                 {
@@ -746,7 +746,7 @@ public sealed class Parser(LexResult lexResult)
             Expect(TokenKind.CloseBrace, "}");
         }
         else ReportExpected("'{'");
-        return new TypeDeclarationSyntax(export, kind, name, typeParameters, baseTypes, fields, methods, interfaceMembers, enumMembers, SpanFrom(start));
+        return new TypeDeclarationSyntax(export, kindKeyword, name, typeParameters, baseTypes, fields, methods, interfaceMembers, enumMembers, SpanFrom(start));
     }
 
     /// <summary>
@@ -1048,14 +1048,14 @@ public sealed class Parser(LexResult lexResult)
             ExpressionSyntax operand = ParseUnary();
             return new UnaryExpressionSyntax(op, operand, SpanFrom(op.Span.Start));
         }
-        ExpressionSyntax power = ParsePostfix();
+        ExpressionSyntax baseExpression = ParsePostfix();
         if (At(TokenKind.Caret) && !AtLineBreak)
         {
             SyntaxToken op = Next();
             ExpressionSyntax exponent = ParseUnary();
-            return new BinaryExpressionSyntax(power, op, exponent, SpanFrom(power.Span.Start));
+            return new BinaryExpressionSyntax(baseExpression, op, exponent, SpanFrom(baseExpression.Span.Start));
         }
-        return power;
+        return baseExpression;
     }
 
     private ExpressionSyntax ParsePostfix()
