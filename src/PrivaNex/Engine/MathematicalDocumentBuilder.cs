@@ -2,8 +2,8 @@
  * Turns the statements of a checked program, in order, into one flat list of display nodes and
  * wraps that list with a fixed format version and the given revision. Add walks each statement and
  * flattens nested bodies into the same list. Create turns each expression into a leaf or a
- * composite node, and every node is built by BuildNode, which takes its id from a counter. After all
- * statements are done, error diagnostics whose spans no node covers become "invalid" quantity
+ * composite node, and every node is built by BuildNode, which takes its id from a counter. After
+ * all statements are done, error diagnostics whose spans no node covers become "invalid" quantity
  * nodes, so Build must finish the statements before it checks the errors.
  */
 using System.Globalization;
@@ -23,8 +23,8 @@ internal sealed class MathematicalDocumentBuilder
     private readonly string source;
     private readonly string revision;
     /// <summary>
-    /// Rises by one for every node BuildNode creates, including nodes that are later dropped, so ids can
-    /// skip numbers. Children are created before their parent, so they get lower numbers.
+    /// Rises by one for every node BuildNode creates, including nodes that are later dropped, so ids
+    /// can skip numbers. Children are created before their parent, so they get lower numbers.
     /// </summary>
     private int nextId;
 
